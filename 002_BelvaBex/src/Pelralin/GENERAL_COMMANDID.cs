@@ -1,0 +1,37 @@
+#region Using Directives
+
+
+#endregion
+
+namespace Pelralin
+{
+	#region GENERAL_COMMANDID
+
+	/// <summary>
+	/// Codes are consecutive from 0; each request code is followed by its response code, so
+	/// inserting a member shifts every later value.
+	/// </summary>
+	public enum GENERAL_COMMANDID : byte
+	{
+		READ_ATTRIBUTE = 0,
+		READ_ATTRIBUTES_RESPONSE = 1,
+		WRITE_ATTRIBUTE = 2,
+		WRITE_ATTRIBUTES_UNDIVIDED = 3,
+		WRITE_ATTRIBUTES_RESPONSE = 4,
+		WRITE_ATTRIBUTES_NO_RESPONSE = 5,
+		CONFIGURE_REPORTING = 6,
+		CONFIGURE_REPORTING_RESPONSE = 7,
+		READ_REPORTING_CONFIGURATION = 8,
+		READ_REPORTING_CONFIGURATION_RESPONSE = 9,
+		REPORT_ATTRIBUTES = 10,
+		DEFAULT_RESPONSE = 11,
+		DISCOVER_ATTRIBUTES = 12,
+		DISCOVER_ATTRIBUTES_RESPONSE = 13,
+		READ_ATTRIBUTES_STRUCTURED = 14,
+		WRITE_ATTRIBUTES_STRUCTURED = 15,
+		WRITE_ATTRIBUTES_STRUCTURED_RESPONSE = 16,
+	}
+
+	#endregion
+
+}
