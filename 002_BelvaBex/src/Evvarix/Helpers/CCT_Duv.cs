@@ -2,9 +2,20 @@ using System;
 
 namespace Evvarix.Helpers 
 {
-    public struct CIExy
+    /// <summary>
+    /// CIE chromaticity x, y; z = 1 - x - y.
+    /// </summary>
+    [Serializable]
+    public struct CIECoords
     {
-        public double x, y;
+        public double x, y, z;
+
+        public CIECoords(double _x, double _y)
+        {
+            x = _x;
+            y = _y;
+            z = 1.0 - _x - _y;
+        }
     }
     /// <summary>
     /// Correlated colour temperature and its distance duv from the Planckian locus.
