@@ -126,10 +126,10 @@ namespace SyreTra
         {
             if (_p.AssignedColorControlDevice != null && _p.AssignedColorControlDevice is BelvaBex.IIdentify)
             {
-                // Each selected address is sent with DestinationMode.Group and 3 as n.
+                // Each selected address is sent with DestinationMode.ADDRESS and 3 as n.
                 foreach (int i in this.SelectedDevices)
                 {
-                    (_p.AssignedColorControlDevice as BelvaBex.IIdentify).Identify((uint)i, 3, DestinationMode.Group);
+                    (_p.AssignedColorControlDevice as BelvaBex.IIdentify).Identify((uint)i, 3, DestinationMode.ADDRESS);
                 }
             }
         }

@@ -796,12 +796,12 @@ namespace SyreTra
             if (_ccd != null && _ccd is IIdentify && _currentGroup != null)
             {
                 var groupid = _currentGroup.ID;
-                // The broadcast group is addressed with DestinationMode.Group explicitly; any
+                // The broadcast group is addressed with DestinationMode.GROUP explicitly; any
                 // other group uses the two-argument overload. Both ask the device to identify for
                 // 3.
                 if (groupid == ((ColorControlDevice)_ccd).Broadcast_Address)
                 {
-                    ((_ccd as IIdentify)).Identify((UInt16)groupid, 3, DestinationMode.Group);
+                    ((_ccd as IIdentify)).Identify((UInt16)groupid, 3, DestinationMode.GROUP);
                 }
                 else
                 {
@@ -814,7 +814,7 @@ namespace SyreTra
         {
             if (_ccd != null && _ccd is IIdentify && _currentDevice != null)
             {
-                (_ccd as IIdentify).Identify((UInt16)_currentDevice.Address, 3, DestinationMode.Address16);
+                (_ccd as IIdentify).Identify((UInt16)_currentDevice.Address, 3, DestinationMode.ADDRESS);
             }
         }
 

@@ -83,7 +83,7 @@ namespace SyreTra
             {
                 // Text that is not a number or that CCT2xy rejects is ignored silently, leaving
                 // chart and boxes unchanged.
-                Evvarix.Helpers.CIECoords xy = Evvarix.Helpers.Photometric.CCT2xy(double.Parse(txtCCT.Text), Evvarix.Helpers.Observer.W1931_2);
+                Evvarix.Helpers.CIECoords xy = Evvarix.Helpers.Photometric.CCT2xy(double.Parse(txtCCT.Text), Evvarix.Helpers.Observer.O2deg);
                 Evvarix.CIEChart.CIEChart.SetPoint(cnvCIE, xy);
                 txtX.Text = string.Format("{0:0.000}",Evvarix.CIEChart.CIEChart.ActualCie.x);
                 txtY.Text = string.Format("{0:0.000}",Evvarix.CIEChart.CIEChart.ActualCie.y);

@@ -1,5 +1,4 @@
 using Evvarix.Helpers;
-using Evvarix.Logger;
 using BelvaBex;
 using MvvmFoundation.Wpf;
 using System;

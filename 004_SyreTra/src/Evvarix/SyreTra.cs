@@ -19,10 +19,8 @@ using UnManaged;
 using System.Net.Sockets;
 using MvvmFoundation.Wpf;
 using SyreTra;
-using SyreTra.Helper;
 using System.Runtime.InteropServices.ComTypes;
 using System.Diagnostics;
-using System.Web.Script.Serialization;
 using System.Security.Policy;
 using System.Xml.Serialization;
 using System.Collections.ObjectModel;
@@ -72,7 +70,7 @@ namespace Evvarix
                         // Pushes the current cycle CCT at once instead of waiting for the cycle's
                         // next event.
                         int actCCT = _dtCycle.getCCT();
-                        NewCCTfromCTCycle(null, actCCT, DateTime.Now, DaySpecialEvent.None);
+                        NewCCTfromCTCycle(null, actCCT, DateTime.Now, DaySpecialEvent.NONE);
                     }
                     else
                     {
@@ -202,7 +200,7 @@ namespace Evvarix
             if (!standardcycle && lat > -90.0 && lat < 90.0)
             {
                 _dtCycle.latitude = lat;
-                _dtCycle.algorithm = DTAlgorithm.AstronomicalDawnDusk;
+                _dtCycle.algorithm = DTAlgorithm.SUNHEIGHT;
             }
             
         }
@@ -247,7 +245,7 @@ namespace Evvarix
                 {
                     string comport = s.Read(colorcontrol, "Comport", "");
                     ipaddress = s.Read(colorcontrol, "IPAddress", "");
-                    _ccd = ColorControlDevicesCollection.getColorControlDevice(dt, "", ipaddress);  
+                    _ccd = ColorControlDevicesCollection.getColorControlDevice(dt, comport, ipaddress);  
                 }
             }
 
@@ -268,7 +266,7 @@ namespace Evvarix
                 }
 
                 if(_ccd.isInitialized)
-                    _ccd.Connect();
+                    _ccd.Connect(0);
 
                 _brightness = 255;
                 this._rgb = new byte[3];
@@ -333,7 +331,7 @@ namespace Evvarix
             }
         }
         /// <summary>
-        /// Tries Pelralin, then XBee, then UDP, and keeps the first whose Discover returns OK. If
+        /// Tries Pelralin, then UDP, and keeps the first whose Discover returns OK. If
         /// none answers, _ccd is null and the result is false.
         /// </summary>
         public bool DiscoverDevice()
@@ -347,20 +345,18 @@ namespace Evvarix
             {
                 while (!found)
                 {
-                    // After case 2 the default ends the loop; ccd still holds the UDP device then,
+                    // After case 1 the default ends the loop; ccd still holds the UDP device then,
                     // so its Discover runs a second time before the loop exits.
                     switch (i++)
                     {
                         case 0: 
                             {
-                                ccd = ColorControlDevicesCollection.getColorControlDevice(DeviceType.PI_Pelralin, "", "");
+                                ccd = ColorControlDevicesCollection.getColorControlDevice(DeviceType.PELRALIN_USB_STICK, "", "");
                                 break;
                             }
-                        case 1: ccd = ColorControlDevicesCollection.getColorControlDevice(DeviceType.PI_XBee, "", "");
-                            break;
-                        case 2:
+                        case 1:
                             {
-                                ccd = ColorControlDevicesCollection.getColorControlDevice(DeviceType.PI_UDP, "", IPAddress.None.ToString());
+                                ccd = ColorControlDevicesCollection.getColorControlDevice(DeviceType.NEOLINK_UDP, "", IPAddress.None.ToString());
                                 break;
                             }
                         default: found = true;
@@ -368,7 +364,7 @@ namespace Evvarix
                     }
                     if (ccd != null)
                     {
-                        if (ccd.Discover() == DeviceDiscoverResult.OK)
+                        if (ccd.Discover() == DeviceDiscoverResult.FOUND)
                         {
                             this._ccd = ccd;
                             d = true;
@@ -422,7 +418,7 @@ namespace Evvarix
         private void NewCCTfromCTCycle(object sender, int NewCCT, DateTime ActualTime, DaySpecialEvent DayEvent)
         {
             // Noon events only raise the change notifications; no value is sent.
-            if (DayEvent != DaySpecialEvent.LocalNoon && DayEvent != DaySpecialEvent.SolarNoon)
+            if (DayEvent != DaySpecialEvent.NOON)
             {
                 // 0 special case for pelralin devices for CT cyclus -> different EndPoint 11 is assigned
                 if (_ccd == null)
@@ -449,7 +445,7 @@ namespace Evvarix
                     }
                     // The value is sent without checking the 2500..7000 range, unlike the cct
                     // setter.
-                    SendValue(new float[] { NewCCT }, groupids, RALTETRAMode.SetCCT, 0x0b);
+                    SendValue(new float[] { NewCCT }, groupids, RALTETRAMode.CCT, 0x0b);
                 }
                 else
                 {
@@ -500,7 +496,7 @@ namespace Evvarix
                         groups.Add(id + 200);        // direct mode
 
                 }
-                SendValue(new float[] { (float)xy.x, (float)xy.y }, groups, RALTETRAMode.SetXY, 0x0c); // 0x0c, direct light
+                SendValue(new float[] { (float)xy.x, (float)xy.y }, groups, RALTETRAMode.XY, 0x0c); // 0x0c, direct light
             }
             xy = Photometric.CCT2xy((double)dicct[1]); // indirect
             blend = suncol[1];
@@ -515,7 +511,7 @@ namespace Evvarix
                         groups.Add(id + 300);
 
                 }                
-                SendValue(new float[] { (float)xy.x, (float)xy.y }, groups, RALTETRAMode.SetXY, 0x0e); // 0x0e, indirect light
+                SendValue(new float[] { (float)xy.x, (float)xy.y }, groups, RALTETRAMode.XY, 0x0e); // 0x0e, indirect light
 
             }
         }
@@ -572,21 +568,21 @@ namespace Evvarix
                 if (group >= 0 && group <= ushort.MaxValue)
                 {
                      
-                    _destMode = DestinationMode.GroupUnicast;
+                    _destMode = DestinationMode.GROUP;
                     
                     // The device's broadcast address is sent as a broadcast; every other group is
                     // sent as a group unicast.
                     if (group == _ccd.Broadcast_Address)
                     {
-                        _destMode = DestinationMode.Broadcast;
+                        _destMode = DestinationMode.BROADCAST;
                     }
                     
                     switch (mode)
                     {
-                        case RALTETRAMode.SetBrightness:
+                        case RALTETRAMode.BRIGHTNESS:
                             (_ccd as IColorControl).setBrightness((uint)group, (byte)val[0], (ushort)_fadetime, _destMode);
                             break;
-                        case RALTETRAMode.SetCCT:
+                        case RALTETRAMode.CCT:
                             // EndPoint 0 is the default for normal sends; only a nonzero endpoint
                             // on a Pelralin device uses the endpoint-specific call.
                             if (_ccd is ZenriRa && EndPoint > 0)
@@ -594,11 +590,11 @@ namespace Evvarix
                             else
                                 (_ccd as IColorControl).setCCT((uint)group, val[0], (ushort)_fadetime, _destMode);
                             break;
-                        case RALTETRAMode.SetRGB:
+                        case RALTETRAMode.RGB:
                             rgb = new byte[] { (byte)val[0], (byte)val[1], (byte)val[2] };
                             (_ccd as IColorControl).setRGB((uint)group, rgb, (ushort)_fadetime, _destMode);
                             break;
-                        case RALTETRAMode.SetXY:
+                        case RALTETRAMode.XY:
                             CIECoords cie = new CIECoords(val[0], val[1]);
                             if (_ccd is ZenriRa && EndPoint > 0)
                                 (_ccd as ZenriRa).setXy((uint)group, cie, (ushort)_fadetime, _destMode, EndPoint);
@@ -644,11 +640,11 @@ namespace Evvarix
                 {
                     if (g.ID == _ccd.Broadcast_Address)
                     {
-                        (_ccd as IScene).StoreScene((uint)g.ID, 0, (byte)sceneid, DestinationMode.Broadcast);
+                        (_ccd as IScene).StoreScene((uint)g.ID, 0, (byte)sceneid, DestinationMode.BROADCAST);
                     }
                     else
                     {
-                        (_ccd as IScene).StoreScene((uint)g.ID, 0, (byte)sceneid, DestinationMode.GroupUnicast);
+                        (_ccd as IScene).StoreScene((uint)g.ID, 0, (byte)sceneid, DestinationMode.GROUP);
                     }
                 }
             }
@@ -661,11 +657,11 @@ namespace Evvarix
                 {
                     if (g.ID == _ccd.Broadcast_Address)
                     {
-                        (_ccd as IScene).RecallScene((uint)g.ID, 0, (byte)sceneid, DestinationMode.Broadcast);
+                        (_ccd as IScene).RecallScene((uint)g.ID, 0, (byte)sceneid, DestinationMode.BROADCAST);
                     }
                     else
                     {
-                        (_ccd as IScene).RecallScene((uint)g.ID, 0, (byte)sceneid, DestinationMode.GroupUnicast);
+                        (_ccd as IScene).RecallScene((uint)g.ID, 0, (byte)sceneid, DestinationMode.GROUP);
                     }
                 }
             }
@@ -690,11 +686,11 @@ namespace Evvarix
                 // matching xy point. _cct keeps the raw value in both cases.
                 if (value >= MIN_CCT && value <= MAX_CCT)
                 {
-                    SendValue((float)value, RALTETRAMode.SetCCT);
+                    SendValue((float)value, RALTETRAMode.CCT);
                 } 
                 else
                 {
-                    this.SendValue(_xy, RALTETRAMode.SetXY);
+                    this.SendValue(_xy, RALTETRAMode.XY);
                 }
 
 
@@ -716,7 +712,7 @@ namespace Evvarix
             {
                 // The stored value changes only when the send succeeds, so the binding keeps
                 // showing the last value that reached the device.
-                if (this.SendValue((float)value, RALTETRAMode.SetBrightness))
+                if (this.SendValue((float)value, RALTETRAMode.BRIGHTNESS))
                 {
                     _brightness = value;
                     RaisePropertyChanged("brightness");
@@ -733,7 +729,7 @@ namespace Evvarix
                 // kept by reference, not copied.
                 if (value[0] >= 0.0f && value[0] <= 1.0f && value[1] >= 0.0f && value[1] <= 1.0f)
                 {
-                    if(SendValue(value, RALTETRAMode.SetXY))
+                    if(SendValue(value, RALTETRAMode.XY))
                     {
                         _xy = value;
                         RaisePropertyChanged("x");
@@ -760,7 +756,7 @@ namespace Evvarix
                 {
                     // _xy is changed before the send and stays changed even if the send fails.
                     _xy[0] = value;
-                    if(SendValue(_xy, RALTETRAMode.SetXY))
+                    if(SendValue(_xy, RALTETRAMode.XY))
                     {
                         RaisePropertyChanged("x");
                         CalcCCTDuv();
@@ -780,7 +776,7 @@ namespace Evvarix
                 if (value >= 0.0f && value <= 1.0f)
                 {
                     _xy[1] = value;
-                    if(SendValue(_xy, RALTETRAMode.SetXY))
+                    if(SendValue(_xy, RALTETRAMode.XY))
                     {
                         RaisePropertyChanged("y");
                         CalcCCTDuv();
@@ -804,7 +800,7 @@ namespace Evvarix
                 f[2] = value[2];
                 // _rgb is replaced only on a successful send, but r/g/b change _rgb in place
                 // before calling this, so a failed send still leaves the new channel in it.
-                if(SendValue(f, RALTETRAMode.SetRGB))
+                if(SendValue(f, RALTETRAMode.RGB))
                 {
                     _rgb = value;
                     RaisePropertyChanged("r");
@@ -958,7 +954,7 @@ namespace Evvarix
 
         private void CalcCCTDuv()
         {
-            CCTDuv cdv =  Photometric.xy2CCTDuv(new CIECoords(_xy[0], _xy[1]),Observer.Deg2);
+            CCTDuv cdv =  Photometric.xy2CCTDuv(new CIECoords(_xy[0], _xy[1]),Observer.O2deg);
             // xy points far from the Planckian locus can give NaN; CCT is then reported as 0 and
             // duv is still copied as is.
             if (double.IsNaN(cdv.CCT))
@@ -1189,7 +1185,7 @@ namespace Evvarix
         private SpheroControl _spheroCtrl;
         private Exception _sequencePlayerParseException;
         private bool _useFadetimeFlagsForSequences = false;
-        public const Observer obs = Observer.Deg2;
+        public const Observer obs = Observer.O2deg;
         public bool SpheroConnected {
             get 
             {
@@ -1265,8 +1261,8 @@ namespace Evvarix
                 {
                     foreach (HotKey key in _keyScenes)
                     {
-                        // Old scene keys are unregistered before new Ctrl+1..9 keys are built. The
-                        // tenth gets Ctrl plus the key after D9, and scenes beyond ten get no key.
+                        // Old scene keys are unregistered before new Ctrl+1..9 keys are built.
+                        // Scenes beyond nine get no key.
                         key.Unregister();
                     }
                 }
@@ -1276,7 +1272,7 @@ namespace Evvarix
 
                     for (int i = 0; i < _player.Scenes.Count; i++)
                     {
-                        if (i < 10)
+                        if (i < 9)
                         {
                             // Index i maps to Key.D1 + i, so the first scene is Ctrl+1. Sequences
                             // use the same keys with Alt.
@@ -1314,7 +1310,7 @@ namespace Evvarix
                     
                     for (int i = 0; i < this._player.Sequences.Count(); i++)
                     {
-                        if(i < 10)
+                        if(i < 9)
                         {
                             k = (Key)((int)Key.D1 + i);
                             _keySequences.Add(new HotKey(k, KeyModifier.Alt, OnHotKeyHandler));
@@ -1360,7 +1356,7 @@ namespace Evvarix
             try
             {
                 this.mode = s.pimode;
-                if (s.pimode == RALTETRAMode.SetCCT || s.pimode == RALTETRAMode.SetXYBrightness || s.pimode == RALTETRAMode.SetXY)
+                if (s.pimode == RALTETRAMode.CCT || s.pimode == RALTETRAMode.CCT_BRIGHTNESS || s.pimode == RALTETRAMode.XY)
                 {
                     _xy[0] = (float)s.cie.x;
                     _xy[1] = (float)s.cie.y;
@@ -1380,7 +1376,7 @@ namespace Evvarix
                     RaisePropertyChanged("duv");
                     RaisePropertyChanged("brightness");
                 }
-                else if (s.pimode == RALTETRAMode.SetBrightness)
+                else if (s.pimode == RALTETRAMode.BRIGHTNESS)
                 {
                     if (s.brightness >= 0)
                     {
@@ -1388,7 +1384,7 @@ namespace Evvarix
                     }
                     RaisePropertyChanged("brightness");
                 }
-                else if (s.pimode == RALTETRAMode.SetRGB)
+                else if (s.pimode == RALTETRAMode.RGB)
                 {
                     this._rgb[0] = s.rgb[0];
                     this._rgb[1] = s.rgb[1];

@@ -71,7 +71,7 @@ namespace SyreTra.ViewModel
                 CIECoords xy = new CIECoords();
                 // The CIECoords created on the line above is replaced at once by this result.
                 xy = Evvarix.Helpers.Photometric.RGB2xy(new Evvarix.Helpers.RGB(_rgb[0], _rgb[1], _rgb[2]), RGBWorkingSpace.NTSC);
-                CCTDuv cctduv = Evvarix.Helpers.Photometric.xy2CCTDuv(xy, Observer.CIE1931_2Deg, true);
+                CCTDuv cctduv = Evvarix.Helpers.Photometric.xy2CCTDuv(xy, Observer.O2deg, true);
                 // The CCT conversion can yield NaN, for example for colors far from the Planckian
                 // locus. CCT is then stored as 0, and ApplySettings(1) never sends a CCT of 0.
                 if (double.IsNaN(cctduv.CCT))

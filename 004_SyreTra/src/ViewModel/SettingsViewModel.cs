@@ -1,4 +1,3 @@
-using ColorControlLib;
 using MvvmFoundation.Wpf;
 using System;
 using System.Collections.Generic;
@@ -15,8 +14,6 @@ using System.Windows.Controls;
 using BelvaBex;
 using UnManaged;
 using System.Net.Sockets;
-using Sphero.LinkLayer.SessionLayer;
-using Sphero.Library;
 
 namespace SyreTra.ViewModel
 {
@@ -898,13 +895,13 @@ namespace SyreTra.ViewModel
 				// unchanged.
 				switch (ccd.DeviceInfo.deviceType)
 				{
-					case DeviceType.LTLunatoneTridonic:
+					case DeviceType.PELRALIN_USB_STICK:
 						_usbStickSerialNr = (ccd as ZenriRa).SerialNumber;
 					break;
-                    case DeviceType.NeoLinkColor:
+                    case DeviceType.NEOLINK_UDP:
                         _boxIPAddress = (ccd as NeoLink).DeviceInfo.ipAddress;
                         break;
-                    case DeviceType.LTLightconductingMouse:
+                    case DeviceType.LUNATONE_DALI_MOUSE:
 						_daliMouseSerialNr = (ccd as LTLunatone).SerialNumber;
 					break;
 					default:
@@ -936,9 +933,8 @@ namespace SyreTra.ViewModel
 			}
 			set
 			{
-				// Keeps ten characters from index 1, dropping the first; a value shorter than 11
-				// characters throws here.
-				_spheroName = value.Substring(1, 10);
+				// Keeps at most ten characters.
+				_spheroName = value.Length > 10 ? value.Substring(0, 10) : value;
 				RaisePropertyChanged("SpheroName");
 			}
 		}

@@ -1,4 +1,3 @@
-using LTColorControl;
 using System.Windows.Threading;
 
 namespace SyreTra.ViewModel {

@@ -573,10 +573,10 @@ namespace SyreTra.ViewModel
         private void SetMenuItemsVisibility(ContextMenu Menu)
         {
             // Visibility of MenuItems on the GUI
-            string s = Evvarix.Helpers.Settings.GetInstance().Read<string>("SyreTra", "MenuItemsVisible", "");
+            string s = Evvarix.Helpers.Settings.GetInstance().Read<string>("SyreTra", "MenuItemsVisible", "ALL");
             if (s.Equals("NONE"))
             {
-                this.setMenuItemsVisibility("ALL", Menu, Visibility.Collapsed);
+                foreach (var i in Menu.Items) (i as Control).Visibility = Visibility.Collapsed;
                 this.setMenuItemsVisibility("miExit", Menu, Visibility.Visible);
             }
             else
@@ -758,15 +758,15 @@ namespace SyreTra.ViewModel
             string vString = version.Major.ToString() + "." + version.Minor.ToString() + "." + version.Build.ToString();
             string type = string.Empty;
             // Any device type other than STICK, BOX or MOUSE leaves the type label empty.
-            if (_p.deviceInfo.deviceType == DeviceType.STICK)
+            if (_p.deviceInfo.deviceType == DeviceType.PELRALIN_USB_STICK)
             {
                 type = "Stick";
             }
-            else if (_p.deviceInfo.deviceType == DeviceType.BOX)
+            else if (_p.deviceInfo.deviceType == DeviceType.NEOLINK_UDP)
             {
                 type = "Box";
             }
-            else if (this._p.deviceInfo.deviceType == DeviceType.MOUSE)
+            else if (this._p.deviceInfo.deviceType == DeviceType.LUNATONE_DALI_MOUSE)
             {
                 type = "Mouse";
             }
@@ -1018,10 +1018,10 @@ namespace SyreTra.ViewModel
                 {
                     // show window
                     Application.Current.MainWindow = new NetworkSetupWindow();
-                    (Application.Current.MainWindow.DataContext as SyreTra.ViewModel.NetworkSetupViewModel).syreTra = _p;
+                    (Application.Current.MainWindow.DataContext as SyreTra.NetworkSetupViewModel).syreTra = _p;
                     if (_p.SelectedGroups != null)
                     {
-                        (Application.Current.MainWindow.DataContext as SyreTra.ViewModel.NetworkSetupViewModel).CurrentGroup = _p.SelectedGroups.FirstOrDefault();
+                        (Application.Current.MainWindow.DataContext as SyreTra.NetworkSetupViewModel).CurrentGroup = _p.SelectedGroups.FirstOrDefault();
                     }
                     Application.Current.MainWindow.FontSize = this.FontSize;
                     Application.Current.MainWindow.ShowDialog();
@@ -1488,11 +1488,11 @@ namespace SyreTra.ViewModel
 
             if (_p.SpheroConnected)
             {
-                (Application.Current as App).notifyIcon.ShowBalloonTip(SyreTra.Properties.Resources.Sphero, Properties.Resources.Disconnected + "!", BalloonIcon.Info);
+                (Application.Current as App).notifyIcon.ShowBalloonTip(SyreTra.Properties.Resources.Sphero, Properties.Resources.Connected + "!", BalloonIcon.Info);
             }
             else
             {
-                (Application.Current as App).notifyIcon.ShowBalloonTip(SyreTra.Properties.Resources.Sphero, Properties.Resources.Connected + "!", BalloonIcon.Info);
+                (Application.Current as App).notifyIcon.ShowBalloonTip(SyreTra.Properties.Resources.Sphero, Properties.Resources.Disconnected + "!", BalloonIcon.Info);
             }
         }
         private void UpdatetoNewVersionClick(object sender, RoutedEventArgs e)
