@@ -22,7 +22,8 @@ namespace Evvarix.Helpers
 	public enum RGBWorkingSpace
 	{
 		CIERGB = 0,
-		sRGB = 1
+		sRGB = 1,
+		NTSC = 2
 	}
 
 	public struct ccMatrix33

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Text;
-using Evvarix.BusCmdExecutor;
 
 namespace Evvarix.MemoryMap
 {
@@ -10,7 +9,7 @@ namespace Evvarix.MemoryMap
     {
         public string Name;
         public string[] Value;
-        public MMProperty(string _name, string[] _displaydata)
+        public MMProperty(string _name, params string[] _displaydata)
         {
             Value = _displaydata;
             Name = _name;
@@ -302,7 +301,7 @@ namespace Evvarix.MemoryMap
             get { return _MirekMin; }
             set
             {
-                if (value >= 100 || value <= 500)
+                if (value >= 100 && value <= 500)
                 {
                     _MirekMin = value;
                 }
@@ -318,7 +317,7 @@ namespace Evvarix.MemoryMap
             get { return _MirekMax; }
             set
             {
-                if (value >= 100 || value <= 500)
+                if (value >= 100 && value <= 500)
                 {
                     _MirekMax = value;
                 }
