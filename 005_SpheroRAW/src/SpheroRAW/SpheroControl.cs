@@ -81,9 +81,12 @@ namespace SpheroRAW
         // Disconnected.
         if (_device.state () == SpheroState.Disconnected)
         {
-            // Register for sphero message
+            // Register for sphero message (once, also after the link was lost without Disconnect)
+            _device.OnNewSpheroMessage -= new OnNewSpheroMessageDelegate(NewMessageHandler);
             _device.OnNewSpheroMessage += new OnNewSpheroMessageDelegate(NewMessageHandler);
+            _device.OnNewSpheroAsyncMessage -= new OnNewSpheroAsyncMessageDelegate(NewAsyncMessageHandler);
             _device.OnNewSpheroAsyncMessage += new OnNewSpheroAsyncMessageDelegate(NewAsyncMessageHandler);
+            _device.OnSpheroDisconnected -= new OnSpheroDisconnectedDelegate(SpheroDisconnectedHandler);
             _device.OnSpheroDisconnected += new OnSpheroDisconnectedDelegate(SpheroDisconnectedHandler);
             _last = new SpheroStreamingData();
         }

@@ -1308,8 +1308,7 @@ namespace SpheroRAW
 
             int length = RECV_BUFFER_LENGTH;
             byte[] btBuffer = new byte[length];
-            // Each call parses only the bytes read during that call.
-            _receiveBuffer.Clear();
+            // Bytes of an incomplete packet stay in _receiveBuffer for the next call.
             // The read loop ends when the wrapper fails or returns nothing, when
             // RECV_BUFFER_LENGTH bytes have been collected, or as soon as at least one
             // minimum-size packet is buffered.
@@ -1369,7 +1368,6 @@ namespace SpheroRAW
                         // that was sent, and byte 4 is the one-byte length including the checksum.
                         dataLength = _receiveBuffer[4];
 
-                        message.isAnswered = true;
                         message.isAsync = false;
                     }
                     else Debug.Print(string.Format("SequenceID not found:{0}", _receiveBuffer[3]));
@@ -1420,12 +1418,13 @@ namespace SpheroRAW
                 // compare checksum to last byte
                 byte checksumReceived = (byte)(~(checksumTemp % 256));
                 // The checksum is the last byte of the packet, at dataLength + 4, because DLEN
-                // counts the checksum byte itself. If it does not match, parsing stops for this
-                // call and the packet is neither stored nor removed.
+                // counts the checksum byte itself. If it does not match, the start byte is dropped
+                // to resynchronise on the next one.
                 if (_receiveBuffer[dataLength + 4] != checksumReceived)
                 {
                     Debug.Print("Checksum wrong");
-                    break;
+                    _receiveBuffer.RemoveRange(0, 1);
+                    continue;
                 }
 
                 // copy bytes of relevance
@@ -1440,11 +1439,12 @@ namespace SpheroRAW
                 _receiveBuffer.RemoveRange(0, checksumIndex);
 
                 // Only async packets are collected here. Regular replies are reached through their
-                // entry in messages.
+                // entry in messages, marked answered once complete.
                 if (message.isAsync)	// async response
                 {
                     asyncMessages.Add(message);
                 }
+                else message.isAnswered = true;
 
             }	// while
 

@@ -1,0 +1,103 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Threading;
+using SpheroRAW;
+using SpheroRAW.Stubs;
+using Xunit;
+
+namespace SyreTra.Tests.Sphero
+{
+    // One class: the Bluetooth wrapper holds one link at a time, so these tests run one after another.
+    public class SpheroTests
+    {
+        static readonly short[] Level = { 0, 0, 0, 0, 0, 4096 };
+
+        // "Pairs" the ball: the wrapper finds the name's endpoint in BTWIN32_DEVICES.
+        sealed class Paired : IDisposable
+        {
+            public Paired(string name, SpheroBall ball)
+            {
+                Environment.SetEnvironmentVariable("BTWIN32_DEVICES", name + "=127.0.0.1:" + ball.Port);
+            }
+            public void Dispose() { Environment.SetEnvironmentVariable("BTWIN32_DEVICES", null); }
+        }
+
+        static void WaitFor(Func<bool> done)
+        {
+            DateTime end = DateTime.Now.AddSeconds(15);
+            while (!done() && DateTime.Now < end) Thread.Sleep(20);
+            Assert.True(done());
+        }
+
+        [Fact]
+        public void ConnectSendsTheSetupAndDisconnectStopsStreamingAndSleeps()
+        {
+            using (var ball = new SpheroBall(Level))
+            using (new Paired("Sphero-T01", ball))
+            {
+                var ctrl = new SpheroControl("Sphero-T01");
+                Assert.True(ctrl.Connect());
+                WaitFor(() => ball.Streaming);
+                Assert.True(ctrl.Disconnect());
+                WaitFor(() => ball.Commands.Count >= 8);
+
+                Assert.Equal(new[] {
+                    "00-01", "02-02-00", "02-20-00-00-00-00", "00-21-01", "02-21-64",
+                    "02-11-00-C8-00-01-00-07-E0-00-00",
+                    "02-11-00-02-00-02-00-00-00-00-01", "00-22-00-00-00-00-00" },
+                    ball.Commands.Select(c => BitConverter.ToString(c)));
+            }
+        }
+
+        [Fact]
+        public void StreamingFramesBecomeBrightnessAndCctChangesAndShake()
+        {
+            using (var ball = new SpheroBall(Level,
+                new short[] { 0, 40, 0, 0, 0, 4096 },        // roll +40
+                new short[] { 37, 0, 0, 0, 0, 4096 },        // pitch +37
+                new short[] { 0, -100, 0, 0, 0, 4096 },      // roll -100
+                new short[] { 0, 0, 0, 4000, 4000, 4000 }))  // shake
+            using (new Paired("Sphero-T02", ball))
+            using (var ctrl = new SpheroControl("Sphero-T02"))
+            {
+                var seen = new List<string>();
+                ctrl.OnNewStreamingData += d =>
+                {
+                    lock (seen) seen.Add(d.ToDeltaBrigthness() + "/" + d.toDeltaCCT() + "/" + d.isShaked);
+                };
+                Assert.True(ctrl.Connect());
+                WaitFor(() => { lock (seen) return seen.Count >= 5; });
+
+                lock (seen)
+                    Assert.Equal(new[] { "0/0/False", "10/0/False", "0/-70/False", "-255/0/False", "0/0/True" },
+                        seen.Take(5));
+            }
+        }
+
+        [Fact]
+        public void DirectCommandsAreAnsweredWithOkAndData()
+        {
+            using (var ball = new SpheroBall(Level))
+            using (new Paired("Sphero-T03", ball))
+            using (var device = new SpheroDevice2("Sphero-T03"))
+            {
+                var answers = new Dictionary<byte, SpheroMessage>();
+                device.OnNewSpheroMessage += m => { lock (answers) answers[m.sequenceId] = m; };
+                device.connect(false);
+
+                Assert.Equal(1, device.setRGBLedOutput(255, 64, 0, true));
+                Assert.Equal(2, device.roll(128, 90, 1));
+                Assert.Equal(3, device.getVersioning());
+                WaitFor(() => { lock (answers) return answers.Count == 3; });
+                device.disconnect();
+
+                Assert.All(answers.Values, m => Assert.Equal(ResponseCode.OK, m.responseCode));
+                Assert.Equal(SpheroBall.Version, answers[3].data);
+                Assert.Equal(new byte[] { 255, 64, 0 }, new[] { ball.Red, ball.Green, ball.Blue });
+                Assert.Equal(128, ball.Speed);
+                Assert.Equal(90, ball.Heading);
+            }
+        }
+    }
+}
