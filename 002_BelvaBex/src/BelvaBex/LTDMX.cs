@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Text;
 using System.Runtime.InteropServices;
-using Xceed.Wpf.Toolkit.Primitives;
 using System.Net.Sockets;
 using System.Net;
 using System.Threading;

@@ -14,8 +14,8 @@ namespace BelvaBex
                 {
 
                 Name = "CyreMex DeeBridge";
-                _deviceInfo.deviceType = DeviceType.CYREMEX_DEEBRIDGE;
-                _deviceInfo.deviceProtocol = DeviceProtocol.CYREMEX_DEEBRIDGE_PROTOCOL;
+                _deviceInfo.deviceType = DeviceType.ILUMTECH_DEEBRIDGE;
+                _deviceInfo.deviceProtocol = DeviceProtocol.ILUMTECH_DEEBRIDGE_PROTOCOL;
                 _deviceInfo.transportProtocol = TransportProtocol.TCP_IP;
                 }
             catch (Exception)

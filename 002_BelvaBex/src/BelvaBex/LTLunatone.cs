@@ -256,7 +256,7 @@ namespace BelvaBex
 
             // The searchAddress argument is not used. COMPARE answers for the search address that
             // BeforeNewSearchAddress last set.
-            int state = _ccd.SendDALIData((uint)DALICommand.COMPARE, 0, 1, 0, 0);
+            int state = _ccd.SendDALIData((uint)Lunatone.DALICommands.CMD_COMPARE, 0, 1, 0, 0);
 
             switch (state)
             {
@@ -288,9 +288,9 @@ namespace BelvaBex
 
             // the short address is sent as: Device Address (6 Bit) + 1 (1 Bit) 
             var shiftedShortaddress = (address << 1) + 1;
-            _ccd.SendDALIData((uint)DALICommand.PROGRAM_SHORT_ADDRESS, (Byte)shiftedShortaddress, 1, 0,0);
+            _ccd.SendDALIData((uint)Lunatone.DALICommands.CMD_PROGRAMSHORTADDR, (Byte)shiftedShortaddress, 1, 0,0);
             _ccd.QueryShortAddress(address);
-            _ccd.SendDALIData((uint)DALICommand.WITHDRAW, 0x00, 4, address,0);
+            _ccd.SendDALIData((uint)Lunatone.DALICommands.CMD_WITHDRAW, 0x00, 4, address,0);
 
             return address;
         }
@@ -352,13 +352,13 @@ namespace BelvaBex
             {
                 // initialise all devices on a new installation, otherwise only devices without short address
                 uint bc = (uint)( (IsNewInstallation) ? 0x00 : 0xff );
-                _ccd.SendDALIData((uint)DALICommand.INITIALISE, bc, 1, 0, 0);
+                _ccd.SendDALIData((uint)Lunatone.DALICommands.CMD_INITIALISE, bc, 1, 0, 0);
 
                 if (IsNewInstallation)
                     _ccd.ReleaseBroadcast();
 
                 // let the devices generate new random addresses before the search
-                _ccd.SendDALIData((uint)DALICommand.RANDOMISE, 0x00, 1, 0, 0);
+                _ccd.SendDALIData((uint)Lunatone.DALICommands.CMD_RANDOMISE, 0x00, 1, 0, 0);
 
                 // start addressing search and withdraw, taking note : MAX_SEARCH_ADDRESS IS NOT INCLUDED (!!!)               
                 Run(MAX_DEVICES, 0x000000, MAX_SEARCH_ADDRESS);
@@ -374,7 +374,7 @@ namespace BelvaBex
             finally
             {
                 //we must take back control from this device
-                _ccd.SendDALIData((uint)DALICommand.TERMINATE, 0x00, 1, 0, 0);
+                _ccd.SendDALIData((uint)Lunatone.DALICommands.CMD_TERMINATE, 0x00, 1, 0, 0);
             }
 
             //call back subscriber 
@@ -399,15 +399,15 @@ namespace BelvaBex
 
             // set a new search address low byte
             if (bytesNew[0] != bytesOld[0])
-                _ccd.SendDALIData((uint)DALICommand.SEARCHADDRL, bytesNew[0], 1, 0, 0);
+                _ccd.SendDALIData((uint)Lunatone.DALICommands.CMD_SEARCHADDRL, bytesNew[0], 1, 0, 0);
 
             // set a new search address middle byte
             if (bytesNew[1] != bytesOld[1])
-                _ccd.SendDALIData((uint)DALICommand.SEARCHADDRM, bytesNew[1], 1, 0, 0);
+                _ccd.SendDALIData((uint)Lunatone.DALICommands.CMD_SEARCHADDRM, bytesNew[1], 1, 0, 0);
 
             // set a new search address high byte
             if (bytesNew[2] != bytesOld[2])
-                _ccd.SendDALIData((uint)DALICommand.SEARCHADDRH, bytesNew[2], 1, 0, 0);
+                _ccd.SendDALIData((uint)Lunatone.DALICommands.CMD_SEARCHADDRH, bytesNew[2], 1, 0, 0);
 
             // The cache must follow every change, or later byte comparisons would skip bytes the
             // devices still need.

@@ -3,14 +3,10 @@ using System.Collections.Concurrent;
 using System.Linq;
 using System.Threading;
 using System.Windows;
-using Cloud.Ge;
-using Cloud.Ge.Data;
 using Evvarix.Helpers;
 using System.IO.Ports;
 using System.Net.NetworkInformation;
 using System.Text;
-using Cloud.Ge.Structs;
-using log4net;
 
 namespace BelvaBex
 {
@@ -92,7 +88,7 @@ namespace BelvaBex
         {
             // The CCT is turned into mired first; the value is then cut to a whole ushort, so 4000
             // K is roughly 250 mired.
-            setMired(groupid, (float)Evvarix.Helpers.ColorControlDevice.CCT2Mired(CCT), fadetimeMS, m);
+            setMired(groupid, (float)ColorControlDevice.CCT2Mired(CCT), fadetimeMS, m);
         }
         public void setMired(uint groupid, float Mirek, ushort fadetimeMS, DestinationMode m = DestinationMode.BROADCAST, byte EndPoint = 0xff)
         {

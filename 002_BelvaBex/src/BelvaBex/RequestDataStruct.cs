@@ -1,6 +1,3 @@
-using Cloud.Ge;
-using Cloud.Ge.Data;
-using Cloud.Ge.Structs;
 using Evvarix.Helpers;
 
 namespace BelvaBex

@@ -13,7 +13,6 @@ using System.Security.Cryptography;
 
 namespace BelvaBex
 {
-  public delegate void OnReloadDelegate(Object o);
 
   /// <summary>
   /// Ordered set of scenes read from the "Scenes" element of an "Evvarix" XML file. The loaded

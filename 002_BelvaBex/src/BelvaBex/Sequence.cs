@@ -230,6 +230,24 @@ namespace BelvaBex
             }
         }
         private string _lastMusic;
+
+        /// <summary>
+        /// Reads the sequence from its XML element. The parent is set first, because Parse resolves
+        /// AudioFile and ImageFile against the parent's folders.
+        /// </summary>
+        public Sequence(int id, XmlNode xml, Sequences parent)
+        {
+            _ID = id;
+            _root = xml;
+            _sequencesParent = parent;
+            _log = Logger.GetInstance();
+            Tag = "";
+            myTimer = new System.Timers.Timer(_newInterval) { AutoReset = true };
+            myTimer.Elapsed += OnTimedEvent;
+            wplayer = new WindowsMediaPlayer();
+            wplayer.PlayStateChange += wplayer_PlayStateChange;
+            Parse();
+        }
         
         /// <summary>
         /// Reads attributes from _root. An absent or unparsable repeat leaves or resets it to 1,

@@ -9,11 +9,6 @@ using System.Threading;
 
 namespace BelvaBex
 {
-  public delegate void OnBeforeNextSceneDelegate(Scene s);
-  public delegate void OnNewScenesDelegate(Scenes sc);
-  public delegate void OnNewSequencesDelegate(Sequences seq);
-  public delegate void OnStartDelegate(Object o, Object o2);
-  public delegate void OnStopDelegate(Object o, Object o2);
 
   /// <summary>
   /// Owns the devices, the scenes and sequences read from one file, one TimeLapse clock shared by

@@ -505,21 +505,21 @@ namespace BelvaBex
                     // SetDesignatedRole MUST be invoked before command Startup()!
                     if (IsDistributedNetwork)
                     {
-                        status = PelralinDLL.SetDesignatedRole(_hDevice, (uint)DESIGNATED_ROLES.ROUTER, 0, BroadcastAddress, BroadcastAddress,
+                        status = PelralinDLL.SetDesignatedRole(_hDevice, (uint)DeviceRole.roleRouter, 0, BroadcastAddress, BroadcastAddress,
                             (uint)DEVICE_FEATURES.PERMIT_JOINING, ulong.MaxValue, (byte)STACK_PROFILE.ZIGBEE_20);
 
                         _log.Info("SetDesignatedRole Router --> Distributed Network");
                     }
                     else
-                        status = PelralinDLL.SetDesignatedRole(_hDevice, (uint)DESIGNATED_ROLES.COORDINATOR, 0, BroadcastAddress, BroadcastAddress,
+                        status = PelralinDLL.SetDesignatedRole(_hDevice, (uint)DeviceRole.roleCoordinator, 0, BroadcastAddress, BroadcastAddress,
                             (uint)DEVICE_FEATURES.PERMIT_JOINING, 0, (byte)STACK_PROFILE.ZIGBEE_20);
 
 
-                    status = PelralinDLL.Startup(_hDevice, (int)STARTUP_FLAGS.CREATE_NETWORK, ref pStatus);
+                    status = PelralinDLL.Startup(_hDevice, (int)StartupFlags.startupModes, ref pStatus);
 
                 }
                 else
-                    status = PelralinDLL.Startup(_hDevice, (int)STARTUP_FLAGS.JOIN_NETWORK, ref pStatus);
+                    status = PelralinDLL.Startup(_hDevice, (int)StartupFlags.startupAllowJoining, ref pStatus);
 
                 _log.Debug("Waiting for network startup...");
                 _waitHandle.WaitOne(TIMEOUT_FOR_STARTUP);
@@ -826,10 +826,10 @@ namespace BelvaBex
         {
             byte pStatus = (byte)STATUS_CODES.LL_SUCCESS;
 
-            PelralinDLL.SetDesignatedRole(_hDevice, (uint)DESIGNATED_ROLES.ROUTER, 0, BroadcastAddress, BroadcastAddress, (uint)DEVICE_FEATURES.PERMIT_JOINING, 0, (byte)STACK_PROFILE.ZIGBEE_20);
+            PelralinDLL.SetDesignatedRole(_hDevice, (uint)DeviceRole.roleRouter, 0, BroadcastAddress, BroadcastAddress, (uint)DEVICE_FEATURES.PERMIT_JOINING, 0, (byte)STACK_PROFILE.ZIGBEE_20);
 
 
-            PelralinDLL.Startup(_hDevice, (int)STARTUP_FLAGS.JOIN_NETWORK, ref pStatus);
+            PelralinDLL.Startup(_hDevice, (int)StartupFlags.startupAllowJoining, ref pStatus);
 
             _log.Debug("Waiting for network startup...");
             _waitHandle.WaitOne(TIMEOUT_FOR_STARTUP);
@@ -893,7 +893,7 @@ namespace BelvaBex
             else
                 payLoad = new byte[9] { 0, 0, 0, 0, 0, 0, 0, 0, 0 }; // Remove only itself
 
-            return RequestDeviceTransaction(_hDevice, shortaddress, (ushort)(ZDO_REQUESTS.MGMT_LEAVE), payLoad, AndWait: true);
+            return RequestDeviceTransaction(_hDevice, shortaddress, (ushort)(ZDO_REQUESTS.Mgmt_Leave), payLoad, AndWait: true);
         }
 
         /// <summary>
@@ -904,7 +904,7 @@ namespace BelvaBex
         private int AddressRequest(ushort shortaddress)
         {
             byte[] payLoad = new byte[4] { 0, 0, 1, 0 };
-            return RequestDeviceTransaction(_hDevice, shortaddress, (ushort)(ZDO_REQUESTS.NWK_ADDR_REQ), payLoad, AndWait: true);
+            return RequestDeviceTransaction(_hDevice, shortaddress, (ushort)(ZDO_REQUESTS.IEEE_Addr), payLoad, AndWait: true);
         }
 
         /// <summary>
@@ -951,7 +951,7 @@ namespace BelvaBex
                 payLoad[3] = btime[0];
                 payLoad[4] = btime[1];
             }
-            RequestDataStruct rds = new RequestDataStruct((ushort)shortaddress, CLUSTERID_IDENTIFY, payLoad, m, ZIGBEE_BROADCAST_ENDPOINT);
+            RequestDataStruct rds = new RequestDataStruct((ushort)shortaddress, (ushort)CLUSTER_ID.IDENTIFY, payLoad, m, ZIGBEE_BROADCAST_ENDPOINT);
             if (!_bc.IsCompleted)
                 _bc.Add(rds);
         }
@@ -1000,9 +1000,9 @@ namespace BelvaBex
         /// <param name="shortaddress"></param>
         public void ResetToFactoryDefaults(ushort shortaddress)
         {
-            byte[] payLoad = new byte[3] { 0x01, 0, (byte)BASIC_COMMANDID.ResetFactoryDefaults };
+            byte[] payLoad = new byte[3] { 0x01, 0, (byte)BASIC_COMMANDID.RESET_TO_FACTORY_DEFAULTS };
 
-            RequestDataStruct rds = new RequestDataStruct((ushort)shortaddress, CLUSTERID_BASIC, payLoad, DestinationMode.ADDRESS, ZIGBEE_BROADCAST_ENDPOINT);
+            RequestDataStruct rds = new RequestDataStruct((ushort)shortaddress, (ushort)CLUSTER_ID.BASIC, payLoad, DestinationMode.ADDRESS, ZIGBEE_BROADCAST_ENDPOINT);
             if (!_bc.IsCompleted)
                 _bc.Add(rds);
         }
@@ -1066,7 +1066,7 @@ namespace BelvaBex
 
             if (m == DestinationMode.BROADCAST)
                 groupid = _broadcast_address;
-            RequestDataStruct rds = new RequestDataStruct((ushort)groupid, CLUSTERID_LEVEL_CONTROL, payLoad, m, EndPoint);
+            RequestDataStruct rds = new RequestDataStruct((ushort)groupid, (ushort)CLUSTER_ID.LEVEL_CONTROL, payLoad, m, EndPoint);
             if (!_bc.IsCompleted)
                 _bc.Add(rds);
 
@@ -1108,7 +1108,7 @@ namespace BelvaBex
 
             if (m == DestinationMode.BROADCAST)
                 groupid = _broadcast_address;
-            RequestDataStruct rds = new RequestDataStruct((ushort)groupid, CLUSTERID_COLOR_CONTROL, payLoad, m, EndPoint);
+            RequestDataStruct rds = new RequestDataStruct((ushort)groupid, (ushort)CLUSTER_ID.COLOR_CONTROL, payLoad, m, EndPoint);
             if (!_bc.IsCompleted)
                 _bc.Add(rds);
         }
@@ -1137,7 +1137,7 @@ namespace BelvaBex
 
             if (m == DestinationMode.BROADCAST)
                 groupid = _broadcast_address;
-            RequestDataStruct rds = new RequestDataStruct((ushort)groupid, CLUSTERID_COLOR_CONTROL, payLoad, m, EndPoint);
+            RequestDataStruct rds = new RequestDataStruct((ushort)groupid, (ushort)CLUSTER_ID.COLOR_CONTROL, payLoad, m, EndPoint);
             if (!_bc.IsCompleted)
                 _bc.Add(rds);
         }
@@ -1168,7 +1168,7 @@ namespace BelvaBex
 
             if (m == DestinationMode.BROADCAST)
                 groupid = _broadcast_address;
-            RequestDataStruct rds = new RequestDataStruct((ushort)groupid, CLUSTERID_COLOR_CONTROL, payLoad, m, EndPoint);
+            RequestDataStruct rds = new RequestDataStruct((ushort)groupid, (ushort)CLUSTER_ID.COLOR_CONTROL, payLoad, m, EndPoint);
             if (!_bc.IsCompleted)
                 _bc.Add(rds);
         }
@@ -1195,7 +1195,7 @@ namespace BelvaBex
 
             if (m == DestinationMode.BROADCAST)
                 groupid = _broadcast_address;
-            RequestDataStruct rds = new RequestDataStruct((ushort)groupid, CLUSTERID_COLOR_CONTROL, payLoad, m, EndPoint);
+            RequestDataStruct rds = new RequestDataStruct((ushort)groupid, (ushort)CLUSTER_ID.COLOR_CONTROL, payLoad, m, EndPoint);
             if (!_bc.IsCompleted)
                 _bc.Add(rds);
 
@@ -1225,7 +1225,7 @@ namespace BelvaBex
 
             if (m == DestinationMode.BROADCAST)
                 groupid = _broadcast_address;
-            RequestDataStruct rds = new RequestDataStruct((ushort)groupid, CLUSTERID_COLOR_CONTROL, payLoad, m, EndPoint);
+            RequestDataStruct rds = new RequestDataStruct((ushort)groupid, (ushort)CLUSTER_ID.COLOR_CONTROL, payLoad, m, EndPoint);
             if (!_bc.IsCompleted)
                 _bc.Add(rds);
         }
@@ -1253,7 +1253,7 @@ namespace BelvaBex
 
             if (m == DestinationMode.BROADCAST)
                 groupid = _broadcast_address;
-            RequestDataStruct rds = new RequestDataStruct((ushort)groupid, CLUSTERID_COLOR_CONTROL, payLoad, m, EndPoint);
+            RequestDataStruct rds = new RequestDataStruct((ushort)groupid, (ushort)CLUSTER_ID.COLOR_CONTROL, payLoad, m, EndPoint);
             if (!_bc.IsCompleted)
                 _bc.Add(rds);
         }
@@ -1295,7 +1295,7 @@ namespace BelvaBex
 
             if (m == DestinationMode.BROADCAST)
                 groupid = _broadcast_address;
-            RequestDataStruct rds = new RequestDataStruct((ushort)groupid, CLUSTERID_COLOR_CONTROL, payLoad, m, EndPoint);
+            RequestDataStruct rds = new RequestDataStruct((ushort)groupid, (ushort)CLUSTER_ID.COLOR_CONTROL, payLoad, m, EndPoint);
             if (!_bc.IsCompleted)
                 _bc.Add(rds);
         }
@@ -1334,7 +1334,7 @@ namespace BelvaBex
 
             if (m == DestinationMode.BROADCAST)
                 groupid = _broadcast_address;
-            RequestDataStruct rds = new RequestDataStruct((ushort)groupid, CLUSTERID_COLOR_CONTROL, payLoad, m, EndPoint);
+            RequestDataStruct rds = new RequestDataStruct((ushort)groupid, (ushort)CLUSTER_ID.COLOR_CONTROL, payLoad, m, EndPoint);
             if (!_bc.IsCompleted)
                 _bc.Add(rds);
         }
@@ -1823,25 +1823,25 @@ namespace BelvaBex
                 else
                     switch (ClusterID)
                     {
-                        case CLUSTERID_BASIC: // Device Info
+                        case (ushort)CLUSTER_ID.BASIC: // Device Info
                             HandleResponse_Basic(ClusterID, SourceAddress, resp);
                             break;
-                        case CLUSTERID_IDENTIFY: // Identify
+                        case (ushort)CLUSTER_ID.IDENTIFY: // Identify
                             HandleResponse_Identify(ClusterID, SourceAddress, resp);
                             break;
-                        case CLUSTERID_GROUPS: // Groups
+                        case (ushort)CLUSTER_ID.GROUPS: // Groups
                             HandleResponse_Groups(ClusterID, SourceAddress, resp);
                             break;
-                        case CLUSTERID_ON_OFF: //  On/OFF
+                        case (ushort)CLUSTER_ID.ON_OFF: //  On/OFF
                             HandleResponse_OnOff(ClusterID, SourceAddress, resp);
                             break;
-                        case CLUSTERID_SCENES: //  Scenes
+                        case (ushort)CLUSTER_ID.SCENES: //  Scenes
                             HandleResponse_Scenes(ClusterID, SourceAddress, resp);
                             break;
-                        case CLUSTERID_LEVEL_CONTROL: // Level Control
+                        case (ushort)CLUSTER_ID.LEVEL_CONTROL: // Level Control
                             HandleResponse_LevelControl(ClusterID, SourceAddress, resp);
                             break;
-                        case CLUSTERID_COLOR_CONTROL: // Color Control
+                        case (ushort)CLUSTER_ID.COLOR_CONTROL: // Color Control
                             HandleResponse_ColorControl(ClusterID, SourceAddress, resp);
                             break;
                         case 0xFC01: // manufacturer specific
@@ -1961,7 +1961,7 @@ namespace BelvaBex
         {
             byte[] payLoad = new byte[1] { startindex };
             _log.Debug(string.Format("Scan Neighbours of: {0:X04}", shortAddress));
-            return RequestDeviceTransaction(_hDevice, shortAddress, (ushort)ZDO_REQUESTS.MGMT_LQI_REQ, payLoad, true);
+            return RequestDeviceTransaction(_hDevice, shortAddress, (ushort)ZDO_REQUESTS.Mgmt_Lqi, payLoad, true);
         }
 
         /// <summary>
@@ -2088,7 +2088,7 @@ namespace BelvaBex
             }
             if (m == DestinationMode.BROADCAST)
                 address = _broadcast_address;
-            RequestDataStruct rds = new RequestDataStruct((ushort)address, CLUSTERID_GROUPS, payLoad, m, ZIGBEE_BROADCAST_ENDPOINT);
+            RequestDataStruct rds = new RequestDataStruct((ushort)address, (ushort)CLUSTER_ID.GROUPS, payLoad, m, ZIGBEE_BROADCAST_ENDPOINT);
             if (!_bc.IsCompleted)
                 _bc.Add(rds);
             return (_Status == (int)STATUS_CODES.LL_SUCCESS);
@@ -2112,7 +2112,7 @@ namespace BelvaBex
             for (int i = 0; i < payLoadName.Length; i++)
                 payLoadList.Add(payLoadName[i]);
 
-            RequestDataStruct rds = new RequestDataStruct((ushort)shortaddress, CLUSTERID_GROUPS, payLoadList.ToArray(), DestinationMode.ADDRESS, ZIGBEE_BROADCAST_ENDPOINT);
+            RequestDataStruct rds = new RequestDataStruct((ushort)shortaddress, (ushort)CLUSTER_ID.GROUPS, payLoadList.ToArray(), DestinationMode.ADDRESS, ZIGBEE_BROADCAST_ENDPOINT);
             if (!_bc.IsCompleted)
                 _bc.Add(rds);
             return (_Status == (int)STATUS_CODES.LL_SUCCESS);
@@ -2124,7 +2124,7 @@ namespace BelvaBex
         /// <returns></returns>
         public override bool GetGroups(uint shortaddress)
         {
-            return GetGroupCommand((byte)GROUPSCommand.GetGroupMembership, shortaddress, null);
+            return GetGroupCommand((byte)GROUPS_COMMANDID.GET, shortaddress, null);
         }
         /// <summary>
         /// Views a group.
@@ -2135,7 +2135,7 @@ namespace BelvaBex
         public override bool ViewGroup(uint shortaddress, ushort groupid)
         {
 
-            return GetGroupCommand((byte)GROUPSCommand.GroupView, shortaddress, groupid);
+            return GetGroupCommand((byte)GROUPS_COMMANDID.VIEW, shortaddress, groupid);
         }
         /// <summary>
         /// Removes from group.
@@ -2145,7 +2145,7 @@ namespace BelvaBex
         /// <returns></returns>
         public override bool RemoveFromGroup(uint shortaddress, ushort groupid)
         {
-            return GetGroupCommand((byte)(GROUPSCommand.GroupRemove), shortaddress, groupid);
+            return GetGroupCommand((byte)(GROUPS_COMMANDID.REMOVE), shortaddress, groupid);
         }
         /// <summary>
         /// Removes from all groups.
@@ -2154,7 +2154,7 @@ namespace BelvaBex
         /// <returns></returns>
         public override bool RemoveFromAllGroups(uint shortaddress)
         {
-            bool ret = GetGroupCommand((byte)(GROUPSCommand.RemoveAllGroups), shortaddress, null);
+            bool ret = GetGroupCommand((byte)(GROUPS_COMMANDID.REMOVE_ALL), shortaddress, null);
             if (ret)
                 _devices[(ushort)shortaddress].Groups.Clear();
             return ret;
@@ -2172,9 +2172,9 @@ namespace BelvaBex
 
             LogCmd(SourceAddress, ClusterID, cmdid);
             DeviceData d;
-            switch ((GROUPSCommand)cmdid)
+            switch ((GROUPS_COMMANDID)cmdid)
             {
-                case GROUPSCommand.GetGroupMembership:
+                case GROUPS_COMMANDID.GET:
                     if (resp.Length >= 5)
                     {
                         byte capacity = resp[3];
@@ -2195,7 +2195,7 @@ namespace BelvaBex
                         }
                     }
                     break;
-                case GROUPSCommand.GroupView:
+                case GROUPS_COMMANDID.VIEW:
                     {
                         byte Status = resp[3];
                         if (Status == (int)STATUS_CODES.LL_SUCCESS)
@@ -2215,7 +2215,7 @@ namespace BelvaBex
                         }
                         break;
                     }
-                case GROUPSCommand.GroupAdd:
+                case GROUPS_COMMANDID.ADD:
                     {
                         byte Status = resp[3];
                         if (Status == (int)STATUS_CODES.LL_SUCCESS || Status == (int)ZIGBEE_LIBRARY_STATUS_CODES.DUPLICATE_ENTRY)
@@ -2240,7 +2240,7 @@ namespace BelvaBex
                         }
                         break;
                     }
-                case GROUPSCommand.GroupRemove:
+                case GROUPS_COMMANDID.REMOVE:
                     {
                         byte Status = resp[3];
                         if (Status == (int)STATUS_CODES.LL_SUCCESS)
@@ -2261,7 +2261,7 @@ namespace BelvaBex
                         }
                         break;
                     }
-                case GROUPSCommand.RemoveAllGroups:
+                case GROUPS_COMMANDID.REMOVE_ALL:
                     if (_devices.TryGetValue(SourceAddress, out d))
                     {
                         d.Groups.Clear();
@@ -2330,7 +2330,7 @@ namespace BelvaBex
                 payLoad[5] = (byte)sceneid;
             if (m == DestinationMode.BROADCAST)
                 address = _broadcast_address;
-            RequestDataStruct rds = new RequestDataStruct((ushort)address, CLUSTERID_SCENES, payLoad, m, ZIGBEE_BROADCAST_ENDPOINT);
+            RequestDataStruct rds = new RequestDataStruct((ushort)address, (ushort)CLUSTER_ID.SCENES, payLoad, m, ZIGBEE_BROADCAST_ENDPOINT);
             _waitForRespnse = true;
             if (!_bc.IsCompleted)
                 _bc.Add(rds);
@@ -2368,7 +2368,7 @@ namespace BelvaBex
             }
             if (m == DestinationMode.BROADCAST)
                 address = _broadcast_address;
-            RequestDataStruct rds = new RequestDataStruct((ushort)address, CLUSTERID_SCENES, payLoadList.ToArray(), m, ZIGBEE_BROADCAST_ENDPOINT);
+            RequestDataStruct rds = new RequestDataStruct((ushort)address, (ushort)CLUSTER_ID.SCENES, payLoadList.ToArray(), m, ZIGBEE_BROADCAST_ENDPOINT);
             if (!_bc.IsCompleted)
                 _bc.Add(rds);
             return (_Status == (int)STATUS_CODES.LL_SUCCESS);
@@ -2386,13 +2386,13 @@ namespace BelvaBex
         public bool AddScene(uint address, uint grpid, byte sceneid, DT8LampState state, DestinationMode m = DestinationMode.GROUP)
         {
             List<byte> extensions = new List<byte>(15);
-            byte[] bonoff = BitConverter.GetBytes((ushort)(CLUSTERID_LEVEL_CONTROL));
+            byte[] bonoff = BitConverter.GetBytes((ushort)(CLUSTER_ID.LEVEL_CONTROL));
             extensions.Add(bonoff[0]);
             extensions.Add(bonoff[1]);
             extensions.Add(0x01); // length
             extensions.Add((byte)state.Level);  // Brightness
 
-            byte[] bclstCol = BitConverter.GetBytes((ushort)(CLUSTERID_COLOR_CONTROL));
+            byte[] bclstCol = BitConverter.GetBytes((ushort)(CLUSTER_ID.COLOR_CONTROL));
             extensions.Add(bclstCol[0]);
             extensions.Add(bclstCol[1]);
             extensions.Add(0x0B); // length 7 +4=11
@@ -2489,7 +2489,7 @@ namespace BelvaBex
         /// <returns></returns>
         public bool RemoveScene(uint address, uint grpid, byte sceneid, DestinationMode m = DestinationMode.GROUP)
         {
-            return GetSceneCommand((byte)SCENESCommand.RemoveScene, address, grpid, sceneid, m);
+            return GetSceneCommand((byte)SCENES_COMMANDID.REMOVE, address, grpid, sceneid, m);
         }
         /// <summary>
         /// Removes all scenes.
@@ -2500,7 +2500,7 @@ namespace BelvaBex
         /// <returns></returns>
         public bool RemoveAllScenes(uint address, uint grpid, DestinationMode m = DestinationMode.GROUP)
         {
-            return GetSceneCommand((byte)SCENESCommand.RemoveAllScenes, address, grpid, null, m);
+            return GetSceneCommand((byte)SCENES_COMMANDID.REMOVE_ALL, address, grpid, null, m);
         }
         /// <summary>
         /// Stores the scene.
@@ -2513,7 +2513,7 @@ namespace BelvaBex
         public bool StoreScene(uint address, uint grpid, byte sceneid, DestinationMode m = DestinationMode.GROUP)
         {
             // Store current state as SceneState on the Device
-            return GetSceneCommand((byte)SCENESCommand.StoreScene, address, grpid, sceneid, m);
+            return GetSceneCommand((byte)SCENES_COMMANDID.STORE, address, grpid, sceneid, m);
         }
         /// <summary>
         /// Recalls the scene.
@@ -2526,7 +2526,7 @@ namespace BelvaBex
         public bool RecallScene(uint address, uint grpid, byte sceneid, DestinationMode m = DestinationMode.GROUP)
         {
             // Call create Scene with Scene State from Device
-            return GetSceneCommand((byte)SCENESCommand.RecallScene, address, grpid, sceneid, m);
+            return GetSceneCommand((byte)SCENES_COMMANDID.RECALL, address, grpid, sceneid, m);
         }
 
         /// <summary>
@@ -2538,7 +2538,7 @@ namespace BelvaBex
         /// <returns></returns>
         public bool GetSceneMembership(uint address, uint sceneid, byte grpid, DestinationMode m = DestinationMode.GROUP)
         {
-            return GetSceneCommand((byte)SCENESCommand.GetSceneMembership, address, grpid, null, m);
+            return GetSceneCommand((byte)SCENES_COMMANDID.GET, address, grpid, null, m);
         }
 
 
@@ -2559,11 +2559,11 @@ namespace BelvaBex
             _waitForRespnse = false;
             switch (cmdid)
             {
-                case (byte)SCENESCommand.RemoveScene:
-                case (byte)SCENESCommand.RemoveAllScenes:
-                case (byte)SCENESCommand.StoreScene:
-                case (byte)SCENESCommand.RecallScene:
-                case (byte)SCENESCommand.GetSceneMembership:
+                case (byte)SCENES_COMMANDID.REMOVE:
+                case (byte)SCENES_COMMANDID.REMOVE_ALL:
+                case (byte)SCENES_COMMANDID.STORE:
+                case (byte)SCENES_COMMANDID.RECALL:
+                case (byte)SCENES_COMMANDID.GET:
                     LogCmd(SourceAddress, ClusterID, cmdid);
                     break;
 
@@ -2637,7 +2637,7 @@ namespace BelvaBex
         /// <returns></returns>
         public int Bind(ushort shortaddress, ulong SrcAddress, byte SrcEp, CLUSTER_ID cluster, ushort GroupId)
         {
-            return bindUnbind((ZDO_REQUESTS)(ZDO_CONSTANTS.BIND_REQUEST_RequestTypes.Bind), shortaddress, SrcAddress, SrcEp, cluster, GroupId);
+            return bindUnbind(ZDO_REQUESTS.Bind_req, shortaddress, SrcAddress, SrcEp, cluster, GroupId);
         }
         /// <summary>
         /// Unbinds the specified shortaddress.
@@ -2650,7 +2650,7 @@ namespace BelvaBex
         /// <returns></returns>
         public int Unbind(ushort shortaddress, ulong SrcAddress, byte SrcEp, CLUSTER_ID cluster, ushort GroupId)
         {
-            return bindUnbind((ZDO_REQUESTS)(ZDO_CONSTANTS.BIND_REQUEST_RequestTypes.UnBind), shortaddress, SrcAddress, SrcEp, cluster, GroupId);
+            return bindUnbind(ZDO_REQUESTS.Unbind_req, shortaddress, SrcAddress, SrcEp, cluster, GroupId);
         }
         /// <summary>
         /// Binds the specified shortaddress.
@@ -2664,7 +2664,7 @@ namespace BelvaBex
         /// <returns></returns>
         public int Bind(ushort shortaddress, ulong SrcAddress, byte SrcEp, CLUSTER_ID cluster, ulong DstAddress, byte DstEp)
         {
-            return bindUnbind((ZDO_REQUESTS)(ZDO_CONSTANTS.BIND_REQUEST_RequestTypes.Bind), shortaddress, SrcAddress, SrcEp, cluster, DstAddress, DstEp);
+            return bindUnbind(ZDO_REQUESTS.Bind_req, shortaddress, SrcAddress, SrcEp, cluster, DstAddress, DstEp);
         }
         /// <summary>
         /// Unbinds the specified shortaddress.
@@ -2678,7 +2678,7 @@ namespace BelvaBex
         /// <returns></returns>
         public int Unbind(ushort shortaddress, ulong SrcAddress, byte SrcEp, CLUSTER_ID cluster, ulong DstAddress, byte DstEp)
         {
-            return bindUnbind((ZDO_REQUESTS)(ZDO_CONSTANTS.BIND_REQUEST_RequestTypes.UnBind), shortaddress, SrcAddress, SrcEp, cluster, DstAddress, DstEp);
+            return bindUnbind(ZDO_REQUESTS.Unbind_req, shortaddress, SrcAddress, SrcEp, cluster, DstAddress, DstEp);
         }
 
         /// <summary>
@@ -2697,7 +2697,7 @@ namespace BelvaBex
             payLoadList.Add(SrcEp);
             byte[] bcluster = BitConverter.GetBytes((ushort)cluster);
             payLoadList.AddRange(bcluster);
-            payLoadList.Add((byte)(ZDO_CONSTANTS.BIND_REQUEST_DstAddrMode.DSTADDR_MODE_16_GROUP));
+            payLoadList.Add((byte)(DST_ADDRESS_MODE.GROUP));
             byte[] bgroupId = BitConverter.GetBytes(GroupId);
             payLoadList.AddRange(bgroupId);
             return RequestDeviceTransaction(_hDevice, shortaddress, (ushort)req, payLoadList.ToArray(), true);
@@ -2720,7 +2720,7 @@ namespace BelvaBex
             payLoadList.Add(SrcEp);
             byte[] bcluster = BitConverter.GetBytes((ushort)cluster);
             payLoadList.AddRange(bcluster);
-            payLoadList.Add((byte)(ZDO_CONSTANTS.BIND_REQUEST_DstAddrMode.DSTADDR_MODE_64_EXT));
+            payLoadList.Add((byte)(DST_ADDRESS_MODE.LONG));
             byte[] bgroupId = BitConverter.GetBytes(DstAddress);
             payLoadList.AddRange(bgroupId);
             payLoadList.Add(DstEp);
@@ -2736,7 +2736,7 @@ namespace BelvaBex
         public int GetBindingTable(ushort shortaddress)
         {
             byte[] payLoad = new byte[1] { 0x00 };// Start Index
-            return RequestDeviceTransaction(_hDevice, shortaddress, (ushort)ZDO_REQUESTS.MGMT_BIND_REQ, payLoad, true);
+            return RequestDeviceTransaction(_hDevice, shortaddress, (ushort)ZDO_REQUESTS.Mgmt_Bind_req, payLoad, true);
         }
 
         /// <summary>
@@ -2780,12 +2780,12 @@ namespace BelvaBex
                         e.DstAddrMode = resp[pos++];
                         switch (e.DstAddrMode)
                         {
-                            case (byte)ZDO_CONSTANTS.BIND_REQUEST_DstAddrMode.DSTADDR_MODE_16_GROUP:
+                            case (byte)DST_ADDRESS_MODE.GROUP:
                                 e.DstAddr = BitConverter.ToUInt16(resp, pos);
                                 pos += 2;
                                 e.DstEp = 0;
                                 break;
-                            case (byte)ZDO_CONSTANTS.BIND_REQUEST_DstAddrMode.DSTADDR_MODE_64_EXT:
+                            case (byte)DST_ADDRESS_MODE.LONG:
                                 e.DstAddr64 = BitConverter.ToUInt64(resp, pos);
                                 pos += 8;
                                 e.DstEp = resp[pos++];
@@ -2860,10 +2860,10 @@ namespace BelvaBex
                 arrayNr.Add(config[i].inputid);// input-number
                 arrayNr.Add(12 + 1); // value-length, bytes count after this byte
                 arrayNr.Add((byte)(config[i].inputid + 1));
-                byte[] grp = BitConverter.GetBytes((ushort)(CLUSTERID_SCENES));
+                byte[] grp = BitConverter.GetBytes((ushort)(CLUSTER_ID.SCENES));
                 arrayNr.Add(grp[0]);
                 arrayNr.Add(grp[1]);
-                arrayNr.Add((byte)(SCENESCommand.RecallScene));
+                arrayNr.Add((byte)(SCENES_COMMANDID.RECALL));
                 grp = BitConverter.GetBytes(config[i].grpid);
                 arrayNr.Add(grp[0]);
                 arrayNr.Add(grp[1]);
@@ -2889,7 +2889,7 @@ namespace BelvaBex
                 arrayNr.Add(config[i].inputid);// input-number
                 arrayNr.Add(12 + 1); // value-length, bytes count after this byte
                 arrayNr.Add((byte)(config[i].inputid + 1));
-                byte[] grp = BitConverter.GetBytes((ushort)(CLUSTERID_ON_OFF));
+                byte[] grp = BitConverter.GetBytes((ushort)(CLUSTER_ID.ON_OFF));
                 arrayNr.Add(grp[0]);
                 arrayNr.Add(grp[1]);
                 arrayNr.Add(0x02); // toggle
@@ -3168,28 +3168,28 @@ namespace BelvaBex
             LogCmd(SourceAddress, ClusterID, cmdid, 0);
             switch (cmdid)
             {
-                case (byte)GENERAL_COMMANDID.Read_Attribute_Response:
+                case (byte)GENERAL_COMMANDID.READ_ATTRIBUTES_RESPONSE:
                     InterpreteAttributes(_devices[SourceAddress], ClusterID, resp);
                     break;
 
 
-                case (byte)GENERAL_COMMANDID.Write_Attribute_Response:
+                case (byte)GENERAL_COMMANDID.WRITE_ATTRIBUTES_RESPONSE:
                     if (msglen > 6)
                         attrid = BitConverter.ToUInt16(resp, 4);
                     errorcode = Status;
                     if (Status != (byte)ZIGBEE_LIBRARY_STATUS_CODES.LL_SUCCESS)
                         LogZCLAttributeError("Write Attribute Error:", SourceAddress, ClusterID, attrid, cmdid, Status, true);
                     break;
-                case (byte)GENERAL_COMMANDID.Report_Attributes:
+                case (byte)GENERAL_COMMANDID.REPORT_ATTRIBUTES:
                     if (msglen > 6)
                         attrid = BitConverter.ToUInt16(resp, 4);
                     if (Status != (byte)ZIGBEE_LIBRARY_STATUS_CODES.LL_SUCCESS)
                         LogZCLAttributeError("Report Attribute Error:", SourceAddress, ClusterID, attrid, cmdid, Status, true);
                     break;
 
-                case (byte)GENERAL_COMMANDID.Read_Attribute_Request:
+                case (byte)GENERAL_COMMANDID.READ_ATTRIBUTE:
                 case 0x02: // Write Attributes
-                case (byte)GENERAL_COMMANDID.Default_Response:
+                case (byte)GENERAL_COMMANDID.DEFAULT_RESPONSE:
                     break;
                 default:
                     if (resp.Length >= 7)
@@ -3251,7 +3251,7 @@ namespace BelvaBex
         {
             byte cmdid = resp[2];
             LogCmd(SourceAddress, ClusterID, cmdid, 1);
-            if (cmdid != (byte)IDENTIFY_COMMANDID.Query_Response && cmdid != (byte)IDENTIFY_COMMANDID.Identify)
+            if (cmdid != (byte)IDENTIFY_COMMANDID.IDENTIFY_QUERY && cmdid != (byte)IDENTIFY_COMMANDID.IDENTIFY)
                 _log.Error(string.Format("Src:0x{0:x4}, Cluster:0x{1:X4}, Cmd=(0x{2:x2})", SourceAddress, ClusterID, cmdid));
         }
 
@@ -3267,9 +3267,9 @@ namespace BelvaBex
 
             switch ((ONOFF_COMMANDID)cmdid)
             {
-                case ONOFF_COMMANDID.Off:
-                case ONOFF_COMMANDID.On:
-                case ONOFF_COMMANDID.Toggle:
+                case ONOFF_COMMANDID.OFF:
+                case ONOFF_COMMANDID.ON:
+                case ONOFF_COMMANDID.TOGGLE:
                     LogCmd(SourceAddress, ClusterID, cmdid, 1);
                     break;
 
@@ -3290,14 +3290,14 @@ namespace BelvaBex
             byte responseId = resp[3];
             switch ((LEVEL_COMMANDID)cmdid)
             {
-                case LEVEL_COMMANDID.MoveToLevel:
-                case LEVEL_COMMANDID.Move:
-                case LEVEL_COMMANDID.Step:
-                case LEVEL_COMMANDID.Stop:
-                case LEVEL_COMMANDID.MoveToLevelWithOnOff:
-                case LEVEL_COMMANDID.MoveWithOnOff:
-                case LEVEL_COMMANDID.StepWithOnOff:
-                case LEVEL_COMMANDID.StopWithOnOff:
+                case LEVEL_COMMANDID.MOVE_TO_LEVEL:
+                case LEVEL_COMMANDID.MOVE:
+                case LEVEL_COMMANDID.STEP:
+                case LEVEL_COMMANDID.STOP:
+                case LEVEL_COMMANDID.MOVE_TO_LEVEL_WITH_ONOFF:
+                case LEVEL_COMMANDID.MOVE_WITH_ONOFF:
+                case LEVEL_COMMANDID.STEP_WITH_ONOFF:
+                case LEVEL_COMMANDID.STOP_WITH_ONOFF:
                     LogCmd(SourceAddress, ClusterID, cmdid, 1);
                     break;
 
@@ -3351,25 +3351,25 @@ namespace BelvaBex
             }
             switch (ClusterID)
             {
-                case CLUSTERID_BASIC:
+                case (ushort)CLUSTER_ID.BASIC:
                     command = Enum.GetName(typeof(BASIC_COMMANDID), cmd);
                     break;
-                case CLUSTERID_IDENTIFY:
+                case (ushort)CLUSTER_ID.IDENTIFY:
                     command = Enum.GetName(typeof(IDENTIFY_COMMANDID), cmd);
                     break;
-                case CLUSTERID_GROUPS:
+                case (ushort)CLUSTER_ID.GROUPS:
                     command = Enum.GetName(typeof(GROUPS_COMMANDID), cmd);
                     break;
-                case CLUSTERID_SCENES:
+                case (ushort)CLUSTER_ID.SCENES:
                     command = Enum.GetName(typeof(SCENES_COMMANDID), cmd);
                     break;
-                case CLUSTERID_ON_OFF:
+                case (ushort)CLUSTER_ID.ON_OFF:
                     command = Enum.GetName(typeof(ONOFF_COMMANDID), cmd);
                     break;
-                case CLUSTERID_LEVEL_CONTROL:
+                case (ushort)CLUSTER_ID.LEVEL_CONTROL:
                     command = Enum.GetName(typeof(LEVEL_COMMANDID), cmd);
                     break;
-                case CLUSTERID_COLOR_CONTROL:
+                case (ushort)CLUSTER_ID.COLOR_CONTROL:
                     command = Enum.GetName(typeof(COLOR_CONTROL_COMMANDID), cmd);
                     break;
                 case 0xFC01: // manufacturer specific
@@ -3421,68 +3421,68 @@ namespace BelvaBex
                         pos = pos + 4; // point to data
                         switch (attributeType)
                         {
-                            case (int)ZDO_CONSTANTS.ZIGBEE_DATA_TYPE.GENERAL_DATA_8: // General Data 0x08
-                            case (int)ZDO_CONSTANTS.ZIGBEE_DATA_TYPE.INT_8: // Int8 0x28
+                            case (int)ZB_DATA_TYPE.GENERAL_DATA_8: // General Data 0x08
+                            case (int)ZB_DATA_TYPE.INT_8: // Int8 0x28
                                 d.Attributes[(CLUSTER_ID)ClusterID][attId].IntVal = buf[pos];
                                 len = 1;
                                 break;
-                            case (int)ZDO_CONSTANTS.ZIGBEE_DATA_TYPE.GENERAL_DATA_16: // 16-bit General Data 0x09
-                            case (int)ZDO_CONSTANTS.ZIGBEE_DATA_TYPE.INT_16:// 0x29 INT_16
+                            case (int)ZB_DATA_TYPE.GENERAL_DATA_16: // 16-bit General Data 0x09
+                            case (int)ZB_DATA_TYPE.INT_16:// 0x29 INT_16
                                 d.Attributes[(CLUSTER_ID)ClusterID][attId].IntVal = BitConverter.ToInt16(buf, pos);
                                 len = 2;
                                 break;
-                            case (int)ZDO_CONSTANTS.ZIGBEE_DATA_TYPE.GENERAL_DATA_32: // General Data 0x0B
-                            case (int)ZDO_CONSTANTS.ZIGBEE_DATA_TYPE.INT_32:// 32.bit Int 0x2B INT_32
+                            case (int)ZB_DATA_TYPE.GENERAL_DATA_32: // General Data 0x0B
+                            case (int)ZB_DATA_TYPE.INT_32:// 32.bit Int 0x2B INT_32
                                 d.Attributes[(CLUSTER_ID)ClusterID][attId].IntVal = BitConverter.ToInt32(buf, pos);
                                 len = 4;
                                 break;
 
-                            case (int)ZDO_CONSTANTS.ZIGBEE_DATA_TYPE.UINT_8:// UINT_8 0x20
-                            case (int)ZDO_CONSTANTS.ZIGBEE_DATA_TYPE.BITMAP_8:// BITMAP_8 0x18
+                            case (int)ZB_DATA_TYPE.UINT_8:// UINT_8 0x20
+                            case (int)ZB_DATA_TYPE.BITMAP_8:// BITMAP_8 0x18
                                 d.Attributes[(CLUSTER_ID)ClusterID][attId].UIntVal = buf[pos];
                                 len = 1;
                                 break;
-                            case (int)ZDO_CONSTANTS.ZIGBEE_DATA_TYPE.UINT_16:
-                            case (int)ZDO_CONSTANTS.ZIGBEE_DATA_TYPE.BITMAP_16: // 16-bit Bitmap 0x19 BITMAP_16
+                            case (int)ZB_DATA_TYPE.UINT_16:
+                            case (int)ZB_DATA_TYPE.BITMAP_16: // 16-bit Bitmap 0x19 BITMAP_16
                                 d.Attributes[(CLUSTER_ID)ClusterID][attId].UIntVal = BitConverter.ToUInt16(buf, pos);
                                 len = 2;
                                 break;
-                            case (int)ZDO_CONSTANTS.ZIGBEE_DATA_TYPE.UINT_32:
-                            case (int)ZDO_CONSTANTS.ZIGBEE_DATA_TYPE.BITMAP_32:// BITMAP_32 0x1B 32 -bit Bit map
+                            case (int)ZB_DATA_TYPE.UINT_32:
+                            case (int)ZB_DATA_TYPE.BITMAP_32:// BITMAP_32 0x1B 32 -bit Bit map
                                 d.Attributes[(CLUSTER_ID)ClusterID][attId].UIntVal = BitConverter.ToUInt32(buf, pos);
                                 len = 4;
                                 break;
-                            case (int)ZDO_CONSTANTS.ZIGBEE_DATA_TYPE.ENCODED_STRING: // Character String 0x42 ENCODED_STRING
+                            case (int)ZB_DATA_TYPE.ENCODED_STRING: // Character String 0x42 ENCODED_STRING
                                 // +Int8	Length	
                                 // +Int8	Character Data[] array of Char	
                                 len = (byte)BitConverter.ToChar(buf, pos);
                                 d.Attributes[(CLUSTER_ID)ClusterID][attId].StringVal = Encoding.ASCII.GetString(buf, pos + 1, (int)len);
                                 len++;
                                 break;
-                            case (int)ZDO_CONSTANTS.ZIGBEE_DATA_TYPE.ENUM_8: // 8-Bit Enumeration 0x30
+                            case (int)ZB_DATA_TYPE.ENUM_8: // 8-Bit Enumeration 0x30
                                 d.Attributes[(CLUSTER_ID)ClusterID][attId].EnumVal = buf[pos];
                                 len = 1;
                                 break;
-                            case (int)ZDO_CONSTANTS.ZIGBEE_DATA_TYPE.ENUM_16:// 16-bit Enumeration 0x31
+                            case (int)ZB_DATA_TYPE.ENUM_16:// 16-bit Enumeration 0x31
                                 d.Attributes[(CLUSTER_ID)ClusterID][attId].EnumVal = BitConverter.ToInt16(buf, pos);
                                 len = 2;
                                 break;
-                            case (int)ZDO_CONSTANTS.ZIGBEE_DATA_TYPE.BOOLEAN:// Boolean 0x10
+                            case (int)ZB_DATA_TYPE.LOGICAL:// Boolean 0x10
                                 d.Attributes[(CLUSTER_ID)ClusterID][attId].BoolVal = (buf[pos] == 0x01);
                                 len = 1;
                                 break;
-                            case (int)ZDO_CONSTANTS.ZIGBEE_DATA_TYPE.IEEE_ADDRESS:// IEEE address 0xF0
+                            case (int)ZB_DATA_TYPE.IEEE_ADDRESS:// IEEE address 0xF0
                                 d.Attributes[(CLUSTER_ID)ClusterID][attId].UInt64Val = BitConverter.ToUInt64(buf, pos);
                                 len = 8;
                                 break;
-                            case (int)ZDO_CONSTANTS.ZIGBEE_DATA_TYPE.ARRAY:
+                            case (int)ZB_DATA_TYPE.ARRAY:
                                 // Use .net byte for now
                                 len = (byte)BitConverter.ToChar(buf, pos);
                                 d.Attributes[(CLUSTER_ID)ClusterID][attId].ArrayVal = new List<byte>(len);
                                 for (int i = 0; i < len; i++)
                                     d.Attributes[(CLUSTER_ID)ClusterID][attId].ArrayVal.Add(buf[pos + 2 + i]);
                                 break;
-                            case (int)ZDO_CONSTANTS.ZIGBEE_DATA_TYPE.NULL:
+                            case (int)ZB_DATA_TYPE.NULL:
                                 break;
                             default:
                                 _log.Error(string.Format("Attribute: {0} ({1:X4}:{2:X4})   Data type unknown:0x{3:X2} ", d.Attributes[(CLUSTER_ID)ClusterID][attId].Name, ClusterID, attId, attributeType));

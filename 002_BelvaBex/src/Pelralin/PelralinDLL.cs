@@ -34,6 +34,11 @@ namespace Pelralin
             roleSleepingEndDevice = 0x82,
         }
 
+        public enum NETWORK_DISCOVERY_STATUS : byte
+        {
+            SUCCESS = 0
+        }
+
         /*
              * Delegate to be passed to PelralinDLL.SetOnIndicateData() when our
              * app is receiving data from another device.

@@ -1,0 +1,37 @@
+using System;
+using System.Runtime.InteropServices;
+
+namespace FTD2XX
+{
+    /// <summary>
+    /// Calls into the FTDI USB driver (ftd2xx.dll) used by the USB DMX path. The handle is held as
+    /// a 32-bit value, as the callers keep it.
+    /// </summary>
+    public static class FTD2XXDLL
+    {
+        private const string ModuleName = "ftd2xx.dll";
+
+        [DllImport(ModuleName)]
+        public static extern FT_STATUS FT_Open(int deviceNumber, ref uint ftHandle);
+        [DllImport(ModuleName)]
+        public static extern FT_STATUS FT_Close(uint ftHandle);
+        [DllImport(ModuleName)]
+        public static extern FT_STATUS FT_Write(uint ftHandle, IntPtr lpBuffer, uint dwBytesToWrite, ref uint lpdwBytesWritten);
+        [DllImport(ModuleName)]
+        public static extern FT_STATUS FT_ResetDevice(uint ftHandle);
+        [DllImport(ModuleName)]
+        public static extern FT_STATUS FT_SetDivisor(uint ftHandle, char usDivisor);
+        [DllImport(ModuleName)]
+        public static extern FT_STATUS FT_SetDataCharacteristics(uint ftHandle, byte uWordLength, byte uStopBits, byte uParity);
+        [DllImport(ModuleName)]
+        public static extern FT_STATUS FT_SetFlowControl(uint ftHandle, char usFlowControl, byte uXon, byte uXoff);
+        [DllImport(ModuleName)]
+        public static extern FT_STATUS FT_ClrRts(uint ftHandle);
+        [DllImport(ModuleName)]
+        public static extern FT_STATUS FT_Purge(uint ftHandle, uint dwMask);
+        [DllImport(ModuleName)]
+        public static extern FT_STATUS FT_SetBreakOn(uint ftHandle);
+        [DllImport(ModuleName)]
+        public static extern FT_STATUS FT_SetBreakOff(uint ftHandle);
+    }
+}
