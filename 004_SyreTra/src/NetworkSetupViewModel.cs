@@ -339,6 +339,8 @@ namespace SyreTra
                     {
                         _ccd = _syreTra.AssignedColorControlDevice as ColorControlDeviceGroups;
                         _syreTra.PropertyChanged += PropertyChangedHandler;
+                        // The window was bound before the device was known: read every value again.
+                        RaisePropertyChanged(String.Empty);
                     }
                 }
             }
@@ -428,10 +430,9 @@ namespace SyreTra
             {
                 return new RelayCommand(() =>
                 {
-                    // The field is incremented before ChangeStep validates the value. On the last
-                    // step (index 4) the field becomes 5, ChangeStep ignores it, and
-                    // SelectedStepIndex and the isColN flags then disagree with what is on screen.
-                    ChangeStep(_selectedStepIndex = _selectedStepIndex + 1);
+                    // ChangeStep sets the index only when it is a valid step, so Next on the last
+                    // step stays there.
+                    ChangeStep(_selectedStepIndex + 1);
                 }
 
                 );
@@ -858,10 +859,9 @@ namespace SyreTra
                 var result = MessageBox.Show(Properties.Resources.ReallyDeleteDeviceFromGroup, Properties.Resources.Confirmation, MessageBoxButton.YesNoCancel, MessageBoxImage.Question);
                 if (result == MessageBoxResult.Yes)
                 {
-                    Group value;
-                    // This removes from the group dictionary using the device address as the key,
-                    // not the group ID, and it sends nothing to the device.
-                    var success = _ccd.Groups.TryRemove(_currentDevice.Address, out value);
+                    // Removes the membership locally only; nothing is sent to the device.
+                    var success = _currentDevice.Groups.Remove(_currentGroup.ID);
+                    _currentGroup.Devices.Remove(_currentDevice.Address);
                     if (success)
                     {
                         // delay a little bit, because we need to be sure that the data is up to date
@@ -1142,7 +1142,7 @@ namespace SyreTra
                             dropInfo.Effects = DragDropEffects.None;
                         }
                     }
-                    else if ((dropInfo.VisualTarget as System.Windows.Controls.ListBox).Name == "lbLights4")
+                    else if ((dropInfo.VisualTarget as System.Windows.Controls.ListBox).Name == "lvLights4")
                     {
                         dropInfo.Effects = DragDropEffects.Move;                        
                     }

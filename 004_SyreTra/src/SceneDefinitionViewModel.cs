@@ -92,21 +92,12 @@ namespace SyreTra
             _sequencePlayerParseException = null;
             _sequenceFile = SequenceFile;
 
-            _player = new SequencePlayer();
             _ccd = ccd;
-            try
-            {
-                // Sequences must be loaded before the device groups are attached, and scenes are
-                // read from the same file afterwards.
-                _player.LoadSequences(_sequenceFile, false);
-                _player.Sequences.AddCCD(_ccd);
-                _player.LoadScenes(_sequenceFile);
-                _player.Scenes.AddCCD(_ccd);
-            }
-            catch (Exception ex)
-            {
-                _sequencePlayerParseException = ex;
-            }
+            // The player attaches the device groups to the sequences and scenes it loads; Load
+            // keeps a parse failure in SequencePlayerParseException instead of throwing.
+            _player = new SequencePlayer(_ccd as IColorControl);
+            _player.Load(_sequenceFile);
+            _sequencePlayerParseException = _player.SequencePlayerParseException;
         }
 
         #region Datei Command
@@ -162,9 +153,8 @@ namespace SyreTra
                 // confirmation; cancel or close leaves the current file unchanged.
                 if (openfiledialog.ShowDialog() == true)
                 {
-                    // Only sequences are reloaded here, while scenes keep what the constructor
-                    // loaded; the path is updated only after the load succeeded.
-                    _player.LoadSequences(openfiledialog.FileName, false);
+                    // Scenes and sequences are both reloaded from the new file.
+                    _player.Load(openfiledialog.FileName);
                     _sequenceFile = openfiledialog.FileName;
                 }
             }
@@ -181,9 +171,8 @@ namespace SyreTra
         {
             try
             {
-                // Writes to the last opened path, which is the constructor argument until a file
-                // is opened.
-                _player.Save(_sequenceFile);
+                // Writes to the file the player loaded last, and only when something changed.
+                _player.Save();
             }
             catch (Exception ex)
             {
@@ -209,7 +198,7 @@ namespace SyreTra
                 {
                     // The stored path stays unchanged, so a later Save still writes to the
                     // previously opened file.
-                    _player.Save(savefiledialog.FileName);
+                    _player.SaveAs(savefiledialog.FileName);
                 }
             }
             catch (Exception ex)

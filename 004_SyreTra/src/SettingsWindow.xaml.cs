@@ -53,6 +53,31 @@ namespace SyreTra
 
 
 
+        private void btnSequencefile_Click(object sender, RoutedEventArgs e)
+        {
+            OpenFileDialog dlg = new OpenFileDialog();
+            dlg.Filter = "XML files (*.xml)|*.xml";
+            if (dlg.ShowDialog() == true)
+            {
+                // The view model keeps the old file unless the new one is a valid sequence file.
+                (DataContext as ViewModel.SettingsViewModel).SequenceFullPath = dlg.FileName;
+            }
+        }
+
+        private void btnPingNeolink_Click(object sender, RoutedEventArgs e)
+        {
+            try
+            {
+                // Pings the address as typed, before OK stores it.
+                bool found = BelvaBex.ColorControlDevice.ping(System.Net.IPAddress.Parse(txtIPNeolonkBox.Text));
+                MessageBox.Show(found ? Properties.Resources.Connected : Properties.Resources.NotConnected, Properties.Resources.NeoLinkBox, MessageBoxButton.OK, MessageBoxImage.Information);
+            }
+            catch (System.Exception ex)
+            {
+                MessageBox.Show(ex.Message, Properties.Resources.Error, MessageBoxButton.OK, MessageBoxImage.Error);
+            }
+        }
+
         private void cbRedshift_Checked(object sender, RoutedEventArgs e)
         {
 

@@ -120,7 +120,7 @@ namespace SyreTra
             RefreshAttributes();
         });
        
-        private void CloseWindow()
+        public void CloseWindow()
         {
             _ccd.OnZCLError -= OnZCLError;
             listItems.Clear();

@@ -92,6 +92,13 @@ namespace SyreTra
       }
     }
 
+    private void Window_Closed(object sender, EventArgs e)
+    {
+      // The window is closed already: CloseWindow then only unsubscribes from ZCL errors.
+      vm.CloseAction = () => { };
+      vm.CloseWindow();
+    }
+
     private void Window_Loaded(object sender, RoutedEventArgs e)
     {
       vm.RefreshAttributes();

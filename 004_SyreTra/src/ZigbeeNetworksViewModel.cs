@@ -190,9 +190,9 @@ namespace SyreTra
                 }
                 else
                 {
-                    // LeaveNetwork takes no id, so it is called only when the selected network
-                    // appears in NetworkList.
-                    if (_ccd.NetworkList.ContainsKey(_selectedNetwork.ExtendedPANID))
+                    // LeaveNetwork takes no id and leaves the stick's own network, so it is
+                    // called only when that one is selected.
+                    if (_isOwnNetwork)
                         _ccd.LeaveNetwork();
                 }
                 // This is set after any join or leave request. RefreshNetworks is async void, so

@@ -291,7 +291,7 @@ namespace SyreTra.ViewModel
                 if (dropInfo != null)
                 {
                     dropInfo.DestinationText = "???";
-                    DragDrop.DefaultDropHandler.DragOver(dropInfo);
+                    GongSolutions.Wpf.DragDrop.DragDrop.DefaultDropHandler.DragOver(dropInfo);
 
 
                     // The Copy effect is offered only over the picker and only when the drag

@@ -1084,7 +1084,7 @@ namespace SyreTra.ViewModel
                 if (_sceneDefWindow == null)
                 {
                     // show window
-                    _sceneDefWindow = new SceneDefinitionWindow(_p.AssignedColorControlDevice as ColorControlDeviceGroups, String.Empty);
+                    _sceneDefWindow = new SceneDefinitionWindow(_p.AssignedColorControlDevice as ColorControlDeviceGroups, Evvarix.Helpers.Settings.GetInstance().Read<string>("SyreTra", "SequenceFile", ""));
 
                     // closed event handler
                     _sceneDefWindow.Closed += CloseAWindow;
