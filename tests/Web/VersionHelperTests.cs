@@ -1,0 +1,40 @@
+using System;
+using System.Diagnostics;
+using System.Threading;
+using Xunit;
+
+namespace SyreTra.Tests.Web
+{
+    [Collection("settings.ini")]
+    public class VersionHelperTests
+    {
+        private static bool WaitFor(Func<bool> condition)
+        {
+            Stopwatch watch = Stopwatch.StartNew();
+            while (!condition() && watch.ElapsedMilliseconds < 20000)
+                Thread.Sleep(20);
+            return condition();
+        }
+
+        [Fact]
+        public void OnlyAVersionAboveTheRunningOneIsAnnounced()
+        {
+            string running = typeof(VersionHelper).Assembly.GetName().Version.ToString();
+            using (SettingsIni ini = new SettingsIni())
+            using (LoopbackHttpPeer peer = new LoopbackHttpPeer(path =>
+                path == "/same.txt" ? running + "\r\nsetup/SyreTraSetup.msi" :
+                path == "/new.txt" ? "99.1.2\nsetup/SyreTraSetup.msi" : null))
+            {
+                ini.Write("SyreTra", "UpdateUrl", peer.BaseUrl + "same.txt");
+                VersionHelper same = new VersionHelper(true);
+                Assert.True(WaitFor(() => peer.Requests.Count == 1));
+
+                ini.Write("SyreTra", "UpdateUrl", peer.BaseUrl + "new.txt");
+                VersionHelper newer = new VersionHelper(true);
+                Assert.True(WaitFor(() => newer.isNewVersionAvailable));
+                Assert.Equal(new Version(99, 1, 2), newer.NewVersion);
+                Assert.False(same.isNewVersionAvailable);
+            }
+        }
+    }
+}
