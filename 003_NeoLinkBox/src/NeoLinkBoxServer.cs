@@ -166,7 +166,7 @@ namespace NeoLinkBox
                     {
                         try
                         {
-                            if (frame.nl.byMode != (int)NeoLinkMode.neoMode_brightness && Player != null && Player.Sequences.isSequenceRunning)
+                            if (frame.nl.byMode != (int)NeoLinkMode.NL_BRIGHTNESS && Player != null && Player.Sequences.isSequenceRunning)
                                 Player.StopAll();
 
                             _ModeHandlers[frame.nl.byMode](ref frame);
@@ -270,7 +270,7 @@ namespace NeoLinkBox
             foreach (KeyValuePair<DeviceType, ColorControlDevice> client in _clients)
             {
                 if (client.Value is IIdentify)
-                    (client.Value as IIdentify).Identify((uint)frame.shortAddress, seconds, DestinationMode.group);
+                    (client.Value as IIdentify).Identify((uint)frame.shortAddress, seconds, frame.mode);
             }
         }
 
@@ -368,16 +368,16 @@ namespace NeoLinkBox
             byte neoLinkSubMode = frame.nl.data[0];
             switch (neoLinkSubMode)
             {
-                case (int)NeoLinkSubMode_NETWORK.neoNetwork_Reset:
+                case (int)NeoLinkSubMode_NETWORK.NL_NETWORK_RESETNEW:
                     HandleReset(ref frame);
                     break;
-                case (int)NeoLinkSubMode_NETWORK.neoNetwork_Commissioning:
+                case (int)NeoLinkSubMode_NETWORK.NL_NETWORK_CLASSICAL:
                     HandleCommissioning(ref frame);
                     break;
-                case (int)NeoLinkSubMode_NETWORK.neoNetwork_Release:
+                case (int)NeoLinkSubMode_NETWORK.NL_NETWORK_RELEASELAMP:
                     HandleRelease(ref frame);
                     break;
-                case (int)NeoLinkSubMode_NETWORK.neoNetwork_Ping:
+                case (int)NeoLinkSubMode_NETWORK.NL_NETWORK_PING:
                     break;
                 default:
                     _log.Error(string.Format("Unknown NeoLinkSubMode_NETWORK action:{0}", neoLinkSubMode));
@@ -561,15 +561,15 @@ namespace NeoLinkBox
             {
                 if ((client.Value is IGroup))
                 {
-                    if (frame.nl.byMode == (int)NeoLinkMode.neoMode_groupconfig)
+                    if (frame.nl.byMode == (int)NeoLinkMode.NL_GROUPCONFIG)
                     {
                         HandleGroupConfig(ref frame, client.Value as IGroup);
                     }
-                    else if (frame.nl.byMode == (int)NeoLinkMode.neoMode_grouprefresh)
+                    else if (frame.nl.byMode == (int)NeoLinkMode.NL_GROUP_REFRESH_ADDRESS)
                     {
                         HandleGroupRefresh(ref frame, client.Value as IGroup);
                     }
-                    else if (frame.nl.byMode == (int)NeoLinkMode.neoMode_groupnamerefresh)
+                    else if (frame.nl.byMode == (int)NeoLinkMode.NL_GROUP_REFRESH_NAME)
                     {
                         HandleGroupNameRefresh(ref frame, client.Value as IGroup);
                     }
@@ -656,10 +656,10 @@ namespace NeoLinkBox
             {
                 if ((client.Value is IScene))
                 {
-                    if (frame.nl.byMode == (int)NeoLinkMode.neoMode_scenesconfig)
+                    if (frame.nl.byMode == (int)NeoLinkMode.NL_SCENES)
                     {
                         HandleScenesConfig(ref frame, client.Value as IScene);
-                    } else if (frame.nl.byMode == (int)NeoLinkMode.neoMode_callsequence)
+                    } else if (frame.nl.byMode == (int)NeoLinkMode.NL_SEQUENCES_CALL)
                     {
                         HandleCallSequence(ref frame, client.Value as IScene);
                     }
@@ -672,17 +672,17 @@ namespace NeoLinkBox
             byte action = frame.nl.data[1];
             switch (action)
             {
-                case (int)neoScenesActionMode.neoScenesStore:
-                    ccd.StoreScene((uint)frame.shortAddress, 0, (Byte)sceneid, DestinationMode.groupID);
+                case (int)NeoLinkSubMode_SCENES.NL_SCENES_ADD:
+                    ccd.StoreScene((uint)frame.shortAddress, 0, (Byte)sceneid, DestinationMode.GROUP);
                     break;
-                case (int)neoScenesActionMode.neoScenesRemove:
-                    ccd.RemoveScene((uint)frame.shortAddress, 0, (Byte)sceneid, DestinationMode.groupID);
+                case (int)NeoLinkSubMode_SCENES.NL_SCENES_DELETE:
+                    ccd.RemoveScene((uint)frame.shortAddress, 0, (Byte)sceneid, DestinationMode.GROUP);
                     break;
-                case (int)neoScenesActionMode.neoScenesRemoveAll:
-                    ccd.RemoveAllScenes((uint)frame.shortAddress, 0, DestinationMode.groupID);
+                case (int)NeoLinkSubMode_SCENES.NL_SCENES_DELETE_ALL:
+                    ccd.RemoveAllScenes((uint)frame.shortAddress, 0, DestinationMode.GROUP);
                     break;
-                case (int)neoScenesActionMode.neoScenesRecall:
-                    ccd.RecallScene((uint)frame.shortAddress, 0, (Byte)sceneid, DestinationMode.groupID);
+                case (int)NeoLinkSubMode_SCENES.NL_SCENES_CALL:
+                    ccd.RecallScene((uint)frame.shortAddress, 0, (Byte)sceneid, DestinationMode.GROUP);
                     break;
                 default:
                     break;
@@ -717,7 +717,7 @@ namespace NeoLinkBox
                 }
                 else if(!DTCycle.IsEnabled)
                 {
-                    DTCycle.algorithm = DTAlgorithm.Linear;
+                    DTCycle.algorithm = DTAlgorithm.EVVARIX;
                     DTCycle.Enable(true);
                 }
             }
@@ -741,14 +741,14 @@ namespace NeoLinkBox
             bool success = false;
             if (number == 0)
             {
-                mode = DestinationMode.broadcast;
+                mode = DestinationMode.BROADCAST;
                 shortAddress = (ushort)_ccd.Broadcast_Address;
                 success = true;
             }
 
             if (number >= 1 && number <= 200 ) //Zone 1
             {
-                mode = DestinationMode.group;
+                mode = DestinationMode.ADDRESS;
                 var dev = (_ccd as IGroup).Devices.Where(t => t.Value.Nr == number);
                 if (dev == null || !dev.Any()) return false;
                 else
@@ -759,7 +759,7 @@ namespace NeoLinkBox
             }
             else if (number >= 201 && number <= 216)
             {
-                mode = DestinationMode.groupID;
+                mode = DestinationMode.GROUP;
                 shortAddress = (ushort)(number - 200);
                 success = true;
             }

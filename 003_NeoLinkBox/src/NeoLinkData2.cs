@@ -4,6 +4,8 @@ using BelvaBex;
 
 namespace NeoLinkBox
 {
+    public delegate void NeoLinkHandlerDelegate(ref NeoLinkData2 frame);
+
     /// <summary>
     /// Mutable struct with public fields: copies taken from collections are independent, so edits
     /// to a copy don't persist.

@@ -101,7 +101,7 @@ namespace BelvaBex
         {
             IPAddress address;
 
-            if(IPAddress.TryParse(Evvarix.Helpers.Settings.GetInstance().Read<string>("NeoLink","IPAddress",""), out address))
+            if(IPAddress.TryParse(Evvarix.Helpers.Settings.GetInstance().Read<string>("NEOLINK_UDP","IPAddress",""), out address))
             {
                 return address;
             }
@@ -340,7 +340,7 @@ namespace BelvaBex
         {
             string path = System.IO.Path.Combine(
                 System.Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData),
-                System.IO.Path.GetFileNameWithoutExtension(System.Reflection.Assembly.GetEntryAssembly().Location),
+                System.IO.Path.GetFileNameWithoutExtension((System.Reflection.Assembly.GetEntryAssembly() ?? typeof(NeoLink).Assembly).Location),
                 _deviceInfo.ipAddress.ToString().Replace('.','_'));
 
             if (!System.IO.Directory.Exists(path))
@@ -759,9 +759,9 @@ namespace BelvaBex
                     byte discoveredDevices = recvData.data[2];
                     if (discoveredDevices > _devices.Count)
                     {
-                        // A new lamp is keyed by the current count, but its Nr is count + 1. This
-                        // is unlike GetNetworkState, where the key equals Nr.
-                        UInt16 index = (UInt16)_devices.Count;
+                        // A new lamp is keyed by its Nr, count + 1, as in GetNetworkState; key 0
+                        // is the broadcast address.
+                        UInt16 index = (UInt16)(_devices.Count + 1);
                         if (_devices.TryAdd(index, new DeviceData(_devices.Count + 1, index, 255)))
                         {
                             setRGB(index, new byte[3] {0, 254, 0}, 0, DestinationMode.ADDRESS, 255);

@@ -78,7 +78,8 @@ namespace BelvaBex
         LIGHT,
         WALLY,
         REMOTE,
-        USBSTICK
+        USBSTICK,
+        LTU_OCU_4IO, LTU_OCU_1HCT, LTU_OCU_1Ballast, LTU_LPSU, LTU_OCU_1HCTRGB
     }
 
     /// <summary>
@@ -254,7 +255,31 @@ namespace BelvaBex
         NL_NETWORK_TOUCHLINK = 0,
         NL_NETWORK_RESETNEW = 1,
         NL_NETWORK_CLASSICAL = 2,
-        NL_NETWORK_RELEASELAMP = 3
+        NL_NETWORK_RELEASELAMP = 3,
+        NL_NETWORK_PING = 4
+    }
+
+    /// <summary>
+    /// Sub-modes of NL_NETWORK_STATUS (data[0]); the client asks for the status info (0).
+    /// </summary>
+    public enum NeoLinkSubMode_Status : byte
+    {
+        neoStatus_StatusInfo = 0,
+        neoStatus_DeviceInfo1 = 1,
+        neoStatus_DeviceInfo2 = 2,
+        neoStatus_DeviceInfo3 = 3,
+        neoStatus_DeviceInfo4 = 4,
+        neoStatus_Control1Name = 5
+    }
+
+    /// <summary>
+    /// Actions of NL_GROUPCONFIG (data[1]).
+    /// </summary>
+    public enum neoGroupsActionMode : byte
+    {
+        neoGroupsAdd = 0,
+        neoGroupsRemove = 1,
+        neoGroupsRemoveAll = 2
     }
 
     public enum NeoLinkSubMode_SCENES : byte
