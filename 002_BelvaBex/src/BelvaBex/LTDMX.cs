@@ -19,7 +19,7 @@ namespace BelvaBex
     /// </remarks>
     /// <see cref="http://incolortrader.com/wp-content/uploads/2012/08/DMX-USB-PRO-Developers-Guide.pdf">DMX USB Pro developer's guide</see>        
     /// <seealso cref="http://incolortrader.com/wp-content/uploads/2012/03/InColorPRO-Art-Net-Implementation.pdf">Art-Net implementation guide</seealso>
-    public class LTDMX : ColorControlDevice,IColorControl, IDisposable {
+    public class LTDMX : ColorControlDevice,IColorControl, IIdentify, IDisposable {
         /// <summary>
         /// DMX512 universe size. It is also the upper bound that StartAddress accepts.
         /// </summary>

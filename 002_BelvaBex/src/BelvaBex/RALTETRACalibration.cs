@@ -490,7 +490,7 @@ namespace BelvaBex
                 {
                     arr[i + 2] = _data._buffer[useSize + i];
                 }
-                ZBCalibrationData f = ZBCalibrationData.NewFrame(ZBCommand.GetEEPROMData, arr);
+                ZBCalibrationData f = ZBCalibrationData.NewFrame(ZBCommand.SetEEPROMData, arr);
                 f.ModuleNr = ModuleNr;
                 Send(f);
 
