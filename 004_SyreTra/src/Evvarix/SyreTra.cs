@@ -14,7 +14,6 @@ using System.Linq;
 using System.Collections.Generic;
 using System.Drawing.Imaging;
 using System.Net;
-using SpheroRAW.Enumerations;
 using UnManaged;
 using System.Net.Sockets;
 using MvvmFoundation.Wpf;
@@ -1215,32 +1214,15 @@ namespace Evvarix
             bool loaded = true;
             _log.Debug("InitSequencePlayer");
             _sequencePlayerParseException = null;
-            _player = new SequencePlayer();
+            // The player is built with the device, so every (re)load hands it to the scenes and
+            // sequences; _ccd may be null here when no device was found.
+            _player = (_ccd != null) ? new SequencePlayer((IColorControl)_ccd) : new SequencePlayer();
             Settings settings = Settings.GetInstance(true);
             string seqpath = settings.Read("SyreTra", "SequenceFile", "");
-            try
-            {
-                // Scenes load even if sequences fail; a scene error replaces any sequence error,
-                // so only the last one is reported.
-                _player.LoadSequences(seqpath, false);
-                // _ccd may be null here when no device was found; the cast keeps it null.
-                _player.Sequences.AddCCD((IColorControl)_ccd);
-            }
-            catch (Exception ex)
-            {
-                _sequencePlayerParseException = ex;
-                loaded = false;
-            }
-            try
-            {
-                _player.LoadScenes(seqpath);
-                _player.Scenes.AddCCD((IColorControl)_ccd);
-            }
-            catch (Exception ex)
-            {
-                _sequencePlayerParseException = ex;
-                loaded = false;
-            }
+            // Load reads scenes and sequences and starts the watcher that reloads them; a parse
+            // error is kept by the player and reported at the end of Init.
+            loaded = _player.Load(seqpath);
+            _sequencePlayerParseException = _player.SequencePlayerParseException;
             
             _player.DoAfterNextScene += AfterNextScene;
             _player.DoBeforeNextScene += BeforeNextScene;
