@@ -121,11 +121,9 @@ namespace BelvaBex
                     case DeviceType.PELRALIN_USB_STICK:
                          _devices.Add(new ZenriRa());
                          break;
-#if LTLUNATONE // [B6] drops this guard when it writes the LTLunatone class
                     case DeviceType.LUNATONE_DALI_MOUSE:
                          _devices.Add(new LTLunatone());
                          break;
-#endif
                     case DeviceType.NEOLINK_UDP:
                          System.Net.IPAddress lan = NeoLink.getLastIP();
                          _devices.Add(new NeoLink(lan));
@@ -164,12 +162,10 @@ namespace BelvaBex
                 if (USBClass.GetUSBDevice(6566, 4, ref list, false))
                     d = new ZenriRa();
                 break;
-#if LTLUNATONE // [B6] drops this guard when it writes the LTLunatone class
               case DeviceType.LUNATONE_DALI_MOUSE:
                 if (USBClass.GetUSBDevice(6069, 32, ref list, false))
                     d = new LTLunatone();
                 break;
-#endif
               case DeviceType.NEOLINK_UDP:
                 System.Net.IPAddress lan;
                 // Null is returned when IP does not parse. Comport and IP are ignored by the types
@@ -178,7 +174,8 @@ namespace BelvaBex
                     d = new NeoLink(lan);
                 break;
               case DeviceType.DMX_UDP:
-                d = new LTDMX(LTDMX.getLastIP());
+                System.Net.IPAddress dmx;
+                d = new LTDMX(System.Net.IPAddress.TryParse(IP, out dmx) ? dmx : LTDMX.getLastIP());
                 break;
               case DeviceType.DMX_FTDI:
                 d = new LTDMX("does not matter");

@@ -10,6 +10,487 @@ using System.Threading.Tasks;
 namespace BelvaBex
 {
     /// <summary>
+    /// DALI line behind a Lunatone DALI-USB interface, driven through DALIBusAccess.dll. Devices are
+    /// the control gear by short address (0..63); groups 1..16 are the DALI groups 0..15, and
+    /// 0xFFFF is the broadcast address.
+    /// </summary>
+    public class LTLunatone : ColorControlDeviceGroups, IColorControl, IIdentify, IDisposable
+    {
+        protected const UInt16 DALI_GROUP_OFFSET = 1;
+        protected const UInt16 DALI_GROUPS = 16;
+        protected const int MAX_SHORT_ADDRESS = 63;
+
+        /// <summary>
+        /// Fade time steps of the gear (DTR for STORE DTR AS FADE TIME) in seconds, filled by Initialize.
+        /// </summary>
+        protected Dictionary<int, double> _daliFadetimes;
+        protected CancellationTokenSource _cancelIdentify;
+        private Int32 _hDALI;
+        private DALIAddressing _addressing;
+        private bool disposedValue;
+        private readonly object _lockObject = new object();
+
+        public bool? IsFirstScene { get; set; }
+
+        public string SerialNumber { get; private set; }
+
+        public LTLunatone() : base()
+        {
+            Name = "DALI via Lunatone DALI-USB";
+            _deviceInfo.deviceType = DeviceType.LUNATONE_DALI_MOUSE;
+            _deviceInfo.deviceProtocol = DeviceProtocol.LUNATONE_DLL;
+            _deviceInfo.transportProtocol = TransportProtocol.DLL;
+            _broadcast_address = 0xFFFF;
+            _hDALI = -1;
+            SerialNumber = String.Empty;
+            ConnectParameter = Lunatone.LunatoneDALIDLL.ModuleName;
+        }
+
+        #region device control
+
+        /// <summary>
+        /// FOUND when a DALI interface can be opened (or this one is connected).
+        /// </summary>
+        public override DeviceDiscoverResult Discover()
+        {
+            DeviceDiscoverResult res = DeviceDiscoverResult.NOT_FOUND;
+            try
+            {
+                if (_isConnected || (Open() && Close()))
+                    res = DeviceDiscoverResult.FOUND;
+            }
+            catch (Exception e)
+            {
+                _log.Error(e.Message);
+            }
+            _isAvailable = res;
+            return res;
+        }
+
+        /// <summary>
+        /// Fills the 16 DALI fade time steps: 0, then 0.5 s * sqrt(2)^n (0.7 s ... 90.5 s). Throws
+        /// DllNotFoundException when DALIBusAccess.dll could not be loaded.
+        /// </summary>
+        public override int Initialize(string none)
+        {
+            _daliFadetimes = new Dictionary<int, double>(16);
+            _daliFadetimes.Add(0, 0.0);
+            for (int ix = 1; ix < 16; ix++)
+                _daliFadetimes.Add(ix, Math.Round(0.5 * Math.Pow(2, ix / 2.0), 1));
+            if (Lunatone.LunatoneDALIDLL.OpenPort == null)
+                throw new DllNotFoundException(Lunatone.LunatoneDALIDLL.ModuleName);
+            _isInitialized = true;
+            return 0;
+        }
+
+        /// <summary>
+        /// Opens the first DALI-USB interface and loads the saved devices and groups.
+        /// </summary>
+        public override int Connect(int nDevice)
+        {
+            if (!Open())
+                return -1;
+            LoadDevices();
+            LoadGroups();
+            _isConnected = true;
+            return 0;
+        }
+
+        /// <summary>
+        /// Groups and devices are saved and the connection flag cleared only when Close succeeds;
+        /// otherwise 0 is returned and the state stays connected.
+        /// </summary>
+        public override int Disconnect()
+        {
+            int res = 0;
+            if (Close())
+            {
+                res = 1;
+                SaveGroups();
+                SaveDevices();
+                _isConnected = false;
+            }
+            return res;
+        }
+
+        public override int Shutdown()
+        {
+            if (isConnected) Disconnect();
+            _isInitialized = false;
+            return 1;
+        }
+
+        /// <summary>
+        /// OpenPort with the first USB interface (auto device); the port comes back as the
+        /// interface's own port number, USB_PORT_DEV_BASE + its serial number.
+        /// </summary>
+        protected bool Open()
+        {
+            UInt32 port = Lunatone.LunatoneDALIDLL.USB_PORT_BASE;
+            Int32 device = Lunatone.LunatoneDALIDLL.DD_AUTODEVICE;
+            _hDALI = Lunatone.LunatoneDALIDLL.OpenPort(ref port, ref device, 0);
+            if (_hDALI > 0)
+                SerialNumber = (port - Lunatone.LunatoneDALIDLL.USB_PORT_DEV_BASE).ToString();
+            return _hDALI > 0;
+        }
+
+        protected bool Close()
+        {
+            bool res = Lunatone.LunatoneDALIDLL.ClosePort(_hDALI) >= 0;
+            _hDALI = -1;
+            return res;
+        }
+
+        /// <summary>
+        /// Sends one command to the bus and returns the DLL's result: -1 OK, -2 NO, -3 TRASH
+        /// (collision), 255 YES, otherwise the answer byte.
+        /// </summary>
+        public virtual int SendDALIData(UInt32 BusCommand, UInt32 BusData = 0, UInt32 flags = 0, UInt16 BusAddress = 0, UInt32 AdditionalData = 0)
+        {
+            lock (_lockObject)
+            {
+                return Lunatone.LunatoneDALIDLL.SendBusData(_hDALI, BusCommand, BusData, flags, BusAddress, AdditionalData, 0);
+            }
+        }
+
+        /// <summary>
+        /// Address flags for a destination: broadcast for BROADCAST or the broadcast address, a
+        /// short address for ADDRESS, otherwise the DALI group of the group id.
+        /// </summary>
+        private uint AddressFlags(uint groupid, DestinationMode m, out UInt16 busAddress)
+        {
+            busAddress = (UInt16)groupid;
+            if (m == DestinationMode.BROADCAST || groupid == _broadcast_address)
+                return Lunatone.LunatoneDALIDLL.ADDR_BROADCAST;
+            if (m == DestinationMode.ADDRESS)
+                return Lunatone.LunatoneDALIDLL.ADDR_ADDR;
+            busAddress = (UInt16)(groupid - DALI_GROUP_OFFSET);
+            return Lunatone.LunatoneDALIDLL.ADDR_GROUP;
+        }
+
+        #endregion
+
+        #region network
+
+        /// <summary>
+        /// Asks one short address, or all (-1, after clearing the list), with QUERY CONTROL GEAR
+        /// and adds the gear that answer, with their groups. True when any gear answered.
+        /// </summary>
+        public bool GetNetworkState(int address)
+        {
+            bool bRet = false;
+            int last = address;
+            if (address == -1)
+            {
+                _devices.Clear();
+                address = 0;
+                last = MAX_SHORT_ADDRESS;
+            }
+            for (int i = address; i <= last; i++)
+            {
+                if (SendDALIData(Lunatone.DALICommands.CMD_QUERY_CONTROL_GEAR, 0, Lunatone.LunatoneDALIDLL.ADDR_ADDR, (UInt16)i) == Lunatone.LunatoneDALIDLL.DALI_YES)
+                {
+                    AddDevice((byte)i);
+                    GetGroups((uint)i);
+                    bRet = true;
+                }
+            }
+            return bRet;
+        }
+
+        public void AddDevice(byte shortAddress)
+        {
+            if (_devices.TryAdd(shortAddress, new DeviceData(shortAddress + 1, shortAddress, 255)))
+            {
+                if (OnDeviceAnnounced != null) OnDeviceAnnounced(shortAddress, _devices[shortAddress], _devices.Count);
+            }
+        }
+
+        /// <summary>
+        /// Checks that the gear selected by the search address now holds the short address.
+        /// </summary>
+        public void QueryShortAddress(byte shortAddress)
+        {
+            int answer = SendDALIData(Lunatone.DALICommands.CMD_QUERYSHORTADDR);
+            if (answer != ((shortAddress << 1) | 1))
+                _log.Error(String.Format("DALI short address {0} not programmed (answer {1})", shortAddress, answer));
+        }
+
+        /// <summary>
+        /// All gear lose their short address: DTR = MASK, broadcast STORE DTR AS SHORT ADDRESS.
+        /// </summary>
+        public void ReleaseBroadcast()
+        {
+            SendDALIData(Lunatone.DALICommands.CMD_DTR, 0xFF);
+            SendDALIData(Lunatone.DALICommands.CMD_STORE_SHORT_ADDR, 0, Lunatone.LunatoneDALIDLL.ADDR_BROADCAST);
+        }
+
+        /// <summary>
+        /// Opens the line for new gear: gear without a short address are addressed (DALIAddressing)
+        /// on a task and added; AssociationPermit stays true until the search ends.
+        /// </summary>
+        public override void PermitJoin(bool permit)
+        {
+            if (permit && !_AssociationPermit)
+            {
+                _addressing = new DALIAddressing(this, false);
+                _addressing.OnFinishedAddressing += AddressingFinished;
+                _AssociationPermit = true;
+                if (OnPermitJoin != null) OnPermitJoin(true);
+                _addressing.RunAsync();
+            }
+            else if (!permit && _addressing != null)
+            {
+                _addressing.Cancel();
+            }
+        }
+
+        private void AddressingFinished(List<uint> foundShortAddresses)
+        {
+            _AssociationPermit = false;
+            if (OnPermitJoin != null) OnPermitJoin(false);
+        }
+
+        public override void ReleaseDevice(UInt16 shortaddress)
+        {
+            SendDALIData(Lunatone.DALICommands.CMD_DTR, 0xFF);
+            SendDALIData(Lunatone.DALICommands.CMD_STORE_SHORT_ADDR, 0, Lunatone.LunatoneDALIDLL.ADDR_ADDR, shortaddress);
+            DeviceData removedDevice;
+            if (_devices.TryRemove(shortaddress, out removedDevice) && OnDeviceLeave != null)
+                OnDeviceLeave(shortaddress, removedDevice, _devices.Count);
+        }
+
+        public override void ReleaseAllDevices()
+        {
+            ReleaseBroadcast();
+            _devices.Clear();
+        }
+
+        #endregion
+
+        #region groups
+
+        public override bool CreateGroup(UInt16 id, string name)
+        {
+            if (id != _broadcast_address && (id < DALI_GROUP_OFFSET || id >= DALI_GROUP_OFFSET + DALI_GROUPS))
+                return false;
+            return base.CreateGroup(id, name);
+        }
+
+        public override bool AddToGroup(uint address, UInt16 groupid, string groupname)
+        {
+            CreateGroup(groupid, groupname);
+            return GroupCommand(Lunatone.DALICommands.CMD_ADD_TO_GROUP0, address, groupid);
+        }
+
+        public override bool RemoveFromGroup(uint address, UInt16 groupid)
+        {
+            return GroupCommand(Lunatone.DALICommands.CMD_REMOVE_FROM_GROUP0, address, groupid);
+        }
+
+        public override bool RemoveFromAllGroups(uint address)
+        {
+            bool bRet = true;
+            for (UInt16 g = DALI_GROUP_OFFSET; g < DALI_GROUP_OFFSET + DALI_GROUPS; g++)
+                bRet &= RemoveFromGroup(address, g);
+            return bRet;
+        }
+
+        /// <summary>
+        /// ADD TO / REMOVE FROM GROUP (command + DALI group) to one gear, or to all for the broadcast
+        /// address; the groups of the gear concerned are read back.
+        /// </summary>
+        private bool GroupCommand(int command, uint address, UInt16 groupid)
+        {
+            UInt16 busAddress;
+            uint flags = AddressFlags(address, DestinationMode.ADDRESS, out busAddress);
+            bool bRet = groupid >= DALI_GROUP_OFFSET && groupid < DALI_GROUP_OFFSET + DALI_GROUPS
+                && SendDALIData((uint)(command + groupid - DALI_GROUP_OFFSET), 0, flags, busAddress) == Lunatone.LunatoneDALIDLL.DALI_OK;
+            foreach (UInt16 a in _devices.Keys)
+            {
+                if (bRet && (a == address || flags == Lunatone.LunatoneDALIDLL.ADDR_BROADCAST)) GetGroups(a);
+            }
+            return bRet;
+        }
+
+        /// <summary>
+        /// Reads the group bits of a known gear (QUERY GROUPS 0-7 / 8-15) into its Groups and the
+        /// groups' Devices; groups not known yet are created.
+        /// </summary>
+        public override bool GetGroups(uint address)
+        {
+            int low = SendDALIData(Lunatone.DALICommands.CMD_QUERY_GROUPS0_7, 0, Lunatone.LunatoneDALIDLL.ADDR_ADDR, (UInt16)address);
+            int high = SendDALIData(Lunatone.DALICommands.CMD_QUERY_GROUPS8_15, 0, Lunatone.LunatoneDALIDLL.ADDR_ADDR, (UInt16)address);
+            DeviceData dd;
+            if (low < 0 || high < 0 || !_devices.TryGetValue((UInt16)address, out dd))
+                return false;
+            dd.Groups.Clear();
+            for (int g = 0; g < DALI_GROUPS; g++)
+            {
+                UInt16 grpid = (UInt16)(g + DALI_GROUP_OFFSET);
+                bool member = (((high << 8) | low) & (1 << g)) != 0;
+                if (member)
+                {
+                    dd.Groups.Add(grpid);
+                    CreateGroup(grpid, null);
+                }
+                Group grp;
+                if (Groups.TryGetValue(grpid, out grp))
+                {
+                    grp.Devices.Remove(dd.Address);
+                    if (member) grp.Devices.Add(dd.Address);
+                }
+            }
+            return true;
+        }
+
+        public override bool ViewGroup(uint address, UInt16 grpid)
+        {
+            return GetGroups(address) && _devices[(UInt16)address].Groups.Contains(grpid);
+        }
+
+        #endregion
+
+        #region IColorControl
+
+        public void setCCTBrightness(uint groupid, float CCT, string strB, UInt16 fadetime, string UnitOfBrightness, string Comment, DestinationMode m = DestinationMode.BROADCAST, byte EndPoint = 255)
+        {
+            setBrightness(groupid, strB, fadetime, UnitOfBrightness, m, EndPoint);
+            setCCT(groupid, CCT, fadetime, m, EndPoint);
+        }
+
+        public void setBrightness(uint groupid, string strB, UInt16 fadetime, string UnitOfBrightness, DestinationMode m = DestinationMode.BROADCAST, byte EndPoint = 255)
+        {
+            byte iB = 0;
+            if (byte.TryParse(strB, out iB))
+                setBrightness(groupid, iB, fadetime, m, EndPoint);
+        }
+
+        /// <summary>
+        /// Direct arc power control; 255 is sent as 254, since 0xFF (MASK) means "no change".
+        /// </summary>
+        public void setBrightness(uint groupid, byte brightness, UInt16 fadetimeMS, DestinationMode m = DestinationMode.BROADCAST, byte EndPoint = 255)
+        {
+            UInt16 busAddress;
+            uint flags = AddressFlags(groupid, m, out busAddress);
+            SetFadeTime(flags, busAddress, fadetimeMS);
+            SendDALIData(Lunatone.DALICommands.CMD_DIRECT_LIGHT_CONTROL, Math.Min(brightness, (byte)254), flags, busAddress);
+        }
+
+        public void setCCT(uint groupid, float CCT, UInt16 fadetimeMS, DestinationMode m = DestinationMode.BROADCAST, byte EndPoint = 255)
+        {
+            setMired(groupid, (float)CCT2Mired(CCT), fadetimeMS, m, EndPoint);
+        }
+
+        public void setMired(uint groupid, float Mirek, UInt16 fadetimeMS, DestinationMode m = DestinationMode.BROADCAST, byte EndPoint = 255)
+        {
+            UInt16 busAddress;
+            uint flags = AddressFlags(groupid, m, out busAddress);
+            SetFadeTime(flags, busAddress, fadetimeMS);
+            SetTemporaryColour(Lunatone.DALICommands.CMD_SET_TEMPORARY_COLORTEMPEATURE, BitConverter.GetBytes((UInt16)Mirek), flags, busAddress);
+            ActivateColour(flags, busAddress);
+        }
+
+        /// <summary>
+        /// x and y go to the gear as 65536 * x, 65536 * y (at most 0xFFFE; 0xFFFF is MASK).
+        /// </summary>
+        public void setXy(uint groupid, CIECoords cie, UInt16 fadetimeMS, DestinationMode m = DestinationMode.BROADCAST, byte EndPoint = 255)
+        {
+            UInt16 busAddress;
+            uint flags = AddressFlags(groupid, m, out busAddress);
+            SetFadeTime(flags, busAddress, fadetimeMS);
+            SetTemporaryColour(Lunatone.DALICommands.CMD_SET_TEMPORARY_X_COORDINATE, BitConverter.GetBytes((UInt16)Math.Min(65534d, 65536d * cie.x)), flags, busAddress);
+            SetTemporaryColour(Lunatone.DALICommands.CMD_SET_TEMPORARY_Y_COORDINATE, BitConverter.GetBytes((UInt16)Math.Min(65534d, 65536d * cie.y)), flags, busAddress);
+            ActivateColour(flags, busAddress);
+        }
+
+        public void setRGB(uint groupid, byte[] rgb, UInt16 fadetimeMS, DestinationMode m = DestinationMode.BROADCAST, byte EndPoint = 255)
+        {
+            UInt16 busAddress;
+            uint flags = AddressFlags(groupid, m, out busAddress);
+            SetFadeTime(flags, busAddress, fadetimeMS);
+            byte[] dtr = { Math.Min(rgb[0], (byte)254), Math.Min(rgb[1], (byte)254), Math.Min(rgb[2], (byte)254) };
+            SetTemporaryColour(Lunatone.DALICommands.CMD_SET_TEMPORARY_RGB_DIMLELVEL, dtr, flags, busAddress);
+            ActivateColour(flags, busAddress);
+        }
+
+        /// <summary>
+        /// Stores the fade step nearest to fadetime (ms) in the gear: DTR, STORE DTR AS FADE TIME.
+        /// </summary>
+        private void SetFadeTime(uint flags, UInt16 busAddress, UInt16 fadetime)
+        {
+            int step = 0;
+            foreach (KeyValuePair<int, double> f in _daliFadetimes)
+            {
+                if (Math.Abs(f.Value * 1000 - fadetime) < Math.Abs(_daliFadetimes[step] * 1000 - fadetime)) step = f.Key;
+            }
+            SendDALIData(Lunatone.DALICommands.CMD_DTR, (uint)step);
+            SendDALIData(Lunatone.DALICommands.CMD_STORE_FADETIME, 0, flags, busAddress);
+        }
+
+        /// <summary>
+        /// DT8: the value goes to DTR, DTR1 (and DTR2), then ENABLE DEVICE TYPE 8 and the SET
+        /// TEMPORARY command; the gear keep it until ACTIVATE.
+        /// </summary>
+        private void SetTemporaryColour(int command, byte[] value, uint flags, UInt16 busAddress)
+        {
+            int[] dtrs = { Lunatone.DALICommands.CMD_DTR, Lunatone.DALICommands.CMD_DTR1, Lunatone.DALICommands.CMD_DTR2 };
+            for (int i = 0; i < value.Length; i++)
+                SendDALIData((uint)dtrs[i], value[i]);
+            SendDALIData(Lunatone.DALICommands.CMD_ENABLEDEVICETYPEX, 8);
+            SendDALIData((uint)command, 0, flags, busAddress);
+        }
+
+        private void ActivateColour(uint flags, UInt16 busAddress)
+        {
+            SendDALIData(Lunatone.DALICommands.CMD_ENABLEDEVICETYPEX, 8);
+            SendDALIData(Lunatone.DALICommands.CMD_ACTIVATE_COLOR_CHANGE, 0, flags, busAddress);
+        }
+
+        #endregion
+
+        /// <summary>
+        /// Blinks the gear (off / max, half a second each) for timeInSecs on a task, then leaves
+        /// them at max; a new call cancels a running one.
+        /// </summary>
+        public void Identify(uint groupid, int timeInSecs, DestinationMode m = DestinationMode.NONE)
+        {
+            UInt16 busAddress;
+            uint flags = AddressFlags(groupid, m, out busAddress);
+            if (_cancelIdentify != null) _cancelIdentify.Cancel();
+            _cancelIdentify = new CancellationTokenSource();
+            CancellationToken ct = _cancelIdentify.Token;
+            Task.Run(() =>
+            {
+                for (int i = 0; i < 2 * timeInSecs && !ct.IsCancellationRequested; i++)
+                {
+                    SendDALIData((uint)(i % 2 == 0 ? Lunatone.DALICommands.CMD_OFF : Lunatone.DALICommands.CMD_RECALL_MAX), 0, flags, busAddress);
+                    Thread.Sleep(500);
+                }
+                SendDALIData(Lunatone.DALICommands.CMD_RECALL_MAX, 0, flags, busAddress);
+            });
+        }
+
+        void Dispose(bool disposing)
+        {
+            if (!disposedValue)
+            {
+                if (disposing)
+                {
+                    Shutdown();
+                    if (_cancelIdentify != null) _cancelIdentify.Dispose();
+                }
+                disposedValue = true;
+            }
+        }
+
+        public void Dispose()
+        {
+            Dispose(true);
+        }
+    }
+
+    /// <summary>
     /// Thrown during DALI addressing process, if an unexpected condition occured. 
     /// </summary>
     public class DALIAddressingException : Exception
