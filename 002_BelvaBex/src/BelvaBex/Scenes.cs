@@ -271,6 +271,9 @@ namespace BelvaBex
       if (Groups.Count > 0)
         scenes.SetAttribute("groups", string.Join(",", Groups));
 
+      if (UnitOfBrightness.Length > 0)
+        scenes.SetAttribute("unitbrightness", UnitOfBrightness);
+
       if (_sendAsXY == true)
         scenes.SetAttribute("sendAsXY", _sendAsXY.ToString());
 
@@ -300,6 +303,7 @@ namespace BelvaBex
       // Groups
       if (_list.Count > 0)
         _list.Clear();
+      Groups.Clear();
 
       string[] colorMixerGroupIDs;
       string str;

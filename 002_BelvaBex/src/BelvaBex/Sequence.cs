@@ -329,7 +329,7 @@ namespace BelvaBex
             {
                 seq.SetAttribute("name", Name);
             }
-            if (_RepeatCnt > 0)
+            if (_RepeatCnt != 1)
             {
                 seq.SetAttribute("repeat", _RepeatCnt.ToString());
             }
@@ -563,7 +563,7 @@ namespace BelvaBex
             return ret;
         }
 
-        private int _prevDuration = 0;
+        private int _prevDuration = 10000;
         private void OnTimedEvent(Object source, ElapsedEventArgs e)
         {
             lock (thisLock)

@@ -72,6 +72,7 @@ namespace BelvaBex
     public SequencePlayer()
     {
       _ini = Settings.GetInstance();
+      _devices = new ColorControlDevicesCollection(false);
       Sequence seq = null;
       _scenes = new Scenes(seq);
       _scenes.OnSceneReloaded += OnReloadedHandler;
@@ -119,6 +120,7 @@ namespace BelvaBex
       catch (Exception e)
       {
         _sequencePlayerParseException = e;
+        _sequences.ErrorText = e.Message;
         ok = false;
 
         OnReloadedHandler(this._sequences);
@@ -162,7 +164,7 @@ namespace BelvaBex
       }
     }
 
-    private void LoadSequences(string filenamePath, bool reload = false)
+    public void LoadSequences(string filenamePath, bool reload = false)
     {
       // Compared before Load replaces the file name, so DoOnNewSequences fires only for a
       // different file, not for a reload of the same one.
@@ -171,12 +173,16 @@ namespace BelvaBex
       if (this.Sequences.isSequenceRunning == true)    // new
         StopAll();
 
+      // Devices added from outside through Sequences.AddCCD are handed to the new sequences too.
+      List<IColorControl> ccds = new List<IColorControl>(_sequences.ccdList);
       _sequences.ccdList.Clear();   // muss vor Load() stehen
       _sequences.Load(filenamePath, reload);
 
       // muss nach _sequences.Load() stehen!
       for (int i = 0; i < _devices.Devices.Count; i++)
         _sequences.AddCCD(_devices[i] as IColorControl);  // übergibt Referenz auf das zu steuernde Gerät an das Sequence-Objekt
+      foreach (IColorControl ccd in ccds)
+        _sequences.AddCCD(ccd);
 
       if (bNewSequencesLoaded == true && this.DoOnNewSequences != null)
       {
@@ -187,7 +193,7 @@ namespace BelvaBex
         SetHandlers(i);
     }
 
-    private void LoadScenes(string filenamePath, bool reload = false)
+    public void LoadScenes(string filenamePath, bool reload = false)
     {
       // Compared before Load replaces the file name, so DoOnNewScences fires only for a different
       // file.

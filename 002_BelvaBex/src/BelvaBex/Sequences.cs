@@ -47,12 +47,17 @@ namespace BelvaBex
         public ObservableCollection<Sequence> List { get { return _SequenceList; } }
         public IEnumerable<Sequence> ListVisible { get { return _SequenceList.Where(s => s.isVisible == true); } }
         public IEnumerable<Sequence> ListRunning { get { return _SequenceList.Where(s => (s.isRunning || s.isPaused)); } }
+        public Sequence Current { get { return ListRunning.FirstOrDefault(); } }
         public int Count { get { return _SequenceList.Count(); } }
         /// <summary>
         /// A paused sequence counts as running, both here and in ListRunning.
         /// </summary>
         public bool isSequenceRunning { get { return _SequenceList.FirstOrDefault(s => (s.isRunning || s.isPaused)) != null; } }
         public string FileName { get { return _FileName; } }
+        /// <summary>
+        /// Empty after a load that parsed; SequencePlayer.Load sets the message of a failed one.
+        /// </summary>
+        public string ErrorText { get; set; } = String.Empty;
         public string ImagePath { get; private set; }
         public string AudioPath { get; private set; }
         private XmlDocument _doc;
@@ -115,6 +120,7 @@ namespace BelvaBex
         {
             // Reset first so that a failed load blocks SaveAs until a later load succeeds.
             _isSuccessFullyParsed = false;
+            ErrorText = String.Empty;
 
             string path = Path.GetDirectoryName(filename);
             _FileName = filename;
