@@ -179,6 +179,8 @@ namespace SyreTra.ViewModel
                 {
                     _ccd = (_syreTra.AssignedColorControlDevice as BelvaBex.ColorControlDeviceGroups);
                     _syreTra.PropertyChanged += PropertyChangedHandler;
+                    // The slider was bound before the client was known.
+                    RaisePropertyChanged("Brightness");
                 }
             }
         }
