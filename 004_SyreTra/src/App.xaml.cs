@@ -136,6 +136,8 @@ namespace SyreTra
             // The view model comes from the tray icon resource's DataContext; every later step
             // that uses dc depends on this.
             notifyIcon = (TaskbarIcon)FindResource("NotifyIcon");
+            // An icon kept in the resources is not shown until it is created.
+            notifyIcon.ForceCreate(false);
             dc = notifyIcon.DataContext as ViewModel.SyreTraViewModel;
 
             // Branding is set before the context menu is built so the menu picks up the company
