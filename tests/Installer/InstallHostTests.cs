@@ -23,7 +23,7 @@ namespace SyreTra.Tests.Installer
             {
                 // The installer runs under the host example as README shows it, with its own HOME:
                 // under Mono the log goes to Personal = $HOME.
-                var bin = AppDomain.CurrentDomain.BaseDirectory;
+                var bin = Path.GetDirectoryName(typeof(InstallHostTests).Assembly.Location);
                 var psi = new ProcessStartInfo("mono", string.Format("\"{0}\" \"{1}\" \"/targetdir={2}/\" /startup=0",
                     Path.Combine(bin, "InstallHost.exe"), Path.Combine(bin, "CustomInstallAction.dll"), target)) { UseShellExecute = false };
                 psi.EnvironmentVariables["HOME"] = home;
