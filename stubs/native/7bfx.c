@@ -16,7 +16,6 @@
 
 #define ORD(n, decl) decl __asm__("\"#" #n "\""); decl
 #define NODES 5 /* node 0 is the stick, 1.. the lamps */
-#define HDEV 7  /* device handle of the stick */
 
 typedef int32_t (*indicate_fn)(int32_t, uint8_t, uint64_t, uint16_t, uint8_t, uint8_t, uint16_t, uint8_t, uint8_t,
                                uint16_t, uint16_t, uint32_t, uint8_t, uint8_t, uint8_t, const uint8_t *, uint16_t);
@@ -39,6 +38,7 @@ typedef struct {
     int last_cluster, last_cmd, last_group;
 } node_t;
 
+/* Events run by the dispatcher thread; gen is the permit generation (EV_PERMIT_END) or the node (EV_JOIN). */
 enum { EV_CONFIRM, EV_INDICATE, EV_DEVTRANS, EV_ANNOUNCE, EV_STARTUP, EV_PERMIT, EV_DISCOVERY, EV_PERMIT_END, EV_JOIN };
 typedef struct ev {
     struct ev *next; int64_t due; int type, gen, len; uint32_t req; uint8_t status; uint16_t src, cluster;
@@ -51,11 +51,15 @@ static pthread_once_t once = PTHREAD_ONCE_INIT;
 static ev_t *queue;
 static node_t nd[NODES];
 static struct {
-    int instances, open, endpoint, role, role_set, permit, gen; uint64_t want; uint16_t pan; uint8_t ch;
+    int instances, open, hdev, endpoint, role, role_set, permit, gen; uint64_t want; uint16_t pan; uint8_t ch;
     indicate_fn indicate; confirm_fn confirm; devtrans_fn devtrans; announce_fn announce; startup_fn startup; permit_fn permit_cb;
 } st;
 static const struct { uint64_t ext; uint16_t pan; uint8_t ch; } others[2] = {
     { 0x00124B0001A2B3C4ULL, 0x1A2B, 15 }, { 0x00124B0005D6E7F8ULL, 0x3C4D, 20 } };
+
+/* Calls with a handle that is not the open device's fail. */
+#define BAD(h) ((h) != st.hdev || !st.open)
+#define LOCK_DEVICE(h) pthread_mutex_lock(&mu); if (BAD(h)) { pthread_mutex_unlock(&mu); return 0x7F; }
 
 static int64_t now_ms(void) { struct timespec t; clock_gettime(CLOCK_MONOTONIC, &t); return t.tv_sec * 1000LL + t.tv_nsec / 1000000; }
 static uint32_t stamp(void) { return (uint32_t)(now_ms() / 250); }
@@ -102,16 +106,16 @@ static void *dispatch(void *arg) {
         int open = st.open;
         indicate_fn ind = st.indicate; confirm_fn cf = st.confirm; devtrans_fn dt = st.devtrans;
         announce_fn an = st.announce; startup_fn su = st.startup; permit_fn pj = st.permit_cb;
-        uint16_t me = nd[0].sh;
+        uint16_t me = nd[0].sh; int32_t hd = st.hdev;
         pthread_mutex_unlock(&mu);
         if (open) switch (e->type) {
-        case EV_CONFIRM: if (cf) cf(HDEV, (int32_t)e->req, (int32_t)stamp(), e->status); break;
-        case EV_INDICATE: if (ind) ind(HDEV, 1, e->ieee, e->src, 11, 2, me, 1, 2, 0x0104, e->cluster, stamp(), 200, 0, 0, e->data, (uint16_t)e->len); break;
-        case EV_DEVTRANS: if (dt) dt(HDEV, e->req, e->status, e->ieee, e->src, 2, me, e->cluster, 0, stamp(), stamp(), 200, 0, 0, e->data, (uint16_t)e->len); break;
-        case EV_ANNOUNCE: if (an) an(HDEV, 11, e->ieee, e->src, 0x8E, stamp()); break;
-        case EV_STARTUP: if (su) su(HDEV, e->status); break;
-        case EV_PERMIT: if (pj) pj(HDEV, e->status); break;
-        case EV_DISCOVERY: if (e->dfn) e->dfn(HDEV, 0, (uint32_t)e->len / 16, e->data); break;
+        case EV_CONFIRM: if (cf) cf(hd, (int32_t)e->req, (int32_t)stamp(), e->status); break;
+        case EV_INDICATE: if (ind) ind(hd, 1, e->ieee, e->src, 11, 2, me, 1, 2, 0x0104, e->cluster, stamp(), 200, 0, 0, e->data, (uint16_t)e->len); break;
+        case EV_DEVTRANS: if (dt) dt(hd, e->req, e->status, e->ieee, e->src, 2, me, e->cluster, 0, stamp(), stamp(), 200, 0, 0, e->data, (uint16_t)e->len); break;
+        case EV_ANNOUNCE: if (an) an(hd, 11, e->ieee, e->src, 0x8E, stamp()); break;
+        case EV_STARTUP: if (su) su(hd, e->status); break;
+        case EV_PERMIT: if (pj) pj(hd, e->status); break;
+        case EV_DISCOVERY: if (e->dfn) e->dfn(hd, 0, (uint32_t)e->len / 16, e->data); break;
         }
         free(e);
         pthread_mutex_lock(&mu);
@@ -397,6 +401,9 @@ static void node_zdo(node_t *n, uint32_t req, uint16_t cl, const uint8_t *p, int
 
 /* ---- exported API (ordinals as in PelralinDLL.cs) ---- */
 
+#define SETTER(n, name, type, field) \
+    ORD(n, int32_t name(int32_t hd, type f)) { LOCK_DEVICE(hd); st.field = f; pthread_mutex_unlock(&mu); return 0; }
+
 ORD(1, int32_t sim_Initialize(int32_t *h)) {
     pthread_once(&once, start_thread);
     pthread_mutex_lock(&mu); *h = ++st.instances; pthread_mutex_unlock(&mu);
@@ -423,10 +430,10 @@ ORD(6, int32_t sim_GetDeviceSerialNumber(int32_t hl, int32_t i, uint16_t *b, int
 ORD(7, int32_t sim_OpenDevice(int32_t hl, int32_t i, int32_t *hd)) {
     (void)hl;
     if (i != 0) return 0x7F;
-    pthread_mutex_lock(&mu); st.open = 1; *hd = HDEV; pthread_mutex_unlock(&mu);
+    pthread_mutex_lock(&mu); st.open = 1; *hd = ++st.hdev; pthread_mutex_unlock(&mu);
     return 0;
 }
-ORD(8, int32_t sim_CloseDevice(int32_t hd)) { (void)hd; pthread_mutex_lock(&mu); st.open = 0; pthread_mutex_unlock(&mu); return 0; }
+ORD(8, int32_t sim_CloseDevice(int32_t hd)) { LOCK_DEVICE(hd); st.open = 0; pthread_mutex_unlock(&mu); return 0; }
 ORD(9, int32_t sim_GetExtraInfo(int32_t hd, void *b)) { (void)hd; (void)b; return 0; }
 ORD(10, int32_t sim_SetExtraInfo(int32_t hd, void *b)) { (void)hd; (void)b; return 0; }
 
@@ -442,13 +449,11 @@ ORD(39, int32_t sim_GetDeviceObjectsStatusString(uint16_t *b, int32_t cap, uint8
 ORD(40, int32_t sim_GetClusterLibraryStatusString(uint16_t *b, int32_t cap, uint8_t s)) { return status_string(b, cap, s); }
 
 ORD(16, int32_t sim_ConfigureEndpoint(int32_t hd, const uint8_t *d, int32_t len, uint8_t *s)) {
-    (void)hd;
-    pthread_mutex_lock(&mu); st.endpoint = len > 0 ? d[0] : 0; pthread_mutex_unlock(&mu);
+    LOCK_DEVICE(hd); st.endpoint = len > 0 ? d[0] : 0; pthread_mutex_unlock(&mu);
     *s = 0; return 0;
 }
 ORD(17, int32_t sim_ClearEndpoint(int32_t hd, uint8_t ep, uint8_t *s)) {
-    (void)hd;
-    pthread_mutex_lock(&mu); if (st.endpoint == ep) st.endpoint = 0; pthread_mutex_unlock(&mu);
+    LOCK_DEVICE(hd); if (st.endpoint == ep) st.endpoint = 0; pthread_mutex_unlock(&mu);
     *s = 0; return 0;
 }
 ORD(18, int32_t sim_GetVersions(int32_t hd, uint32_t *fw, uint8_t *stack, uint8_t *hw)) { (void)hd; *fw = 0x01020304; *stack = 2; *hw = 1; return 0; }
@@ -463,9 +468,8 @@ ORD(20, int32_t sim_GetNetworkParameters(int32_t hd, uint64_t *ext, uint16_t *pa
 }
 ORD(21, int32_t sim_RequestData(int32_t hd, uint32_t req, uint8_t mode, uint16_t dst, uint64_t dstl, uint8_t dep, uint16_t prof,
                                 uint16_t cl, uint8_t sep, const uint8_t *asdu, uint16_t len, uint8_t tx, uint8_t rad, uint8_t enh)) {
-    (void)hd; (void)dep; (void)prof; (void)sep; (void)tx; (void)rad; (void)enh;
-    pthread_mutex_lock(&mu);
-    if (!st.open) { pthread_mutex_unlock(&mu); return 0xE9; }
+    (void)dep; (void)prof; (void)sep; (void)tx; (void)rad; (void)enh;
+    LOCK_DEVICE(hd);
     post(EV_CONFIRM, 3)->req = req;
     int uni = (mode == 2 && dst < 0xFFF8) || mode == 3;
     for (int i = 1; i < NODES; i++) {
@@ -477,14 +481,13 @@ ORD(21, int32_t sim_RequestData(int32_t hd, uint32_t req, uint8_t mode, uint16_t
     pthread_mutex_unlock(&mu);
     return 0;
 }
-ORD(22, int32_t sim_SetOnIndicateData(int32_t hd, indicate_fn f)) { (void)hd; pthread_mutex_lock(&mu); st.indicate = f; pthread_mutex_unlock(&mu); return 0; }
-ORD(23, int32_t sim_SetOnConfirmData(int32_t hd, confirm_fn f)) { (void)hd; pthread_mutex_lock(&mu); st.confirm = f; pthread_mutex_unlock(&mu); return 0; }
+SETTER(22, sim_SetOnIndicateData, indicate_fn, indicate)
+SETTER(23, sim_SetOnConfirmData, confirm_fn, confirm)
 ORD(24, int32_t sim_GetDataStatistics(int32_t hd, int32_t *a, int32_t *b, int32_t *c)) { (void)hd; *a = *b = *c = 0; return 0; }
 ORD(25, int32_t sim_RequestDeviceTransaction(int32_t hd, uint32_t req, uint8_t mode, uint16_t dst, uint64_t dstl, uint16_t cl,
                                              const uint8_t *data, uint16_t len, uint8_t tx, uint8_t rad, uint8_t enh, uint32_t tmo)) {
-    (void)hd; (void)mode; (void)dstl; (void)tx; (void)rad; (void)enh; (void)tmo;
-    pthread_mutex_lock(&mu);
-    if (!st.open) { pthread_mutex_unlock(&mu); return 0xE9; }
+    (void)mode; (void)dstl; (void)tx; (void)rad; (void)enh; (void)tmo;
+    LOCK_DEVICE(hd);
     int found = 0;
     for (int i = 0; i < NODES; i++) {
         node_t *n = &nd[i];
@@ -495,12 +498,12 @@ ORD(25, int32_t sim_RequestDeviceTransaction(int32_t hd, uint32_t req, uint8_t m
     pthread_mutex_unlock(&mu);
     return 0;
 }
-ORD(26, int32_t sim_SetOnConfirmDeviceTransaction(int32_t hd, devtrans_fn f)) { (void)hd; pthread_mutex_lock(&mu); st.devtrans = f; pthread_mutex_unlock(&mu); return 0; }
+SETTER(26, sim_SetOnConfirmDeviceTransaction, devtrans_fn, devtrans)
 ORD(27, int32_t sim_GetDeviceTransactionStatistics(int32_t hd, int32_t *a, int32_t *b)) { (void)hd; *a = *b = 0; return 0; }
-ORD(28, int32_t sim_SetOnNotifyDeviceAnnouncement(int32_t hd, announce_fn f)) { (void)hd; pthread_mutex_lock(&mu); st.announce = f; pthread_mutex_unlock(&mu); return 0; }
+SETTER(28, sim_SetOnNotifyDeviceAnnouncement, announce_fn, announce)
 ORD(29, int32_t sim_Startup(int32_t hd, uint8_t flags, uint8_t *status)) {
-    (void)hd; (void)flags;
-    pthread_mutex_lock(&mu);
+    (void)flags;
+    LOCK_DEVICE(hd);
     uint8_t s = 0;
     if (st.role_set && st.role == 1) {                        /* router: join the requested (or first) other network */
         int k = -1;
@@ -516,15 +519,15 @@ ORD(29, int32_t sim_Startup(int32_t hd, uint8_t flags, uint8_t *status)) {
     *status = 0;
     return 0;
 }
-ORD(30, int32_t sim_SetOnNotifyStartupComplete(int32_t hd, startup_fn f)) { (void)hd; pthread_mutex_lock(&mu); st.startup = f; pthread_mutex_unlock(&mu); return 0; }
+SETTER(30, sim_SetOnNotifyStartupComplete, startup_fn, startup)
 ORD(36, int32_t sim_SetDesignatedRole(int32_t hd, uint32_t role, uint64_t ext, uint16_t pan, uint16_t sh, uint32_t mask, uint64_t tc, uint8_t ctl)) {
-    (void)hd; (void)pan; (void)sh; (void)mask; (void)tc; (void)ctl;
-    pthread_mutex_lock(&mu); st.role = (int)role; st.want = ext; st.role_set = 1; pthread_mutex_unlock(&mu);
+    (void)pan; (void)sh; (void)mask; (void)tc; (void)ctl;
+    LOCK_DEVICE(hd); st.role = (int)role; st.want = ext; st.role_set = 1; pthread_mutex_unlock(&mu);
     return 0;
 }
 ORD(37, int32_t sim_RequestNetworkDiscovery(int32_t hd, uint32_t mask, uint8_t dur, discovery_fn f)) {
-    (void)hd; (void)mask; (void)dur;
-    pthread_mutex_lock(&mu);
+    (void)mask; (void)dur;
+    LOCK_DEVICE(hd);
     ev_t *e = post(EV_DISCOVERY, 80);
     e->dfn = f;
     for (int i = 0; i < 2; i++) {
@@ -537,11 +540,11 @@ ORD(37, int32_t sim_RequestNetworkDiscovery(int32_t hd, uint32_t mask, uint8_t d
 }
 ORD(38, int32_t sim_RequestEnergyDetectionScan(int32_t hd, int32_t m, uint8_t d, void *f)) { (void)hd; (void)m; (void)d; (void)f; return 0; }
 ORD(41, int32_t sim_RevertToFactoryFreshSettings(int32_t hd, int32_t full)) {
-    (void)hd; (void)full;
-    pthread_mutex_lock(&mu); node_leave(nd); st.role = 0; pthread_mutex_unlock(&mu);
+    (void)full;
+    LOCK_DEVICE(hd); node_leave(nd); st.role = 0; pthread_mutex_unlock(&mu);
     return 0;
 }
-ORD(42, int32_t sim_SetOnNotifyPermitJoining(int32_t hd, permit_fn f)) { (void)hd; pthread_mutex_lock(&mu); st.permit_cb = f; pthread_mutex_unlock(&mu); return 0; }
+SETTER(42, sim_SetOnNotifyPermitJoining, permit_fn, permit_cb)
 ORD(43, int32_t sim_SetCurrentChannel(int32_t hd, uint8_t ch, uint8_t *s)) { (void)hd; (void)ch; *s = 0; return 0; }
 ORD(44, int32_t sim_RequestDataStub(void)) { return 0; }
 ORD(45, int32_t sim_SetOnIndicateDataStub(int32_t hd, void *f)) { (void)hd; (void)f; return 0; }
@@ -555,7 +558,9 @@ ORD(46, int32_t sim_SetOnConfirmDataStub(int32_t hd, void *f)) { (void)hd; (void
 static void reset_world(int32_t in_network, int32_t pairing) {
     pthread_mutex_lock(&mu);
     while (queue) { ev_t *e = queue; queue = e->next; free(e); }
+    int hdev = st.hdev;                                       /* handles of earlier sessions stay invalid */
     memset(&st, 0, sizeof st);
+    st.hdev = hdev;
     memset(nd, 0, sizeof nd);
     nd[0].present = 1; nd[0].ieee = 0x00158D0000ABCD01ULL; nd[0].sh = 0xFFFF;
     if (in_network > 0) { nd[0].net = nd[0].ieee; nd[0].sh = 0; st.pan = (uint16_t)(1 + rand() % 0xFFF0); st.ch = 11; }

@@ -5,7 +5,6 @@ using System.Reflection;
 using System.Runtime.InteropServices;
 using System.Threading;
 using BelvaBex;
-using Evvarix.Helpers;
 using USBClassLibrary;
 
 namespace SyreTra.Tests.Zigbee
@@ -15,7 +14,7 @@ namespace SyreTra.Tests.Zigbee
     /// the simulated lamps through the stand-in's test hooks. Tests using it belong to the xunit
     /// collection "7bfx": the stick and its lamps exist once per process.
     /// </summary>
-    internal static class ZigbeeStick
+    internal sealed class ZigbeeStick : IDisposable
     {
         [DllImport("7bfx.dll", EntryPoint = "sim_reset")]
         public static extern void Reset(int inNetwork, int pairing);
@@ -25,10 +24,22 @@ namespace SyreTra.Tests.Zigbee
 
         public const int Stick = -1;
 
-        public static ushort Short(int lamp) { return (ushort)Get(lamp, "short"); }
+        public ZenriRa Z { get; private set; }
+        private readonly string _folder;
 
-        /// <summary>Polls until the condition holds or 5 s have passed.</summary>
-        public static bool WaitFor(Func<bool> condition, int timeoutMs = 5000)
+        private ZigbeeStick(ZenriRa z)
+        {
+            Z = z;
+            // Connect keeps the network's devices and groups in CommonApplicationData\<exe>\<PANID>.
+            _folder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData),
+                Path.GetFileNameWithoutExtension(Assembly.GetEntryAssembly().Location), string.Format("{0:X}", z.PANID));
+        }
+
+        /// <summary>Short address of a simulated lamp (0..3).</summary>
+        public static ushort Lamp(int lamp) { return (ushort)Get(lamp, "short"); }
+
+        /// <summary>Polls until the condition holds or the time is up.</summary>
+        public static bool WaitFor(Func<bool> condition, int timeoutMs = 8000)
         {
             Stopwatch sw = Stopwatch.StartNew();
             while (!condition())
@@ -39,13 +50,19 @@ namespace SyreTra.Tests.Zigbee
             return true;
         }
 
-        /// <summary>
-        /// Resets the simulated world, lets USBClass report the stick, creates ZenriRa through
-        /// ColorControlDevicesCollection and runs Discover, Initialize and Connect(0).
-        /// </summary>
-        public static ZenriRa Connect(int inNetwork, int pairing)
+        /// <summary>Resets the simulated world (lamps already in the stick's network, lamps waiting to join) and opens the stick.</summary>
+        public static ZigbeeStick Connect(int inNetwork, int pairing)
         {
             Reset(inNetwork, pairing);
+            return Open();
+        }
+
+        /// <summary>
+        /// Lets USBClass report the stick, creates ZenriRa through ColorControlDevicesCollection
+        /// and runs Discover, Initialize and Connect(0) as the program does.
+        /// </summary>
+        public static ZigbeeStick Open()
+        {
             string saved = Environment.GetEnvironmentVariable(USBClass.DevicesVariable);
             Environment.SetEnvironmentVariable(USBClass.DevicesVariable, "19A6:0004");
             ZenriRa z;
@@ -60,23 +77,21 @@ namespace SyreTra.Tests.Zigbee
             if (z.Discover() != DeviceDiscoverResult.FOUND) throw new InvalidOperationException("stick not found");
             if (z.Initialize(z.ConnectParameter) != 1) throw new InvalidOperationException("no stick");
             if (z.Connect(0) < 0) throw new InvalidOperationException("network did not start");
-            return z;
+            return new ZigbeeStick(z);
         }
 
-        /// <summary>The folder Connect creates for the network: CommonApplicationData\&lt;exe&gt;\&lt;PANID&gt;.</summary>
-        public static string NetworkFolder(ZenriRa z)
+        /// <summary>Devices found by ScanAllNeighbours, once all of them answered.</summary>
+        public void Scan(int count)
         {
-            return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData),
-                Path.GetFileNameWithoutExtension(Assembly.GetEntryAssembly().Location), string.Format("{0:X}", z.PANID));
+            Z.ScanAllNeighbours();
+            if (!WaitFor(() => Z.Devices.Count == count)) throw new TimeoutException("scan");
         }
 
         /// <summary>Disconnects and removes the network's folder.</summary>
-        public static void Close(ZenriRa z)
+        public void Dispose()
         {
-            if (z == null) return;
-            string folder = NetworkFolder(z);
-            z.Disconnect();
-            if (Directory.Exists(folder)) Directory.Delete(folder, true);
+            Z.Disconnect();
+            if (Directory.Exists(_folder)) Directory.Delete(_folder, true);
         }
     }
 }

@@ -731,7 +731,7 @@ namespace BelvaBex
         public override int Shutdown()
         {
             int status = (int)STATUS_CODES.LL_SUCCESS;
-            if (_hInstance < 0)
+            if (_hInstance >= 0)
             {
                 if (_isConnected)
                     Disconnect();
@@ -826,7 +826,7 @@ namespace BelvaBex
         {
             byte pStatus = (byte)STATUS_CODES.LL_SUCCESS;
 
-            PelralinDLL.SetDesignatedRole(_hDevice, (uint)DeviceRole.roleRouter, 0, BroadcastAddress, BroadcastAddress, (uint)DEVICE_FEATURES.PERMIT_JOINING, 0, (byte)STACK_PROFILE.ZIGBEE_20);
+            PelralinDLL.SetDesignatedRole(_hDevice, (uint)DeviceRole.roleRouter, ExtPanID, BroadcastAddress, BroadcastAddress, (uint)DEVICE_FEATURES.PERMIT_JOINING, 0, (byte)STACK_PROFILE.ZIGBEE_20);
 
 
             PelralinDLL.Startup(_hDevice, (int)StartupFlags.startupAllowJoining, ref pStatus);
@@ -2109,6 +2109,7 @@ namespace BelvaBex
             payLoadList.Add(bgroupId[0]);
             payLoadList.Add(bgroupId[1]);
             byte[] payLoadName = System.Text.Encoding.ASCII.GetBytes(groupname);
+            payLoadList.Add((byte)payLoadName.Length);
             for (int i = 0; i < payLoadName.Length; i++)
                 payLoadList.Add(payLoadName[i]);
 
@@ -2212,6 +2213,8 @@ namespace BelvaBex
                                 _log.Debug(string.Format("Group {0}:{1} added!", grpId, name));
                             else
                                 Groups[grpId].Name = name;
+                            if (!Groups[grpId].Devices.Contains(SourceAddress))
+                                Groups[grpId].Devices.Add(SourceAddress);
                         }
                         break;
                     }
@@ -2536,7 +2539,7 @@ namespace BelvaBex
         /// <param name="sceneid">The sceneid.</param>
         /// <param name="grpid">The gratp identifier.</param>
         /// <returns></returns>
-        public bool GetSceneMembership(uint address, uint sceneid, byte grpid, DestinationMode m = DestinationMode.GROUP)
+        public bool GetSceneMembership(uint address, uint grpid, byte sceneid, DestinationMode m = DestinationMode.GROUP)
         {
             return GetSceneCommand((byte)SCENES_COMMANDID.GET, address, grpid, null, m);
         }
