@@ -19,7 +19,9 @@ namespace SyreTra.Tests.BelvaBex
             try
             {
                 Environment.SetEnvironmentVariable(USBClass.DevicesVariable, "19A6:0004;17B5:0020");
-                Assert.IsType<ZenriRa>(ColorControlDevicesCollection.getColorControlDevice(DeviceType.PELRALIN_USB_STICK, "", ""));
+                ColorControlDevice stick = ColorControlDevicesCollection.getColorControlDevice(DeviceType.PELRALIN_USB_STICK, "", "");
+                Assert.IsType<ZenriRa>(stick);
+                Assert.Equal(DeviceDiscoverResult.FOUND, stick.Discover());
                 ColorControlDevice dali = ColorControlDevicesCollection.getColorControlDevice(DeviceType.LUNATONE_DALI_MOUSE, "", "");
                 Assert.IsType<LTLunatone>(dali);
                 Assert.Equal(DeviceDiscoverResult.FOUND, dali.Discover());
