@@ -340,7 +340,7 @@ namespace BelvaBex
         {
             string path = System.IO.Path.Combine(
                 System.Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData),
-                System.IO.Path.GetFileNameWithoutExtension((System.Reflection.Assembly.GetEntryAssembly() ?? typeof(NeoLink).Assembly).Location),
+                System.IO.Path.GetFileNameWithoutExtension(System.Reflection.Assembly.GetEntryAssembly().Location),
                 _deviceInfo.ipAddress.ToString().Replace('.','_'));
 
             if (!System.IO.Directory.Exists(path))
