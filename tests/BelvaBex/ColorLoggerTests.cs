@@ -1,7 +1,6 @@
 using System;
 using System.IO;
 using System.Linq;
-using System.Reflection;
 using BelvaBex;
 using Evvarix.Helpers;
 using Xunit;
@@ -11,26 +10,16 @@ namespace SyreTra.Tests.BelvaBex
     [Collection("settings.ini")]
     public class ColorLoggerTests
     {
-        // Where Settings keeps the file: CommonApplicationData\<entry exe>\settings.ini.
-        private static string IniPath()
-        {
-            Assembly exe = Assembly.GetEntryAssembly() ?? typeof(Settings).Assembly;
-            return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData),
-                                Path.GetFileNameWithoutExtension(exe.Location), "settings.ini");
-        }
-
         [Fact]
         public void EveryColourCommandIsWrittenToTheLogFile()
         {
-            string path = IniPath();
-            byte[] saved = File.Exists(path) ? File.ReadAllBytes(path) : null;
+            SettingsIni ini = new SettingsIni();
             // The logger keeps only the file name of [TEXTFILE_LOGGER]Logfile, adds a timestamp and
             // writes into the working directory.
             string name = "colorlogger_" + Guid.NewGuid().ToString("N");
             try
             {
-                Settings.GetInstance().Write<string>("TEXTFILE_LOGGER", "Logfile", name + ".txt");
-                Settings.GetInstance().Flush();
+                ini.Write("TEXTFILE_LOGGER", "Logfile", name + ".txt");
 
                 ColorControlDevice device = ColorControlDevicesCollection.getColorControlDevice(DeviceType.TEXTFILE_LOGGER, "", "");
                 Assert.Equal(DeviceDiscoverResult.FOUND, device.Discover());
@@ -56,8 +45,7 @@ namespace SyreTra.Tests.BelvaBex
             finally
             {
                 foreach (string f in Directory.GetFiles(Directory.GetCurrentDirectory(), name + "_*.txt")) File.Delete(f);
-                if (saved != null) File.WriteAllBytes(path, saved); else File.Delete(path);
-                Settings.GetInstance(true);
+                ini.Dispose();
             }
         }
     }

@@ -16,8 +16,7 @@ namespace SyreTra.Tests.Devices
             // when there is no entry assembly (as under the test runner); images beside it in images\.
             string folder = Assembly.GetEntryAssembly() == null
                 ? Path.GetDirectoryName(typeof(DeviceSceneCollection).Assembly.Location)
-                : Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData),
-                               Path.GetFileNameWithoutExtension(Assembly.GetEntryAssembly().Location));
+                : SettingsIni.DataFolder;
             string path = Path.Combine(folder, "DeviceScenes.json");
             byte[] saved = File.Exists(path) ? File.ReadAllBytes(path) : null;
             string source = Path.Combine(Path.GetTempPath(), "devicescenes_" + Guid.NewGuid().ToString("N"));

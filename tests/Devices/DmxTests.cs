@@ -3,7 +3,6 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
-using System.Reflection;
 using System.Threading;
 using BelvaBex;
 using Evvarix.Helpers;
@@ -14,14 +13,6 @@ namespace SyreTra.Tests.Devices
     [Collection("settings.ini")]
     public class DmxTests
     {
-        // Where Settings keeps the file: CommonApplicationData\<entry exe>\settings.ini.
-        private static string IniPath()
-        {
-            Assembly exe = Assembly.GetEntryAssembly() ?? typeof(Settings).Assembly;
-            return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData),
-                                Path.GetFileNameWithoutExtension(exe.Location), "settings.ini");
-        }
-
         // The next ArtDmx frame that matches, within 10 s.
         private static byte[] Next(UdpClient node, Func<byte[], bool> match)
         {
@@ -40,14 +31,13 @@ namespace SyreTra.Tests.Devices
         [Fact]
         public void ArtNetFramesCarryTheChannelValuesOfEachCommand()
         {
-            string path = IniPath();
-            byte[] saved = File.Exists(path) ? File.ReadAllBytes(path) : null;
+            SettingsIni ini = new SettingsIni();
             UdpClient node = new UdpClient(new IPEndPoint(IPAddress.Parse("127.0.0.3"), 6454));
             node.Client.ReceiveTimeout = 500;
             LTDMX dmx = null;
             try
             {
-                Settings.GetInstance().Write<string>("DMX", "IPAddress", "127.0.0.3");
+                ini.Write("DMX", "IPAddress", "127.0.0.3");
                 dmx = (LTDMX)ColorControlDevicesCollection.getColorControlDevice(DeviceType.DMX_UDP, "", "127.0.0.3");
                 Assert.Equal(0, dmx.Connect(0));
                 IColorControl lamp = dmx;
@@ -76,8 +66,7 @@ namespace SyreTra.Tests.Devices
             {
                 if (dmx != null) dmx.Dispose();
                 node.Close();
-                if (saved != null) File.WriteAllBytes(path, saved); else File.Delete(path);
-                Settings.GetInstance(true);
+                ini.Dispose();
             }
         }
     }

@@ -1,7 +1,6 @@
 using System;
 using System.IO;
 using System.Net;
-using System.Reflection;
 using Evvarix.Helpers;
 using Xunit;
 
@@ -16,19 +15,10 @@ namespace SyreTra.Tests.Helpers
     [Collection("settings.ini")]
     public class SettingsTests
     {
-        // Where Settings keeps the file: CommonApplicationData\<entry exe>\settings.ini.
-        private static string IniPath()
-        {
-            Assembly exe = Assembly.GetEntryAssembly() ?? typeof(Settings).Assembly;
-            return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData),
-                                Path.GetFileNameWithoutExtension(exe.Location), "settings.ini");
-        }
-
         [Fact]
         public void WrittenValuesSurviveAReloadFromDisk()
         {
-            string path = IniPath();
-            byte[] saved = File.Exists(path) ? File.ReadAllBytes(path) : null;
+            SettingsIni ini = new SettingsIni();
             string section = "B2Test_" + Guid.NewGuid().ToString("N");
             try
             {
@@ -39,7 +29,7 @@ namespace SyreTra.Tests.Helpers
                 s.Write<IPAddress>(section, "IPAddress", IPAddress.Parse("127.0.0.5"));
                 s.Write<string>(section, "Port", "not a number");
                 s.Flush();
-                Assert.Contains("Latitude=47.25", File.ReadAllText(path));
+                Assert.Contains("Latitude=47.25", File.ReadAllText(ini.FilePath));
 
                 s = Settings.GetInstance(true);
                 Assert.Equal("lamp one", s.Read(section, "Name", ""));
@@ -53,8 +43,7 @@ namespace SyreTra.Tests.Helpers
             }
             finally
             {
-                if (saved != null) File.WriteAllBytes(path, saved); else File.Delete(path);
-                Settings.GetInstance(true);
+                ini.Dispose();
             }
         }
     }

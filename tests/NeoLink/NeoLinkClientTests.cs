@@ -5,7 +5,6 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
-using System.Reflection;
 using System.Threading;
 using BelvaBex;
 using Evvarix.Helpers;
@@ -16,13 +15,6 @@ namespace SyreTra.Tests.NeoLink
     [Collection("settings.ini")]
     public class NeoLinkClientTests
     {
-        private static string DataFolder()
-        {
-            Assembly exe = Assembly.GetEntryAssembly() ?? typeof(Settings).Assembly;
-            return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData),
-                                Path.GetFileNameWithoutExtension(exe.Location));
-        }
-
         private static bool WaitFor(Func<bool> done, int ms = 15000)
         {
             DateTime end = DateTime.Now.AddMilliseconds(ms);
@@ -64,9 +56,8 @@ namespace SyreTra.Tests.NeoLink
         [Fact]
         public void ClientDrivesLampsAndGroupsThroughTheBox()
         {
-            string ini = Path.Combine(DataFolder(), "settings.ini");
-            byte[] saved = File.Exists(ini) ? File.ReadAllBytes(ini) : null;
-            string devFolder = Path.Combine(DataFolder(), "127_0_0_2");
+            SettingsIni ini = new SettingsIni();
+            string devFolder = Path.Combine(SettingsIni.DataFolder, "127_0_0_2");
             var frames = new ConcurrentQueue<NeoLinkData>();
             var groups = new Dictionary<byte, List<byte>> { { 1, new List<byte> { 3 } }, { 2, new List<byte> { 4 } } };
 
@@ -96,7 +87,7 @@ namespace SyreTra.Tests.NeoLink
             try
             {
                 if (Directory.Exists(devFolder)) Directory.Delete(devFolder, true);
-                Settings.GetInstance().Write<string>("NEOLINK_UDP", "IPAddress", "127.0.0.2");
+                ini.Write("NEOLINK_UDP", "IPAddress", "127.0.0.2");
                 IPAddress boxIP = global::BelvaBex.NeoLink.getLastIP();
                 client = new global::BelvaBex.NeoLink(boxIP);
 
@@ -154,8 +145,7 @@ namespace SyreTra.Tests.NeoLink
                 if (client != null) client.Dispose();
                 box.Close();
                 if (Directory.Exists(devFolder)) Directory.Delete(devFolder, true);
-                if (saved != null) File.WriteAllBytes(ini, saved); else File.Delete(ini);
-                Settings.GetInstance(true);
+                ini.Dispose();
             }
         }
     }

@@ -1,6 +1,5 @@
 using System;
 using System.IO;
-using System.Reflection;
 using BelvaBex;
 using Evvarix.Helpers;
 using Xunit;
@@ -18,9 +17,7 @@ namespace SyreTra.Tests.Start
         public void ShippedSettingsPassTheCompanyGateAndTheirShowCallsAScene()
         {
             // Where Settings and the sequence player look: CommonApplicationData\<entry exe>.
-            Assembly exe = Assembly.GetEntryAssembly() ?? typeof(Settings).Assembly;
-            string dir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData),
-                                      Path.GetFileNameWithoutExtension(exe.Location));
+            string dir = SettingsIni.DataFolder;
             string ini = Path.Combine(dir, "settings.ini"), show = Path.Combine(dir, "Show.xml");
             string shipped = Path.GetDirectoryName(typeof(ShippedDataTests).Assembly.Location);
             string log = Path.Combine(Path.GetTempPath(), "shipped_" + Guid.NewGuid().ToString("N") + ".txt");

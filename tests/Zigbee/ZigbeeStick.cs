@@ -1,7 +1,6 @@
 using System;
 using System.Diagnostics;
 using System.IO;
-using System.Reflection;
 using System.Runtime.InteropServices;
 using System.Threading;
 using BelvaBex;
@@ -31,8 +30,7 @@ namespace SyreTra.Tests.Zigbee
         {
             Z = z;
             // Connect keeps the network's devices and groups in CommonApplicationData\<exe>\<PANID>.
-            _folder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData),
-                Path.GetFileNameWithoutExtension(Assembly.GetEntryAssembly().Location), string.Format("{0:X}", z.PANID));
+            _folder = Path.Combine(SettingsIni.DataFolder, string.Format("{0:X}", z.PANID));
         }
 
         /// <summary>Short address of a simulated lamp (0..3).</summary>
