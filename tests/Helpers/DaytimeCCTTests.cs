@@ -19,13 +19,6 @@ namespace SyreTra.Tests.Helpers
             return seen;
         }
 
-        private static void WaitFor(Func<bool> done)
-        {
-            DateTime deadline = DateTime.Now.AddSeconds(60);
-            while (!done() && DateTime.Now < deadline)
-                Thread.Sleep(50);
-        }
-
         [Fact]
         public void CctRisesFromMorningToNoonAndFallsToEvening()
         {
@@ -48,7 +41,7 @@ namespace SyreTra.Tests.Helpers
 
             dt.Enable(true, true, Winter.AddHours(5));
             Assert.True(dt.IsEnabled && dt.IsTimeLapse);
-            WaitFor(() => { lock (seen) return seen.Any(e => e.Item2 == DaySpecialEvent.SUNSET); });
+            Poll.Until(() => { lock (seen) return seen.Any(e => e.Item2 == DaySpecialEvent.SUNSET); }, 60000);
             dt.Enable(false);
 
             DaySpecialEvent[] events;
@@ -80,7 +73,7 @@ namespace SyreTra.Tests.Helpers
             var dt = new DaytimeCCT();
             var seen = Record(dt);
             dt.Enable(true, true, Winter.AddHours(5));
-            WaitFor(() => { lock (seen) return seen.Count >= 2; });
+            Poll.Until(() => { lock (seen) return seen.Count >= 2; }, 60000);
 
             dt.Enable();
             Thread.Sleep(300);

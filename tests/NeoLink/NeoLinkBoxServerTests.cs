@@ -92,21 +92,21 @@ namespace SyreTra.Tests.NeoLink
 
                     // Lamp 1 (Nr) joins group 3 ("Desk"); the box answers with mode 5.
                     Assert.NotNull(exchange(Frame(5, nr1, 3, 0, 4, (byte)'D', (byte)'e', (byte)'s', (byte)'k'), 10));
-                    Assert.True(WaitFor(() => Get(1, "group:3") == 1));
+                    Assert.True(Poll.Until(() => Get(1, "group:3") == 1, 8000));
 
                     client.Send(Frame(10, nr0, 100, 0, 0).ToByteArray(), 30, box);
                     client.Send(Frame(11, nr0, 0x90, 0x01, 0, 0).ToByteArray(), 30, box);   // 400 mired
                     client.Send(Frame(10, 203, 50, 0, 0).ToByteArray(), 30, box);
                     client.Send(Frame(11, 203, 250, 0, 0, 0).ToByteArray(), 30, box);
                     client.Send(Frame(4, 203, 7).ToByteArray(), 30, box);
-                    Assert.True(WaitFor(() => Get(1, "identify") == 7));
-                    Assert.True(WaitFor(() => Get(1, "mired") == 250 && Get(0, "mired") == 400));
+                    Assert.True(Poll.Until(() => Get(1, "identify") == 7, 8000));
+                    Assert.True(Poll.Until(() => Get(1, "mired") == 250 && Get(0, "mired") == 400, 8000));
                     Assert.Equal(new long[] { 100, 50 }, new[] { Get(0, "level"), Get(1, "level") });
 
                     // Call sequence 0 at the current time.
                     DateTime now = DateTime.Now;
                     client.Send(Frame(14, 0, 0, (byte)now.Hour, (byte)now.Minute, 100, (byte)now.Day, (byte)now.Month).ToByteArray(), 30, box);
-                    Assert.True(WaitFor(() => player.Sequences[0].isRunning));
+                    Assert.True(Poll.Until(() => player.Sequences[0].isRunning, 8000));
                 }
                 finally
                 {

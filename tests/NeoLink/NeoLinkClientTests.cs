@@ -15,13 +15,6 @@ namespace SyreTra.Tests.NeoLink
     [Collection("settings.ini")]
     public class NeoLinkClientTests
     {
-        private static bool WaitFor(Func<bool> done, int ms = 15000)
-        {
-            DateTime end = DateTime.Now.AddMilliseconds(ms);
-            while (!done() && DateTime.Now < end) Thread.Sleep(50);
-            return done();
-        }
-
         private static NeoLinkData Reply(NeoLinkData request, params byte[] data)
         {
             NeoLinkData r = NeoLinkData.NewFrame();
@@ -94,7 +87,7 @@ namespace SyreTra.Tests.NeoLink
                 Assert.Equal(0, client.Initialize(boxIP.ToString()));
                 Assert.Equal(0, client.Connect(0));
                 // 4 s after Connect the client asks for the lamps; viewing lamp 2's group 204 ends it.
-                Assert.True(WaitFor(() => client.Groups.ContainsKey(204)));
+                Assert.True(Poll.Until(() => client.Groups.ContainsKey(204), 15000));
                 Assert.Equal(new ushort[] { 1, 2 }, client.Devices.Keys.OrderBy(k => k));
                 Assert.Equal(new ushort[] { 203 }, client.Devices[1].Groups);
                 Assert.Equal("Hall", client.Groups[203].Name);
@@ -119,7 +112,7 @@ namespace SyreTra.Tests.NeoLink
                 client.PermitJoin(false);
                 Assert.Equal(3, client.Devices[3].Nr);
 
-                Assert.True(WaitFor(() => frames.Count(f => f.byMode == 14) == 2));
+                Assert.True(Poll.Until(() => frames.Count(f => f.byMode == 14) == 2, 15000));
                 NeoLinkData[] seen = frames.ToArray();
                 Func<byte, byte, NeoLinkData> sent = (mode, addr) => seen.First(f => f.byMode == mode && f.byAddress == addr);
                 // Frame of Appendix C: brightness lamp 1 level 200 fade 5.

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using System.Threading;
 using SpheroRAW;
 using SpheroRAW.Stubs;
 using Xunit;
@@ -23,13 +22,6 @@ namespace SyreTra.Tests.Sphero
             public void Dispose() { Environment.SetEnvironmentVariable("BTWIN32_DEVICES", null); }
         }
 
-        static void WaitFor(Func<bool> done)
-        {
-            DateTime end = DateTime.Now.AddSeconds(15);
-            while (!done() && DateTime.Now < end) Thread.Sleep(20);
-            Assert.True(done());
-        }
-
         [Fact]
         public void ConnectSendsTheSetupAndDisconnectStopsStreamingAndSleeps()
         {
@@ -38,9 +30,9 @@ namespace SyreTra.Tests.Sphero
             {
                 var ctrl = new SpheroControl("Sphero-T01");
                 Assert.True(ctrl.Connect());
-                WaitFor(() => ball.Streaming);
+                Assert.True(Poll.Until(() => ball.Streaming, 15000));
                 Assert.True(ctrl.Disconnect());
-                WaitFor(() => ball.Commands.Count >= 8);
+                Assert.True(Poll.Until(() => ball.Commands.Count >= 8, 15000));
 
                 Assert.Equal(new[] {
                     "00-01", "02-02-00", "02-20-00-00-00-00", "00-21-01", "02-21-64",
@@ -67,7 +59,7 @@ namespace SyreTra.Tests.Sphero
                     lock (seen) seen.Add(d.ToDeltaBrigthness() + "/" + d.toDeltaCCT() + "/" + d.isShaked);
                 };
                 Assert.True(ctrl.Connect());
-                WaitFor(() => { lock (seen) return seen.Count >= 5; });
+                Assert.True(Poll.Until(() => { lock (seen) return seen.Count >= 5; }, 15000));
 
                 lock (seen)
                     Assert.Equal(new[] { "0/0/False", "10/0/False", "0/-70/False", "-255/0/False", "0/0/True" },
@@ -89,7 +81,7 @@ namespace SyreTra.Tests.Sphero
                 Assert.Equal(1, device.setRGBLedOutput(255, 64, 0, true));
                 Assert.Equal(2, device.roll(128, 90, 1));
                 Assert.Equal(3, device.getVersioning());
-                WaitFor(() => { lock (answers) return answers.Count == 3; });
+                Assert.True(Poll.Until(() => { lock (answers) return answers.Count == 3; }, 15000));
                 device.disconnect();
 
                 Assert.All(answers.Values, m => Assert.Equal(ResponseCode.OK, m.responseCode));

@@ -1,6 +1,4 @@
 using System;
-using System.Diagnostics;
-using System.Threading;
 using Xunit;
 
 namespace SyreTra.Tests.Web
@@ -8,14 +6,6 @@ namespace SyreTra.Tests.Web
     [Collection("settings.ini")]
     public class VersionHelperTests
     {
-        private static bool WaitFor(Func<bool> condition)
-        {
-            Stopwatch watch = Stopwatch.StartNew();
-            while (!condition() && watch.ElapsedMilliseconds < 20000)
-                Thread.Sleep(20);
-            return condition();
-        }
-
         [Fact]
         public void OnlyAVersionAboveTheRunningOneIsAnnounced()
         {
@@ -27,11 +17,11 @@ namespace SyreTra.Tests.Web
             {
                 ini.Write("SyreTra", "UpdateUrl", peer.BaseUrl + "same.txt");
                 VersionHelper same = new VersionHelper(true);
-                Assert.True(WaitFor(() => peer.Requests.Count == 1));
+                Assert.True(Poll.Until(() => peer.Requests.Count == 1, 20000));
 
                 ini.Write("SyreTra", "UpdateUrl", peer.BaseUrl + "new.txt");
                 VersionHelper newer = new VersionHelper(true);
-                Assert.True(WaitFor(() => newer.isNewVersionAvailable));
+                Assert.True(Poll.Until(() => newer.isNewVersionAvailable, 20000));
                 Assert.Equal(new Version(99, 1, 2), newer.NewVersion);
                 Assert.False(same.isNewVersionAvailable);
             }

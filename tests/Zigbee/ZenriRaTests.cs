@@ -52,17 +52,17 @@ namespace SyreTra.Tests.Zigbee
                 z.OnDeviceAnnounced += (a, d, n) => { lock (announced) announced.Add(a); };
 
                 z.PermitJoin(true);
-                Assert.True(WaitFor(() => z.Devices.Count == 2 && z.Devices.Values.All(d => d.ModelIdentifier != string.Empty)));
+                Assert.True(Poll.Until(() => z.Devices.Count == 2 && z.Devices.Values.All(d => d.ModelIdentifier != string.Empty), 8000));
                 lock (announced) Assert.Equal(new[] { Lamp(0), Lamp(1) }.OrderBy(a => a), announced.OrderBy(a => a));
                 Assert.All(z.Devices.Values, d => Assert.Equal(ZigbeeDevice.LIGHT, d.type));
                 Assert.Equal("PI-LED LTC 40", z.Devices[Lamp(0)].ModelIdentifier);
                 Assert.True(z.AssociationPermit);
                 // each new lamp is flashed green
-                Assert.True(WaitFor(() => Get(1, "mode") == 0 && Get(1, "sat") == 254));
+                Assert.True(Poll.Until(() => Get(1, "mode") == 0 && Get(1, "sat") == 254, 8000));
                 Assert.InRange(Get(1, "hue"), 21800, 21900);
 
                 z.PermitJoin(false);
-                Assert.True(WaitFor(() => !z.AssociationPermit));
+                Assert.True(Poll.Until(() => !z.AssociationPermit, 8000));
                 Assert.Equal(0, Get(Stick, "permit"));
                 lock (permits) Assert.Equal(new[] { true, false }, permits.Distinct());
             }
@@ -91,7 +91,7 @@ namespace SyreTra.Tests.Zigbee
                 ZenriRa z = s.Z;
                 ushort a = Lamp(0), b = Lamp(1);
                 z.AddToGroup(a, 7, "Desk");
-                Assert.True(WaitFor(() => Get(0, "group:7") == 1));
+                Assert.True(Poll.Until(() => Get(0, "group:7") == 1, 8000));
 
                 z.setBrightness(a, (byte)100, 0, DestinationMode.ADDRESS);
                 z.setCCT(7, 4000f, 0, DestinationMode.GROUP);
@@ -100,7 +100,7 @@ namespace SyreTra.Tests.Zigbee
                 z.OnOff(0, false, DestinationMode.BROADCAST);
                 z.OnOff(a, true, DestinationMode.ADDRESS);
                 z.Identify(b, 5, DestinationMode.ADDRESS);
-                Assert.True(WaitFor(() => Get(1, "identify") == 5));
+                Assert.True(Poll.Until(() => Get(1, "identify") == 5, 8000));
 
                 Assert.Equal(new long[] { 100, 250, 1, 19660, 26214 }, new[] { "level", "mired", "on", "x", "y" }.Select(k => Get(0, k)));
                 Assert.Equal(new long[] { 254, 370, 0, 0, 254 }, new[] { "level", "mired", "on", "hue", "sat" }.Select(k => Get(1, k)));
@@ -120,17 +120,17 @@ namespace SyreTra.Tests.Zigbee
                 z.AddToGroup(b, 4, "Hall");
                 // group 5 was never created here: get membership finds it and views its name
                 z.AddToGroup(a, 5, "Kitchen");
-                Assert.True(WaitFor(() => z.Groups[4].Devices.Count == 2 && z.Devices[a].Groups.Contains(5)));
+                Assert.True(Poll.Until(() => z.Groups[4].Devices.Count == 2 && z.Devices[a].Groups.Contains(5), 8000));
                 Assert.False(z.Groups.ContainsKey(5));
                 z.GetGroups(a);
-                Assert.True(WaitFor(() => z.Groups.ContainsKey(5) && z.Groups[5].Devices.Contains(a)));
+                Assert.True(Poll.Until(() => z.Groups.ContainsKey(5) && z.Groups[5].Devices.Contains(a), 8000));
                 Assert.Equal("Kitchen", z.Groups[5].Name);
 
                 z.RemoveFromGroup(b, 4);
-                Assert.True(WaitFor(() => !z.Groups[4].Devices.Contains(b) && !z.Devices[b].Groups.Contains(4)));
+                Assert.True(Poll.Until(() => !z.Groups[4].Devices.Contains(b) && !z.Devices[b].Groups.Contains(4), 8000));
                 Assert.Equal(0, Get(1, "groups"));
                 z.RemoveFromAllGroups(a);
-                Assert.True(WaitFor(() => Get(0, "groups") == 0));
+                Assert.True(Poll.Until(() => Get(0, "groups") == 0, 8000));
                 Assert.Empty(z.Devices[a].Groups);
             }
         }
@@ -145,7 +145,7 @@ namespace SyreTra.Tests.Zigbee
                 ushort a = Lamp(0), b = Lamp(1);
                 z.AddToGroup(a, 3, "Scenes");
                 z.AddToGroup(b, 3, "Scenes");
-                Assert.True(WaitFor(() => Get(0, "group:3") == 1 && Get(1, "group:3") == 1));
+                Assert.True(Poll.Until(() => Get(0, "group:3") == 1 && Get(1, "group:3") == 1, 8000));
 
                 var state = new DT8LampState(3) { state = ColorStatus.XY, Level = 200, x = 19660, y = 19660, fadetime = 1000 };
                 scenes.AddScene(3, 3, 1, state, DestinationMode.GROUP);
@@ -156,19 +156,19 @@ namespace SyreTra.Tests.Zigbee
                 z.setBrightness(3, (byte)120, 0, DestinationMode.GROUP);
                 scenes.StoreScene(3, 3, 2, DestinationMode.GROUP);
                 scenes.RecallScene(3, 3, 1, DestinationMode.GROUP);
-                Assert.True(WaitFor(() => Get(1, "level") == 200 && Get(1, "x") == 19660));
+                Assert.True(Poll.Until(() => Get(1, "level") == 200 && Get(1, "x") == 19660, 8000));
                 seen = scenes.ViewScene(b, 3, 2, DestinationMode.ADDRESS);
                 Assert.Equal(new[] { 120, 32767, 26214 }, new[] { seen.Level, seen.x, seen.y });
 
                 scenes.GetSceneMembership(a, 3, 1, DestinationMode.ADDRESS);
-                Assert.True(WaitFor(() => Get(0, "last_cmd") == 6));
+                Assert.True(Poll.Until(() => Get(0, "last_cmd") == 6, 8000));
                 Assert.Equal(3, Get(0, "last_group"));
 
                 scenes.RemoveScene(3, 3, 1, DestinationMode.GROUP);
-                Assert.True(WaitFor(() => Get(0, "scene:3:1") == 0 && Get(1, "scene:3:1") == 0));
+                Assert.True(Poll.Until(() => Get(0, "scene:3:1") == 0 && Get(1, "scene:3:1") == 0, 8000));
                 Assert.Equal(1, Get(0, "scene:3:2"));
                 scenes.RemoveAllScenes(3, 3, DestinationMode.GROUP);
-                Assert.True(WaitFor(() => Get(0, "scenes") == 0 && Get(1, "scenes") == 0));
+                Assert.True(Poll.Until(() => Get(0, "scenes") == 0 && Get(1, "scenes") == 0, 8000));
             }
         }
 
@@ -185,21 +185,21 @@ namespace SyreTra.Tests.Zigbee
                 var attributes = z.Devices[a].Attributes;
 
                 z.ReadAttributes(a);
-                Assert.True(WaitFor(() => attributes[CLUSTER_ID.COLOR_CONTROL][7].UIntVal == 370));
+                Assert.True(Poll.Until(() => attributes[CLUSTER_ID.COLOR_CONTROL][7].UIntVal == 370, 8000));
                 Assert.Equal("PI-LED LTC 40", attributes[CLUSTER_ID.BASIC][5].StringVal);
                 Assert.Equal(254u, attributes[CLUSTER_ID.LEVEL_CONTROL][0].UIntVal);
                 Assert.True(attributes[CLUSTER_ID.ON_OFF][0].BoolVal);
                 Assert.Equal(0x86, attributes[CLUSTER_ID.COLOR_CONTROL][0x10].Status); // not supported by the lamp
 
                 z.WriteAttribute(a, attributes[CLUSTER_ID.LEVEL_CONTROL][3], "77");
-                Assert.True(WaitFor(() => Get(0, "onlevel") == 77));
+                Assert.True(Poll.Until(() => Get(0, "onlevel") == 77, 8000));
                 attributes[CLUSTER_ID.LEVEL_CONTROL][3].UIntVal = 0;
                 z.ReadAttributes(a, CLUSTER_ID.LEVEL_CONTROL, new List<int> { 3 });
-                Assert.True(WaitFor(() => attributes[CLUSTER_ID.LEVEL_CONTROL][3].UIntVal == 77));
+                Assert.True(Poll.Until(() => attributes[CLUSTER_ID.LEVEL_CONTROL][3].UIntVal == 77, 8000));
 
                 // a writable attribute of the table the lamp does not have
                 z.WriteAttribute(a, attributes[CLUSTER_ID.LEVEL_CONTROL][2], "5");
-                Assert.True(WaitFor(() => { lock (errors) return errors.Contains(0x86); }));
+                Assert.True(Poll.Until(() => { lock (errors) return errors.Contains(0x86); }, 8000));
             }
         }
 
@@ -219,7 +219,7 @@ namespace SyreTra.Tests.Zigbee
                 z.Bind(a, ieee, 11, CLUSTER_ID.LEVEL_CONTROL, z.ExtendedPANID, 1);
                 Assert.Equal(2, Get(0, "binds"));
                 z.GetBindingTable(a);
-                Assert.True(WaitFor(() => { lock (tables) return tables.Count == 1; }));
+                Assert.True(Poll.Until(() => { lock (tables) return tables.Count == 1; }, 8000));
                 List<BindingTableEntry> table = z.BindingTable[a];
                 Assert.Equal(new[] { "6:1:9:0", "8:3:0:1" }, table.Select(e => string.Format("{0}:{1}:{2}:{3}", e.ClusterID, e.DstAddrMode, e.DstAddr, e.DstEp)));
                 Assert.All(table, e => Assert.Equal(ieee, e.SrcAddress));
@@ -227,7 +227,7 @@ namespace SyreTra.Tests.Zigbee
 
                 z.Unbind(a, ieee, 11, CLUSTER_ID.ON_OFF, (ushort)9);
                 z.GetBindingTable(a);
-                Assert.True(WaitFor(() => { lock (tables) return tables.Count == 2; }));
+                Assert.True(Poll.Until(() => { lock (tables) return tables.Count == 2; }, 8000));
                 Assert.Equal((ushort)8, z.BindingTable[a].Single().ClusterID);
             }
         }
@@ -258,11 +258,11 @@ namespace SyreTra.Tests.Zigbee
                 z.OnDeviceLeave += (addr, d, n) => { lock (left) left.Add(addr); };
                 ushort a = Lamp(0);
                 z.ReleaseDevice(a);
-                Assert.True(WaitFor(() => !z.Devices.ContainsKey(a)));
+                Assert.True(Poll.Until(() => !z.Devices.ContainsKey(a), 8000));
                 lock (left) Assert.Equal(new[] { a }, left);
                 Assert.Equal(0, Get(0, "joined"));
                 z.ReleaseAllDevices();
-                Assert.True(WaitFor(() => z.Devices.Count == 0));
+                Assert.True(Poll.Until(() => z.Devices.Count == 0, 8000));
                 Assert.Equal(0, Get(1, "joined") + Get(2, "joined"));
             }
         }

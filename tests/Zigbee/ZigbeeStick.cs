@@ -1,8 +1,6 @@
 using System;
-using System.Diagnostics;
 using System.IO;
 using System.Runtime.InteropServices;
-using System.Threading;
 using BelvaBex;
 using USBClassLibrary;
 
@@ -35,18 +33,6 @@ namespace SyreTra.Tests.Zigbee
 
         /// <summary>Short address of a simulated lamp (0..3).</summary>
         public static ushort Lamp(int lamp) { return (ushort)Get(lamp, "short"); }
-
-        /// <summary>Polls until the condition holds or the time is up.</summary>
-        public static bool WaitFor(Func<bool> condition, int timeoutMs = 8000)
-        {
-            Stopwatch sw = Stopwatch.StartNew();
-            while (!condition())
-            {
-                if (sw.ElapsedMilliseconds > timeoutMs) return false;
-                Thread.Sleep(20);
-            }
-            return true;
-        }
 
         /// <summary>Resets the simulated world (lamps already in the stick's network, lamps waiting to join) and opens the stick.</summary>
         public static ZigbeeStick Connect(int inNetwork, int pairing)
@@ -82,7 +68,7 @@ namespace SyreTra.Tests.Zigbee
         public void Scan(int count)
         {
             Z.ScanAllNeighbours();
-            if (!WaitFor(() => Z.Devices.Count == count)) throw new TimeoutException("scan");
+            if (!Poll.Until(() => Z.Devices.Count == count, 8000)) throw new TimeoutException("scan");
         }
 
         /// <summary>Disconnects and removes the network's folder.</summary>
