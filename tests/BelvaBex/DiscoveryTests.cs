@@ -7,7 +7,8 @@ namespace SyreTra.Tests.BelvaBex
 {
     /// <summary>
     /// The USBClass stand-in lists the simulated stick (19A6:0004) and DALI interface (17B5:0020)
-    /// from USBCLASS_DEVICES; the DALI interface is the DALIBusAccess stand-in.
+    /// from USBCLASS_DEVICES; the DALI interface is the DALIBusAccess stand-in, DMX over FTDI asks
+    /// the ftd2xx stand-in.
     /// </summary>
     [Collection("USB devices")]
     public class DiscoveryTests
@@ -29,6 +30,8 @@ namespace SyreTra.Tests.BelvaBex
                 ColorControlDevice logger = ColorControlDevicesCollection.getColorControlDevice(DeviceType.TEXTFILE_LOGGER, "", "");
                 Assert.IsType<ColorLogger>(logger);
                 Assert.Equal(DeviceDiscoverResult.FOUND, logger.Discover());
+                // The ftd2xx stand-in has no FTDI device attached.
+                Assert.Equal(DeviceDiscoverResult.NOT_FOUND, ColorControlDevicesCollection.getColorControlDevice(DeviceType.DMX_FTDI, "", "").Discover());
 
                 Environment.SetEnvironmentVariable(USBClass.DevicesVariable, "");
                 Assert.Null(ColorControlDevicesCollection.getColorControlDevice(DeviceType.PELRALIN_USB_STICK, "", ""));

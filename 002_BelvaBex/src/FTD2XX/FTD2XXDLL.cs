@@ -5,7 +5,8 @@ namespace FTD2XX
 {
     /// <summary>
     /// Calls into the FTDI USB driver (ftd2xx.dll) used by the USB DMX path. The handle is held as
-    /// a 32-bit value, as the callers keep it.
+    /// a 32-bit value, as the callers keep it; the callers' char arguments are the driver's 16-bit
+    /// USHORT values.
     /// </summary>
     public static class FTD2XXDLL
     {
@@ -20,11 +21,11 @@ namespace FTD2XX
         [DllImport(ModuleName)]
         public static extern FT_STATUS FT_ResetDevice(uint ftHandle);
         [DllImport(ModuleName)]
-        public static extern FT_STATUS FT_SetDivisor(uint ftHandle, char usDivisor);
+        public static extern FT_STATUS FT_SetDivisor(uint ftHandle, [MarshalAs(UnmanagedType.U2)] char usDivisor);
         [DllImport(ModuleName)]
         public static extern FT_STATUS FT_SetDataCharacteristics(uint ftHandle, byte uWordLength, byte uStopBits, byte uParity);
         [DllImport(ModuleName)]
-        public static extern FT_STATUS FT_SetFlowControl(uint ftHandle, char usFlowControl, byte uXon, byte uXoff);
+        public static extern FT_STATUS FT_SetFlowControl(uint ftHandle, [MarshalAs(UnmanagedType.U2)] char usFlowControl, byte uXon, byte uXoff);
         [DllImport(ModuleName)]
         public static extern FT_STATUS FT_ClrRts(uint ftHandle);
         [DllImport(ModuleName)]
