@@ -1,8 +1,9 @@
 // Stand-in for USBClassLibrary.USBClass (USB device lookup through SetupAPI/WMI and the
 // WM_DEVICECHANGE messages of a window). The devices present are read from the environment
-// variable USBCLASS_DEVICES at each call: entries "VID:PID[:MI][=COMPORT]", VID, PID and MI in
-// hex, separated by ';', e.g. "19A6:0004;17B5:0020=/dev/ttyUSB0". A simulated device lists itself
-// there (Environment.SetEnvironmentVariable in the same process) and removes itself again.
+// variable USBCLASS_DEVICES at each call: entries "VID:PID" in hex, separated by ';', e.g.
+// "19A6:0004;17B5:0020". Set it before the start to plug in the simulated stick
+// (stubs/native/7bfx.c) or DALI interface (stubs/native/DALIBusAccess.c); a test plugs them in
+// and out with Environment.SetEnvironmentVariable in its own process.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -17,8 +18,6 @@ namespace USBClassLibrary
         {
             public uint VID;
             public uint PID;
-            public uint? MI;
-            public string COMPort;
         }
 
         public class USBDeviceEventArgs : EventArgs
@@ -35,8 +34,8 @@ namespace USBClassLibrary
         private const int DBT_DEVICEREMOVECOMPLETE = 0x8004;
 
         /// <summary>
-        /// Fills the list with the present devices of that VID and PID (and interface MI, when
-        /// given and listed); true when there is at least one. The COM port is filled only when asked.
+        /// Fills the list with the present devices of that VID and PID; true when there is at
+        /// least one. The callers ask for no COM port and no interface (MI), so both are not looked at.
         /// </summary>
         public static bool GetUSBDevice(uint VID, uint PID, ref List<DeviceProperties> ListOfDP, bool GetCOMPort, uint? MI = null)
         {
@@ -48,27 +47,15 @@ namespace USBClassLibrary
             string present = Environment.GetEnvironmentVariable(DevicesVariable) ?? string.Empty;
             foreach (string entry in present.Split(new[] { ';' }, StringSplitOptions.RemoveEmptyEntries))
             {
-                string[] idsAndPort = entry.Trim().Split(new[] { '=' }, 2);
-                string[] ids = idsAndPort[0].Split(':');
-                uint vid, pid, mi = 0;
-                if (ids.Length < 2
-                    || !uint.TryParse(ids[0], NumberStyles.HexNumber, CultureInfo.InvariantCulture, out vid)
-                    || !uint.TryParse(ids[1], NumberStyles.HexNumber, CultureInfo.InvariantCulture, out pid)
-                    || (ids.Length > 2 && !uint.TryParse(ids[2], NumberStyles.HexNumber, CultureInfo.InvariantCulture, out mi)))
+                string[] ids = entry.Trim().Split(':');
+                uint vid, pid;
+                if (ids.Length == 2
+                    && uint.TryParse(ids[0], NumberStyles.HexNumber, CultureInfo.InvariantCulture, out vid)
+                    && uint.TryParse(ids[1], NumberStyles.HexNumber, CultureInfo.InvariantCulture, out pid)
+                    && vid == VID && pid == PID)
                 {
-                    continue;
+                    ListOfDP.Add(new DeviceProperties { VID = vid, PID = pid });
                 }
-                if (vid != VID || pid != PID || (MI.HasValue && ids.Length > 2 && mi != MI.Value))
-                {
-                    continue;
-                }
-                ListOfDP.Add(new DeviceProperties
-                {
-                    VID = vid,
-                    PID = pid,
-                    MI = ids.Length > 2 ? mi : (uint?)null,
-                    COMPort = GetCOMPort && idsAndPort.Length > 1 ? idsAndPort[1] : null
-                });
             }
             return ListOfDP.Count > 0;
         }

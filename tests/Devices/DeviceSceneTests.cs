@@ -47,13 +47,13 @@ namespace SyreTra.Tests.Devices
                 Assert.Equal("warm, dimmed", second.List[5].Remark);
                 Assert.Equal("Scene 7", second.List[7].Name);
 
-                // a change of the file reloads the other collection and raises its event
+                // a change of the file reloads the other collection and raises its event (checked
+                // there: a further Changed event may be reloading first.List once the wait ends)
                 ManualResetEventSlim changed = new ManualResetEventSlim();
                 first.OnFileChanged = d => { if (d.List[7].Name == "Evening") changed.Set(); };
                 second.List[7].Name = "Evening";
                 second.Serialize();
                 Assert.True(changed.Wait(10000));
-                Assert.Equal("Evening", first.List[7].Name);
             }
             finally
             {
