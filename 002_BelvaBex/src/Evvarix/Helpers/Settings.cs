@@ -91,13 +91,7 @@ namespace Evvarix.Helpers
         {
             lock (_lock)
             {
-                Dictionary<string, string> keys;
-                if (!_sections.TryGetValue(section, out keys))
-                {
-                    keys = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
-                    _sections.Add(section, keys);
-                }
-                keys[key] = value == null ? "" : Convert.ToString(value, CultureInfo.InvariantCulture);
+                Section(section)[key] = value == null ? "" : Convert.ToString(value, CultureInfo.InvariantCulture);
                 WriteFile();
             }
         }
@@ -132,18 +126,27 @@ namespace Evvarix.Helpers
                     continue;
                 if (line[0] == '[' && line.EndsWith("]"))
                 {
-                    string name = line.Substring(1, line.Length - 2).Trim();
-                    if (!_sections.TryGetValue(name, out keys))
-                    {
-                        keys = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
-                        _sections.Add(name, keys);
-                    }
+                    keys = Section(line.Substring(1, line.Length - 2).Trim());
                     continue;
                 }
                 int eq = line.IndexOf('=');
                 if (keys != null && eq > 0)
                     keys[line.Substring(0, eq).Trim()] = line.Substring(eq + 1).Trim();
             }
+        }
+
+        /// <summary>
+        /// The keys of a section, which is added when it is not there yet.
+        /// </summary>
+        private Dictionary<string, string> Section(string name)
+        {
+            Dictionary<string, string> keys;
+            if (!_sections.TryGetValue(name, out keys))
+            {
+                keys = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
+                _sections.Add(name, keys);
+            }
+            return keys;
         }
 
         private void WriteFile()
