@@ -208,14 +208,16 @@ static int type_len(uint8_t t, const uint8_t *v) {
 static int group_index(node_t *n, uint16_t g) { for (int i = 0; i < n->ngroups; i++) if (n->groups[i] == g) return i; return -1; }
 static int scene_index(node_t *n, uint16_t g, uint8_t s) { for (int i = 0; i < n->nscenes; i++) if (n->scenes[i].grp == g && n->scenes[i].id == s) return i; return -1; }
 
-/* Extension sets of a stored scene: Level first, then Color (x, y, enhanced hue, saturation, loop). */
+/* Extension sets of a stored scene: Level first, then Color (x, y, enhanced hue, saturation, loop,
+ * colour temperature). */
 static int capture(node_t *n, uint8_t *e) {
-    memset(e, 0, 18);
+    memset(e, 0, 20);
     put16(e, 0x0008); e[2] = 1; e[3] = (uint8_t)n->level;
-    put16(e + 4, 0x0300); e[6] = 11;
+    put16(e + 4, 0x0300); e[6] = 13;
     if (n->mode == 1) { put16(e + 7, n->x); put16(e + 9, n->y); }
     if (n->mode == 0) { put16(e + 11, (unsigned)n->hue); e[13] = (uint8_t)n->sat; }
-    return 18;
+    if (n->mode == 2) put16(e + 18, (unsigned)n->mired);
+    return 20;
 }
 
 static void apply(node_t *n, const uint8_t *e, int len) {
@@ -226,6 +228,7 @@ static void apply(node_t *n, const uint8_t *e, int len) {
         if (cl == 0x0300 && l >= 7) {
             if (u16(d) && u16(d + 2)) { n->x = u16(d); n->y = u16(d + 2); n->mode = 1; }
             else if (u16(d + 4) || d[6]) { n->hue = u16(d + 4); n->sat = d[6]; n->mode = 0; }
+            else if (l >= 13 && u16(d + 11)) { n->mired = u16(d + 11); n->mode = 2; }
         }
     }
 }

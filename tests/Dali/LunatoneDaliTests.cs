@@ -1,5 +1,6 @@
 using System;
 using System.Diagnostics;
+using System.IO;
 using System.Linq;
 using System.Runtime.InteropServices;
 using System.Threading;
@@ -56,6 +57,27 @@ namespace SyreTra.Tests.Dali
             Assert.Equal(new[] { 0, 1, 2 }, Enumerable.Range(0, 3).Select(Gear).OrderBy(g => (uint)g[RANDOM]).Select(g => g[SHORT]));
             Assert.True(lt.GetNetworkState(-1));
             Assert.Equal(new ushort[] { 0, 1, 2 }, lt.Devices.Keys.OrderBy(k => k));
+        }
+
+        [Fact]
+        public void PermitJoinKeepsTheLinesAddressesAndDevicesAreKeptPerInterface()
+        {
+            // gear 0 and 1 keep short addresses 0 and 1, gear 2 is new; nothing is saved yet
+            DALISimReset(3, 1);
+            string folder = Path.Combine(SettingsIni.DataFolder, "470011");
+            if (Directory.Exists(folder)) Directory.Delete(folder, true);
+            LTLunatone lt = Connect();
+            lt.ReleaseDevice(2);
+            Assert.Empty(lt.Devices);
+
+            lt.PermitJoin(true);
+            Assert.True(Poll.Until(() => !lt.AssociationPermit, 30000));
+            Assert.Equal(new[] { 0, 1, 2 }, Enumerable.Range(0, 3).Select(i => Gear(i)[SHORT]));
+            Assert.Equal(new ushort[] { 0, 1, 2 }, lt.Devices.Keys.OrderBy(k => k));
+
+            Assert.Equal(1, lt.Disconnect());
+            Assert.Equal(3, Directory.GetFiles(Path.Combine(folder, "devices")).Length);
+            Assert.Equal(new ushort[] { 0, 1, 2 }, Connect().Devices.Keys.OrderBy(k => k));
         }
 
         [Fact]

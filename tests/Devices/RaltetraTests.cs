@@ -83,12 +83,13 @@ namespace SyreTra.Tests.Devices
                 Assert.Equal((ushort)map.Skip(2).Take(188).Sum(b => (int)b), BitConverter.ToUInt16(map, 0));
 
                 Assert.Equal(new[] { 1f, 0.5f, 2f }, mm.getCurrGains());
+                Assert.Equal(module.Primaries, mm.getEckCoords());
                 Assert.Equal(25.34f, ((IGetDeviceTemperature)device).getTemperature(0), 3);
 
                 IColorControl lamp = (IColorControl)device;
                 lamp.setXy(0, new CIECoords(0.3125, 0.5), 0);
                 lamp.setRGB(0, new byte[] { 10, 20, 30 }, 0);
-                byte[][] colour = module.WaitForFrames(30).Skip(28).ToArray();
+                byte[][] colour = module.WaitForFrames(31).Skip(29).ToArray();
                 Assert.Equal(0, module.BadFrames);
                 Assert.Equal(0x2D, colour[0][1]);   // x, y as float, brightness
                 Assert.Equal(BitConverter.GetBytes(0.3125f).Concat(BitConverter.GetBytes(0.5f)).Concat(new byte[] { 255 }),

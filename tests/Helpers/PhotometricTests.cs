@@ -23,12 +23,16 @@ namespace SyreTra.Tests.Helpers
         }
 
         [Fact]
-        public void PointFarFromTheLocusHasNoCCT()
+        public void PointFarFromTheLocusOrBlackHasNoCCT()
         {
             // saturated green: duv far beyond 0.05
             CCTDuv r = Photometric.xy2CCTDuv(new CIECoords(0.30, 0.60), Observer.O2deg, true);
             Assert.True(double.IsNaN(r.CCT));
             Assert.True(r.duv > 0.05);
+
+            // a black pixel: RGB 0,0,0 has no chromaticity
+            CIECoords black = Photometric.RGB2xy(new RGB(0, 0, 0), RGBWorkingSpace.sRGB);
+            Assert.True(double.IsNaN(Photometric.xy2CCTDuv(black, Observer.O2deg).CCT));
         }
 
         [Fact]

@@ -160,6 +160,15 @@ namespace SyreTra.Tests.Zigbee
                 seen = scenes.ViewScene(b, 3, 2, DestinationMode.ADDRESS);
                 Assert.Equal(new[] { 120, 32767, 26214 }, new[] { seen.Level, seen.x, seen.y });
 
+                // a scene stored in colour-temperature mode brings the colour temperature back
+                z.setMired(3, 250, 0, DestinationMode.GROUP);
+                Assert.True(Poll.Until(() => Get(0, "mired") == 250 && Get(0, "mode") == 2, 8000));
+                scenes.StoreScene(3, 3, 4, DestinationMode.GROUP);
+                z.setMired(3, 400, 0, DestinationMode.GROUP);
+                Assert.True(Poll.Until(() => Get(0, "mired") == 400, 8000));
+                scenes.RecallScene(3, 3, 4, DestinationMode.GROUP);
+                Assert.True(Poll.Until(() => Get(0, "mired") == 250, 8000));
+
                 scenes.GetSceneMembership(a, 3, 1, DestinationMode.ADDRESS);
                 Assert.True(Poll.Until(() => Get(0, "last_cmd") == 6, 8000));
                 Assert.Equal(3, Get(0, "last_group"));
@@ -196,6 +205,12 @@ namespace SyreTra.Tests.Zigbee
                 attributes[CLUSTER_ID.LEVEL_CONTROL][3].UIntVal = 0;
                 z.ReadAttributes(a, CLUSTER_ID.LEVEL_CONTROL, new List<int> { 3 });
                 Assert.True(Poll.Until(() => attributes[CLUSTER_ID.LEVEL_CONTROL][3].UIntVal == 77, 8000));
+
+                // a character string goes with its length byte
+                z.WriteAttribute(a, attributes[CLUSTER_ID.BASIC][0x10], "Hall");
+                attributes[CLUSTER_ID.BASIC][0x10].StringVal = string.Empty;
+                z.ReadAttributes(a, CLUSTER_ID.BASIC, new List<int> { 0x10 });
+                Assert.True(Poll.Until(() => attributes[CLUSTER_ID.BASIC][0x10].StringVal == "Hall", 8000));
 
                 // a writable attribute of the table the lamp does not have
                 z.WriteAttribute(a, attributes[CLUSTER_ID.LEVEL_CONTROL][2], "5");

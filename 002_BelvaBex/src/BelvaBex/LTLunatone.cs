@@ -84,12 +84,16 @@ namespace BelvaBex
         }
 
         /// <summary>
-        /// Opens the first DALI-USB interface and loads the saved devices and groups.
+        /// Opens the first DALI-USB interface and loads the saved devices and groups, kept in the
+        /// data folder under the interface's serial number.
         /// </summary>
         public override int Connect(int nDevice)
         {
             if (!Open())
                 return -1;
+            string folder = System.IO.Path.Combine(Settings.GetDataFolder(), SerialNumber);
+            GROUPS_DIRECTORY = System.IO.Path.Combine(folder, "groups");
+            DEVICES_DIRECTORY = System.IO.Path.Combine(folder, "devices");
             LoadDevices();
             LoadGroups();
             _isConnected = true;
@@ -833,6 +837,9 @@ namespace BelvaBex
             {
                 // initialise all devices on a new installation, otherwise only devices without short address
                 uint bc = (uint)( (IsNewInstallation) ? 0x00 : 0xff );
+                // read the line first: new gear get short addresses that no gear on it uses
+                if (!IsNewInstallation)
+                    _ccd.GetNetworkState(-1);
                 _ccd.SendDALIData((uint)Lunatone.DALICommands.CMD_INITIALISE, bc, 1, 0, 0);
 
                 if (IsNewInstallation)

@@ -3580,6 +3580,7 @@ namespace BelvaBex
                     case ZB_DATA_TYPE.ENCODED_STRING:
                         attr.StringVal = Value;
                         name = Encoding.ASCII.GetBytes(attr.StringVal);
+                        frame.Add((byte)name.Length);
                         for (int i = 0; i < name.Length; i++)
                             frame.Add(name[i]);
                         break;
