@@ -80,7 +80,7 @@ namespace SpheroRAW
 
         /// <summary>
         /// true with len = bytes read, true with len = 0 when nothing came within the read timeout,
-        /// false when the link is closed or broken.
+        /// false when the link is closed (also while waiting) or broken.
         /// </summary>
         public static bool BluetoothReceive(byte[] buf, ref int len)
         {
@@ -90,7 +90,7 @@ namespace SpheroRAW
             if (s == null) return false;
             try
             {
-                if (!s.Poll(READ_TIMEOUT_MS * 1000, SelectMode.SelectRead)) return true;
+                if (!s.Poll(READ_TIMEOUT_MS * 1000, SelectMode.SelectRead)) return _socket == s;
                 len = s.Receive(buf, 0, max, SocketFlags.None);
                 return len > 0;
             }

@@ -74,7 +74,7 @@ namespace SpheroRAW.Stubs
                     try { n = s.Receive(buf); } catch (SocketException) { return; }
                     if (n == 0) return; // link closed
                     rx.AddRange(buf.Take(n));
-                    while (Parse(s, rx)) { }
+                    try { while (Parse(s, rx)) { } } catch (SocketException) { return; } // the client hung up
                     if (Streaming && next == DateTime.MaxValue) next = DateTime.Now.AddMilliseconds(_periodMs);
                     if (!Streaming) next = DateTime.MaxValue;
                 }

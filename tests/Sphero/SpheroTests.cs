@@ -32,6 +32,7 @@ namespace SyreTra.Tests.Sphero
                 Assert.True(ctrl.Connect());
                 Assert.True(Poll.Until(() => ball.Streaming, 15000));
                 Assert.True(ctrl.Disconnect());
+                Assert.False(ctrl.isConnected);
                 Assert.True(Poll.Until(() => ball.Commands.Count >= 8, 15000));
 
                 Assert.Equal(new[] {
@@ -39,6 +40,15 @@ namespace SyreTra.Tests.Sphero
                     "02-11-00-C8-00-01-00-07-E0-00-00",
                     "02-11-00-02-00-02-00-00-00-00-01", "00-22-00-00-00-00-00" },
                     ball.Commands.Select(c => BitConverter.ToString(c)));
+
+                // the link comes up again on the same ball, and goes down again
+                for (int i = 0; i < 3; i++)
+                {
+                    Assert.True(ctrl.Connect());
+                    Assert.True(ctrl.isConnected);
+                    Assert.True(ctrl.Disconnect());
+                    Assert.False(ctrl.isConnected);
+                }
             }
         }
 

@@ -33,12 +33,14 @@ namespace SpheroRAW
 
         public override void disconnect()
         {
-            // Closing the link ends a blocked read, then the thread is joined.
+            // Closing the link ends a blocked read, then the thread is joined; a read that was
+            // under way when the link closed leaves no Connected state behind.
             _run = false;
             base.disconnect();
             Thread t = _pump;
             _pump = null;
             if (t != null && t != Thread.CurrentThread) t.Join(2000);
+            _state = SpheroState.Disconnected;
         }
 
         private void Pump()
