@@ -190,9 +190,8 @@ namespace SyreTra
                 Microsoft.Win32.SaveFileDialog savefiledialog = new Microsoft.Win32.SaveFileDialog();
                 string appName = Path.GetFileNameWithoutExtension(Assembly.GetEntryAssembly().Location);
                 savefiledialog.InitialDirectory = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), appName);
-                // With CheckFileExists set, the dialog accepts only existing files, so this saves
-                // over an existing file rather than creating a new one.
-                savefiledialog.CheckFileExists = true;
+                // A new file name is accepted as well as an existing file.
+                savefiledialog.CheckFileExists = false;
                 savefiledialog.Filter = "XML files (*.xml)|*.xml";
                 if (savefiledialog.ShowDialog() == true)
                 {

@@ -136,6 +136,25 @@ namespace SyreTra.Tests.ScenesAndSequences
         }
 
         [Fact]
+        public void AutostartStartsOnlyTheSequencesMarkedAutostart()
+        {
+            WriteShow(Loop + Day.Replace("<Sequence name=\"Day\">", "<Sequence name=\"Day\" autostart=\"true\">"));
+            // As SyreTra.InitSequencePlayer does at start: load, hook the events, autostart.
+            var player = new SequencePlayer(_lamp);
+            Assert.True(player.Load(_show));
+            var started = new List<string>();
+            player.DoOnStart += (p, s) => started.Add(s.Name);
+            player.Autostart();
+
+            Assert.Equal(new[] { "Day" }, started);
+            Assert.False(player.Sequences[0].isRunning);
+            Assert.True(player.Sequences[1].isRunning);
+            Assert.Equal("2", Rows()[0][0]);
+            player.StopAll();
+            player.Dispose();
+        }
+
+        [Fact]
         public void TimeOfDayAndEndlessSequencesRunAndSurviveSaveAndReload()
         {
             WriteShow(Loop + Day);

@@ -87,7 +87,9 @@ namespace Evvarix
             set { _isTimeLapseEnabled = value;
                 // Setting this also switches the daytime cycle, and IsDTCycleEnabled reads this
                 // flag to choose time-lapse or real-time mode, so the field must be assigned
-                // first.
+                // first. A running real-time cycle is stopped so that it moves to time lapse.
+                if (value && !_dtCycle.IsTimeLapse)
+                    _dtCycle.Enable(false);
                 IsDTCycleEnabled = value;
             }
         }
@@ -466,7 +468,8 @@ namespace Evvarix
             RaisePropertyChanged("duv");            
             RaisePropertyChanged("x");
             RaisePropertyChanged("y");
-            (_ccd as BelvaBex.IColorControl).IsFirstScene = false;
+            if (_ccd != null)
+                (_ccd as BelvaBex.IColorControl).IsFirstScene = false;
         }
         private void SendDirectIndirect(DateTime actDT, int directCCT)
         {
@@ -1231,6 +1234,7 @@ namespace Evvarix
             
             _player.OnSequencesReloaded += OnSequencesReloadedHandler;
             _player.OnBeforeNextSceneSetting += OnBeforeNextSceneSettingHandler;
+            _player.Autostart();
             return loaded;
         }
         private void InitSceneHotKeys()

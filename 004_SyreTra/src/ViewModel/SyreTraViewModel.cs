@@ -556,6 +556,9 @@ namespace SyreTra.ViewModel
                         DisableNearlyAllMenuItems(_Menu);
                     }
                     GetVersionAndType();
+                    // a new version reported before Init had finished
+                    if (_p.versionHelper.isNewVersionAvailable)
+                        AddNewVersionItem(true);
                     _Menu.UpdateLayout();
                 }
             }
@@ -782,13 +785,16 @@ namespace SyreTra.ViewModel
                 return;
             }
 
-            // Each true call adds one more update entry under Settings, and nothing checks for an
-            // earlier one. The removal branch searches the top-level Items.
+            // A true call adds the update entry under Settings once: the new version is reported
+            // by the version check and again by each menu build. The removal branch searches the
+            // top-level Items.
             ContextMenu Menu = (Application.Current as App).notifyIcon.ContextMenu;
             if (Menu != null)
             {
                 if (add)
                 {
+                    if (getMenuItemByName("miUpdateNewVersion", Menu.Items) != null)
+                        return;
                     var miSettings = getMenuItemByName("miSettings", Menu.Items);
                     if (miSettings != null)
                     {
