@@ -48,6 +48,7 @@ typedef struct ev {
 static pthread_mutex_t mu = PTHREAD_MUTEX_INITIALIZER;
 static pthread_cond_t cv;
 static pthread_once_t once = PTHREAD_ONCE_INIT;
+static int running;                                           /* the dispatcher thread runs */
 static ev_t *queue;
 static node_t nd[NODES];
 static struct {
@@ -67,23 +68,30 @@ static uint16_t u16(const uint8_t *p) { return (uint16_t)(p[0] | p[1] << 8); }
 static int put16(uint8_t *p, unsigned v) { p[0] = v & 0xFF; p[1] = (v >> 8) & 0xFF; return 2; }
 static int in_net(const node_t *n) { return n->present && !n->pairing && nd[0].net && n->net == nd[0].net; }
 
-/* Queues an event; the dispatcher thread runs it after delay ms (events with equal times keep their order). */
+static void *dispatch(void *arg);
+
+/* Queues an event; the dispatcher thread (started if it has ended) runs it after delay ms (events with
+ * equal times keep their order). Called with mu held. */
 static ev_t *post(int type, int delay) {
     ev_t *e = calloc(1, sizeof(ev_t)), **p = &queue;
     e->type = type; e->due = now_ms() + delay;
     while (*p && (*p)->due <= e->due) p = &(*p)->next;
     e->next = *p; *p = e;
     pthread_cond_signal(&cv);
+    if (!running) { pthread_t t; running = 1; pthread_create(&t, NULL, dispatch, NULL); pthread_detach(t); }
     return e;
 }
 
 static void reset_world(int32_t in_network, int32_t pairing);
 
+/* Ends once the stick is closed and no event is pending: Mono cannot end a process while a thread
+ * that ran the managed callbacks waits here. */
 static void *dispatch(void *arg) {
     (void)arg;
     pthread_mutex_lock(&mu);
     for (;;) {
         while (!queue || queue->due > now_ms()) {
+            if (!queue && !st.open) { running = 0; pthread_mutex_unlock(&mu); return NULL; }
             if (!queue) { pthread_cond_wait(&cv, &mu); continue; }
             struct timespec t; int64_t d = queue->due;
             t.tv_sec = d / 1000; t.tv_nsec = (d % 1000) * 1000000;
@@ -123,14 +131,12 @@ static void *dispatch(void *arg) {
     return NULL;
 }
 
-static void start_thread(void) {
-    pthread_condattr_t a; pthread_t t;
+static void power_up(void) {
+    pthread_condattr_t a;
     pthread_condattr_init(&a); pthread_condattr_setclock(&a, CLOCK_MONOTONIC);
     pthread_cond_init(&cv, &a);
     srand((unsigned)(time(NULL) ^ getpid()));
     reset_world(2, 1);                                        /* at power-up: 2 lamps in the network, 1 pairing */
-    pthread_create(&t, NULL, dispatch, NULL);
-    pthread_detach(t);
 }
 
 static void lamp_defaults(node_t *n) {
@@ -208,6 +214,18 @@ static int type_len(uint8_t t, const uint8_t *v) {
 static int group_index(node_t *n, uint16_t g) { for (int i = 0; i < n->ngroups; i++) if (n->groups[i] == g) return i; return -1; }
 static int scene_index(node_t *n, uint16_t g, uint8_t s) { for (int i = 0; i < n->nscenes; i++) if (n->scenes[i].grp == g && n->scenes[i].id == s) return i; return -1; }
 
+/* Puts the xy of a colour temperature (on the Planckian locus, Kim et al.'s cubic spline) as CurrentX,
+ * CurrentY: a lamp in colour-temperature mode keeps them at that chromaticity. */
+static void put_cct_xy(uint8_t *p, int mired) {
+    double t = 1e6 / mired, a = 1e3 / t, x, y;
+    x = t <= 4000 ? ((-0.2661239 * a - 0.2343589) * a + 0.8776956) * a + 0.179910
+                  : ((-3.0258469 * a + 2.1070379) * a + 0.2226347) * a + 0.240390;
+    y = t <= 2222 ? ((-1.1063814 * x - 1.34811020) * x + 2.18555832) * x - 0.20219683
+      : t <= 4000 ? ((-0.9549476 * x - 1.37418593) * x + 2.09137015) * x - 0.16748867
+                  : ((3.0817580 * x - 5.87338670) * x + 3.75112997) * x - 0.37001483;
+    put16(p, (unsigned)(x * 65535 + 0.5)); put16(p + 2, (unsigned)(y * 65535 + 0.5));
+}
+
 /* Extension sets of a stored scene: Level first, then Color (x, y, enhanced hue, saturation, loop,
  * colour temperature). */
 static int capture(node_t *n, uint8_t *e) {
@@ -216,7 +234,7 @@ static int capture(node_t *n, uint8_t *e) {
     put16(e + 4, 0x0300); e[6] = 13;
     if (n->mode == 1) { put16(e + 7, n->x); put16(e + 9, n->y); }
     if (n->mode == 0) { put16(e + 11, (unsigned)n->hue); e[13] = (uint8_t)n->sat; }
-    if (n->mode == 2) put16(e + 18, (unsigned)n->mired);
+    if (n->mode == 2) { put_cct_xy(e + 7, n->mired); put16(e + 18, (unsigned)n->mired); }
     return 20;
 }
 
@@ -226,9 +244,9 @@ static void apply(node_t *n, const uint8_t *e, int len) {
         if (cl == 0x0006 && l >= 1) n->on = d[0];
         if (cl == 0x0008 && l >= 1) { n->level = d[0]; n->on = d[0] > 1; }
         if (cl == 0x0300 && l >= 7) {
-            if (u16(d) && u16(d + 2)) { n->x = u16(d); n->y = u16(d + 2); n->mode = 1; }
+            if (l >= 13 && u16(d + 11)) { n->mired = u16(d + 11); n->mode = 2; }
+            else if (u16(d) && u16(d + 2)) { n->x = u16(d); n->y = u16(d + 2); n->mode = 1; }
             else if (u16(d + 4) || d[6]) { n->hue = u16(d + 4); n->sat = d[6]; n->mode = 0; }
-            else if (l >= 13 && u16(d + 11)) { n->mired = u16(d + 11); n->mode = 2; }
         }
     }
 }
@@ -408,7 +426,7 @@ static void node_zdo(node_t *n, uint32_t req, uint16_t cl, const uint8_t *p, int
     ORD(n, int32_t name(int32_t hd, type f)) { LOCK_DEVICE(hd); st.field = f; pthread_mutex_unlock(&mu); return 0; }
 
 ORD(1, int32_t sim_Initialize(int32_t *h)) {
-    pthread_once(&once, start_thread);
+    pthread_once(&once, power_up);
     pthread_mutex_lock(&mu); *h = ++st.instances; pthread_mutex_unlock(&mu);
     return 0;
 }
@@ -416,6 +434,7 @@ ORD(2, int32_t sim_Shutdown(int32_t h)) {
     (void)h;
     pthread_mutex_lock(&mu);
     if (st.instances > 0 && --st.instances == 0) st.open = 0;
+    pthread_cond_signal(&cv);
     pthread_mutex_unlock(&mu);
     return 0;
 }
@@ -436,7 +455,7 @@ ORD(7, int32_t sim_OpenDevice(int32_t hl, int32_t i, int32_t *hd)) {
     pthread_mutex_lock(&mu); st.open = 1; *hd = ++st.hdev; pthread_mutex_unlock(&mu);
     return 0;
 }
-ORD(8, int32_t sim_CloseDevice(int32_t hd)) { LOCK_DEVICE(hd); st.open = 0; pthread_mutex_unlock(&mu); return 0; }
+ORD(8, int32_t sim_CloseDevice(int32_t hd)) { LOCK_DEVICE(hd); st.open = 0; pthread_cond_signal(&cv); pthread_mutex_unlock(&mu); return 0; }
 ORD(9, int32_t sim_GetExtraInfo(int32_t hd, void *b)) { (void)hd; (void)b; return 0; }
 ORD(10, int32_t sim_SetExtraInfo(int32_t hd, void *b)) { (void)hd; (void)b; return 0; }
 
@@ -565,6 +584,7 @@ static void reset_world(int32_t in_network, int32_t pairing) {
     memset(&st, 0, sizeof st);
     st.hdev = hdev;
     memset(nd, 0, sizeof nd);
+    pthread_cond_signal(&cv);
     nd[0].present = 1; nd[0].ieee = 0x00158D0000ABCD01ULL; nd[0].sh = 0xFFFF;
     if (in_network > 0) { nd[0].net = nd[0].ieee; nd[0].sh = 0; st.pan = (uint16_t)(1 + rand() % 0xFFF0); st.ch = 11; }
     for (int i = 1; i < NODES && i <= in_network + pairing; i++) {
@@ -575,7 +595,7 @@ static void reset_world(int32_t in_network, int32_t pairing) {
     }
     pthread_mutex_unlock(&mu);
 }
-void sim_reset(int32_t in_network, int32_t pairing) { pthread_once(&once, start_thread); reset_world(in_network, pairing); }
+void sim_reset(int32_t in_network, int32_t pairing) { pthread_once(&once, power_up); reset_world(in_network, pairing); }
 
 /* Reads the state of the stick (lamp -1) or of lamp 0..3. Keys: stick "open", "instances",
  * "endpoint", "extpan", "short", "permit"; lamp "joined", "short", "ieee", "on", "level", "x", "y",

@@ -160,14 +160,17 @@ namespace SyreTra.Tests.Zigbee
                 seen = scenes.ViewScene(b, 3, 2, DestinationMode.ADDRESS);
                 Assert.Equal(new[] { 120, 32767, 26214 }, new[] { seen.Level, seen.x, seen.y });
 
-                // a scene stored in colour-temperature mode brings the colour temperature back
+                // a scene stored in colour-temperature mode views as that colour temperature and brings it back
                 z.setMired(3, 250, 0, DestinationMode.GROUP);
                 Assert.True(Poll.Until(() => Get(0, "mired") == 250 && Get(0, "mode") == 2, 8000));
                 scenes.StoreScene(3, 3, 4, DestinationMode.GROUP);
+                seen = scenes.ViewScene(a, 3, 4, DestinationMode.ADDRESS);
+                Assert.Equal(ColorStatus.CCT, seen.state);
+                Assert.InRange(seen.CCT, 3950, 4050);
                 z.setMired(3, 400, 0, DestinationMode.GROUP);
                 Assert.True(Poll.Until(() => Get(0, "mired") == 400, 8000));
                 scenes.RecallScene(3, 3, 4, DestinationMode.GROUP);
-                Assert.True(Poll.Until(() => Get(0, "mired") == 250, 8000));
+                Assert.True(Poll.Until(() => Get(0, "mired") == 250 && Get(0, "mode") == 2, 8000));
 
                 scenes.GetSceneMembership(a, 3, 1, DestinationMode.ADDRESS);
                 Assert.True(Poll.Until(() => Get(0, "last_cmd") == 6, 8000));
