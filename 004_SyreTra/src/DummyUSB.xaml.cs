@@ -39,8 +39,6 @@ namespace SyreTra
         #region Window sourceinitialized event handler
         private void Window_SourceInitialized(object sender, EventArgs e)
         {
-            base.OnSourceInitialized(e);
-
             // Add WndProc as a Hook function
             HwndSource source = PresentationSource.FromVisual(this) as HwndSource;
             // The hook passes every window message to _USBPort, which raises the Attached and

@@ -52,9 +52,9 @@ namespace SyreTra {
 
         private void picker1_MouseUp(object sender, MouseButtonEventArgs e) {
             if (_selectedArea != null && _isAreaSelected) {
-                // The area is rebuilt from the start point and the drawn size, because Draw always
-                // places the rectangle's corner at the start point.
-                picker1.SelectedArea = new Rect(_startPoint, new Point(_startPoint.X + _selectedArea.ActualWidth, _startPoint.Y + _selectedArea.ActualHeight));
+                // The area is rebuilt from the drawn rectangle's top-left corner and its size.
+                Point corner = new Point(Canvas.GetLeft(_selectedArea), Canvas.GetTop(_selectedArea));
+                picker1.SelectedArea = new Rect(corner, new Point(corner.X + _selectedArea.ActualWidth, corner.Y + _selectedArea.ActualHeight));
                 Color c = picker1.SelectedAreaColor;
                 dc.rgb = new byte[] { c.R, c.G, c.B };
             } else {
@@ -70,12 +70,12 @@ namespace SyreTra {
         private void Draw(Point m) {
             cnvImage.Children.Clear();
             _selectedArea = new Rectangle();
-            // Abs keeps the size positive when dragging up or left. The corner still stays at the
-            // start point, so a 40-pixel drag to the left gives a 40-wide box to the right of it.
+            // Abs keeps the size positive when dragging up or left, and the corner is the smaller
+            // of start and mouse position, so the box lies between the two points.
             _selectedArea.Width = Math.Abs(_startPoint.X - m.X);
             _selectedArea.Height = Math.Abs(_startPoint.Y - m.Y);
-            _selectedArea.SetValue(Canvas.LeftProperty, (double)_startPoint.X);
-            _selectedArea.SetValue(Canvas.TopProperty, (double)_startPoint.Y);
+            _selectedArea.SetValue(Canvas.LeftProperty, (double)Math.Min(_startPoint.X, m.X));
+            _selectedArea.SetValue(Canvas.TopProperty, (double)Math.Min(_startPoint.Y, m.Y));
             
             SolidColorBrush b = new SolidColorBrush();
             b.Color = Colors.Black;

@@ -699,8 +699,11 @@ namespace SyreTra
             // Background loops in GetGroups and RefreshLights check this flag on each device and
             // stop early once closing starts, so the flag is set before the save calls.
             _isClosing = true;
-            _ccd.SaveDevices();
-            _ccd.SaveGroups();
+            if (_ccd != null)
+            {
+                _ccd.SaveDevices();
+                _ccd.SaveGroups();
+            }
             if (System.Windows.Application.Current.MainWindow != null)
             {
                 // Clearing the client detaches the property-changed handler before the window
@@ -971,8 +974,15 @@ namespace SyreTra
                     IsBusy = true;
                     // The confirmation dialog runs on the UI thread and only the release itself is
                     // awaited in the background. Because the method is async void, an exception
-                    // from the release is not caught here.
-                    await Task.Run(()=>_ccd.ReleaseDevice(_currentDevice.Address));                                         
+                    // from the release is caught and shown here.
+                    try
+                    {
+                        await Task.Run(()=>_ccd.ReleaseDevice(_currentDevice.Address));                                         
+                    }
+                    catch (Exception e)
+                    {
+                        MessageBox.Show(e.Message, Properties.Resources.Error, MessageBoxButton.OKCancel, MessageBoxImage.Error);
+                    }
                     IsBusy = false;
                 }
             }
@@ -986,7 +996,14 @@ namespace SyreTra
                 if (result == MessageBoxResult.Yes)
                 {
                     IsBusy = true;
-                    await Task.Run(() => _ccd.ReleaseAllDevices());
+                    try
+                    {
+                        await Task.Run(() => _ccd.ReleaseAllDevices());
+                    }
+                    catch (Exception e)
+                    {
+                        MessageBox.Show(e.Message, Properties.Resources.Error, MessageBoxButton.OKCancel, MessageBoxImage.Error);
+                    }
                     IsBusy = false;
                     // The lists are refreshed only after every release has finished.
                     RaiseLightsChanged();
@@ -1009,7 +1026,7 @@ namespace SyreTra
                 _ccd.SaveGroups();
             }
             // The window is closed even when no device is assigned; CloseWindow then saves again
-            // through _ccd.
+            // through _ccd when there is one.
             this.CloseWindow(true);
         }
 

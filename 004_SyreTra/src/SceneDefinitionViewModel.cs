@@ -153,9 +153,12 @@ namespace SyreTra
                 // confirmation; cancel or close leaves the current file unchanged.
                 if (openfiledialog.ShowDialog() == true)
                 {
-                    // Scenes and sequences are both reloaded from the new file.
-                    _player.Load(openfiledialog.FileName);
-                    _sequenceFile = openfiledialog.FileName;
+                    // Scenes and sequences are both reloaded from the new file. Load keeps a
+                    // failure instead of throwing, so it is shown here.
+                    if (_player.Load(openfiledialog.FileName))
+                        _sequenceFile = openfiledialog.FileName;
+                    else
+                        ErrorText = _player.SequencePlayerParseException.Message;
                 }
             }
             catch (Exception ex)

@@ -56,11 +56,10 @@ namespace SyreTra
                 // set at startup; a non-number throws and ends up in the message box below.
                 float x = Math.Abs(float.Parse(((TextBox)sender).Text));
                 // A value above 1 is taken as digits typed without the leading "0,", e.g. "312"
-                // becomes "0,312"; the comma prefix matches the culture's separator only where it
-                // is a comma.
+                // becomes "0,312", written with the culture's decimal separator.
                 if (x > 1)
                 {
-                    ((TextBox)sender).Text = "0," + ((TextBox)sender).Text;
+                    ((TextBox)sender).Text = "0" + System.Globalization.CultureInfo.CurrentCulture.NumberFormat.NumberDecimalSeparator + ((TextBox)sender).Text;
                 }
 
                 // Both boxes share this handler, so the point is rebuilt from both texts whichever

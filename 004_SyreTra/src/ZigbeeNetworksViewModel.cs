@@ -165,13 +165,20 @@ namespace SyreTra
         public async void RefreshNetworks()
         {
             IsBusy = true;
-            // The old entries stay visible during the scan. The list is cleared only after
-            // discovery completes.
-            await _ccd.RequestNetworkDiscoveryAsync(0);
-            ZigbeeNetworks.Clear();
-            foreach (CZigBeeNetworkDescriptor nwt in _ccd.NetworkList.Values)
+            try
             {
-                ZigbeeNetworks.Add(new ZigbeeNetwork(nwt.m_qwExtendedPANID, nwt.m_nLogicalChannel, nwt.m_bPermitJoining));
+                // The old entries stay visible during the scan. The list is cleared only after
+                // discovery completes.
+                await _ccd.RequestNetworkDiscoveryAsync(0);
+                ZigbeeNetworks.Clear();
+                foreach (CZigBeeNetworkDescriptor nwt in _ccd.NetworkList.Values)
+                {
+                    ZigbeeNetworks.Add(new ZigbeeNetwork(nwt.m_qwExtendedPANID, nwt.m_nLogicalChannel, nwt.m_bPermitJoining));
+                }
+            }
+            catch (Exception ex)
+            {
+                ErrorText = ex.Message;
             }
             IsBusy = false;
         }

@@ -614,11 +614,12 @@ namespace Evvarix
         }
         /// <summary>
         /// Writes the selected group IDs, each followed by a comma, so the list ends with a comma
-        /// that GetGroups drops on load.
+        /// that GetGroups drops on load. Like GetGroups it needs a connected device, so a saved
+        /// selection that was never restored is not overwritten.
         /// </summary>
         private void SaveCurrentGroup()
         {
-            if (_ccd != null)
+            if (_ccd != null && _ccd.isConnected)
             {
                 Settings s = Settings.GetInstance();
                 StringBuilder sb = new StringBuilder(100);

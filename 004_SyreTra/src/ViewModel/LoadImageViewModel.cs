@@ -167,12 +167,12 @@ namespace SyreTra.ViewModel
         }
 
         /// <summary>
-        /// The handler is detached only when null is assigned. Replacing one client with another
-        /// leaves the old subscription in place. _ccd is set only when the assigned device is a
-        /// ColorControlDeviceGroups, and otherwise keeps its previous value.
+        /// The handler is detached from the old client whenever another value is assigned. _ccd is
+        /// set only when the assigned device is a ColorControlDeviceGroups, and otherwise keeps its
+        /// previous value.
         /// </summary>
         public Evvarix.SyreTra syreTra { get { return _syreTra;  } set {
-                if (value == null && _syreTra != null)
+                if (_syreTra != null)
                     _syreTra.PropertyChanged -= PropertyChangedHandler;
                 _syreTra = (Evvarix.SyreTra)value;
                 if (_syreTra != null && _syreTra.AssignedColorControlDevice is BelvaBex.ColorControlDeviceGroups)

@@ -947,11 +947,11 @@ namespace SyreTra.ViewModel
             catch (Exception e)
             {
                 _log.Error(e.Message);
-                // Checks Application.Current but not MainWindow. If the window was never assigned,
-                // the Close here throws from inside the handler.
+                // A window that was never assigned is not closed; the error is shown either way.
                 if (Application.Current != null)
                 {
-                    Application.Current.MainWindow.Close();
+                    if (Application.Current.MainWindow != null)
+                        Application.Current.MainWindow.Close();
                     ErrorText = e.Message;
                 }
             }
@@ -1132,10 +1132,11 @@ namespace SyreTra.ViewModel
         private void CloseAWindow(object Sender, EventArgs args)
         {
             (Sender as Window).Closed -= CloseAWindow;
-            // Both fields are cleared whichever window closed. If both were open, the one still
-            // open is forgotten and a later request opens a second copy.
-            _sceneDefWindow = null;
-            _sceneSetupWindow = null;
+            // Only the field of the window that closed is cleared; the other one stays open.
+            if (Sender == _sceneDefWindow)
+                _sceneDefWindow = null;
+            if (Sender == _sceneSetupWindow)
+                _sceneSetupWindow = null;
         }
         #endregion Methods
 
