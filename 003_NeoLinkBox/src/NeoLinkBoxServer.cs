@@ -78,6 +78,7 @@ namespace NeoLinkBox
                     return;
 
                 _log.Debug("NeoLinkBoxServer starting...");
+                _done = false;
                 _bcReceive = new BlockingCollection<NeoLinkData2>(new ConcurrentQueue<NeoLinkData2>(), 10);
                 _bcSend = new BlockingCollection<NeoLinkData2>(new ConcurrentQueue<NeoLinkData2>(), 10);
 

@@ -107,6 +107,16 @@ namespace SyreTra.Tests.NeoLink
                     DateTime now = DateTime.Now;
                     client.Send(Frame(14, 0, 0, (byte)now.Hour, (byte)now.Minute, 100, (byte)now.Day, (byte)now.Month).ToByteArray(), 30, box);
                     Assert.True(Poll.Until(() => player.Sequences[0].isRunning, 8000));
+
+                    // Stopped and started again, the box answers again.
+                    server.Stop();
+                    System.Threading.Thread.Sleep(500);
+                    server.Start();
+                    server.AddObserver(z);
+                    found = null;
+                    for (int i = 0; i < 20 && found == null; i++)
+                        found = exchange(Frame(1, 0), 2);
+                    Assert.NotNull(found);
                 }
                 finally
                 {
