@@ -33,10 +33,11 @@ namespace SyreTra.Tests.Sphero
                 Assert.True(Poll.Until(() => ball.Streaming, 15000));
                 Assert.True(ctrl.Disconnect());
                 Assert.False(ctrl.isConnected);
-                Assert.True(Poll.Until(() => ball.Commands.Count >= 8, 15000));
+                Assert.True(Poll.Until(() => ball.Commands.Count >= 10, 15000));
 
+                // the first connect also sets auto-reconnect (3 s) and reads the option flags
                 Assert.Equal(new[] {
-                    "00-01", "02-02-00", "02-20-00-00-00-00", "00-21-01", "02-21-64",
+                    "00-12-01-03", "02-36", "00-01", "02-02-00", "02-20-00-00-00-00", "00-21-01", "02-21-64",
                     "02-11-00-C8-00-01-00-07-E0-00-00",
                     "02-11-00-02-00-02-00-00-00-00-01", "00-22-00-00-00-00-00" },
                     ball.Commands.Select(c => BitConverter.ToString(c)));
@@ -49,6 +50,7 @@ namespace SyreTra.Tests.Sphero
                     Assert.True(ctrl.Disconnect());
                     Assert.False(ctrl.isConnected);
                 }
+                Assert.Single(ball.Commands, c => BitConverter.ToString(c) == "00-12-01-03");
             }
         }
 
@@ -99,6 +101,30 @@ namespace SyreTra.Tests.Sphero
                 Assert.Equal(new byte[] { 255, 64, 0 }, new[] { ball.Red, ball.Green, ball.Blue });
                 Assert.Equal(128, ball.Speed);
                 Assert.Equal(90, ball.Heading);
+            }
+        }
+
+        [Fact]
+        public void AReplyToACommandGivenUpIsPassedOver()
+        {
+            using (var ball = new SpheroBall(Level))
+            using (new Paired("Sphero-T04", ball))
+            using (var device = new SpheroDevice("Sphero-T04"))
+            {
+                device.connect(false);
+                Func<byte, bool> answered = seq => { device.receive(); return device.messages[seq].isAnswered; };
+                for (int i = 1; i < 254; i++)
+                {
+                    byte seq = device.ping();
+                    Assert.True(Poll.Until(() => answered(seq), 5000));
+                    device.messages[seq].isHandled = true;
+                }
+                // ping 254 is given up before its reply is read, then the version is asked
+                device.messages[device.ping()].isHandled = true;
+                byte version = device.getVersioning();
+                Assert.True(Poll.Until(() => answered(version), 5000));
+                Assert.Equal(SpheroBall.Version, device.messages[version].data);
+                device.disconnect();
             }
         }
     }

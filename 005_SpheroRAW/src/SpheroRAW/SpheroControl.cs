@@ -57,7 +57,7 @@ namespace SpheroRAW
             return false;
     }
     }
-    bool firstTime = false;
+    bool firstTime = true;
 
     public SpheroControl (string name )
     {

@@ -1316,6 +1316,7 @@ namespace SpheroRAW
             {
                 // length is passed by reference. After the call, its value is used as the number
                 // of bytes received.
+                length = RECV_BUFFER_LENGTH;
                 receiveState = BTWIN32Wrapper.BluetoothReceive(btBuffer, ref length);
 
                 for (int i = 0; i < length; ++i)
@@ -1370,7 +1371,13 @@ namespace SpheroRAW
 
                         message.isAsync = false;
                     }
-                    else Debug.Print(string.Format("SequenceID not found:{0}", _receiveBuffer[3]));
+                    else
+                    {
+                        // The reply is still measured, so it is passed over as a whole.
+                        Debug.Print(string.Format("SequenceID not found:{0}", _receiveBuffer[3]));
+                        message = new SpheroMessage() { isAsync = false };
+                        dataLength = _receiveBuffer[4];
+                    }
                 }
                 else if (_receiveBuffer[1] == 0xFE)	// async response
                 {
