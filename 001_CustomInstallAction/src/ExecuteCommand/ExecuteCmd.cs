@@ -42,13 +42,15 @@ namespace ExecuteCommand
                 var proc = new Process();
                 proc.StartInfo = psInfo;
                 proc.Start();
-                // Standard output is read to the end before standard error, so both streams are
-                // drained only after the process closes its output.
+                // Standard error is drained while standard output is read to the end, so a child
+                // filling either pipe does not block.
+                var stderr = proc.StandardError.ReadToEndAsync();
                 result = proc.StandardOutput.ReadToEnd();
-                error = proc.StandardError.ReadToEnd();
+                error = stderr.Result;
                 // The wait is capped at 10000 ms (ten seconds), but the reads above already block
                 // until the process closes its streams.
                 proc.WaitForExit(10000);
+                proc.Dispose();
             }
             catch (Exception e)
             {
@@ -84,9 +86,11 @@ namespace ExecuteCommand
                 var proc = new Process();
                 proc.StartInfo = psInfo;
                 proc.Start();
+                var stderr = proc.StandardError.ReadToEndAsync();
                 result = proc.StandardOutput.ReadToEnd();
-                error = proc.StandardError.ReadToEnd();
+                error = stderr.Result;
                 proc.WaitForExit(10000);
+                proc.Dispose();
             }
             catch (Exception e)
             {
