@@ -54,6 +54,12 @@ namespace SyreTra.Tests.Devices
                 second.List[7].Name = "Evening";
                 second.Serialize();
                 Assert.True(changed.Wait(10000));
+
+                // a file read in the middle of a write leaves the scenes as they were
+                File.WriteAllText(path, "{ \"0\": { \"Name\": \"Sce");
+                Thread.Sleep(2000);
+                Assert.Equal(16, first.List.Count);
+                Assert.Equal("Evening", first.List[7].Name);
             }
             finally
             {

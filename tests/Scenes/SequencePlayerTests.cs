@@ -94,6 +94,12 @@ namespace SyreTra.Tests.ScenesAndSequences
             Assert.Equal(new[] { "4", "RGB" }, new[] { rows[1][0], rows[1][4] });
             Assert.Equal(new[] { "3", "XY" }, new[] { rows[2][0], rows[2][4] });
             Assert.Equal(new[] { "3", "50 ", "B" }, new[] { rows[3][0], rows[3][1], rows[3][4] });
+
+            // xy outside 0..1 is refused and the RGB setting stays as it was
+            SceneSettings red = player.Scenes["Red"].SettingsList[0];
+            red.cie = new Evvarix.Helpers.CIECoords(1.5, 0.3);
+            Assert.Equal(new[] { 0.0, 0.0 }, new[] { red.cie.x, red.cie.y });
+            Assert.Equal(RALTETRAMode.RGB, red.pimode);
             player.Dispose();
         }
 
@@ -133,6 +139,34 @@ namespace SyreTra.Tests.ScenesAndSequences
                 Assert.Contains("stop Loop", events);
             }
             player.Dispose();
+        }
+
+        [Fact]
+        public void SequenceEndsAfterItsPassesWhenTheLastSceneIsSkipped()
+        {
+            // Two passes; the last scene shows on pass 0 only.
+            WriteShow(Loop.Replace("repeat=\"-1\"", "repeat=\"2\"").Replace("<Scene name=\"Two\">", "<Scene name=\"Two\" DisplayAtRunCount=\"0,\">"));
+            var player = new SequencePlayer(_lamp);
+            Assert.True(player.Load(_show));
+            player.Start(0, DateTime.Now, true);
+            Assert.True(WaitFor(() => !player.Sequences[0].isRunning, 5000));
+            Assert.Equal(new[] { "10 ", "11 ", "10 " }, Rows().Select(r => r[1]));
+            player.Dispose();
+        }
+
+        [Fact]
+        public void SaveThatIsDeniedThrows()
+        {
+            WriteShow(Loop);
+            var sequences = new Sequences();
+            var scenes = new Scenes((Sequence)null);
+            sequences.Load(_show);
+            scenes.Load(_show);
+            // The tests run as root, who may write a read-only file; a folder in its place is denied.
+            File.Delete(_show);
+            Directory.CreateDirectory(_show);
+            Assert.Throws<UnauthorizedAccessException>(() => sequences.Save());
+            Assert.Throws<UnauthorizedAccessException>(() => scenes.Save());
         }
 
         [Fact]

@@ -166,6 +166,7 @@ namespace BelvaBex
             Byte[] buffer = Encoding.ASCII.GetBytes(data);
             int timeout = 120;
             PingReply reply = p.Send(ip, timeout, buffer, opt);
+            p.Dispose();
             if (reply.Status == IPStatus.Success)
                 return true;
             return false;

@@ -153,8 +153,8 @@ namespace BelvaBex
         #region storage
 
         /// <summary>
-        /// Any IO or serialization error is swallowed, so a failure part way can leave the folder
-        /// emptied or only partly rewritten.
+        /// Any IO or serialization error reaches the caller; a failure part way can leave the
+        /// folder emptied or only partly rewritten.
         /// </summary>
         public virtual void SaveGroups()
             {
@@ -173,7 +173,7 @@ namespace BelvaBex
                    LTExtensions.Serialize<Group>(g, GROUPS_DIRECTORY+ @"\" + g.ID.ToString());
                     }
                 }
-            catch (Exception) { }
+            catch (Exception) { throw; }
             }
 
         /// <summary>
@@ -204,7 +204,7 @@ namespace BelvaBex
             }
 
         /// <summary>
-        /// Same wipe-then-write pattern as SaveGroups, with errors swallowed; files are named by
+        /// Same wipe-then-write pattern as SaveGroups, with errors passed on; files are named by
         /// the hex form of the address.
         /// </summary>
         public virtual void SaveDevices()
@@ -223,12 +223,11 @@ namespace BelvaBex
                     LTExtensions.Serialize<DeviceData>(d, DEVICES_DIRECTORY + @"\" + d.AddressHex);
                     }
                 }
-            catch (Exception) { }
+            catch (Exception) { throw; }
             }
 
         /// <summary>
-        /// Unlike the save methods this does not catch errors, so a corrupt file throws to the
-        /// caller.
+        /// Like the save methods this passes errors on, so a corrupt file throws to the caller.
         /// </summary>
         public virtual void LoadDevices()
             {

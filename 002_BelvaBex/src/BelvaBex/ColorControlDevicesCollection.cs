@@ -24,7 +24,7 @@ namespace BelvaBex
         {   get
             {  if(index> -1 && index < _devices.Count)
                 return _devices[index];
-                throw new ArgumentNullException("No Device with this index!");
+                throw new ArgumentOutOfRangeException("index", "No Device with this index!");
             }
         }
         public ColorControlDevice this[DeviceType devicetype]
@@ -146,7 +146,7 @@ namespace BelvaBex
                         break;
                   }
                        
-                  cntDeviceType.Add((DeviceType)i, 0);
+                  cntDeviceType[(DeviceType)i] = 0;
                 } catch {}
             }
         }

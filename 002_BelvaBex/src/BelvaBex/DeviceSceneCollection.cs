@@ -60,6 +60,7 @@ namespace BelvaBex
             try
             {
                 string output = JsonConvert.SerializeObject(List, Formatting.Indented);
+                Directory.CreateDirectory(Path.GetDirectoryName(_fullPath));
                 File.WriteAllText(_fullPath, output);
             }
             catch (Exception)
@@ -96,12 +97,12 @@ namespace BelvaBex
         {
             try
             {
-                // List is cleared before reading, so a failed parse leaves it empty.
-                List.Clear();
+                // List is replaced only by a complete read, so a failed parse (or a file emptied
+                // by a write under way) leaves it as it was, and readers never see it emptied.
                 using (StreamReader sr = File.OpenText(_fullPath))
                 {
                     JsonSerializer j = new JsonSerializer();
-                    List = (Dictionary<int, DeviceScene>)j.Deserialize(sr, typeof(Dictionary<int, DeviceScene>));
+                    List = (Dictionary<int, DeviceScene>)j.Deserialize(sr, typeof(Dictionary<int, DeviceScene>)) ?? throw new InvalidDataException(_fullPath + " is empty!");
                 }
             }
             catch (Exception)

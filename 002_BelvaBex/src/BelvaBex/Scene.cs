@@ -412,8 +412,8 @@ namespace BelvaBex
         public XmlElement ToXML(XmlDocument doc)
         {
             XmlElement nodeScene = doc.CreateElement("Scene");
-            // the attribute Name is optional
-            if (Name.Length > 0 && !Name.StartsWith(@"Scene"))
+            // the attribute Name is optional: the default name "Scene " plus the ID is left out
+            if (Name.Length > 0 && Name != @"Scene " + ID.ToString())
                 nodeScene.SetAttribute("name", Name);
             // Written as whole seconds with unit "sek", so the fraction is dropped. For example,
             // 2500 ms is written as "2" and read back as 2000 ms.

@@ -191,7 +191,7 @@ namespace BelvaBex
           throw new ArgumentException("XML parsing error (1)!");
 
         _scenesNode = XMLroot.SelectSingleNode("Scenes");
-        if (!_scenesNode.Name.Equals("Scenes"))
+        if (_scenesNode == null || !_scenesNode.Name.Equals("Scenes"))
           throw new ArgumentException("XML parsing error (2)!");
 
         Parse(_scenesNode);
@@ -226,8 +226,8 @@ namespace BelvaBex
     }
 
     /// <summary>
-    /// Does nothing when no file has been loaded. An UnauthorizedAccessException, such as a
-    /// read-only file, is ignored; other errors propagate.
+    /// Does nothing when no file has been loaded. Errors, such as an UnauthorizedAccessException
+    /// for a read-only file, propagate.
     /// </summary>
     public void Save()
     {
@@ -238,7 +238,7 @@ namespace BelvaBex
       }
       catch (UnauthorizedAccessException)
       {
-        return;
+        throw;
       }
       catch (Exception)
       {
@@ -390,7 +390,7 @@ namespace BelvaBex
       for (int i = 0; i < _list.Count; i++)
       {
         if (_list[i].ID == Id)
-          _list.RemoveAt(i);
+          _list.RemoveAt(i--);
       }
     }
 
@@ -399,7 +399,7 @@ namespace BelvaBex
       for (int i = 0; i < _list.Count; i++)
       {
         if (_list[i].Name == Name)
-          _list.RemoveAt(i);
+          _list.RemoveAt(i--);
       }
     }
 

@@ -47,8 +47,8 @@ namespace BelvaBex
         /// </summary>
         private int _ActualSceneId = -1;
         /// <summary>
-        /// Completed passes. It is raised when the last scene is called and compared with
-        /// _RepeatCnt.
+        /// Completed passes. It is raised when the last scene is called or skipped and compared
+        /// with _RepeatCnt.
         /// </summary>
         private int _ActualCnt = 0;
         private int _RepeatCnt = 1;
@@ -323,9 +323,9 @@ namespace BelvaBex
             // Only non-default values are written. Audio and image are stored as bare file names,
             // which the setters resolve against the parent's folders when read back.
             XmlElement seq = doc.CreateElement("Sequence");
-            // Names starting with "Sequence" are left out, so reading back gives "Sequence " plus
-            // the ID.
-            if (Name.Length > 0 && !Name.StartsWith("Sequence"))
+            // The default name "Sequence " plus the ID is left out, since reading back gives it
+            // again.
+            if (Name.Length > 0 && Name != "Sequence " + ID.ToString())
             {
                 seq.SetAttribute("name", Name);
             }
@@ -630,13 +630,18 @@ namespace BelvaBex
                         return from;
                     }
                 }
-                if (_Scenes[from].DisplayAtRunCount.Length <= 0 || _Scenes[from].DisplayAtRunCount.Contains(_ActualCnt.ToString() + ","))
+                if (_Scenes[from].DisplayAtRunCount.Length <= 0 || ("," + _Scenes[from].DisplayAtRunCount).Contains("," + _ActualCnt.ToString() + ","))
                 {
                     break;
                 }
                 else
                 {
                     _ActualSceneId = from;
+                    // Skipping the last scene completes a pass, as calling it does.
+                    if (from == _Scenes.Count - 1)
+                    {
+                        _ActualCnt++;
+                    }
                 }
                 loop++;
             }

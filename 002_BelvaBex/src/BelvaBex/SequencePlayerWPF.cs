@@ -100,7 +100,8 @@ namespace BelvaBex
           file = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), _filename, file);
         }
 
-        if (File.Exists(file))
+        // A reload comes from OnFileChanged, which switches the watcher back on after it.
+        if (File.Exists(file) && !reload)
         {
           // Watches only this one file in its folder.
           _fsWatcher.Path = Path.GetDirectoryName(file);

@@ -150,7 +150,7 @@ namespace BelvaBex
                     throw new ArgumentException("XML parsing error (1)!");
                 }
                 _sequencesNode = n.SelectSingleNode("Sequences");
-                if (!_sequencesNode.Name.Equals("Sequences"))
+                if (_sequencesNode == null || !_sequencesNode.Name.Equals("Sequences"))
                 {
                     throw new ArgumentException("XML parsing error (2)!");
                 }
@@ -193,8 +193,8 @@ namespace BelvaBex
         {
             try
             {
-                // With no file name nothing is saved. UnauthorizedAccessException is swallowed, so
-                // saving to a read-only file silently does nothing.
+                // With no file name nothing is saved. Errors, such as an UnauthorizedAccessException
+                // for a read-only file, reach the caller.
                 if (_FileName != string.Empty)
                 {
                     SaveAs(_FileName);
@@ -202,6 +202,7 @@ namespace BelvaBex
             }
             catch (UnauthorizedAccessException)
             {
+                throw;
             }
             catch (Exception)
             {
@@ -246,13 +247,13 @@ namespace BelvaBex
                         throw new ArgumentException("XML parsing error (1)!");
                     }
                     XmlNode s2 = root.SelectSingleNode("Sequences");
-                    if (!s2.Name.Equals("Sequences"))
+                    if (s2 == null || !s2.Name.Equals("Sequences"))
                     {
                         throw new ArgumentException("XML parsing error (2)!");
                     }
                     // Unlike Load, a valid file must also contain a "Scenes" element.
                     XmlNode sc2 = root.SelectSingleNode("Scenes");
-                    if (!sc2.Name.Equals("Scenes"))
+                    if (sc2 == null || !sc2.Name.Equals("Scenes"))
                     {
                         throw new ArgumentException("XML parsing error (3)!");
                     }
@@ -848,7 +849,7 @@ namespace BelvaBex
             get { return _cie; }
             set
             {
-                if (_cie.x >= 0.0 && _cie.y <= 1.0 && _cie.y >= 0.0 && _cie.y <= 1.0)
+                if (value.x >= 0.0 && value.x <= 1.0 && value.y >= 0.0 && value.y <= 1.0)
                 {
                     _cie = value;
                     pimode = RALTETRAMode.XY;
