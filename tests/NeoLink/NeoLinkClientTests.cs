@@ -71,8 +71,10 @@ namespace SyreTra.Tests.NeoLink
                     if (!f.isOK) continue;
                     frames.Enqueue(f);
                     NeoLinkData? answer = BoxAnswer(f, groups);
-                    if (answer.HasValue)
-                        box.Send(answer.Value.ToByteArray(), 30, new IPEndPoint(from.Address, 9025));
+                    if (!answer.HasValue) continue;
+                    byte[] bytes = answer.Value.ToByteArray();
+                    if (f.byMode == 5 && f.data[0] == 6) bytes[10] ^= 0xFF; // spoilt on the way: the CRC no longer matches
+                    box.Send(bytes, 30, new IPEndPoint(from.Address, 9025));
                 }
             });
             boxThread.Start();
@@ -104,6 +106,9 @@ namespace SyreTra.Tests.NeoLink
                 Assert.True(client.RemoveFromGroup(1, 203));
                 Assert.True(client.GetGroups(1));
                 Assert.Equal(new ushort[] { 205 }, client.Devices[1].Groups);
+                // a reply whose CRC does not match is not taken
+                Assert.False(client.AddToGroup(2, 206, "Spoilt"));
+                Assert.DoesNotContain((ushort)206, client.Devices[2].Groups);
                 client.CallScene(7, false);
                 client.CallScene(7, true);
 

@@ -371,8 +371,7 @@ namespace BelvaBex
         public override int Disconnect()
         {
             // Completing the queue lets the send task end after the frames already queued. Setter
-            // calls after this are ignored through the IsCompleted check, but Identify would throw
-            // because it has no such check.
+            // calls after this are ignored through the IsAddingCompleted check.
             _bc.CompleteAdding();
 
             SaveGroups();
@@ -410,7 +409,7 @@ namespace BelvaBex
             FadingTime = fadetimeMS;
             frame.data[1] = _byFadetime[0];
             frame.data[2] = _byFadetime[1];
-            if(!_bc.IsCompleted)
+            if(!_bc.IsAddingCompleted)
                 _bc.Add(frame);
         }
 
@@ -445,7 +444,7 @@ namespace BelvaBex
             FadingTime = fadetimeMS;
             frame.data[2] = _byFadetime[0];
             frame.data[3] = _byFadetime[1];
-            if(!_bc.IsCompleted)
+            if(!_bc.IsAddingCompleted)
                 _bc.Add(frame);
         }
 
@@ -468,7 +467,7 @@ namespace BelvaBex
             FadingTime = fadetimeMS;
             frame.data[4] = _byFadetime[0];
             frame.data[5] = _byFadetime[1];
-            if(!_bc.IsCompleted)
+            if(!_bc.IsAddingCompleted)
                 _bc.Add(frame);
         }
 
@@ -485,7 +484,7 @@ namespace BelvaBex
             FadingTime = fadetimeMS;
             frame.data[3] = _byFadetime[0];
             frame.data[4] = _byFadetime[1];
-            if(!_bc.IsCompleted)
+            if(!_bc.IsAddingCompleted)
                 _bc.Add(frame);
         }
 
@@ -497,7 +496,8 @@ namespace BelvaBex
             frame.byMode = 4;
             frame.byAddress = (byte)groupid;
             frame.data[0] = (byte)timeInSecs;
-            _bc.Add(frame);
+            if(!_bc.IsAddingCompleted)
+                _bc.Add(frame);
         }
 
         public override bool CreateGroup(UInt16 id, string name)
@@ -860,7 +860,7 @@ namespace BelvaBex
             frame.data[3] = 100;
             frame.data[4] = (byte)DateTime.Now.Day;
             frame.data[5] = (byte)DateTime.Now.Month;
-            if(!_bc.IsCompleted)
+            if(!_bc.IsAddingCompleted)
                 _bc.Add(frame);
         }
 
@@ -963,7 +963,7 @@ namespace BelvaBex
                 // the received byte 28.
                 byArrBuffer = ToByteArray();
 
-                if (calcCRC() == byCRC)
+                if (calcCRC() == inArr[28])
                 {
                     isOK = true;
                 }
