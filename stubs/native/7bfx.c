@@ -296,7 +296,7 @@ static void lamp_zcl(node_t *n, uint16_t cl, const uint8_t *f, int len, int uni)
         if (cmd == 0x0A && pl >= 2) { n->mired = u16(p); n->mode = 2; }
         if (cmd == 0x43 && pl >= 3) { n->hue = u16(p); n->sat = p[2]; n->mode = 0; }
         if (cmd == 0x44 && pl >= 2 && (p[0] & 1)) n->loop = p[1];
-        if (cmd == 0x4B && pl >= 9) {
+        if (cmd == 0x4C && pl >= 9) {
             int step = u16(p + 1), lo = u16(p + 5), hi = u16(p + 7);
             n->mired += p[0] == 1 ? step : p[0] == 3 ? -step : 0;
             if (lo && n->mired < lo) n->mired = lo;

@@ -36,6 +36,8 @@ namespace SyreTra.Tests.Zigbee
                 {
                     Assert.Equal(network, again.Z.ExtendedPANID);
                     Assert.Equal("Kitchen", again.Z.Groups[5].Name);
+                    // the network parameters saved at Disconnect are found in the network's folder
+                    Assert.True(again.Z.LoadNetworkParams().ContainsKey(network));
                 }
             }
         }
@@ -104,6 +106,10 @@ namespace SyreTra.Tests.Zigbee
 
                 Assert.Equal(new long[] { 100, 250, 1, 19660, 26214 }, new[] { "level", "mired", "on", "x", "y" }.Select(k => Get(0, k)));
                 Assert.Equal(new long[] { 254, 370, 0, 0, 254 }, new[] { "level", "mired", "on", "hue", "sat" }.Select(k => Get(1, k)));
+
+                // a colour temperature step goes out as Step Color Temperature
+                z.StepCCT(a, COLOR_STEPMODE.DOWN, 50, 0, 153, 500, DestinationMode.ADDRESS);
+                Assert.True(Poll.Until(() => Get(0, "mired") == 200, 8000));
             }
         }
 
@@ -214,10 +220,22 @@ namespace SyreTra.Tests.Zigbee
                 attributes[CLUSTER_ID.BASIC][0x10].StringVal = string.Empty;
                 z.ReadAttributes(a, CLUSTER_ID.BASIC, new List<int> { 0x10 });
                 Assert.True(Poll.Until(() => attributes[CLUSTER_ID.BASIC][0x10].StringVal == "Hall", 8000));
+                // an empty one read alone: its length byte ends the reply
+                z.WriteAttribute(a, attributes[CLUSTER_ID.BASIC][0x10], "");
+                attributes[CLUSTER_ID.BASIC][0x10].StringVal = "Hall";
+                z.ReadAttributes(a, CLUSTER_ID.BASIC, new List<int> { 0x10 });
+                Assert.True(Poll.Until(() => attributes[CLUSTER_ID.BASIC][0x10].StringVal == string.Empty, 8000));
 
                 // a writable attribute of the table the lamp does not have
                 z.WriteAttribute(a, attributes[CLUSTER_ID.LEVEL_CONTROL][2], "5");
                 Assert.True(Poll.Until(() => { lock (errors) return errors.Contains(0x86); }, 8000));
+
+                // an array value displays its bytes, a cleared one nothing
+                var inputs = new ZB_Attribute(CLUSTER_ID.PELRALIN_DEVICE_SETUP, 0, "InputConfigurations", ZB_DATA_TYPE.ARRAY);
+                inputs.ArrayVal = new List<byte> { 0x80, 0x00 };
+                Assert.Equal("80-00", inputs.DisplayValue);
+                inputs.ArrayVal = null;
+                Assert.Equal(string.Empty, inputs.DisplayValue);
             }
         }
 

@@ -126,14 +126,14 @@ namespace BelvaBex
         GENERAL_DATA_24 = 0x0A,
         GENERAL_DATA_32 = 0x0B,
         GENERAL_DATA_40 = 0x0C,
-        GENERAL_DATA_4 = 0x0D,
-        GENERAL_DATA_48 = 0x0E,
-        GENERAL_DATA_56 = 0x0F,
         /// <summary>
-        /// GENERAL_DATA_64 and LOGICAL share 0x10, so converting 0x10 back to this enum cannot tell
+        /// GENERAL_DATA_4 and GENERAL_DATA_48 share 0x0D, so converting 0x0D back to this enum cannot tell
         /// them apart.
         /// </summary>
-        GENERAL_DATA_64 = 0x10,
+        GENERAL_DATA_4 = 0x0D,
+        GENERAL_DATA_48 = 0x0D,
+        GENERAL_DATA_56 = 0x0E,
+        GENERAL_DATA_64 = 0x0F,
         LOGICAL = 0x10,
         BITMAP_8 = 0x18,
         BITMAP_16 = 0x19,

@@ -179,10 +179,8 @@ namespace BelvaBex
             set
             {
                 _ArrayVal = value;
-                // List<T>.ToString gives the type name, not the bytes, so DisplayValue reads like
-                // "System.Collections.Generic.List`1[System.Byte]"; a null list throws here before
-                // the field is read back.
-                DisplayValue = value.ToString();
+                // The bytes are displayed in hex, e.g. "80-00-80-00"; a null list displays as empty.
+                DisplayValue = value == null ? string.Empty : BitConverter.ToString(value.ToArray());
             }
         }
         /// <summary>

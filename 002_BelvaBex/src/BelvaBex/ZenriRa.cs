@@ -575,7 +575,7 @@ namespace BelvaBex
             Dictionary<ulong, CZigBeeNetworkDescriptor> dict = new Dictionary<ulong, CZigBeeNetworkDescriptor>(1);
             try
             {
-                string path = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), Path.GetFileNameWithoutExtension(Assembly.GetEntryAssembly().Location));
+                string path = DeviceDirectory;
 
                 string[] paths = Directory.GetFiles(path,
                      "*.pan",
@@ -952,7 +952,7 @@ namespace BelvaBex
                 payLoad[4] = btime[1];
             }
             RequestDataStruct rds = new RequestDataStruct((ushort)shortaddress, (ushort)CLUSTER_ID.IDENTIFY, payLoad, m, ZIGBEE_BROADCAST_ENDPOINT);
-            if (!_bc.IsCompleted)
+            if (!_bc.IsAddingCompleted)
                 _bc.Add(rds);
         }
 
@@ -974,7 +974,7 @@ namespace BelvaBex
             if (m == DestinationMode.BROADCAST)
                 groupid = _broadcast_address;
             RequestDataStruct rds = new RequestDataStruct((ushort)groupid, 0x0006, payLoad, m, ZIGBEE_BROADCAST_ENDPOINT);
-            if (!_bc.IsCompleted)
+            if (!_bc.IsAddingCompleted)
                 _bc.Add(rds);
         }
 
@@ -989,7 +989,7 @@ namespace BelvaBex
             if (m == DestinationMode.BROADCAST)
                 groupid = _broadcast_address;
             RequestDataStruct rds = new RequestDataStruct((ushort)groupid, 0x0006, payLoad, m, ZIGBEE_BROADCAST_ENDPOINT);
-            if (!_bc.IsCompleted)
+            if (!_bc.IsAddingCompleted)
                 _bc.Add(rds);
         }
 
@@ -1003,7 +1003,7 @@ namespace BelvaBex
             byte[] payLoad = new byte[3] { 0x01, 0, (byte)BASIC_COMMANDID.RESET_TO_FACTORY_DEFAULTS };
 
             RequestDataStruct rds = new RequestDataStruct((ushort)shortaddress, (ushort)CLUSTER_ID.BASIC, payLoad, DestinationMode.ADDRESS, ZIGBEE_BROADCAST_ENDPOINT);
-            if (!_bc.IsCompleted)
+            if (!_bc.IsAddingCompleted)
                 _bc.Add(rds);
         }
 
@@ -1067,7 +1067,7 @@ namespace BelvaBex
             if (m == DestinationMode.BROADCAST)
                 groupid = _broadcast_address;
             RequestDataStruct rds = new RequestDataStruct((ushort)groupid, (ushort)CLUSTER_ID.LEVEL_CONTROL, payLoad, m, EndPoint);
-            if (!_bc.IsCompleted)
+            if (!_bc.IsAddingCompleted)
                 _bc.Add(rds);
 
         }
@@ -1109,7 +1109,7 @@ namespace BelvaBex
             if (m == DestinationMode.BROADCAST)
                 groupid = _broadcast_address;
             RequestDataStruct rds = new RequestDataStruct((ushort)groupid, (ushort)CLUSTER_ID.COLOR_CONTROL, payLoad, m, EndPoint);
-            if (!_bc.IsCompleted)
+            if (!_bc.IsAddingCompleted)
                 _bc.Add(rds);
         }
 
@@ -1138,7 +1138,7 @@ namespace BelvaBex
             if (m == DestinationMode.BROADCAST)
                 groupid = _broadcast_address;
             RequestDataStruct rds = new RequestDataStruct((ushort)groupid, (ushort)CLUSTER_ID.COLOR_CONTROL, payLoad, m, EndPoint);
-            if (!_bc.IsCompleted)
+            if (!_bc.IsAddingCompleted)
                 _bc.Add(rds);
         }
 
@@ -1169,7 +1169,7 @@ namespace BelvaBex
             if (m == DestinationMode.BROADCAST)
                 groupid = _broadcast_address;
             RequestDataStruct rds = new RequestDataStruct((ushort)groupid, (ushort)CLUSTER_ID.COLOR_CONTROL, payLoad, m, EndPoint);
-            if (!_bc.IsCompleted)
+            if (!_bc.IsAddingCompleted)
                 _bc.Add(rds);
         }
 
@@ -1196,7 +1196,7 @@ namespace BelvaBex
             if (m == DestinationMode.BROADCAST)
                 groupid = _broadcast_address;
             RequestDataStruct rds = new RequestDataStruct((ushort)groupid, (ushort)CLUSTER_ID.COLOR_CONTROL, payLoad, m, EndPoint);
-            if (!_bc.IsCompleted)
+            if (!_bc.IsAddingCompleted)
                 _bc.Add(rds);
 
         }
@@ -1226,7 +1226,7 @@ namespace BelvaBex
             if (m == DestinationMode.BROADCAST)
                 groupid = _broadcast_address;
             RequestDataStruct rds = new RequestDataStruct((ushort)groupid, (ushort)CLUSTER_ID.COLOR_CONTROL, payLoad, m, EndPoint);
-            if (!_bc.IsCompleted)
+            if (!_bc.IsAddingCompleted)
                 _bc.Add(rds);
         }
 
@@ -1254,7 +1254,7 @@ namespace BelvaBex
             if (m == DestinationMode.BROADCAST)
                 groupid = _broadcast_address;
             RequestDataStruct rds = new RequestDataStruct((ushort)groupid, (ushort)CLUSTER_ID.COLOR_CONTROL, payLoad, m, EndPoint);
-            if (!_bc.IsCompleted)
+            if (!_bc.IsAddingCompleted)
                 _bc.Add(rds);
         }
 
@@ -1296,7 +1296,7 @@ namespace BelvaBex
             if (m == DestinationMode.BROADCAST)
                 groupid = _broadcast_address;
             RequestDataStruct rds = new RequestDataStruct((ushort)groupid, (ushort)CLUSTER_ID.COLOR_CONTROL, payLoad, m, EndPoint);
-            if (!_bc.IsCompleted)
+            if (!_bc.IsAddingCompleted)
                 _bc.Add(rds);
         }
 
@@ -1313,7 +1313,7 @@ namespace BelvaBex
         /// <param name="EndPoint">The end point.</param>
         public void StepCCT(uint groupid, COLOR_STEPMODE stepmode, ushort stepsize, ushort fadetimeMS, ushort miredMin, ushort miredMax, DestinationMode m = DestinationMode.BROADCAST, byte EndPoint = ZIGBEE_BROADCAST_ENDPOINT)
         {
-            byte[] payLoad = new byte[12] { 0x01, 0, 0x4B, 0x00, 0x00, 0x00, 0x00, 0x00, 0x00, 0x00, 0x00, 0x00 };
+            byte[] payLoad = new byte[12] { 0x01, 0, 0x4C, 0x00, 0x00, 0x00, 0x00, 0x00, 0x00, 0x00, 0x00, 0x00 };
             payLoad[3] = (byte)stepmode;
 
             byte[] size = BitConverter.GetBytes((ushort)stepsize);
@@ -1335,7 +1335,7 @@ namespace BelvaBex
             if (m == DestinationMode.BROADCAST)
                 groupid = _broadcast_address;
             RequestDataStruct rds = new RequestDataStruct((ushort)groupid, (ushort)CLUSTER_ID.COLOR_CONTROL, payLoad, m, EndPoint);
-            if (!_bc.IsCompleted)
+            if (!_bc.IsAddingCompleted)
                 _bc.Add(rds);
         }
 
@@ -1559,7 +1559,7 @@ namespace BelvaBex
                 _log.Debug(string.Format("NO NEW Address:{0:x}", wAddress));
 
             // inform other software components
-            if (OnDeviceAnnounced != null)
+            if (OnDeviceAnnounced != null && _devices.ContainsKey(wAddress))
             {
                 OnDeviceAnnounced.Invoke(wAddress, _devices[wAddress], _devices.Count);
             }
@@ -2089,7 +2089,7 @@ namespace BelvaBex
             if (m == DestinationMode.BROADCAST)
                 address = _broadcast_address;
             RequestDataStruct rds = new RequestDataStruct((ushort)address, (ushort)CLUSTER_ID.GROUPS, payLoad, m, ZIGBEE_BROADCAST_ENDPOINT);
-            if (!_bc.IsCompleted)
+            if (!_bc.IsAddingCompleted)
                 _bc.Add(rds);
             return (_Status == (int)STATUS_CODES.LL_SUCCESS);
         }
@@ -2114,7 +2114,7 @@ namespace BelvaBex
                 payLoadList.Add(payLoadName[i]);
 
             RequestDataStruct rds = new RequestDataStruct((ushort)shortaddress, (ushort)CLUSTER_ID.GROUPS, payLoadList.ToArray(), DestinationMode.ADDRESS, ZIGBEE_BROADCAST_ENDPOINT);
-            if (!_bc.IsCompleted)
+            if (!_bc.IsAddingCompleted)
                 _bc.Add(rds);
             return (_Status == (int)STATUS_CODES.LL_SUCCESS);
         }
@@ -2335,7 +2335,7 @@ namespace BelvaBex
                 address = _broadcast_address;
             RequestDataStruct rds = new RequestDataStruct((ushort)address, (ushort)CLUSTER_ID.SCENES, payLoad, m, ZIGBEE_BROADCAST_ENDPOINT);
             _waitForRespnse = true;
-            if (!_bc.IsCompleted)
+            if (!_bc.IsAddingCompleted)
                 _bc.Add(rds);
             return (_Status == (int)STATUS_CODES.LL_SUCCESS);
         }
@@ -2372,7 +2372,7 @@ namespace BelvaBex
             if (m == DestinationMode.BROADCAST)
                 address = _broadcast_address;
             RequestDataStruct rds = new RequestDataStruct((ushort)address, (ushort)CLUSTER_ID.SCENES, payLoadList.ToArray(), m, ZIGBEE_BROADCAST_ENDPOINT);
-            if (!_bc.IsCompleted)
+            if (!_bc.IsAddingCompleted)
                 _bc.Add(rds);
             return (_Status == (int)STATUS_CODES.LL_SUCCESS);
         }
@@ -2953,7 +2953,7 @@ namespace BelvaBex
             basic.Add(0x0007, new ZB_Attribute(CLUSTER_ID.BASIC, 0x0007, "PowerSource", ZB_DATA_TYPE.ENUM_8, true, true));
             basic.Add(0x0010, new ZB_Attribute(CLUSTER_ID.BASIC, 0x0010, "LocationDescription", ZB_DATA_TYPE.ENCODED_STRING, false, false));
             basic.Add(0x0011, new ZB_Attribute(CLUSTER_ID.BASIC, 0x0011, "PhysicalEnvironment", ZB_DATA_TYPE.ENUM_8, false, false));
-            basic.Add(0x0012, new ZB_Attribute(CLUSTER_ID.BASIC, 0x0012, "DeviceEnabled", ZB_DATA_TYPE.GENERAL_DATA_64, false, false));
+            basic.Add(0x0012, new ZB_Attribute(CLUSTER_ID.BASIC, 0x0012, "DeviceEnabled", ZB_DATA_TYPE.LOGICAL, false, false));
             basic.Add(0x4000, new ZB_Attribute(CLUSTER_ID.BASIC, 0x4000, "SW-Build", ZB_DATA_TYPE.ENCODED_STRING, false, true));
 
             _Attributes[CLUSTER_ID.IDENTIFY].Add(0x0000, new ZB_Attribute(CLUSTER_ID.IDENTIFY, 0x0000, "IdentifyTime", ZB_DATA_TYPE.UINT_16, true, false));
@@ -2964,11 +2964,11 @@ namespace BelvaBex
             scenes.Add(0x0000, new ZB_Attribute(CLUSTER_ID.SCENES, 0x0000, "SceneCount", ZB_DATA_TYPE.UINT_8, true, true));
             scenes.Add(0x0001, new ZB_Attribute(CLUSTER_ID.SCENES, 0x0001, "CurrenScene", ZB_DATA_TYPE.UINT_8, true, true));
             scenes.Add(0x0002, new ZB_Attribute(CLUSTER_ID.SCENES, 0x0002, "CurrenGroup", ZB_DATA_TYPE.UINT_16, true, true));
-            scenes.Add(0x0003, new ZB_Attribute(CLUSTER_ID.SCENES, 0x0003, "SceneValid", ZB_DATA_TYPE.GENERAL_DATA_64, true, true));
+            scenes.Add(0x0003, new ZB_Attribute(CLUSTER_ID.SCENES, 0x0003, "SceneValid", ZB_DATA_TYPE.LOGICAL, true, true));
             scenes.Add(0x0004, new ZB_Attribute(CLUSTER_ID.SCENES, 0x0004, "NameSupport", ZB_DATA_TYPE.BITMAP_8, true, true));
             scenes.Add(0x0005, new ZB_Attribute(CLUSTER_ID.SCENES, 0x0005, "LastConfiguredBy", ZB_DATA_TYPE.IEEE_ADDRESS, false, true));
 
-            _Attributes[CLUSTER_ID.ON_OFF].Add(0x0000, new ZB_Attribute(CLUSTER_ID.ON_OFF, 0x0000, "OnOff", ZB_DATA_TYPE.GENERAL_DATA_64, true, true));
+            _Attributes[CLUSTER_ID.ON_OFF].Add(0x0000, new ZB_Attribute(CLUSTER_ID.ON_OFF, 0x0000, "OnOff", ZB_DATA_TYPE.LOGICAL, true, true));
 
             Dictionary<int, ZB_Attribute> level = _Attributes[CLUSTER_ID.LEVEL_CONTROL];
             level.Add(0x0000, new ZB_Attribute(CLUSTER_ID.LEVEL_CONTROL, 0x0000, "CurrentLevel", ZB_DATA_TYPE.UINT_8, true, true));
@@ -3064,7 +3064,7 @@ namespace BelvaBex
             }
             _waitHandle.Reset();
             RequestDataStruct rds = new RequestDataStruct(shortaddress, (ushort)clusterID, payLoadList.ToArray(), DestinationMode.ADDRESS, ZIGBEE_BROADCAST_ENDPOINT);
-            if (!_bc.IsCompleted)
+            if (!_bc.IsAddingCompleted)
                 _bc.Add(rds);
         }
 
@@ -3087,7 +3087,7 @@ namespace BelvaBex
             AddAttributeDataToFrame(payLoadList, attr, Value);
             _waitHandle.Reset();
             RequestDataStruct rds = new RequestDataStruct((ushort)shortaddress, (ushort)attr.ClusterId, payLoadList.ToArray(), DestinationMode.ADDRESS, EndPoint);
-            if (!_bc.IsCompleted)
+            if (!_bc.IsAddingCompleted)
                 _bc.Add(rds);
         }
 
@@ -3109,7 +3109,7 @@ namespace BelvaBex
             AddAttributeDataToFrame(payLoadList, attr, Value);
             _waitHandle.Reset();
             RequestDataStruct rds = new RequestDataStruct((ushort)shortaddress, (ushort)attr.ClusterId, payLoadList.ToArray(), DestinationMode.ADDRESS, EndPoint);
-            if (!_bc.IsCompleted)
+            if (!_bc.IsAddingCompleted)
                 _bc.Add(rds);
         }
 
@@ -3135,7 +3135,7 @@ namespace BelvaBex
             AddAttributeDataToFrame(payLoadList, attr, Value);
             _waitHandle.Reset();
             RequestDataStruct rds = new RequestDataStruct((ushort)shortaddress, (ushort)attr.ClusterId, payLoadList.ToArray(), DestinationMode.ADDRESS, EndPoint);
-            if (!_bc.IsCompleted)
+            if (!_bc.IsAddingCompleted)
                 _bc.Add(rds);
         }
 
@@ -3458,7 +3458,7 @@ namespace BelvaBex
                             case (int)ZB_DATA_TYPE.ENCODED_STRING: // Character String 0x42 ENCODED_STRING
                                 // +Int8	Length	
                                 // +Int8	Character Data[] array of Char	
-                                len = (byte)BitConverter.ToChar(buf, pos);
+                                len = buf[pos];
                                 d.Attributes[(CLUSTER_ID)ClusterID][attId].StringVal = Encoding.ASCII.GetString(buf, pos + 1, (int)len);
                                 len++;
                                 break;
@@ -3596,7 +3596,7 @@ namespace BelvaBex
                         frame.Add(len[1]);
                         break;
 
-                    case ZB_DATA_TYPE.GENERAL_DATA_64: // Bool  1/0
+                    case ZB_DATA_TYPE.LOGICAL: // Bool  1/0
                         attr.BoolVal = bool.Parse(Value);
                         if (attr.BoolVal)
                             frame.Add(0x01);

@@ -26,7 +26,7 @@ namespace Pelralin
         BINARY_VALUE = 0x0011,
         MULTISTATE_INPUT = 0x0012,
         MULTISTATE_OUTPUT = 0x0013,
-        COMMISSIONING = 0x0014,
+        COMMISSIONING = 0x0015,
 
         COLOR_CONTROL = 0x0300,
 

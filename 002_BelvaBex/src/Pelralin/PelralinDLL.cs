@@ -185,7 +185,7 @@ namespace Pelralin
                                         Byte bLinkQuality,
                                         Int16 wProfileID,
                                         Int16 wClusterID,
-                                        ref byte[] pASDU,
+                                        IntPtr pASDU,
                                         Int16 cbASDU);
 
 
