@@ -61,6 +61,12 @@ namespace SyreTra.Tests.Devices
                 Next(node, b => b[17 + 13] == 0x65 && b[17 + 14] > 0);
                 Assert.True(identify.Join(10000));
                 Next(node, b => b.Skip(17 + 13).Take(4).All(v => v == 0));
+
+                // connected again after a disconnect, frames go out again
+                Assert.Equal(0, dmx.Disconnect());
+                Assert.Equal(0, dmx.Connect(0));
+                lamp.setBrightness(5, 77, 0, DestinationMode.GROUP);
+                Next(node, b => b[17 + 18] == 77);
             }
             finally
             {

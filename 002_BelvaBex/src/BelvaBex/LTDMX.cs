@@ -479,6 +479,7 @@ namespace BelvaBex
                 setDmxValueBroadcast(i, (byte)(10 * (i + 1)));
             }
             setDmxValueBroadcast(11, 0);//enter reset broadcast address mode
+            Thread.Sleep(100);
             setDmxValueBroadcast(11, 1);//confirm the reset
             Thread.Sleep(1000);//reset takes time
             ResetDMXBroadCastChannels();
@@ -544,7 +545,7 @@ namespace BelvaBex
         {
             if (!isBroadcast)
             {
-                if (_groupAddress + channel < _buffer.Length - 1)
+                if (_groupAddress + channel < _buffer.Length)
                     _buffer[_groupAddress + channel] = value;
                 if( _groupAddress + channel - 1 + 18 < _artNetData.Length)
                     _artNetData[_groupAddress  + channel - 1 + 18] = value;
@@ -562,7 +563,7 @@ namespace BelvaBex
         /// </summary>
         protected void setDmxValueBroadcast(uint channel, byte value)
         {
-            if (_broadcast_address + channel < _buffer.Length-1)
+            if (_broadcast_address + channel < _buffer.Length)
                 _buffer[_broadcast_address + channel] = value;
             if (_broadcast_address + channel -1 + 18 < _artNetData.Length)
                 _artNetData[_broadcast_address + channel -1 + 18] = value;
@@ -737,6 +738,7 @@ namespace BelvaBex
         void startUDPThread()
         {
             ArtNetHeader();
+            _done = false;
             _sendThread = new Thread(new ThreadStart(writeDataUDP));
             _sendThread.Start();
         }

@@ -745,10 +745,10 @@ namespace BelvaBex
 
             switch (state)
             {
-                // A timeout maps to 99. That is positive, so the search treats it like a device
-                // being present.
+                // TRASH (several gear answering at once, a collision) maps to 99. That is positive,
+                // so the search treats it like a device being present. No answer is NO (-2) -> 0.
                 case -3:
-                    //timeout
+                    //collision
                     ret = 99;
                     break;
                 // A reply of 0xff means at least one device answered, which maps to 1. Any other
@@ -825,7 +825,8 @@ namespace BelvaBex
             _tokenSource.Cancel();
 
             //wait until task is completed
-            _task.Wait(3000);
+            if (_task != null)
+                _task.Wait(3000);
         }
 
         /// <summary>
