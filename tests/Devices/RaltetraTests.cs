@@ -46,6 +46,59 @@ namespace SyreTra.Tests.Devices
         }
 
         [Fact]
+        public void LampInterfaceKeepsSendingAfterABadReplyAndReadsOnlyItsOwnAnswer()
+        {
+            RaltetraModule module = new RaltetraModule { Temperature = 2534, Garbled = 1 };
+            ColorControlDevice device = ColorControlDevicesCollection.getColorControlDevice(DeviceType.PIF_SERIAL, "/dev/ttyUSB0", "");
+            module.Attach(device);
+            try
+            {
+                IColorControl lamp = (IColorControl)device;
+                IGetDeviceTemperature sensor = (IGetDeviceTemperature)device;
+                lamp.setBrightness(0, 10, 0);   // its answer comes without stop byte
+                module.WaitForFrames(1);
+                lamp.setBrightness(0, 20, 0);
+                lamp.setBrightness(0, 30, 0);
+                // asked while the queued frames go out
+                Assert.Equal(25.34f, sensor.getTemperature(0), 3);
+                Assert.Equal(new byte[] { 10, 20, 30 }, module.WaitForFrames(4).Where(x => x[1] == 1).Select(x => x[4]));
+
+                // no answer is no temperature, not the one of the last reply
+                module.Unanswered = 1;
+                Assert.Throws<TimeoutException>(() => sensor.getTemperature(0));
+            }
+            finally
+            {
+                device.Shutdown();
+            }
+        }
+
+        [Fact]
+        public void CalibrationModuleThatDoesNotAnswerGivesNoReadingAndTakesTheNextFrames()
+        {
+            RaltetraModule module = new RaltetraModule { Gains = new ushort[] { 1024, 512, 2048 } };
+            ColorControlDevice device = ColorControlDevicesCollection.getColorControlDevice(DeviceType.PILEDCALIBRATION_SERIAL, "/dev/ttyUSB1", "");
+            module.Attach(device);
+            try
+            {
+                IMemoryMap mm = (IMemoryMap)device;
+                Assert.Equal(new[] { 1f, 0.5f, 2f }, mm.getCurrGains());
+                module.Unanswered = 1;
+                Assert.Throws<TimeoutException>(() => mm.getCurrGains());
+
+                module.Unanswered = 1;
+                IColorControl lamp = (IColorControl)device;
+                lamp.setRGB(0, new byte[] { 1, 2, 3 }, 0);
+                lamp.setRGB(0, new byte[] { 4, 5, 6 }, 0);
+                Assert.Equal(new byte[] { 2, 5 }, module.WaitForFrames(4).Where(x => x[1] == 0x2C).Select(x => x[3]));
+            }
+            finally
+            {
+                device.Shutdown();
+            }
+        }
+
+        [Fact]
         public void CalibrationModuleMemoryMapIsReadChangedAndWrittenBack()
         {
             RaltetraModule module = new RaltetraModule { Gains = new ushort[] { 1024, 512, 2048 }, Temperature = 2534 };

@@ -177,8 +177,8 @@ namespace BelvaBex
 
         /// <summary>
         /// Runs until the queue is completed and empty; Take throws InvalidOperationException once
-        /// the queue is completed, which ends the loop quietly. Any other error also ends the task,
-        /// so later frames stay queued.
+        /// the queue is completed, which ends the loop quietly. A bad or missing reply is logged and
+        /// the next frame sent; any other error ends the task, so later frames stay queued.
         /// </summary>
         protected override void DoSendFrames()
         {
@@ -187,7 +187,14 @@ namespace BelvaBex
                 while (!_bc.IsCompleted)
                 {
                     ZBCalibrationData frame = _bc.Take();
-                    Send(frame);
+                    try
+                    {
+                        Send(frame);
+                    }
+                    catch (System.Exception ex) when (ex is ArgumentException || ex is TimeoutException)
+                    {
+                        _log.Error(ex.Message);
+                    }
                 }
             }
             catch (System.InvalidOperationException)
@@ -221,7 +228,7 @@ namespace BelvaBex
         /// <summary>
         /// Reads a fixed 30-byte frame: 0x02 at byte 0, command echo or 0xFF at byte 1, 0x03 at
         /// byte 29. Payload from byte 3 onward is copied to _receivedDataArray. A read timeout is
-        /// treated as success, so callers may parse stale data.
+        /// passed on, so callers never parse stale data.
         /// </summary>
         private bool Receive(ZBCalibrationData frame)
         {
@@ -252,7 +259,7 @@ namespace BelvaBex
             }
             catch (TimeoutException)
             {
-                return true;
+                throw;
             }
             catch (Exception)
             {
@@ -270,10 +277,14 @@ namespace BelvaBex
             else
                 f = ZBCalibrationData.NewFrame(ZBCommand.GetTemperature, null);
 
-            Send(f);
-            // Reply bytes 0-1 are little-endian on usual hardware: a raw AD value for version 2,
-            // hundredths of a degree otherwise, e.g. 2534 gives 25.34.
-            UInt16 tempInCent = BitConverter.ToUInt16(_receivedDataArray, 0);
+            UInt16 tempInCent;
+            lock (_lockObject)
+            {
+                Send(f);
+                // Reply bytes 0-1 are little-endian on usual hardware: a raw AD value for version 2,
+                // hundredths of a degree otherwise, e.g. 2534 gives 25.34.
+                tempInCent = BitConverter.ToUInt16(_receivedDataArray, 0);
+            }
             if (_data.Version == 0x02)
                 retVal = getTemperatureFromADValue(tempInCent, _data.SensorID);
             else
@@ -369,9 +380,13 @@ namespace BelvaBex
             // picks the class.
             ZBCalibrationData f = ZBCalibrationData.NewFrame(ZBCommand.GetEEPROMData, new byte[] { 0x02, 0x01 });
             f.ModuleNr = ModuleNr;
-            Send(f);
-            // RALTETRA Memory Map 1 soll zurzeit nicht mehr unterstützt werden ...
-            byte version = _receivedDataArray[0];
+            byte version;
+            lock (_lockObject)
+            {
+                Send(f);
+                // RALTETRA Memory Map 1 soll zurzeit nicht mehr unterstützt werden ...
+                version = _receivedDataArray[0];
+            }
             if (version == 0x02)
             {
                 data = new MM2Data();
@@ -421,12 +436,15 @@ namespace BelvaBex
                     toRead = (byte)reamainingSize;
                 f = ZBCalibrationData.NewFrame(ZBCommand.GetEEPROMData, new byte[] { (byte)useSize, toRead });
                 f.ModuleNr = ModuleNr;
-                Send(f);
-                for (int i = 0; i < toRead; i++)
+                lock (_lockObject)
                 {
-                    m._buffer[useSize + i] = _receivedDataArray[i];
-                    if (m._buffer[useSize + i] == 0x00) cnt_zero++;
-                    if (m._buffer[useSize + i] == 0xFF) cnt_ff++;
+                    Send(f);
+                    for (int i = 0; i < toRead; i++)
+                    {
+                        m._buffer[useSize + i] = _receivedDataArray[i];
+                        if (m._buffer[useSize + i] == 0x00) cnt_zero++;
+                        if (m._buffer[useSize + i] == 0xFF) cnt_ff++;
+                    }
                 }
                 reamainingSize -= toRead;
                 startAddr++;
@@ -531,11 +549,14 @@ namespace BelvaBex
         {
             float[] retVal = new float[3];
             ZBCalibrationData f = ZBCalibrationData.NewFrame(ZBCommand.GetCurrGains, null);
-            Send(f);
-            for (int i = 0; i < 3; i++)
+            lock (_lockObject)
             {
-                // Three 16-bit gains scaled by 1/1024, so 1024 reads as 1.0.
-                retVal[i] = BitConverter.ToUInt16(_receivedDataArray, i * 2) / 1024.0f;
+                Send(f);
+                for (int i = 0; i < 3; i++)
+                {
+                    // Three 16-bit gains scaled by 1/1024, so 1024 reads as 1.0.
+                    retVal[i] = BitConverter.ToUInt16(_receivedDataArray, i * 2) / 1024.0f;
+                }
             }
             return retVal;
         }
@@ -577,12 +598,15 @@ namespace BelvaBex
         {
             float[,] retVal = new float[3, 2];
             ZBCalibrationData f = ZBCalibrationData.NewFrame(ZBCommand.GetCurrCoords, null);
-            Send(f);
-            for (int i = 0; i < 3; i++)
+            lock (_lockObject)
             {
-                for (int j = 0; j < 2; j++)
+                Send(f);
+                for (int i = 0; i < 3; i++)
                 {
-                    retVal[i, j] = BitConverter.ToSingle(_receivedDataArray, 4 * i + j * 12);
+                    for (int j = 0; j < 2; j++)
+                    {
+                        retVal[i, j] = BitConverter.ToSingle(_receivedDataArray, 4 * i + j * 12);
+                    }
                 }
             }
             return retVal;

@@ -65,8 +65,7 @@ namespace BelvaBex
             _data[0] = brightness;
             _data[1] = _byFadetime[0];
             _data[2] = _byFadetime[1];
-            // The shared array is passed to the frame, so a call that lands before this frame is
-            // serialized can change its contents.
+            // NewFrame copies the shared array, so later calls do not change this frame.
             var frame = ZBInterfaceData.NewFrame(ZBInterfaceCommand.SetBrightness, _data);
             _bc.Add(frame);
         }
@@ -153,7 +152,15 @@ namespace BelvaBex
                 while (!_bc.IsCompleted)
                 {
                     var frame = _bc.Take();
-                    Send(frame);
+                    try
+                    {
+                        Send(frame);
+                    }
+                    catch (ArgumentException ex)
+                    {
+                        // A bad reply is only logged; the next frame is sent all the same.
+                        _log.Error(ex.Message);
+                    }
                 }
             }
             catch (InvalidOperationException)
@@ -162,23 +169,25 @@ namespace BelvaBex
             }
             catch (Exception ex)
             {
-                // Other errors, such as a bad reply, are only logged, and the sender stops after
-                // the first one.
+                // Other errors are only logged, and the sender stops after the first one.
                 _log.Error(ex.Message);
             }
         }
         private void Send(ZBInterfaceData frame)
         {
-            frame.ToByteArray();
+            lock (_lockObject)
+            {
+                frame.ToByteArray();
 
-            // Both buffers are cleared so a leftover reply from an earlier frame is not read as
-            // this frame's reply.
-            _serial.DiscardOutBuffer();
-            _serial.DiscardInBuffer();
-            _serial.Write(frame.byArrBuffer, 0, frame.byArrBuffer.Length);
-            // Waits 100 ms so the device can answer before the fixed-length read starts.
-            Thread.Sleep(100);
-            Receive(frame);
+                // Both buffers are cleared so a leftover reply from an earlier frame is not read as
+                // this frame's reply.
+                _serial.DiscardOutBuffer();
+                _serial.DiscardInBuffer();
+                _serial.Write(frame.byArrBuffer, 0, frame.byArrBuffer.Length);
+                // Waits 100 ms so the device can answer before the fixed-length read starts.
+                Thread.Sleep(100);
+                Receive(frame);
+            }
         }
 
         private bool Receive(ZBInterfaceData frame)
@@ -243,10 +252,15 @@ namespace BelvaBex
             {
                 frame = ZBCalibrationData.NewFrame(ZBCommand.GetTemperature, null);
             }
-            Send(frame);
+            float currenttemp;
+            // The reply is read under the lock, before the sending thread can overwrite it.
+            lock (_lockObject)
+            {
+                Send(frame);
 
-            // Reads the first two payload bytes little-endian; after a timeout these are stale.
-            float currenttemp = BitConverter.ToUInt16(_receivedDataArray, 0);
+                // Reads the first two payload bytes little-endian; a timeout throws.
+                currenttemp = BitConverter.ToUInt16(_receivedDataArray, 0);
+            }
 
             SensorData s = new SensorData();
             if (SensorCoeffs.TryGetValue(SensorId, out s))
@@ -323,7 +337,8 @@ namespace BelvaBex
             }
             catch (System.TimeoutException)
             {
-                return true;
+                // No answer: there is no temperature to read.
+                throw;
             }
             catch (Exception)
             {
