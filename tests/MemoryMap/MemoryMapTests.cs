@@ -74,6 +74,16 @@ namespace SyreTra.Tests.MemoryMap
         }
 
         [Fact]
+        public void MM3KeepsItsNtcCoefficients()
+        {
+            MM3Data mm3 = new MM3Data();
+            Fill(mm3);
+            mm3.NTCCoeff3 = -12; mm3.NTCCoeff2 = 345; mm3.NTCCoeff1 = -6789; mm3.NTCCoeff0 = 1000;
+            MM3Data back3 = new MM3Data(mm3.ToByteArray());
+            Assert.Equal(new[] { -12f, 345f, -6789f, 1000f }, new[] { back3.NTCCoeff3, back3.NTCCoeff2, back3.NTCCoeff1, back3.NTCCoeff0 });
+        }
+
+        [Fact]
         public void ExportedBinImportsBackAndABadChecksumIsRefused()
         {
             string dir = Path.Combine(Path.GetTempPath(), "mm_" + Guid.NewGuid().ToString("N"));
@@ -82,6 +92,10 @@ namespace SyreTra.Tests.MemoryMap
             {
                 MM2Data mm = new MM2Data();
                 Fill(mm);
+                mm.ToByteArray();
+                mm.Export(Path.Combine(dir, "module.txt"));
+                // a second export to the same path replaces the files
+                mm.LumenLimit = 1600;
                 mm.ToByteArray();
                 mm.Export(Path.Combine(dir, "module.txt"));
 

@@ -93,8 +93,7 @@ namespace Evvarix.MemoryMap
             this.TempReduction = buf[51];
             this.TempOff = buf[52];
             
-            // The NTC coefficients are read but never written back by ToByteArray, so only the
-            // bytes already in _buffer keep them.
+            // The NTC coefficients are whole numbers, written back by ToByteArray.
             this.NTCCoeff3 = BitConverter.ToInt16(buf, 53);
             this.NTCCoeff2 = BitConverter.ToInt16(buf, 55);
             this.NTCCoeff1 = BitConverter.ToInt16(buf, 57);
@@ -178,6 +177,11 @@ namespace Evvarix.MemoryMap
             this._buffer[50] = this.TempCritical;
             this._buffer[51] = this.TempReduction;
             this._buffer[52] = this.TempOff;
+
+            CopyTo(ref this._buffer, 53, (short)this.NTCCoeff3, false);
+            CopyTo(ref this._buffer, 55, (short)this.NTCCoeff2, false);
+            CopyTo(ref this._buffer, 57, (short)this.NTCCoeff1, false);
+            CopyTo(ref this._buffer, 59, (short)this.NTCCoeff0, false);
 
             int offset = OFFSET_DRIVE_PARAMS;
             for (int c = 0; c < this.ChannelDriveParams.Length; c++)

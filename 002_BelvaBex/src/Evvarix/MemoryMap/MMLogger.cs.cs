@@ -168,12 +168,15 @@ namespace Evvarix.MemoryMap
                 }
             }
             // *.bin File schreiben für Vergleichszwecke
-            const FileMode binmode = FileMode.CreateNew;
+            const FileMode binmode = FileMode.Create;
             FileInfo info = new FileInfo(pathfname);
             StringBuilder p = new StringBuilder(info.FullName);
             // Every occurrence of the extension in the full path is replaced, not just the last
             // one. A folder name that contains the same text is changed as well.
-            p.Replace(info.Extension, ".bin");
+            if (info.Extension.Length > 0)
+                p.Replace(info.Extension, ".bin");
+            else
+                p.Append(".bin");
             using (BinaryWriter fs = new BinaryWriter(File.Open(p.ToString(), binmode)))
             {
                 fs.Seek(0, SeekOrigin.End);
