@@ -100,6 +100,11 @@ namespace SyreTra.Tests.ScenesAndSequences
             red.cie = new Evvarix.Helpers.CIECoords(1.5, 0.3);
             Assert.Equal(new[] { 0.0, 0.0 }, new[] { red.cie.x, red.cie.y });
             Assert.Equal(RALTETRAMode.RGB, red.pimode);
+
+            // a file without a brightness unit, loaded next, has none
+            File.WriteAllText(_show, File.ReadAllText(_show).Replace(" unitbrightness=\"%\"", ""));
+            player.LoadScenes(_show);
+            Assert.Equal("", player.Scenes.UnitOfBrightness);
             player.Dispose();
         }
 

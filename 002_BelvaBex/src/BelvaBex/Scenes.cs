@@ -304,6 +304,9 @@ namespace BelvaBex
       if (_list.Count > 0)
         _list.Clear();
       Groups.Clear();
+      // A file without these attributes does not keep the values of the one loaded before.
+      UnitOfBrightness = string.Empty;
+      _sendAsXY = false;
 
       string[] colorMixerGroupIDs;
       string str;
