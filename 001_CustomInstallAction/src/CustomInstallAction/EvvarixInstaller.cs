@@ -181,14 +181,14 @@ namespace CustomInstallAction
             {
                 Log(String.Format("Create Directory:{0}", ProgramData));
                 // The Builtin Users SID grants the change right to every local user account.
-                var everyone = new SecurityIdentifier(WellKnownSidType.BuiltinUsersSid, null);
+                var users = new SecurityIdentifier(WellKnownSidType.BuiltinUsersSid, null);
                 DirectoryInfo dinfo = System.IO.Directory.CreateDirectory(ProgramData);
                 DirectorySecurity dSecurity = dinfo.GetAccessControl();
-                FileSystemAccessRule employeeAccessRule = new FileSystemAccessRule(
-                    everyone, FileSystemRights.Modify, InheritanceFlags.ContainerInherit | InheritanceFlags.ObjectInherit,
+                FileSystemAccessRule usersAccessRule = new FileSystemAccessRule(
+                    users, FileSystemRights.Modify, InheritanceFlags.ContainerInherit | InheritanceFlags.ObjectInherit,
                     PropagationFlags.InheritOnly, AccessControlType.Allow);
                 bool isModified;
-                dSecurity.ModifyAccessRule(AccessControlModification.Add, employeeAccessRule, out isModified);
+                dSecurity.ModifyAccessRule(AccessControlModification.Add, usersAccessRule, out isModified);
                 dinfo.SetAccessControl(dSecurity);
 
                 Log("Copy *.xml Files");
