@@ -53,20 +53,20 @@ namespace NeoLinkBox
 
             _ModeHandlers = new Dictionary<int, NeoLinkHandlerDelegate>()
             {
-                { 1, new NeoLinkHandlerDelegate(HandleStartup)  },
-                { 2, new NeoLinkHandlerDelegate(HandleNetworkStatus) },
-                { 3, new NeoLinkHandlerDelegate(HandleNetwork) },
-                { 4, new NeoLinkHandlerDelegate(HandleIdentify) },
-                { 5, new NeoLinkHandlerDelegate(HandleGroups) },
-                { 6, new NeoLinkHandlerDelegate(HandleGroups) },
-                { 7, new NeoLinkHandlerDelegate(HandleGroups) },
-                { 10, new NeoLinkHandlerDelegate(HandleBrightness) },
-                { 11, new NeoLinkHandlerDelegate(HandleCCT) },
-                { 12, new NeoLinkHandlerDelegate(HandleRGB) },
-                { 16, new NeoLinkHandlerDelegate(HandleXY) },
-                { 13, new NeoLinkHandlerDelegate(HandleScenes) },
-                { 14, new NeoLinkHandlerDelegate(HandleScenes) },
-                { 15, new NeoLinkHandlerDelegate(HandleScenes) }
+                { (int)NeoLinkMode.NL_STARTUP, new NeoLinkHandlerDelegate(HandleStartup)  },
+                { (int)NeoLinkMode.NL_NETWORK_STATUS, new NeoLinkHandlerDelegate(HandleNetworkStatus) },
+                { (int)NeoLinkMode.NL_NETWORK, new NeoLinkHandlerDelegate(HandleNetwork) },
+                { (int)NeoLinkMode.NL_IDENTIFY, new NeoLinkHandlerDelegate(HandleIdentify) },
+                { (int)NeoLinkMode.NL_GROUPCONFIG, new NeoLinkHandlerDelegate(HandleGroups) },
+                { (int)NeoLinkMode.NL_GROUP_REFRESH_ADDRESS, new NeoLinkHandlerDelegate(HandleGroups) },
+                { (int)NeoLinkMode.NL_GROUP_REFRESH_NAME, new NeoLinkHandlerDelegate(HandleGroups) },
+                { (int)NeoLinkMode.NL_BRIGHTNESS, new NeoLinkHandlerDelegate(HandleBrightness) },
+                { (int)NeoLinkMode.NL_CCT, new NeoLinkHandlerDelegate(HandleCCT) },
+                { (int)NeoLinkMode.NL_RGB, new NeoLinkHandlerDelegate(HandleRGB) },
+                { (int)NeoLinkMode.NL_XY, new NeoLinkHandlerDelegate(HandleXY) },
+                { (int)NeoLinkMode.NL_SCENES, new NeoLinkHandlerDelegate(HandleScenes) },
+                { (int)NeoLinkMode.NL_SEQUENCES_CALL, new NeoLinkHandlerDelegate(HandleScenes) },
+                { (int)NeoLinkMode.NL_SEQUENCES_SET, new NeoLinkHandlerDelegate(HandleScenes) }
             };
         }
 
