@@ -228,7 +228,7 @@ namespace NeoLinkBox
             foreach (KeyValuePair<DeviceType, ColorControlDevice> client in _clients)
             {
                 if (client.Value is IColorControl)
-                    (client.Value as IColorControl).setBrightness((uint)frame.shortAddress, brightness, transitiontime, frame.mode, 255);
+                    (client.Value as IColorControl).setBrightness(frame.shortAddress, brightness, transitiontime, frame.mode, 255);
             }
         }
 
@@ -239,7 +239,7 @@ namespace NeoLinkBox
             foreach (KeyValuePair<DeviceType, ColorControlDevice> client in _clients)
             {
                 if (client.Value is IColorControl)
-                    (client.Value as IColorControl).setMired((uint)frame.shortAddress, (float)CCT, transitiontime, frame.mode, 255);
+                    (client.Value as IColorControl).setMired(frame.shortAddress, CCT, transitiontime, frame.mode, 255);
             }
         }
 
@@ -250,7 +250,7 @@ namespace NeoLinkBox
             foreach (KeyValuePair<DeviceType, ColorControlDevice> client in _clients)
             {
                 if (client.Value is IColorControl)
-                    (client.Value as IColorControl).setRGB((uint)frame.shortAddress, RGB, transitiontime, frame.mode, 255);
+                    (client.Value as IColorControl).setRGB(frame.shortAddress, RGB, transitiontime, frame.mode, 255);
             }
         }
 
@@ -261,7 +261,7 @@ namespace NeoLinkBox
             foreach (KeyValuePair<DeviceType, ColorControlDevice> client in _clients)
             {
                 if (client.Value is IColorControl)
-                    (client.Value as IColorControl).setXy((uint)frame.shortAddress, xy, transitiontime, frame.mode, 255);
+                    (client.Value as IColorControl).setXy(frame.shortAddress, xy, transitiontime, frame.mode, 255);
             }
         }
 
@@ -271,7 +271,7 @@ namespace NeoLinkBox
             foreach (KeyValuePair<DeviceType, ColorControlDevice> client in _clients)
             {
                 if (client.Value is IIdentify)
-                    (client.Value as IIdentify).Identify((uint)frame.shortAddress, seconds, frame.mode);
+                    (client.Value as IIdentify).Identify(frame.shortAddress, seconds, frame.mode);
             }
         }
 
@@ -589,7 +589,7 @@ namespace NeoLinkBox
                 case (int)neoGroupsActionMode.neoGroupsAdd:
                     byte length = frame.nl.data[2];
                     string name = System.Text.Encoding.ASCII.GetString(frame.nl.data, 3, length);
-                    ccd.AddToGroup((uint)frame.shortAddress, (ushort)groupnr, name);
+                    ccd.AddToGroup(frame.shortAddress, groupnr, name);
                     if (ccd.Groups.ContainsKey(groupnr))
                     {
                         ccd.Groups[groupnr].Name = name;                        
@@ -599,14 +599,14 @@ namespace NeoLinkBox
                         ccd.Groups.Add(groupnr, new Group(groupnr, name));
                     break;
                 case (int)neoGroupsActionMode.neoGroupsRemove:
-                    ccd.RemoveFromGroup((uint)frame.shortAddress, (ushort)groupnr);
+                    ccd.RemoveFromGroup(frame.shortAddress, groupnr);
                     if (ccd.Groups.ContainsKey(groupnr))
                     {
                         success = !ccd.Groups[groupnr].Devices.Contains(frame.shortAddress);
                     }
                     break;
                 case (int)neoGroupsActionMode.neoGroupsRemoveAll:
-                    ccd.RemoveFromAllGroups((uint)frame.shortAddress);
+                    ccd.RemoveFromAllGroups(frame.shortAddress);
                     Thread.Sleep(500);
 
                     if (ccd.Groups.Count > 0)
@@ -636,7 +636,7 @@ namespace NeoLinkBox
         {
             //ViewGroup
             byte groupnr = frame.nl.data[0];
-            ccd.ViewGroup((uint)frame.shortAddress, (ushort)groupnr);
+            ccd.ViewGroup(frame.shortAddress, groupnr);
             Thread.Sleep(500);
             if (ccd.Devices.ContainsKey(frame.shortAddress) && ccd.Groups.ContainsKey(groupnr))
             {
@@ -674,16 +674,16 @@ namespace NeoLinkBox
             switch (action)
             {
                 case (int)NeoLinkSubMode_SCENES.NL_SCENES_ADD:
-                    ccd.StoreScene((uint)frame.shortAddress, 0, (Byte)sceneid, DestinationMode.GROUP);
+                    ccd.StoreScene(frame.shortAddress, 0, sceneid, DestinationMode.GROUP);
                     break;
                 case (int)NeoLinkSubMode_SCENES.NL_SCENES_DELETE:
-                    ccd.RemoveScene((uint)frame.shortAddress, 0, (Byte)sceneid, DestinationMode.GROUP);
+                    ccd.RemoveScene(frame.shortAddress, 0, sceneid, DestinationMode.GROUP);
                     break;
                 case (int)NeoLinkSubMode_SCENES.NL_SCENES_DELETE_ALL:
-                    ccd.RemoveAllScenes((uint)frame.shortAddress, 0, DestinationMode.GROUP);
+                    ccd.RemoveAllScenes(frame.shortAddress, 0, DestinationMode.GROUP);
                     break;
                 case (int)NeoLinkSubMode_SCENES.NL_SCENES_CALL:
-                    ccd.RecallScene((uint)frame.shortAddress, 0, (Byte)sceneid, DestinationMode.GROUP);
+                    ccd.RecallScene(frame.shortAddress, 0, sceneid, DestinationMode.GROUP);
                     break;
                 default:
                     break;
