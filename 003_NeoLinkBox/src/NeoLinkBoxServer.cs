@@ -205,7 +205,7 @@ namespace NeoLinkBox
                     byte[] data = frame.nl.ToByteArray();
 
                     IPEndPoint ep = new IPEndPoint(frame.ep.Address, _sendToPort);
-                    _udpclient.Send(frame.nl.byArrBuffer, frame.nl.byArrBuffer.Length, ep);
+                    _udpclient.Send(data, data.Length, ep);
                     _log.Debug(string.Format("Sent data to {0}: mode:{1}({2})\taddress:{3}\tdata:0x{4:X2} 0x{5:X2} 0x{6:X2} 0x{7:X2} 0x{8:X2} 0x{9:X2}", frame.ep.Address, Enum.GetName(typeof(NeoLinkMode), frame.nl.byMode), frame.nl.byMode, frame.nl.byAddress, frame.nl.data[0], frame.nl.data[1], frame.nl.data[2], frame.nl.data[3], frame.nl.data[4], frame.nl.data[5]));
             
                     Thread.Sleep(100);
@@ -406,7 +406,6 @@ namespace NeoLinkBox
         private void HandleRelease(ref NeoLinkData2 frame)
         {
             ushort shortAddress = BitConverter.ToUInt16(frame.nl.data, 5);
-            byte Nr = frame.nl.data[4];
             if (_ccd is INetworkSetup && (_ccd is IGroup))
             {
                 DeviceData device;
