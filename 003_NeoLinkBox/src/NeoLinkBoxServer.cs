@@ -28,7 +28,7 @@ namespace NeoLinkBox
         public DaytimeCCT DTCycle;
         private DateTime _lastUpdateFrame = DateTime.Now;
         public SequencePlayer Player;
-        private int _cntModus1;
+        private int _cntStartup;
         private NeoLinkData2 ccframe;
         private ColorControlDevice _ccd
         {
@@ -277,8 +277,8 @@ namespace NeoLinkBox
 
         private void HandleStartup(ref NeoLinkData2 frame)
         {
-            _cntModus1++;
-            if (_cntModus1 % 3 == 0)
+            _cntStartup++;
+            if (_cntStartup % 3 == 0)
             {
                 frame.nl.data[0] = 100;
                 frame.nl.data[1] = 10;
@@ -286,7 +286,7 @@ namespace NeoLinkBox
 
                 if(!_bcSend.IsCompleted)
                     _bcSend.Add(frame);
-                _cntModus1 = 0;
+                _cntStartup = 0;
             }
         }
 
@@ -296,7 +296,7 @@ namespace NeoLinkBox
             switch (neoLinkSubMode)
             {
                 case (int)NeoLinkSubMode_Status.neoStatus_StatusInfo:
-                    HandleNetworkStatusSubMode0(ref frame);
+                    HandleNetworkStatusInfo(ref frame);
                     break;
                 case (int)NeoLinkSubMode_Status.neoStatus_DeviceInfo1:
                 case (int)NeoLinkSubMode_Status.neoStatus_DeviceInfo2:
@@ -312,7 +312,7 @@ namespace NeoLinkBox
             }
         }
 
-        private void HandleNetworkStatusSubMode0(ref NeoLinkData2 frame)
+        private void HandleNetworkStatusInfo(ref NeoLinkData2 frame)
         {
             if(_ccd is ZenriRa)
             {
