@@ -748,7 +748,7 @@ namespace SpheroRAW
         /// <returns></returns>
         public override byte setSSBModifierBlock(uint pwd, List<byte> data)
         {
-            return (byte)0;	// not implemented
+            return INVALID_SEQUENCE_ID;	// not implemented
         }
 
         /// <summary>
@@ -804,7 +804,7 @@ namespace SpheroRAW
         /// <returns>sequence number</returns>
         public override byte setSSB(uint password, List<byte> data)
         {
-            return (byte)0; // not implemented
+            return INVALID_SEQUENCE_ID; // not implemented
         }
 
         /// <summary>
@@ -1182,7 +1182,7 @@ namespace SpheroRAW
         protected virtual byte deviceSend(DeviceId device, byte command, List<byte> data)
         {
             // When not connected, 0 is returned and no sequence id is consumed.
-            if (_state != SpheroState.Connected) return 0;
+            if (_state != SpheroState.Connected) return INVALID_SEQUENCE_ID;
 
             byte seqId = nextSeqId();
             // generateCommand also registers the message under seqId, before anything is sent.
@@ -1192,7 +1192,7 @@ namespace SpheroRAW
 
             // On a failed send, 0 is returned and nothing is logged. The id taken by nextSeqId
             // comes round again only after the counter wraps.
-            if (!BTWIN32Wrapper.BluetoothSend(bytCmd, ref bytLen)) return 0;
+            if (!BTWIN32Wrapper.BluetoothSend(bytCmd, ref bytLen)) return INVALID_SEQUENCE_ID;
             logSpheroCmd(device, command, seqId, lbStream);
             return seqId;
         }
@@ -1227,7 +1227,7 @@ namespace SpheroRAW
             // add checksum
             ulong checksumTemp = 0;
             // The sum skips the two start bytes and runs from the device id to the last data byte.
-            for (int i = 2; i < newCmdList.Count; ++i)
+            for (int i = SPHERO_START_CHECKSUM_CALC; i < newCmdList.Count; ++i)
                 checksumTemp += newCmdList[i];
             // The checksum is the bitwise inverse of the low byte of the sum. Example: a sum of
             // 0x1A3 keeps 0xA3, which inverts to 0x5C.
@@ -1346,7 +1346,7 @@ namespace SpheroRAW
             {
                 // Bytes in front of a 0xFF are dropped one at a time to resynchronise on a start
                 // byte.
-                if (_receiveBuffer[0] != 0xFF)
+                if (_receiveBuffer[0] != SPHERO_RESPONSE_SOP1_MASK)
                 {
                     Debug.Print("removeRange 1");
                     _receiveBuffer.RemoveRange(0, 1);		// remove unknown synchdrone
@@ -1357,7 +1357,7 @@ namespace SpheroRAW
                 int dataLength = 0;
                 bool exist;
                 // 0xFF 0xFF starts a reply to a command sent earlier.
-                if (_receiveBuffer[1] == 0xFF)	// regular response
+                if (_receiveBuffer[1] == SPHERO_RESPONSE_SOP2_MASK_ACK)	// regular response
                 {
                     // A reply is matched to its sent command only by sequence id, the key under
                     // which generateCommand stored the entry.
@@ -1379,7 +1379,7 @@ namespace SpheroRAW
                         dataLength = _receiveBuffer[4];
                     }
                 }
-                else if (_receiveBuffer[1] == 0xFE)	// async response
+                else if (_receiveBuffer[1] == SPHERO_RESPONSE_SOP2_MASK_ASYNC)	// async response
                 {
                     // 0xFF 0xFE starts an asynchronous message that answers no sequence id, so a
                     // fresh message object is created.
@@ -1403,21 +1403,21 @@ namespace SpheroRAW
                 // A complete packet is dataLength + 5 bytes: two start bytes, three header bytes,
                 // then dataLength bytes of data plus checksum. If fewer are buffered, parsing
                 // stops here.
-                if (_receiveBuffer.Count() < dataLength + 5)
+                if (_receiveBuffer.Count() < dataLength + SPHERO_RESPONSE_HEADER_SIZE)
                 {
                     Debug.Print("Message incomplete");
                     break;
                 }
 
                 // calculate expected packet length
-                int checksumIndex = 5 + dataLength;
+                int checksumIndex = SPHERO_RESPONSE_HEADER_SIZE + dataLength;
 
                 // calculate checksum
                 ulong checksumTemp = 0;
                 // The sum starts after the two start bytes and stops before the checksum byte.
                 // Example: a reply with DLEN 1 is 6 bytes long, so indices 2 to 4 are summed and
                 // compared with index 5.
-                for (int i = 2; i < checksumIndex - 1; ++i)
+                for (int i = SPHERO_START_CHECKSUM_CALC; i < checksumIndex - 1; ++i)
                 {
                     checksumTemp += _receiveBuffer[i];
                 }
@@ -1435,7 +1435,7 @@ namespace SpheroRAW
                 }
 
                 // copy bytes of relevance
-                for (int i = 5; i < checksumIndex - 1; ++i)
+                for (int i = SPHERO_RESPONSE_HEADER_SIZE; i < checksumIndex - 1; ++i)
                 {
                     // Data runs from index 5 up to but not including the checksum, so dataLength -
                     // 1 bytes are copied.

@@ -49,7 +49,7 @@ namespace SpheroRAW
             // Angles past 80 degrees either way give the full step of 255 up or down.
             if (s.IMURollAngle > MAX_DELTA_DEGREE_BRIGHTNESS)
                 deltaBrightness = 255; // MAX UP 
-            else if (s.IMURollAngle < -80) // IMU in DEG
+            else if (s.IMURollAngle < -MAX_DELTA_DEGREE_BRIGHTNESS) // IMU in DEG
                 deltaBrightness = -255; // MAX DOWN
             else
             {
@@ -73,12 +73,12 @@ namespace SpheroRAW
             // the colour temperature.
             if (s.IMUPitchAngle > MAX_DELTA_DEGREE_CCT)
                 deltaCCT = -45 * 100; // MAX DOWN um 4500K
-            else if (s.IMUPitchAngle < -100)
+            else if (s.IMUPitchAngle < -MAX_DELTA_DEGREE_CCT)
                 deltaCCT = 45 * 100; // MAX UP um 4500K
             else {
                 // Inside the range the step is twice the pitch with its sign flipped: 37 degrees
                 // gives -74.
-                deltaCCT = -1 * (int)(2 * s.IMUPitchAngle);
+                deltaCCT = -1 * (2 * s.IMUPitchAngle);
 
                 // Steps under 10 K are dropped so small wobbles leave the colour unchanged.
                 if (Math.Abs(deltaCCT) < 10)
