@@ -1410,24 +1410,24 @@ namespace SpheroRAW
                 }
 
                 // calculate expected packet length
-                int checksumIndex = SPHERO_RESPONSE_HEADER_SIZE + dataLength;
+                int packetLength = SPHERO_RESPONSE_HEADER_SIZE + dataLength;
 
                 // calculate checksum
                 ulong checksumTemp = 0;
                 // The sum starts after the two start bytes and stops before the checksum byte.
                 // Example: a reply with DLEN 1 is 6 bytes long, so indices 2 to 4 are summed and
                 // compared with index 5.
-                for (int i = SPHERO_START_CHECKSUM_CALC; i < checksumIndex - 1; ++i)
+                for (int i = SPHERO_START_CHECKSUM_CALC; i < packetLength - 1; ++i)
                 {
                     checksumTemp += _receiveBuffer[i];
                 }
 
                 // compare checksum to last byte
-                byte checksumReceived = (byte)(~(checksumTemp % 256));
+                byte checksumCalculated = (byte)(~(checksumTemp % 256));
                 // The checksum is the last byte of the packet, at dataLength + 4, because DLEN
                 // counts the checksum byte itself. If it does not match, the start byte is dropped
                 // to resynchronise on the next one.
-                if (_receiveBuffer[dataLength + 4] != checksumReceived)
+                if (_receiveBuffer[dataLength + 4] != checksumCalculated)
                 {
                     Debug.Print("Checksum wrong");
                     _receiveBuffer.RemoveRange(0, 1);
@@ -1435,7 +1435,7 @@ namespace SpheroRAW
                 }
 
                 // copy bytes of relevance
-                for (int i = SPHERO_RESPONSE_HEADER_SIZE; i < checksumIndex - 1; ++i)
+                for (int i = SPHERO_RESPONSE_HEADER_SIZE; i < packetLength - 1; ++i)
                 {
                     // Data runs from index 5 up to but not including the checksum, so dataLength -
                     // 1 bytes are copied.
@@ -1443,7 +1443,7 @@ namespace SpheroRAW
                 }
 
                 // remove from receive buffer
-                _receiveBuffer.RemoveRange(0, checksumIndex);
+                _receiveBuffer.RemoveRange(0, packetLength);
 
                 // Only async packets are collected here. Regular replies are reached through their
                 // entry in messages, marked answered once complete.
