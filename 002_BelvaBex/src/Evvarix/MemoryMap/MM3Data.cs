@@ -246,7 +246,7 @@ namespace Evvarix.MemoryMap
             ushort chk = 0;
             for (int i = 2; i < this._buffer.Length; i++)
             {
-                chk += (ushort)this._buffer[i];
+                chk += this._buffer[i];
             }
             return chk;
         }

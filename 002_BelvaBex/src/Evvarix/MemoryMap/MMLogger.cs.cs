@@ -446,11 +446,11 @@ namespace Evvarix.MemoryMap
         #region Konstruktoren
         public MM2Data()
         {
-            Version = 0x02;
-            ChannelCount = 3;
+            Version = VERSION;
+            ChannelCount = ANZCHANNELS;
             Size = MEMORY_MAP_SIZE;
             d = new Dictionary<int, MMProperty>();
-            _buffer = new byte[256];
+            _buffer = new byte[MEMORY_MAP_SIZE];
             ChannelDriveParams = new DrivingParams[ANZCHANNELS];
             ChannelOpticalParams = new OpticalParams[ANZCHANNELS];
 
@@ -493,7 +493,7 @@ namespace Evvarix.MemoryMap
             // The batch number sits big-endian at bytes 9..12 as packed BCD and is decoded to a
             // plain decimal here. ToByteArray writes it back with reverse=true so both sides stay
             // big-endian.
-            BatchNr = Convert.ToUInt32(BcdConverter.ConvertFromBCD((object)Helpers.BitConverterR.ToUInt32(buf, 9)));
+            BatchNr = Convert.ToUInt32(BcdConverter.ConvertFromBCD(Helpers.BitConverterR.ToUInt32(buf, 9)));
             // The serial number takes only three bytes, 13..15, so a zero high byte is put in
             // front to make four bytes for the big-endian read. Packed BCD in three bytes holds at
             // most six decimal digits.
@@ -540,8 +540,8 @@ namespace Evvarix.MemoryMap
                 // than 63 and the Vf setter throws.
                 ChannelDriveParams[i].Current = (uint)buf[72 + ch * offset] * 10;
                 ChannelDriveParams[i].Vf = (float)buf[73 + ch * offset] / 4;
-                ChannelDriveParams[i].VfpDeg = (byte)buf[74 + ch * offset];
-                ChannelDriveParams[i].LEDCnt = (byte)buf[75 + ch * offset];
+                ChannelDriveParams[i].VfpDeg = buf[74 + ch * offset];
+                ChannelDriveParams[i].LEDCnt = buf[75 + ch * offset];
                 // Power is indexed by ch alone, not by ch * offset, so the three power bytes are
                 // 76, 77 and 78. These lie inside the 8-byte blocks that begin at 72. A stored 125
                 // reads as 12.5.
@@ -629,9 +629,9 @@ namespace Evvarix.MemoryMap
             CopyTo(ref _buffer, 16, (ushort)ts.Days);
             _buffer[18] = SensorID;
             _buffer[19] = Observer;
-            // Byte 20 is always written as 3, whatever ChannelCount holds. Three is the number of
-            // channels this layout stores.
-            _buffer[20] = 3;
+            // Byte 20 is always written as ANZCHANNELS (3), whatever ChannelCount holds. Three is
+            // the number of channels this layout stores.
+            _buffer[20] = ANZCHANNELS;
             _buffer[21] = (byte)(MirekMin / 2);
             _buffer[22] = (byte)(MirekMax / 2);
             _buffer[23] = (byte)(LumenLimit / 25);
@@ -653,7 +653,7 @@ namespace Evvarix.MemoryMap
                 int ch = getMM2Channel(i);
                 // These are the inverse scalings of FromByteArray: current divided by 10, Vf times
                 // 4, power times 10. The byte casts truncate, so 355 mA is written as 35.
-                _buffer[72 + ch * offset] = (byte)((float)ChannelDriveParams[i].Current / 10f);
+                _buffer[72 + ch * offset] = (byte)(ChannelDriveParams[i].Current / 10f);
                 _buffer[73 + ch * offset] = (byte)(ChannelDriveParams[i].Vf * 4);
                 _buffer[74 + ch * offset] = ChannelDriveParams[i].VfpDeg;
                 _buffer[75 + ch * offset] = ChannelDriveParams[i].LEDCnt;
