@@ -67,7 +67,7 @@ namespace BelvaBex
         private UdpClient _recvClient = new UdpClient();
         private int _sendToPort = 9025;
         private int _rcvFromPort = 9025;
-        private byte[] _recvDataArray = new byte[30];
+        private byte[] _recvDataArray = new byte[BUFFER_SIZE];
         private byte[] _byFadetime = new byte[2];
 
         public NeoLink(IPAddress _ip)
@@ -261,7 +261,7 @@ namespace BelvaBex
 
             NeoLinkData sendData = NeoLinkData.NewFrame();
             
-            sendData.byMode = 1;
+            sendData.byMode = (byte)NeoLinkMode.NL_STARTUP;
             sendData.byAddress = 0;
 
             IPEndPoint sendToEp= new IPEndPoint(IPAddress.Broadcast ,_sendToPort );
@@ -395,15 +395,15 @@ namespace BelvaBex
 
         public void setCCTBrightness(uint groupid, float CCT, string strB, UInt16 fadetime, string UnitOfBrightness, string Comment, DestinationMode m = DestinationMode.BROADCAST, byte EndPoint = 255)
         {
-            setBrightness(groupid, strB, fadetime, UnitOfBrightness, m, 255);
-            setCCT(groupid, CCT, fadetime, m, 255);
+            setBrightness(groupid, strB, fadetime, UnitOfBrightness, m, ZIGBEE_BROADCAST_ENDPOINT);
+            setCCT(groupid, CCT, fadetime, m, ZIGBEE_BROADCAST_ENDPOINT);
         }
        
         public void setBrightness(uint groupid, byte brightness, UInt16 fadetimeMS, DestinationMode m = DestinationMode.BROADCAST, byte EndPoint = 255)
         {
             NeoLinkData frame = NeoLinkData.NewFrame();
 
-            frame.byMode = 10;
+            frame.byMode = (byte)NeoLinkMode.NL_BRIGHTNESS;
             frame.byAddress = (byte)groupid;
             frame.data[0] = brightness;
             FadingTime = fadetimeMS;
@@ -421,7 +421,7 @@ namespace BelvaBex
         {
             byte iB = 0;
             if (byte.TryParse(strB, out iB))
-                setBrightness(groupid, iB, fadetime, m, 255);
+                setBrightness(groupid, iB, fadetime, m, ZIGBEE_BROADCAST_ENDPOINT);
         }
 
         public void setCCT(uint groupid, float CCT, UInt16 fadetimeMS, DestinationMode m = DestinationMode.BROADCAST, byte EndPoint = 255)
@@ -429,14 +429,14 @@ namespace BelvaBex
           
             // The mired value is truncated to a UInt16 in setMired. For example, 4000 K gives
             // about 250 mired, sent as {250,0}.
-            setMired(groupid, (float)ColorControlDevice.CCT2Mired(CCT), fadetimeMS, DestinationMode.BROADCAST, 255);
+            setMired(groupid, ColorControlDevice.CCT2Mired(CCT), fadetimeMS, DestinationMode.BROADCAST, ZIGBEE_BROADCAST_ENDPOINT);
         }
 
 
         public void setMired(uint groupid, float Mirek, UInt16 fadetimeMS, DestinationMode m = DestinationMode.BROADCAST, byte EndPoint = 255)
         {
             NeoLinkData frame = NeoLinkData.NewFrame();
-            frame.byMode = 11;
+            frame.byMode = (byte)NeoLinkMode.NL_CCT;
             frame.byAddress = (byte)groupid;
             byte[] b = BitConverter.GetBytes((UInt16)Mirek);
             frame.data[0] = b[0];
@@ -454,7 +454,7 @@ namespace BelvaBex
         public void setXy(uint groupid, Evvarix.Helpers.CIECoords cie, UInt16 fadetimeMS, DestinationMode m = DestinationMode.BROADCAST, byte EndPoint = 255)
         {
             NeoLinkData frame = NeoLinkData.NewFrame();
-            frame.byMode = 16;
+            frame.byMode = (byte)NeoLinkMode.NL_XY;
             frame.byAddress = (byte)groupid;
             // The CIE x and y values in the range 0 to 1 are scaled to the full UInt16 range. For
             // example, x = 0.3127 gives 20492.
@@ -475,7 +475,7 @@ namespace BelvaBex
         {
             NeoLinkData frame = NeoLinkData.NewFrame();
             
-            frame.byMode = 12;
+            frame.byMode = (byte)NeoLinkMode.NL_RGB;
             frame.byAddress = (byte)groupid;
             
             frame.data[0] = rgb[0];
@@ -493,7 +493,7 @@ namespace BelvaBex
             
             NeoLinkData frame = NeoLinkData.NewFrame();
             
-            frame.byMode = 4;
+            frame.byMode = (byte)NeoLinkMode.NL_IDENTIFY;
             frame.byAddress = (byte)groupid;
             frame.data[0] = (byte)timeInSecs;
             if(!_bc.IsAddingCompleted)
@@ -505,7 +505,7 @@ namespace BelvaBex
             bool bRet = false;
             // Only ids 201 to 216, or 0, are accepted. This matches the wire encoding of group ids
             // as an offset from 200, which gives 1 to 16.
-            if((id > NEOLINK_START_GROUP && id <= 216) || id == 0)
+            if((id > NEOLINK_START_GROUP && id <= (byte)NeoLinkGroups.NL_GROUP_16) || id == 0)
             {
                 
                 if (!Groups.ContainsKey(id))
@@ -519,7 +519,7 @@ namespace BelvaBex
         {
             bool bRet = false;
             NeoLinkData frame = NeoLinkData.NewFrame();
-            frame.byMode = 5;
+            frame.byMode = (byte)NeoLinkMode.NL_GROUPCONFIG;
             frame.byAddress = (byte)address;
 
             byte[] _name = System.Text.Encoding.ASCII.GetBytes(groupname);
@@ -530,7 +530,7 @@ namespace BelvaBex
             // Group ids are sent as an offset from 200. For example, 205 goes out as 5, and it is
             // added back when replies are read in GetGroups.
             frame.data[0] = (byte)(groupid - NEOLINK_START_GROUP);
-            frame.data[1] = (byte)0;
+            frame.data[1] = (byte)neoGroupsActionMode.neoGroupsAdd;
             frame.data[2] = (byte)namelength;
             for (int i = 0; i < namelength; i++)
             {
@@ -556,14 +556,14 @@ namespace BelvaBex
             bool bRet = false;
             
             NeoLinkData frame = NeoLinkData.NewFrame();
-            frame.byMode = 5;
+            frame.byMode = (byte)NeoLinkMode.NL_GROUPCONFIG;
 
             frame.byAddress = (byte)address;
 
             frame.data[0] = (byte)(groupid - NEOLINK_START_GROUP);
             // Subcommand values for mode 5: 0 adds to a group, 1 removes from a group, and 2
             // removes from all groups.
-            frame.data[1] = (byte)1;
+            frame.data[1] = (byte)neoGroupsActionMode.neoGroupsRemove;
            
             NeoLinkData recvframe = SendAndReceive(frame);
             if (recvframe.isOK && recvframe.data[2] == 0)
@@ -584,10 +584,10 @@ namespace BelvaBex
             bool bRet = false;
            
             NeoLinkData frame = NeoLinkData.NewFrame();
-            frame.byMode = 5;
+            frame.byMode = (byte)NeoLinkMode.NL_GROUPCONFIG;
             frame.byAddress = (byte)address;
             frame.data[0] = 0;
-            frame.data[1] = 2;
+            frame.data[1] = (byte)neoGroupsActionMode.neoGroupsRemoveAll;
            
             NeoLinkData recvframe = SendAndReceive(frame);
             if (recvframe.isOK && recvframe.data[2] == 0)
@@ -609,7 +609,7 @@ namespace BelvaBex
             
             NeoLinkData frame = NeoLinkData.NewFrame();
             
-            frame.byMode = 6;
+            frame.byMode = (byte)NeoLinkMode.NL_GROUP_REFRESH_ADDRESS;
             frame.byAddress = (byte)address;
             NeoLinkData recvframe = SendAndReceive(frame);
             if (recvframe.isOK) 
@@ -619,7 +619,7 @@ namespace BelvaBex
                 _devices[(ushort)address].Groups.Clear();
                 // The group count byte is capped by the data length, so a reply with a bad count
                 // cannot read past the array.
-                int groupcount = Math.Min((int)recvframe.data[0], recvframe.data.Length - 1);
+                int groupcount = Math.Min(recvframe.data[0], recvframe.data.Length - 1);
                 for (int i = 0; i < groupcount; i++ )
                 {
                     UInt16 grpid = (UInt16)(recvframe.data[i + 1] + NEOLINK_START_GROUP);
@@ -627,9 +627,8 @@ namespace BelvaBex
 
                     if(!Groups.ContainsKey(grpid))
                     {
-                        // This is a 200 ms pause between requests. It reuses the group constant
-                        // only for its value.
-                        System.Threading.Thread.Sleep(NEOLINK_START_GROUP);
+                        // This is a 200 ms pause between requests.
+                        System.Threading.Thread.Sleep(200);
                         ViewGroup(address,grpid);
                     }                    
                 }
@@ -645,7 +644,7 @@ namespace BelvaBex
         {
             bool bRet = false;
             NeoLinkData frame = NeoLinkData.NewFrame();
-            frame.byMode = 7;
+            frame.byMode = (byte)NeoLinkMode.NL_GROUP_REFRESH_NAME;
             frame.byAddress = (byte)address;
 
             frame.data[0] = (byte)(grpid - NEOLINK_START_GROUP);
@@ -655,7 +654,7 @@ namespace BelvaBex
             {
                 
                 // The name length is capped so that 3 + numchars stays within the 24 data bytes.
-                int numchars = Math.Min((int)recvframe.data[2], recvframe.data.Length - 3);
+                int numchars = Math.Min(recvframe.data[2], recvframe.data.Length - 3);
                 string name = System.Text.Encoding.ASCII.GetString(recvframe.data, 3, numchars);
                 if (name.Length == 0) name = String.Format("Group {0}", grpid.ToString());
                 
@@ -682,9 +681,9 @@ namespace BelvaBex
             bool bRet = false;
             
             NeoLinkData networkstatusquery = NeoLinkData.NewFrame();
-            networkstatusquery.byMode = 2;
+            networkstatusquery.byMode = (byte)NeoLinkMode.NL_NETWORK_STATUS;
             networkstatusquery.byAddress = 0;
-            networkstatusquery.data[0] = 0;
+            networkstatusquery.data[0] = (byte)NeoLinkSubMode_Status.neoStatus_StatusInfo;
 
             NeoLinkData recvframe = SendAndReceive(networkstatusquery);
             if (recvframe.isOK)
@@ -700,14 +699,14 @@ namespace BelvaBex
                     _groups.Clear();
                     for (int i = 1; i <= discoveredDevices; i++)
                     {
-                        if (_devices.TryAdd((UInt16)i, new DeviceData(i, (UInt16)i, 255)))
+                        if (_devices.TryAdd((UInt16)i, new DeviceData(i, (UInt16)i, ZIGBEE_BROADCAST_ENDPOINT)))
                         {
                             UInt16 index = (UInt16)i;
                             // Each announced lamp is queued a green flash so it can be seen
                             // online. Group lookup follows after a 200 ms pause.
-                            setRGB(index, new byte[3] {0,254,0},0, DestinationMode.ADDRESS, 255);     //flash up online lamps
+                            setRGB(index, new byte[3] {0,254,0},0, DestinationMode.ADDRESS, ZIGBEE_BROADCAST_ENDPOINT);     //flash up online lamps
                             if (this.OnDeviceAnnounced != null) OnDeviceAnnounced(index, _devices[index], _devices.Count);
-                            System.Threading.Thread.Sleep(NEOLINK_START_GROUP);
+                            System.Threading.Thread.Sleep(200);
                             GetGroups(index);
                         }
                     }
@@ -733,9 +732,9 @@ namespace BelvaBex
         {
             NeoLinkData frame = NeoLinkData.NewFrame();
             
-            frame.byMode = 3;
+            frame.byMode = (byte)NeoLinkMode.NL_NETWORK;
             frame.byAddress = 0;
-            frame.data[0] = 2;
+            frame.data[0] = (byte)NeoLinkSubMode_NETWORK.NL_NETWORK_CLASSICAL;
 
             frame.data[1] = command;       //1 enable commissioning . 2 = disable commissioning
 
@@ -762,9 +761,9 @@ namespace BelvaBex
                         // A new lamp is keyed by its Nr, count + 1, as in GetNetworkState; key 0
                         // is the broadcast address.
                         UInt16 index = (UInt16)(_devices.Count + 1);
-                        if (_devices.TryAdd(index, new DeviceData(_devices.Count + 1, index, 255)))
+                        if (_devices.TryAdd(index, new DeviceData(_devices.Count + 1, index, ZIGBEE_BROADCAST_ENDPOINT)))
                         {
-                            setRGB(index, new byte[3] {0, 254, 0}, 0, DestinationMode.ADDRESS, 255);
+                            setRGB(index, new byte[3] {0, 254, 0}, 0, DestinationMode.ADDRESS, ZIGBEE_BROADCAST_ENDPOINT);
                             if (OnDeviceAnnounced != null) OnDeviceAnnounced(index, _devices[index], _devices.Count);
                         }
                     }
@@ -800,9 +799,9 @@ namespace BelvaBex
         {
             NeoLinkData frame = NeoLinkData.NewFrame();
             
-            frame.byMode = 3;
+            frame.byMode = (byte)NeoLinkMode.NL_NETWORK;
             frame.byAddress = (byte)address;
-            frame.data[0] = 3;
+            frame.data[0] = (byte)NeoLinkSubMode_NETWORK.NL_NETWORK_RELEASELAMP;
             frame.data[1] = 0;
 
             NeoLinkData recvframe = SendAndReceive(frame);
@@ -831,7 +830,7 @@ namespace BelvaBex
                 {
                     _log.Info(String.Format("1.Release Address:{0:X04} ({1})", kvp.Key, _devices[kvp.Key].Nr));
                     ReleaseDevice(kvp.Key);
-                    System.Threading.Thread.Sleep(NEOLINK_START_GROUP);
+                    System.Threading.Thread.Sleep(200);
                 }
             }
             _devices.Clear();
@@ -842,7 +841,7 @@ namespace BelvaBex
         {
             NeoLinkData frame = NeoLinkData.NewFrame();
             
-            frame.byMode = 14;
+            frame.byMode = (byte)NeoLinkMode.NL_SEQUENCES_CALL;
             frame.byAddress = 0;
             frame.data[0] = sceneid;
             if (stop)

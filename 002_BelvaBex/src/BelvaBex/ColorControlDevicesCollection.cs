@@ -159,7 +159,7 @@ namespace BelvaBex
               case DeviceType.PELRALIN_USB_STICK:
                 // The device is only created when GetUSBDevice reports a match for this id pair;
                 // otherwise null is returned.
-                if (USBClass.GetUSBDevice(6566, 4, ref list, false))
+                if (USBClass.GetUSBDevice(Pelralin.PelralinDLL.VID, Pelralin.PelralinDLL.PID, ref list, false))
                     d = new ZenriRa();
                 break;
               case DeviceType.LUNATONE_DALI_MOUSE:

@@ -214,7 +214,7 @@ namespace BelvaBex
         public void setMired(UInt32 groupid, float Mirek, UInt16 fadetime, DestinationMode m = DestinationMode.BROADCAST, byte EndPoint = 255)
             {
             ColorData info = new ColorData(groupid, "CCT",  fadetime, m);
-            info.CCT = (float) CCT2Mired(Mirek);
+            info.CCT = CCT2Mired(Mirek);
             log(info);
 
             }

@@ -15,12 +15,12 @@ namespace BelvaBex
         public int Mirek
         {
             get { return _Mirek; }
-            set { _Mirek = value; if (_Mirek > 0) { _CCT = (Int32)(1000000 / _Mirek); } else { _CCT = 0; } }
+            set { _Mirek = value; if (_Mirek > 0) { _CCT = 1000000 / _Mirek; } else { _CCT = 0; } }
         }
         public int CCT
         {
             get { return _CCT; }
-            set { _CCT = value; if (_CCT > 0) { _Mirek = (Int32)(1000000 / _CCT); } else { _Mirek = 0; } }
+            set { _CCT = value; if (_CCT > 0) { _Mirek = 1000000 / _CCT; } else { _Mirek = 0; } }
         }
         public int Level;
         public int x;

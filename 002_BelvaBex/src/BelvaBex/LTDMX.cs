@@ -374,10 +374,10 @@ namespace BelvaBex
 
             // This maps CIE x onto a byte: x = (cie.x - 0.17) / 0.00188, truncated. Example: cie.x
             // 0.35 -> 0.18 / 0.00188 ≈ 95.7 -> 95.
-            byte x = (byte)(((double)cie.x - (double)0.17) / (double)0.00188);
+            byte x = (byte)((cie.x - 0.17) / 0.00188);
             // Same for y with offset 0.08 and step 0.00153. Example: cie.y 0.35 -> 0.27 / 0.00153
             // ≈ 176.5 -> 176.
-            byte y = (byte)(((double)cie.y - (double)0.08) / (double)0.00153);
+            byte y = (byte)((cie.y - 0.08) / 0.00153);
 
             setDmxValue(0, DT8ModeXY);
             setDmxValue(2, x);
@@ -408,7 +408,7 @@ namespace BelvaBex
 
         public void setMired(uint groupid, float Mirek, ushort fadetimeMS, DestinationMode m = DestinationMode.BROADCAST, byte EndPoint = 255) {
             // Mirek to Kelvin: 1,000,000 / 250 mirek = 4000 K.
-            float CCT = (float)((float)1000000 / Mirek);
+            float CCT = (float)(1000000 / Mirek);
             setCCT(groupid, CCT, fadetimeMS, m);
         }
 
@@ -448,7 +448,7 @@ namespace BelvaBex
                     for (uint k = 0; k < b.Length; k++)
                     {
                         if( b[k] > 0 )
-                            setDmxValue((uint)k + starting_channel_of_colors, (byte)(i * 50));
+                            setDmxValue(k + starting_channel_of_colors, (byte)(i * 50));
                     }
                     System.Threading.Thread.Sleep(25);
                 }
@@ -456,7 +456,7 @@ namespace BelvaBex
                     for (uint k = 0; k < b.Length; k++)
                     {
                         if( b[k] > 0)
-                            setDmxValue((uint)k + starting_channel_of_colors, (byte)(i * 50));
+                            setDmxValue(k + starting_channel_of_colors, (byte)(i * 50));
                     }
                     System.Threading.Thread.Sleep(25);
                 }
@@ -574,7 +574,7 @@ namespace BelvaBex
         /// </summary>
         protected byte getDmxValue(uint channel)
         {
-            if (channel < 1 || channel > 512)
+            if (channel < 1 || channel > CNT_DMX_CHANNELS)
             {
                 return 0;
             }
@@ -666,8 +666,8 @@ namespace BelvaBex
         {
             // FT_Write takes an unmanaged pointer, so the frame is copied into a temporary native
             // block that is freed on every write.
-            IntPtr ptr = Marshal.AllocHGlobal((int)length);
-            Marshal.Copy(data, 0, ptr, (int)length);
+            IntPtr ptr = Marshal.AllocHGlobal(length);
+            Marshal.Copy(data, 0, ptr, length);
             UInt32 num = 0;
             _status = FTD2XX.FTD2XXDLL.FT_Write(handle, ptr, (uint)length, ref num);
             Marshal.FreeHGlobal(ptr);

@@ -383,7 +383,7 @@ namespace BelvaBex
 
         public void setCCT(uint groupid, float CCT, UInt16 fadetimeMS, DestinationMode m = DestinationMode.BROADCAST, byte EndPoint = 255)
         {
-            setMired(groupid, (float)CCT2Mired(CCT), fadetimeMS, m, EndPoint);
+            setMired(groupid, CCT2Mired(CCT), fadetimeMS, m, EndPoint);
         }
 
         public void setMired(uint groupid, float Mirek, UInt16 fadetimeMS, DestinationMode m = DestinationMode.BROADCAST, byte EndPoint = 255)
@@ -610,7 +610,7 @@ namespace BelvaBex
                 //timeout on wait for Busy Task
             }
 
-            return (Int32)foundSearchAddresses.Count;
+            return foundSearchAddresses.Count;
         }
 
         public virtual void Cancel()
@@ -741,19 +741,19 @@ namespace BelvaBex
 
             // The searchAddress argument is not used. COMPARE answers for the search address that
             // BeforeNewSearchAddress last set.
-            int state = _ccd.SendDALIData((uint)Lunatone.DALICommands.CMD_COMPARE, 0, 1, 0, 0);
+            int state = _ccd.SendDALIData(Lunatone.DALICommands.CMD_COMPARE, 0, Lunatone.LunatoneDALIDLL.ADDR_BROADCAST, 0, 0);
 
             switch (state)
             {
                 // TRASH (several gear answering at once, a collision) maps to 99. That is positive,
                 // so the search treats it like a device being present. No answer is NO (-2) -> 0.
-                case -3:
+                case Lunatone.LunatoneDALIDLL.DALI_TRASH:
                     //collision
                     ret = 99;
                     break;
                 // A reply of 0xff means at least one device answered, which maps to 1. Any other
                 // state maps to 0.
-                case 0xff:
+                case Lunatone.LunatoneDALIDLL.DALI_YES:
                     ret = 1;
                     break;
             }
@@ -773,9 +773,9 @@ namespace BelvaBex
 
             // the short address is sent as: Device Address (6 Bit) + 1 (1 Bit) 
             var shiftedShortaddress = (address << 1) + 1;
-            _ccd.SendDALIData((uint)Lunatone.DALICommands.CMD_PROGRAMSHORTADDR, (Byte)shiftedShortaddress, 1, 0,0);
+            _ccd.SendDALIData(Lunatone.DALICommands.CMD_PROGRAMSHORTADDR, (Byte)shiftedShortaddress, Lunatone.LunatoneDALIDLL.ADDR_BROADCAST, 0,0);
             _ccd.QueryShortAddress(address);
-            _ccd.SendDALIData((uint)Lunatone.DALICommands.CMD_WITHDRAW, 0x00, 4, address,0);
+            _ccd.SendDALIData(Lunatone.DALICommands.CMD_WITHDRAW, 0x00, Lunatone.LunatoneDALIDLL.ADDR_ADDR, address,0);
 
             return address;
         }
@@ -841,13 +841,13 @@ namespace BelvaBex
                 // read the line first: new gear get short addresses that no gear on it uses
                 if (!IsNewInstallation)
                     _ccd.GetNetworkState(-1);
-                _ccd.SendDALIData((uint)Lunatone.DALICommands.CMD_INITIALISE, bc, 1, 0, 0);
+                _ccd.SendDALIData(Lunatone.DALICommands.CMD_INITIALISE, bc, Lunatone.LunatoneDALIDLL.ADDR_BROADCAST, 0, 0);
 
                 if (IsNewInstallation)
                     _ccd.ReleaseBroadcast();
 
                 // let the devices generate new random addresses before the search
-                _ccd.SendDALIData((uint)Lunatone.DALICommands.CMD_RANDOMISE, 0x00, 1, 0, 0);
+                _ccd.SendDALIData(Lunatone.DALICommands.CMD_RANDOMISE, 0x00, Lunatone.LunatoneDALIDLL.ADDR_BROADCAST, 0, 0);
 
                 // start addressing search and withdraw, taking note : MAX_SEARCH_ADDRESS IS NOT INCLUDED (!!!)               
                 Run(MAX_DEVICES, 0x000000, MAX_SEARCH_ADDRESS);
@@ -863,7 +863,7 @@ namespace BelvaBex
             finally
             {
                 //we must take back control from this device
-                _ccd.SendDALIData((uint)Lunatone.DALICommands.CMD_TERMINATE, 0x00, 1, 0, 0);
+                _ccd.SendDALIData(Lunatone.DALICommands.CMD_TERMINATE, 0x00, Lunatone.LunatoneDALIDLL.ADDR_BROADCAST, 0, 0);
             }
 
             //call back subscriber 
@@ -888,15 +888,15 @@ namespace BelvaBex
 
             // set a new search address low byte
             if (bytesNew[0] != bytesOld[0])
-                _ccd.SendDALIData((uint)Lunatone.DALICommands.CMD_SEARCHADDRL, bytesNew[0], 1, 0, 0);
+                _ccd.SendDALIData(Lunatone.DALICommands.CMD_SEARCHADDRL, bytesNew[0], Lunatone.LunatoneDALIDLL.ADDR_BROADCAST, 0, 0);
 
             // set a new search address middle byte
             if (bytesNew[1] != bytesOld[1])
-                _ccd.SendDALIData((uint)Lunatone.DALICommands.CMD_SEARCHADDRM, bytesNew[1], 1, 0, 0);
+                _ccd.SendDALIData(Lunatone.DALICommands.CMD_SEARCHADDRM, bytesNew[1], Lunatone.LunatoneDALIDLL.ADDR_BROADCAST, 0, 0);
 
             // set a new search address high byte
             if (bytesNew[2] != bytesOld[2])
-                _ccd.SendDALIData((uint)Lunatone.DALICommands.CMD_SEARCHADDRH, bytesNew[2], 1, 0, 0);
+                _ccd.SendDALIData(Lunatone.DALICommands.CMD_SEARCHADDRH, bytesNew[2], Lunatone.LunatoneDALIDLL.ADDR_BROADCAST, 0, 0);
 
             // The cache must follow every change, or later byte comparisons would skip bytes the
             // devices still need.

@@ -128,7 +128,7 @@ namespace BelvaBex
         public void setMired(uint groupid, float Mirek, ushort fadetimeMS, DestinationMode m = DestinationMode.BROADCAST,
             byte EndPoint = 0xFF)
         {
-            float _cct = (float)CCT2Mired(Mirek);
+            float _cct = CCT2Mired(Mirek);
             setCCT(groupid, _cct, fadetimeMS, m);
         }
         /// <summary>

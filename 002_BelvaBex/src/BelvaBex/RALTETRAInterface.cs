@@ -37,8 +37,8 @@ namespace BelvaBex
 
 
         private byte[] _byFadetime = new byte[2];
-        private byte[] _receivedDataArray = new byte[30];
-        private byte[] _internalDataArray = new byte[30];
+        private byte[] _receivedDataArray = new byte[SERIAL_BUFFER_SIZE];
+        private byte[] _internalDataArray = new byte[SERIAL_BUFFER_SIZE];
 
         public RALTETRAInterface(string port)
             : base("RALTETRA Interface via Serial2USB", port)
@@ -87,7 +87,7 @@ namespace BelvaBex
         {
             // The CCT is turned into mired first; the value is then cut to a whole ushort, so 4000
             // K is roughly 250 mired.
-            setMired(groupid, (float)ColorControlDevice.CCT2Mired(CCT), fadetimeMS, m);
+            setMired(groupid, ColorControlDevice.CCT2Mired(CCT), fadetimeMS, m);
         }
         public void setMired(uint groupid, float Mirek, ushort fadetimeMS, DestinationMode m = DestinationMode.BROADCAST, byte EndPoint = 0xff)
         {
@@ -196,7 +196,7 @@ namespace BelvaBex
             {
                 // A reply is always 30 bytes: 0x02 start, command echo at byte 1, 0x03 end at byte
                 // 29. Payload copying starts at byte 4.
-                for (int i = 0; i < 0x1E; i++)
+                for (int i = 0; i < SERIAL_BUFFER_SIZE; i++)
                 {
                     _internalDataArray[i] = Convert.ToByte(_serial.ReadByte());
 
@@ -303,7 +303,7 @@ namespace BelvaBex
             {
                 // Calibration replies put their payload at byte 3, one byte earlier than lamp
                 // replies.
-                for (int i = 0; i < 0x1E; i++)
+                for (int i = 0; i < SERIAL_BUFFER_SIZE; i++)
                 {
                     _internalDataArray[i] = Convert.ToByte(_serial.ReadByte());
 

@@ -381,7 +381,7 @@ namespace BelvaBex
                         _groups.Clear();
                     foreach (var d in result)
                     {
-                        _groups.Add((int)d.Address);
+                        _groups.Add(d.Address);
                     }
                 }
                 // With no groups at all, the scene falls back to every group of the parent.
@@ -615,14 +615,14 @@ namespace BelvaBex
                             case RALTETRAMode.CCT:
                                 // CCT values outside 2500..7000 are sent as the setting's CIE xy
                                 // colour instead.
-                                if (setting.CCT < 2500 || setting.CCT > 7000)
+                                if (setting.CCT < SceneSettings.MIN_CCT || setting.CCT > SceneSettings.MAX_CCT)
                                     goto case RALTETRAMode.XY;
                                 ccd.setCCT((uint)groups[j], setting.CCT, transitiontimeS, dm, setting.EndPoint);
                                 if (setting.brightness >= 0)
                                 {
                                     // Brightness here goes to endpoint 255, not to the setting's
                                     // endpoint.
-                                    ccd.setBrightness((uint)groups[j], (byte)setting.brightness, transitiontimeS, dm, (Byte)255);
+                                    ccd.setBrightness((uint)groups[j], (byte)setting.brightness, transitiontimeS, dm, EndPoints.ALL);
                                 }
                                 LogString = string.Format("Scene {0}: CCT={1} Groups={2}  Brightness:{3} Remark={4} ft={5}", this.ID, setting.CCT,
                                                 string.Join(@",", groups.ToArray()), setting.brightness, this.Remark, transitiontimeS);
@@ -633,7 +633,7 @@ namespace BelvaBex
                                 ccd.setXy((uint)groups[j], setting.cie, transitiontimeS, dm, setting.EndPoint);
                                 if (setting.brightness >= 0)
                                 {
-                                    ccd.setBrightness((uint)groups[j], (byte)setting.brightness, transitiontimeS, dm, (Byte)255);
+                                    ccd.setBrightness((uint)groups[j], (byte)setting.brightness, transitiontimeS, dm, EndPoints.ALL);
                                 }
                                 LogString = string.Format("Scene {0}: XY={1:0.000} / {2:0.000} Brightness:{3}  Groups={4}  Remark={5} ft={6}", this.ID, setting.cie.x, setting.cie.y, setting.brightness,
                                                 string.Join(@",", groups.ToArray()), this.Remark, transitiontimeS);

@@ -373,7 +373,7 @@ namespace BelvaBex
               Groups.Clear();
 
             foreach (var dev in tempDevices)
-              Groups.Add((int)dev.Address);
+              Groups.Add(dev.Address);
           }
 
           // Set visibility of scenes

@@ -668,10 +668,6 @@ namespace BelvaBex
 
         private void CallScene(int sceneid)
         {
-            int h = DateTime.Now.Hour;
-            int m = DateTime.Now.Minute;
-            int cur_time = (h * 60) + m;
-            DateTime lapTime = DateTime.Now;
             // Timed scenes set the next interval from their duration. A duration of 0 or less
             // keeps the previous interval.
             if (_Scenes[sceneid].SortedBy == SceneSort.byTime)
@@ -690,10 +686,7 @@ namespace BelvaBex
                 _newInterval = 10000;
                 if (tmLapse != null)
                 {
-                    int h1 = tmLapse.ActualTime.Hour;
-                    int m1 = tmLapse.ActualTime.Minute;
                     _newInterval = 250;
-                    lapTime = (tmLapse.ActualTime);
                 }
             }
             if (DoBeforeNextScene != null)

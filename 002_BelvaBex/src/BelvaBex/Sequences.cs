@@ -1137,7 +1137,7 @@ namespace BelvaBex
                         }
                         foreach (var d in devs)
                         {
-                            _groups.Add((int)d.Address);
+                            _groups.Add(d.Address);
                         }
                     }
                 }
