@@ -1030,32 +1030,32 @@ namespace BelvaBex
         {
             // The checksum runs over buffer bytes 1 through 26, which are mode, address and the
             // first 24 data bytes. The start byte and the group-update byte at 27 are left out.
-            int num = 27;
-            int num2 = 0;
+            int end = 27;
+            int crc = 0;
 
-            for (int j = 1; j < num; j++)
+            for (int j = 1; j < end; j++)
             {
                 // The checksum reads byArrBuffer rather than the fields, so byArrBuffer must
                 // already hold the current mode, address and data. ToByteArray fills indices 1 to
                 // 26 before it calls this method.
-                int num2_2 = (int)byArrBuffer[j];
+                int value = (int)byArrBuffer[j];
 
                 for (int i = 0; i < 8; i++)
                 {
                     // Each bit is handled least significant first. When the low bit of the input
                     // differs from the low bit of the running value, the value is shifted right
                     // and XORed with 140 (0x8C). This is the reflected form of polynomial 0x31.
-                    int num4 = 1 & (num2_2 ^ num2);
-                    num2 = (num2 / 2) & 0xFF;
-                    num2_2 = (num2_2 / 2) & 0xFF;
-                    if (num4 != 0)
+                    int bit = 1 & (value ^ crc);
+                    crc = (crc / 2) & 0xFF;
+                    value = (value / 2) & 0xFF;
+                    if (bit != 0)
                     {
-                        num2 ^= 140;
+                        crc ^= 140;
                     }
                 }
             }
 
-            byCRC = (byte)num2;
+            byCRC = (byte)crc;
 
             return byCRC;
 
@@ -1130,30 +1130,30 @@ namespace BelvaBex
                     this.byArrBuffer[i + 4] = this.data[i];
                 }
             }
-            // The CRC covers bytes 1 to 27 (num = 28), which is one more byte than NeoLinkData
+            // The CRC covers bytes 1 to 27 (end = 28), which is one more byte than NeoLinkData
             // covers. The two frame types are therefore not checksum-compatible.
             this.byArrBuffer[28] = this.calcCRC(BUFFERSIZE_SERIAL2USB - 2);
-            this.bytes2send = (byte)BUFFERSIZE_SERIAL2USB;
+            this.bytes2send = BUFFERSIZE_SERIAL2USB;
             return this.byArrBuffer;
         }
-        private byte calcCRC(int num)
+        private byte calcCRC(int end)
         {
-            int num2 = 0;
-            for (int j = 1; j < num; j++)
+            int crc = 0;
+            for (int j = 1; j < end; j++)
             {
-                int num2_2 = (int)this.byArrBuffer[j];
+                int value = (int)this.byArrBuffer[j];
                 for (int i = 0; i < 8; i++)
                 {
-                    int num4 = 1 & (num2_2 ^ num2);
-                    num2 = (num2 / 2 & 255);
-                    num2_2 = (num2_2 / 2 & 255);
-                    if (num4 != 0)
+                    int bit = 1 & (value ^ crc);
+                    crc = (crc / 2 & 255);
+                    value = (value / 2 & 255);
+                    if (bit != 0)
                     {
-                        num2 ^= 140;
+                        crc ^= 140;
                     }
                 }
             }
-            this.byCRC = (byte)num2;
+            this.byCRC = (byte)crc;
             
             return this.byCRC;
         }

@@ -23,7 +23,7 @@ namespace BelvaBex
         public UInt16 fadetime;                     // dynamic fade time
         public string mode;                             // mode brightness/xy/rgb
         public Boolean broadcast;                   // true for broadcast, false for unicast
-        public string UnitOfBrightenss ;
+        public string UnitOfBrightness ;
         public string comment;
 
         public ColorData(UInt32 _groupid, string _mode, UInt16 _fadetime, DestinationMode _m)
@@ -36,7 +36,7 @@ namespace BelvaBex
             rgb = new byte[3];
             mode = _mode;
             broadcast = _m == DestinationMode.BROADCAST;
-            UnitOfBrightenss = String.Empty;
+            UnitOfBrightness = String.Empty;
             comment = String.Empty;
             }
         }
@@ -157,7 +157,7 @@ namespace BelvaBex
                     {
                     // Brightness and unit share one column, separated by a space; CCT is rounded
                     // to a whole number.
-                    String color = String.Format("{0:G}\t{1}\t{2} {3}\t{4:0}\t{5}\t{6}\t{7}", DateTime.Now, d.groupid, d.BrightnessString, d.UnitOfBrightenss, d.CCT, d.fadetime, d.mode, d.comment);
+                    String color = String.Format("{0:G}\t{1}\t{2} {3}\t{4:0}\t{5}\t{6}\t{7}", DateTime.Now, d.groupid, d.BrightnessString, d.UnitOfBrightness, d.CCT, d.fadetime, d.mode, d.comment);
                     sw.WriteLine(color);
                     }
                 }
@@ -167,7 +167,7 @@ namespace BelvaBex
             {
             ColorData info = new ColorData(groupid, "B/CCT", fadetime, m);
             info.BrightnessString = b.ToString();
-            info.UnitOfBrightenss = UnitOfBrightness;
+            info.UnitOfBrightness = UnitOfBrightness;
             info.CCT = CCT;
             info.comment = Comment;
             log(info);
@@ -178,7 +178,7 @@ namespace BelvaBex
             {
             ColorData info = new ColorData(groupid, "B",  fadetime, m);
             info.BrightnessString = b.ToString();
-            info.UnitOfBrightenss = string.Empty;
+            info.UnitOfBrightness = string.Empty;
             log(info);
 
             }
@@ -187,7 +187,7 @@ namespace BelvaBex
             {
             ColorData info = new ColorData(groupid, "B", fadetime, m);
             info.BrightnessString = b.ToString();
-            info.UnitOfBrightenss = UnitOfBrightness;
+            info.UnitOfBrightness = UnitOfBrightness;
             log(info);
 
             }

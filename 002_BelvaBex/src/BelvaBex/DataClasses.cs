@@ -89,32 +89,32 @@ namespace BelvaBex
 
         // bytewise counting, not slipping cast. See documentation
         // "Link Layer Specification" section ... for further information
-        private byte calcCRC(int num)
+        private byte calcCRC(int end)
         {
             // This is a reflected CRC-8 with start value 0 and polynomial 0x8C, processing each
             // byte least significant bit first. The halving with & 0xFF acts as a logical right
             // shift because the values are never negative. For example, the single byte 0x01 from
-            // b = 0 gives 0x5E.
-            int crc;
-            int b = 0;
+            // crc = 0 gives 0x5E.
+            int bit;
+            int crc = 0;
 
-            for (int i = 1; i < num; i += 1)
+            for (int i = 1; i < end; i += 1)
             {
                 int _byte = byArrBuffer[i];
 
                 for (int j = 0; j < 8; j += 1)
                 {
-                    crc = 1 & (_byte ^ b);
-                    b = (b / 2) & 0xFF;
+                    bit = 1 & (_byte ^ crc);
+                    crc = (crc / 2) & 0xFF;
                     _byte = (_byte / 2) & 0xFF;
 
-                    if (crc != 0)
+                    if (bit != 0)
                     {
-                        b ^= 0x8C;
+                        crc ^= 0x8C;
                     }
                 }
             }
-            byCRC = (byte)b;
+            byCRC = (byte)crc;
             return byCRC;
         }
     }

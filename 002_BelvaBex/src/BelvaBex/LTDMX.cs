@@ -29,7 +29,7 @@ namespace BelvaBex
         /// 501 + n in _buffer and to index 501 + n - 1 + 18 in _artNetData, so channel 11 lands on
         /// byte 529, the last byte of the Art-Net frame.
         /// </summary>
-        private const int BROADCAST_START_ADDRRESS = 501;
+        private const int BROADCAST_START_ADDRESS = 501;
         /// <summary>
         /// The CCT range 2700..6500 K is mapped linearly onto one DMX byte in setCCT.
         /// </summary>
@@ -144,7 +144,7 @@ namespace BelvaBex
 
             // The group address must be resolved before isBroadcast is cleared. Clearing it zeroes
             // the broadcast block, which needs _broadcast_address to be set.
-            _broadcast_address = BROADCAST_START_ADDRRESS;
+            _broadcast_address = BROADCAST_START_ADDRESS;
             _groupAddress = getGroupAddress(DEFAULT_GROUP_ADDRESS, DestinationMode.GROUP);
             isBroadcast = false;
             
@@ -529,7 +529,7 @@ namespace BelvaBex
         /// </summary>
         public void ResetDMXBroadCastChannels()
         {
-            for (uint i = 0; i < BROADCAST_START_ADDRRESS - 489 ; i += 2)
+            for (uint i = 0; i < BROADCAST_START_ADDRESS - 489 ; i += 2)
             {
                 setDmxValueBroadcast(i, 0);
             }

@@ -108,10 +108,10 @@ namespace BelvaBex
 
             // x and y in 0..1 are scaled to the 16-bit range, so 0.3127 becomes 20492; values
             // above 1 or below 0 wrap.
-            ushort xusph = (ushort)(cie.x * 65535);
-            ushort ysph = (ushort)(cie.y * 65535);
-            var xpayload = BitConverter.GetBytes(xusph);
-            var ypayload = BitConverter.GetBytes(ysph);
+            ushort x = (ushort)(cie.x * 65535);
+            ushort y = (ushort)(cie.y * 65535);
+            var xpayload = BitConverter.GetBytes(x);
+            var ypayload = BitConverter.GetBytes(y);
             _data[1] = _byFadetime[0];
             _data[2] = _byFadetime[1];
             _data[3] = xpayload[0];

@@ -27,7 +27,7 @@ namespace BelvaBex
 
     public OnBeforeNextSceneDelegate DoAfterNextScene;
     public OnBeforeNextSceneDelegate DoBeforeNextScene;
-    public OnNewScenesDelegate DoOnNewScences;
+    public OnNewScenesDelegate DoOnNewScenes;
     public OnNewSequencesDelegate DoOnNewSequences;
     public OnStartDelegate DoOnStart;
     public OnStopDelegate DoOnStop;
@@ -196,7 +196,7 @@ namespace BelvaBex
 
     public void LoadScenes(string filenamePath, bool reload = false)
     {
-      // Compared before Load replaces the file name, so DoOnNewScences fires only for a different
+      // Compared before Load replaces the file name, so DoOnNewScenes fires only for a different
       // file.
       bool bNewScenesLoaded = filenamePath != this._scenes.FileName;
       _scenes.Load(filenamePath, reload);
@@ -205,9 +205,9 @@ namespace BelvaBex
       for (int i = 0; i < _devices.Devices.Count; i++)
         _scenes.AddCCD(_devices[i] as IColorControl);  // übergibt Referenz auf das zu steuernde Gerät an das Sequence-Objekt
 
-      if (bNewScenesLoaded == true && this.DoOnNewScences != null)
+      if (bNewScenesLoaded == true && this.DoOnNewScenes != null)
       {
-        DoOnNewScences(this._scenes);
+        DoOnNewScenes(this._scenes);
       }
     }
     

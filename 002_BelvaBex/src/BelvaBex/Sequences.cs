@@ -987,7 +987,7 @@ namespace BelvaBex
             // followed by cct gives CCT_BRIGHTNESS, but brightness followed by only xy or rgb
             // gives XY or RGB.
             this.pimode = RALTETRAMode.NONE;
-            string netxy;
+            string val;
             string[] att;
 
             // get the groups
@@ -1004,13 +1004,13 @@ namespace BelvaBex
             }
 
             // get brightness
-            if (getAttribute(_node, out netxy, "brightness"))
+            if (getAttribute(_node, out val, "brightness"))
             {
                 // The mode is set as soon as the attribute exists. A value outside 0..255 or not
                 // numeric leaves _brightness at -1 while the mode is still BRIGHTNESS.
                 pimode = RALTETRAMode.BRIGHTNESS;
                 byte b;
-                if (Byte.TryParse(netxy, out b)) { _brightness = b; }
+                if (Byte.TryParse(val, out b)) { _brightness = b; }
             }
 
             // get color-XY
@@ -1037,7 +1037,7 @@ namespace BelvaBex
             }
 
             // get color-temp
-            if (getAttribute(_node, out netxy, "cct") && Int32.TryParse(netxy, out _CCT))
+            if (getAttribute(_node, out val, "cct") && Int32.TryParse(val, out _CCT))
             {
                 // A failed parse also writes 0 into _CCT but skips this block, so the mode stays
                 // as it was. On success the xy coordinates are recomputed from the CCT and
@@ -1054,11 +1054,11 @@ namespace BelvaBex
             }
 
             // get fading time
-            if (getAttribute(_node, out netxy, "fadetime"))
+            if (getAttribute(_node, out val, "fadetime"))
             {
                 // The source is in seconds and is stored in ms, e.g. "3" becomes 3000. Zero,
                 // negative or non-numeric values become -1, meaning no fade time.
-                Int32.TryParse(netxy, out _fadetime);
+                Int32.TryParse(val, out _fadetime);
                 if (_fadetime > 0)
                 {
                     _fadetime *= 1000;  // use ms (source in seconds)
@@ -1070,26 +1070,26 @@ namespace BelvaBex
             }
 
             // get delay
-            if (getAttribute(_node, out netxy, "delay"))
+            if (getAttribute(_node, out val, "delay"))
             {
                 // The delay attribute is already in ms and is not converted. A value that fails to
                 // parse leaves 0.
-                Int32.TryParse(netxy, out _delayMS);
+                Int32.TryParse(val, out _delayMS);
             }
 
             // get the endpoint (for special purposes)
-            if (getAttribute(_node, out netxy, "endpoint"))
+            if (getAttribute(_node, out val, "endpoint"))
             {
                 // Written straight to the field, bypassing the value set checked by the EndPoint
                 // setter. A value that fails to parse leaves 0.
-                Byte.TryParse(netxy, out _endpoint);
+                Byte.TryParse(val, out _endpoint);
             }
 
             // get remark
             this.Remark = "";
-            if (getAttribute(_node, out netxy, "remark"))
+            if (getAttribute(_node, out val, "remark"))
             {
-                this.Remark = netxy;
+                this.Remark = val;
             }
 
             getAttribute(_node, out _deviceExpression, "DeviceExpression");
