@@ -24,7 +24,7 @@ namespace Hardcodet.Wpf.TaskbarNotification
         /// </summary>
         public void ShowBalloonTip(string title, string message, BalloonIcon symbol)
         {
-            ShowNotification(title, message, (H.NotifyIcon.Core.NotificationIcon)(int)symbol);
+            ShowNotification(title, message, (H.NotifyIcon.Core.NotificationIcon)symbol);
         }
     }
 }

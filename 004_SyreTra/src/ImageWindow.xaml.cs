@@ -74,8 +74,8 @@ namespace SyreTra {
             // of start and mouse position, so the box lies between the two points.
             _selectedArea.Width = Math.Abs(_startPoint.X - m.X);
             _selectedArea.Height = Math.Abs(_startPoint.Y - m.Y);
-            _selectedArea.SetValue(Canvas.LeftProperty, (double)Math.Min(_startPoint.X, m.X));
-            _selectedArea.SetValue(Canvas.TopProperty, (double)Math.Min(_startPoint.Y, m.Y));
+            _selectedArea.SetValue(Canvas.LeftProperty, Math.Min(_startPoint.X, m.X));
+            _selectedArea.SetValue(Canvas.TopProperty, Math.Min(_startPoint.Y, m.Y));
             
             SolidColorBrush b = new SolidColorBrush();
             b.Color = Colors.Black;

@@ -60,7 +60,7 @@ namespace SyreTra
             // implement IIdentify.
             if (_ccd != null && _ccd is IIdentify && _device!=null)
             {
-                (_ccd as IIdentify).Identify((uint)_device.Address, n, DestinationMode.ADDRESS);
+                (_ccd as IIdentify).Identify(_device.Address, n, DestinationMode.ADDRESS);
             }
         }
     }

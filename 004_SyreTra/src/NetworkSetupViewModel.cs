@@ -803,9 +803,9 @@ namespace SyreTra
                 // The broadcast group is addressed with DestinationMode.GROUP explicitly; any
                 // other group uses the two-argument overload. Both ask the device to identify for
                 // 3.
-                if (groupid == ((ColorControlDevice)_ccd).Broadcast_Address)
+                if (groupid == _ccd.Broadcast_Address)
                 {
-                    ((_ccd as IIdentify)).Identify((UInt16)groupid, 3, DestinationMode.GROUP);
+                    ((_ccd as IIdentify)).Identify(groupid, 3, DestinationMode.GROUP);
                 }
                 else
                 {
@@ -818,7 +818,7 @@ namespace SyreTra
         {
             if (_ccd != null && _ccd is IIdentify && _currentDevice != null)
             {
-                (_ccd as IIdentify).Identify((UInt16)_currentDevice.Address, 3, DestinationMode.ADDRESS);
+                (_ccd as IIdentify).Identify(_currentDevice.Address, 3, DestinationMode.ADDRESS);
             }
         }
 
@@ -828,7 +828,7 @@ namespace SyreTra
             {
                 // The device address is cast to UInt16, matching the 16-bit short addresses used
                 // as keys elsewhere.
-                var success = _ccd.RemoveFromGroup((UInt16)_currentDevice.Address, _currentGroup.ID);
+                var success = _ccd.RemoveFromGroup(_currentDevice.Address, _currentGroup.ID);
                 if (success)
                 {
                     // delay a little bit, because we need to be sure that the data is up to date
@@ -843,9 +843,9 @@ namespace SyreTra
             {
                 // Lights are never added to the broadcast group, since every light is already
                 // addressed by it.
-                if (_currentGroup.ID != ((ColorControlDevice)_ccd).Broadcast_Address)
+                if (_currentGroup.ID != _ccd.Broadcast_Address)
                 {
-                    var success = _ccd.AddToGroup((UInt16)_currentDevice.Address, _currentGroup.ID, _currentGroup.ShortName);
+                    var success = _ccd.AddToGroup(_currentDevice.Address, _currentGroup.ID, _currentGroup.ShortName);
                     if (success)
                     {
                         // delay a little bit, because we need to be sure that the data is up to date
@@ -891,7 +891,7 @@ namespace SyreTra
                     // The 200 ms pause between devices spaces out the requests; with 10 devices a
                     // full pass takes at least 2 seconds.
                     Thread.Sleep(200);
-                    _ccd.GetGroups((UInt16)d.Key);                    
+                    _ccd.GetGroups(d.Key);                    
                 }
                 IsBusy = false;
             });
@@ -940,7 +940,7 @@ namespace SyreTra
                         // An early return skips the save calls and leaves IsBusy set, matching
                         // GetGroups.
                         if (_isClosing) return;
-                        (_ccd as ZenriRa).ReadAttributes((ushort)d.Key, Pelralin.CLUSTER_ID.BASIC, new List<int>() { 5 });
+                        (_ccd as ZenriRa).ReadAttributes(d.Key, Pelralin.CLUSTER_ID.BASIC, new List<int>() { 5 });
                     }
                 }
                 else if (_ccd is NeoLink)

@@ -63,11 +63,11 @@ namespace SyreTra
           {
             var itemAttribute = new DataItem()
             {
-              Identifier = string.Format("{0:X4}:{1:X4}", ((Int32)kvpAttribute.Value.ClusterId), (Int32)kvpAttribute.Value.Identifier),
+              Identifier = string.Format("{0:X4}:{1:X4}", ((Int32)kvpAttribute.Value.ClusterId), kvpAttribute.Value.Identifier),
               Name = kvpAttribute.Value.Name,
               Value = kvpAttribute.Value.DisplayValue,
               ReadOnly = kvpAttribute.Value.ReadOnly,
-              attr = kvpAttribute.Value as ZB_Attribute,
+              attr = kvpAttribute.Value,
               IsCluster = false
             };
             vm.listItems.Add(itemAttribute);

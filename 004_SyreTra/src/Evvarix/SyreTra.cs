@@ -431,7 +431,7 @@ namespace Evvarix
                     _cct = NewCCT;
                     _duv = 0.0;
 
-                    CIECoords xy = Photometric.CCT2xy((double)_cct);
+                    CIECoords xy = Photometric.CCT2xy(_cct);
                     _xy[0] = (float)xy.x;
                     _xy[1] = (float)xy.y;
                 
@@ -439,14 +439,14 @@ namespace Evvarix
                     // the send below uses groupids unchanged, so these offsets have no effect.
                     foreach (int id in groupids)
                     {
-                        if (id == 0xFFFF)
+                        if (id == ZenriRa.BroadcastAddress)
                             groups.Add(id);
                         else
-                            groups.Add(id + CCT_STEP);
+                            groups.Add(id + ZenriRa.GROUPID_STD_OFFSET);
                     }
                     // The value is sent without checking the 2500..7000 range, unlike the cct
                     // setter.
-                    SendValue(new float[] { NewCCT }, groupids, RALTETRAMode.CCT, 0x0b);
+                    SendValue(new float[] { NewCCT }, groupids, RALTETRAMode.CCT, ZenriRa.ZIGBEE_STANDARD_ENDPOINT);
                 }
                 else
                 {
@@ -483,37 +483,33 @@ namespace Evvarix
             // and sun colour.
             _dtCycle.getDirectIndirect(ref dicct, ref suncol);
             IList<int> groups = new System.Collections.Generic.List<int>(1);
-            bool tl = _dtCycle.IsTimeLapse;            
-            CIECoords xy = Photometric.CCT2xy((double)dicct[0]);   // from DIcct,Suncol = direct
-            // Both blend values are read but never used.
-            double blend = suncol[0];
+            CIECoords xy = Photometric.CCT2xy(dicct[0]);   // from DIcct,Suncol = direct
             
             if (_ccd is BelvaBex.ZenriRa)
             {
                 foreach (int id in groupids)
                 {
-                    if (id == 0xFFFF)
+                    if (id == ZenriRa.BroadcastAddress)
                         groups.Add(id);
                     else
-                        groups.Add(id + 200);        // direct mode
+                        groups.Add(id + ZenriRa.GROUPID_DOWN_OFFSET);        // direct mode
 
                 }
-                SendValue(new float[] { (float)xy.x, (float)xy.y }, groups, RALTETRAMode.XY, 0x0c); // 0x0c, direct light
+                SendValue(new float[] { (float)xy.x, (float)xy.y }, groups, RALTETRAMode.XY, ZenriRa.ZIGBEE_DOWN_ENDPOINT); // 0x0c, direct light
             }
-            xy = Photometric.CCT2xy((double)dicct[1]); // indirect
-            blend = suncol[1];
+            xy = Photometric.CCT2xy(dicct[1]); // indirect
             if (_ccd is BelvaBex.ZenriRa)
             {
                 groups.Clear();
                 foreach (int id in groupids)
                 {
-                    if (id == 0xFFFF)
+                    if (id == ZenriRa.BroadcastAddress)
                         groups.Add(id);
                     else
-                        groups.Add(id + 300);
+                        groups.Add(id + ZenriRa.GROUPID_UP_OFFSET);
 
                 }                
-                SendValue(new float[] { (float)xy.x, (float)xy.y }, groups, RALTETRAMode.XY, 0x0e); // 0x0e, indirect light
+                SendValue(new float[] { (float)xy.x, (float)xy.y }, groups, RALTETRAMode.XY, ZenriRa.ZIGBEE_UP_ENDPOINT); // 0x0e, indirect light
 
             }
         }
@@ -643,11 +639,11 @@ namespace Evvarix
                 {
                     if (g.ID == _ccd.Broadcast_Address)
                     {
-                        (_ccd as IScene).StoreScene((uint)g.ID, 0, (byte)sceneid, DestinationMode.BROADCAST);
+                        (_ccd as IScene).StoreScene(g.ID, 0, (byte)sceneid, DestinationMode.BROADCAST);
                     }
                     else
                     {
-                        (_ccd as IScene).StoreScene((uint)g.ID, 0, (byte)sceneid, DestinationMode.GROUP);
+                        (_ccd as IScene).StoreScene(g.ID, 0, (byte)sceneid, DestinationMode.GROUP);
                     }
                 }
             }
@@ -660,11 +656,11 @@ namespace Evvarix
                 {
                     if (g.ID == _ccd.Broadcast_Address)
                     {
-                        (_ccd as IScene).RecallScene((uint)g.ID, 0, (byte)sceneid, DestinationMode.BROADCAST);
+                        (_ccd as IScene).RecallScene(g.ID, 0, (byte)sceneid, DestinationMode.BROADCAST);
                     }
                     else
                     {
-                        (_ccd as IScene).RecallScene((uint)g.ID, 0, (byte)sceneid, DestinationMode.GROUP);
+                        (_ccd as IScene).RecallScene(g.ID, 0, (byte)sceneid, DestinationMode.GROUP);
                     }
                 }
             }
@@ -682,14 +678,14 @@ namespace Evvarix
                 _cct = value;
 
                 this._duv = 0.0;
-                CIECoords xy = Photometric.CCT2xy((double)_cct);
+                CIECoords xy = Photometric.CCT2xy(_cct);
                 _xy[0] = (float)xy.x;
                 _xy[1] = (float)xy.y;
                 // Values inside 2500..7000 K go out as native CCT; values outside are sent as the
                 // matching xy point. _cct keeps the raw value in both cases.
                 if (value >= MIN_CCT && value <= MAX_CCT)
                 {
-                    SendValue((float)value, RALTETRAMode.CCT);
+                    SendValue(value, RALTETRAMode.CCT);
                 } 
                 else
                 {
@@ -715,7 +711,7 @@ namespace Evvarix
             {
                 // The stored value changes only when the send succeeds, so the binding keeps
                 // showing the last value that reached the device.
-                if (this.SendValue((float)value, RALTETRAMode.BRIGHTNESS))
+                if (this.SendValue(value, RALTETRAMode.BRIGHTNESS))
                 {
                     _brightness = value;
                     RaisePropertyChanged("brightness");
@@ -987,8 +983,6 @@ namespace Evvarix
                 if(!File.Exists(autostartlink))
                 {
                     IShellLink newShortcut = (IShellLink)new ShellLink();
-                    string desktopfolderpath =
-                                Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory);
                     string path = Assembly.GetExecutingAssembly().Location;
                     newShortcut.SetDescription("RALTETRA Client");
                     newShortcut.SetPath(path);

@@ -68,9 +68,7 @@ namespace SyreTra.ViewModel
             set
             {
                 _rgb = value;
-                CIECoords xy = new CIECoords();
-                // The CIECoords created on the line above is replaced at once by this result.
-                xy = Evvarix.Helpers.Photometric.RGB2xy(new Evvarix.Helpers.RGB(_rgb[0], _rgb[1], _rgb[2]), RGBWorkingSpace.NTSC);
+                CIECoords xy = Evvarix.Helpers.Photometric.RGB2xy(new Evvarix.Helpers.RGB(_rgb[0], _rgb[1], _rgb[2]), RGBWorkingSpace.NTSC);
                 CCTDuv cctduv = Evvarix.Helpers.Photometric.xy2CCTDuv(xy, Observer.O2deg, true);
                 // The CCT conversion can yield NaN, for example for colors far from the Planckian
                 // locus. CCT is then stored as 0, and ApplySettings(1) never sends a CCT of 0.
@@ -174,7 +172,7 @@ namespace SyreTra.ViewModel
         public Evvarix.SyreTra syreTra { get { return _syreTra;  } set {
                 if (_syreTra != null)
                     _syreTra.PropertyChanged -= PropertyChangedHandler;
-                _syreTra = (Evvarix.SyreTra)value;
+                _syreTra = value;
                 if (_syreTra != null && _syreTra.AssignedColorControlDevice is BelvaBex.ColorControlDeviceGroups)
                 {
                     _ccd = (_syreTra.AssignedColorControlDevice as BelvaBex.ColorControlDeviceGroups);

@@ -890,7 +890,7 @@ namespace SyreTra.ViewModel
 			ColorControlDevice ccd;
 			if (syreTra != null && syreTra.AssignedColorControlDevice != null)
 			{
-				ccd = syreTra.AssignedColorControlDevice as ColorControlDevice;
+				ccd = syreTra.AssignedColorControlDevice;
 				// Each device type fills only its own field; other types leave all values
 				// unchanged.
 				switch (ccd.DeviceInfo.deviceType)
