@@ -22,7 +22,7 @@ namespace SyreTra
 
         private const string ExtendedGroupsFile = "ExtendedGroups.txt";
         private string ExtendedGroupsFileAndPath;
-        private Evvarix.SyreTra _p;
+        private Evvarix.SyreTra _syreTra;
 
         public Action CloseAction { get; set; }
         public bool Result { get; private set; }
@@ -62,10 +62,10 @@ namespace SyreTra
 
         Logger _log = Logger.GetInstance();
 
-        public ExtendedGroupViewModel(Evvarix.SyreTra p)
+        public ExtendedGroupViewModel(Evvarix.SyreTra syreTra)
         {
             _log.Debug("ExtendedGroupViewModel");
-            _p = p;
+            _syreTra = syreTra;
             this.Result = false;
             interpreter = new DynamicExpresso.Interpreter();
             _selectedExpression = string.Empty;
@@ -124,12 +124,12 @@ namespace SyreTra
 
         private void IdentifyLight()
         {
-            if (_p.AssignedColorControlDevice != null && _p.AssignedColorControlDevice is BelvaBex.IIdentify)
+            if (_syreTra.AssignedColorControlDevice != null && _syreTra.AssignedColorControlDevice is BelvaBex.IIdentify)
             {
                 // Each selected address is sent with DestinationMode.ADDRESS and 3 as n.
                 foreach (int i in this.SelectedDevices)
                 {
-                    (_p.AssignedColorControlDevice as BelvaBex.IIdentify).Identify((uint)i, 3, DestinationMode.ADDRESS);
+                    (_syreTra.AssignedColorControlDevice as BelvaBex.IIdentify).Identify((uint)i, 3, DestinationMode.ADDRESS);
                 }
             }
         }
@@ -146,10 +146,10 @@ namespace SyreTra
                 if (val.Length > 0)
                 {
                     _log.Debug(val);
-                    if (_p.AssignedColorControlDevice != null)
+                    if (_syreTra.AssignedColorControlDevice != null)
                     {
                         var filter = interpreter.ParseAsDelegate<Func<DeviceData, bool>>(val);
-                        var s = (_p.AssignedColorControlDevice as ColorControlDeviceGroups).Devices.Values.Where(filter);                        
+                        var s = (_syreTra.AssignedColorControlDevice as ColorControlDeviceGroups).Devices.Values.Where(filter);                        
                         SelectedLights = new ObservableConcurrentDictionary<ushort, DeviceData>();
                         foreach (var e in s)
                         {

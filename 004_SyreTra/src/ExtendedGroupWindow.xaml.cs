@@ -8,11 +8,11 @@ namespace SyreTra
     /// </summary>
     public partial class ExtendedGroupWindow : Window
     {
-        public ExtendedGroupWindow(Evvarix.SyreTra p)
+        public ExtendedGroupWindow(Evvarix.SyreTra syreTra)
         {
             InitializeComponent();
 
-            var viewModel = new ExtendedGroupViewModel(p);
+            var viewModel = new ExtendedGroupViewModel(syreTra);
             this.DataContext = viewModel;
             // A CloseAction already set by the view model is kept.
             if (viewModel.CloseAction == null)

@@ -12,9 +12,9 @@ namespace SyreTra {
         /// DataContext is set.
         /// </summary>
         private SceneSetupViewModel _vm;
-        public SceneSetupWindow(Evvarix.SyreTra p) {
+        public SceneSetupWindow(Evvarix.SyreTra syreTra) {
             InitializeComponent();
-            _vm = new SceneSetupViewModel(p);
+            _vm = new SceneSetupViewModel(syreTra);
             this.DataContext = _vm;
         }
 

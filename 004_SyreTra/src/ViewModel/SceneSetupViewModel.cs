@@ -30,7 +30,7 @@ namespace SyreTra.ViewModel
     /// </summary>
     internal class SceneSetupViewModel : ObservableObject
     {
-        private Evvarix.SyreTra _p;
+        private Evvarix.SyreTra _syreTra;
         private Logger _log = Logger.GetInstance();
 
         public List<DestinationMode> AddressTypes { get; private set; }
@@ -56,46 +56,46 @@ namespace SyreTra.ViewModel
         /// <summary>Fade time in ms.</summary>
         public int FadeTime { get; set; }
 
-        private ColorControlDeviceGroups Device { get { return _p.AssignedColorControlDevice as ColorControlDeviceGroups; } }
+        private ColorControlDeviceGroups Device { get { return _syreTra.AssignedColorControlDevice as ColorControlDeviceGroups; } }
 
-        public SceneSetupViewModel(Evvarix.SyreTra p)
+        public SceneSetupViewModel(Evvarix.SyreTra syreTra)
         {
             _log.Debug("SceneSetupViewModel");
-            _p = p;
+            _syreTra = syreTra;
             AddressTypes = new List<DestinationMode> { DestinationMode.BROADCAST, DestinationMode.GROUP, DestinationMode.ADDRESS };
             SceneTypes = new List<ColorStatus> { ColorStatus.CCT, ColorStatus.XY, ColorStatus.PRIMARY_RGB };
             Actions = Enum.GetValues(typeof(SceneAction)).Cast<SceneAction>().ToList();
             SceneNumbers = Enumerable.Range(0, 16).ToList();
 
             // The fields start from the values the tray currently sends.
-            SelectedGroup = _p.SelectedGroups == null ? null : _p.SelectedGroups.FirstOrDefault();
+            SelectedGroup = _syreTra.SelectedGroups == null ? null : _syreTra.SelectedGroups.FirstOrDefault();
             SelectedAddressType = SelectedGroup == null ? DestinationMode.BROADCAST : DestinationMode.GROUP;
             SelectedSceneType = ColorStatus.CCT;
             SelectedAction = SceneAction.Add;
-            Brightness = _p.brightness;
-            CCT = _p.cct;
-            Red = _p.r;
-            Green = _p.g;
-            Blue = _p.b;
-            X = _p.x;
-            Y = _p.y;
-            FadeTime = _p.stdfadetime;
+            Brightness = _syreTra.brightness;
+            CCT = _syreTra.cct;
+            Red = _syreTra.r;
+            Green = _syreTra.g;
+            Blue = _syreTra.b;
+            X = _syreTra.x;
+            Y = _syreTra.y;
+            FadeTime = _syreTra.stdfadetime;
         }
 
         public ICommand GoCommand
         {
-            get { return new RelayCommand(() => Go(), () => _p.AssignedColorControlDevice is IScene); }
+            get { return new RelayCommand(() => Go(), () => _syreTra.AssignedColorControlDevice is IScene); }
         }
 
         public void Go()
         {
             try
             {
-                IScene sc = _p.AssignedColorControlDevice as IScene;
+                IScene sc = _syreTra.AssignedColorControlDevice as IScene;
                 if (sc == null)
                     return;
                 uint grpid = SelectedGroup == null ? 0u : SelectedGroup.ID;
-                uint address = _p.AssignedColorControlDevice.Broadcast_Address;
+                uint address = _syreTra.AssignedColorControlDevice.Broadcast_Address;
                 if (SelectedAddressType == DestinationMode.GROUP)
                     address = grpid;
                 else if (SelectedAddressType == DestinationMode.ADDRESS && SelectedAddress != null)

@@ -22,7 +22,7 @@ namespace SyreTra.ViewModel
 {
     /// <summary>
     /// View model behind the tray icon. It forwards colour values to the Evvarix.SyreTra
-    /// instance it owns in _p and mirrors that object's change notifications as its own. It also
+    /// instance it owns in _syreTra and mirrors that object's change notifications as its own. It also
     /// builds the tray context menu and opens the control, setup, image and settings windows
     /// through Application.Current.MainWindow.
     /// </summary>
@@ -32,7 +32,7 @@ namespace SyreTra.ViewModel
         private string _errorText;
         private bool _DTCycleHasChangedNowToTrue;
         private SyreTraMode _syreTraMode;
-        private Evvarix.SyreTra _p;
+        private Evvarix.SyreTra _syreTra;
         private double _fontSize = 14;
 
         ContextMenu _Menu;
@@ -77,23 +77,23 @@ namespace SyreTra.ViewModel
 
         public int CCT
         {
-            get { return _p.cct; }
-            set { _p.cct = value; }
+            get { return _syreTra.cct; }
+            set { _syreTra.cct = value; }
         }
 
         public double duv
         {
-            get { return _p.duv; }
+            get { return _syreTra.duv; }
         }
 
         public int Brightness
         {
-            get { return _p.brightness; }
+            get { return _syreTra.brightness; }
             set
             {
                 // The cast keeps only the low byte, so a value outside 0..255 wraps around, for
                 // example 256 becomes 0, and is not clamped.
-                _p.brightness = (byte)value;
+                _syreTra.brightness = (byte)value;
                 RaisePropertyChanged("Brightness");
                 RaisePropertyChanged("BrightnessPercent");
             }
@@ -103,13 +103,13 @@ namespace SyreTra.ViewModel
         {
             // Integer division truncates the percentage: brightness 128 gives 128/255*100 = 50.19,
             // shown as 50; 255 gives 100 and 0 gives 0.
-            get { return (int)((_p.brightness / 255.0) * 100.0); }
+            get { return (int)((_syreTra.brightness / 255.0) * 100.0); }
             set
             {
                 // Percent to byte also truncates, so a round trip can drift down: 50 % becomes
                 // (byte)127.5 = 127, which reads back as 49 %. Values above 100 or below 0 go
                 // outside 0..255 before the byte cast and do not clamp.
-                _p.brightness = (byte)((value / 100.0) * 255.0);
+                _syreTra.brightness = (byte)((value / 100.0) * 255.0);
                 RaisePropertyChanged("BrightnessPercent");
                 RaisePropertyChanged("Brightness");
             }
@@ -117,44 +117,44 @@ namespace SyreTra.ViewModel
 
         public byte R
         {
-            get { return _p.rgb[0]; }
-            set { _p.r = value; }
+            get { return _syreTra.rgb[0]; }
+            set { _syreTra.r = value; }
         }
 
         public byte G
         {
-            get { return _p.rgb[1]; }
-            set { _p.g = value; }
+            get { return _syreTra.rgb[1]; }
+            set { _syreTra.g = value; }
         }
 
         public byte B
         {
-            get { return _p.rgb[2]; }
-            set { _p.b = value; }
+            get { return _syreTra.rgb[2]; }
+            set { _syreTra.b = value; }
         }
 
         public float[] XY
         {
-            get { return _p.xy; }
-            set { _p.xy = value; }
+            get { return _syreTra.xy; }
+            set { _syreTra.xy = value; }
         }
 
         public float X
         {
-            get { return _p.x; }
-            set { _p.x = value; }
+            get { return _syreTra.x; }
+            set { _syreTra.x = value; }
         }
 
         public float Y
         {
-            get { return _p.y; }
-            set { _p.y = value; }
+            get { return _syreTra.y; }
+            set { _syreTra.y = value; }
         }
 
         public int fadetime
         {
-            get { return _p.fadetime; }
-            set { _p.fadetime = value; }
+            get { return _syreTra.fadetime; }
+            set { _syreTra.fadetime = value; }
         }
 
         /// <summary>
@@ -164,12 +164,12 @@ namespace SyreTra.ViewModel
         /// </summary>
         public bool DTCycleEnabled
         {
-            get { return _p.IsDTCycleEnabled; }
+            get { return _syreTra.IsDTCycleEnabled; }
             set
             {
-                if (_p.IsDTCycleEnabled != value)
+                if (_syreTra.IsDTCycleEnabled != value)
                 {
-                    _p.IsDTCycleEnabled = value;
+                    _syreTra.IsDTCycleEnabled = value;
                     _DTCycleHasChangedNowToTrue = value;
                     ResizeApplicationWindow();
                     RaisePropertyChanged("DTCycleEnabled");
@@ -182,7 +182,7 @@ namespace SyreTra.ViewModel
 
         public DaytimeCCT DTCycle
         {
-            get { return _p.DTCycle; }
+            get { return _syreTra.DTCycle; }
         }
 
         /// <summary>
@@ -195,17 +195,17 @@ namespace SyreTra.ViewModel
         {
             get
             {
-                return _p.IsTimeLapseEnabled;
+                return _syreTra.IsTimeLapseEnabled;
             }
             set
             {
-                _p.IsTimeLapseEnabled = value;
+                _syreTra.IsTimeLapseEnabled = value;
             }
         }
         public bool isAutostart
         {
-            get { return _p.isAutostart; }
-            set { _p.isAutostart = value; RaisePropertyChanged("isAutostart"); }
+            get { return _syreTra.isAutostart; }
+            set { _syreTra.isAutostart = value; RaisePropertyChanged("isAutostart"); }
         }
         public SyreTraMode SyreTraMode
         {
@@ -290,17 +290,17 @@ namespace SyreTra.ViewModel
         public string ExitAndVersion { get; private set; }
         public bool isConnected
         {
-            get { return _p.isConnected; }
+            get { return _syreTra.isConnected; }
         }
         public ColorControlDevice CcdDevice
         {
-            get { return _p.AssignedColorControlDevice; }
+            get { return _syreTra.AssignedColorControlDevice; }
         }
         public SequencePlayer Player
         {
             get
             {
-                return _p.Player;
+                return _syreTra.Player;
             }
         }
         public bool IsUserAdministrator
@@ -343,17 +343,17 @@ namespace SyreTra.ViewModel
 
         #region Constructor
         /// <summary>
-        /// _p.Init runs after the handler is attached, so notifications raised during Init reach
-        /// PropertyChangedHandler, which ignores them until _p.IsInitialized becomes true.
+        /// _syreTra.Init runs after the handler is attached, so notifications raised during Init reach
+        /// PropertyChangedHandler, which ignores them until _syreTra.IsInitialized becomes true.
         /// </summary>
         public SyreTraViewModel()
         {
             _log = Logger.GetInstance();
             _log.Debug("Starting SyreTraViewModel");
             _syreTraMode = SyreTraMode.CCT;
-            _p = new Evvarix.SyreTra();
-            _p.PropertyChanged += PropertyChangedHandler;
-            _p.Init();
+            _syreTra = new Evvarix.SyreTra();
+            _syreTra.PropertyChanged += PropertyChangedHandler;
+            _syreTra.Init();
             OnOffString = SyreTra.Properties.Resources.Off;
             ToolTipText = string.Empty;
             _DTCycleHasChangedNowToTrue = false;
@@ -375,9 +375,9 @@ namespace SyreTra.ViewModel
 
         private void PropertyChangedHandler(object sender, PropertyChangedEventArgs args)
         {
-            // Changes raised before _p finishes initializing are dropped, so no menu or balloon
+            // Changes raised before _syreTra finishes initializing are dropped, so no menu or balloon
             // work runs against a half-built client.
-            if (_p.IsInitialized == false)
+            if (_syreTra.IsInitialized == false)
             {
                 return;
             }
@@ -392,7 +392,7 @@ namespace SyreTra.ViewModel
                 RaisePropertyChanged("BrightnessPercent");
                 // The string is the label for the next action, so it reads "Off" while the lamps
                 // are lit and "On" while brightness is 0.
-                if (_p.brightness > 0)
+                if (_syreTra.brightness > 0)
                 {
                     OnOffString = SyreTra.Properties.Resources.Off;
                 }
@@ -446,10 +446,10 @@ namespace SyreTra.ViewModel
             {
                 // A non-empty ErrorText stops the menu from being rebuilt, so the old sequence
                 // entries stay in place.
-                if (_p.Sequences.ErrorText.Length > 0)
+                if (_syreTra.Sequences.ErrorText.Length > 0)
                 {
-                    _log.Error(_p.Sequences.ErrorText);
-                    MessageBox.Show(_p.Sequences.ErrorText, SyreTra.Properties.Resources.Error, MessageBoxButton.OK, MessageBoxImage.Error);
+                    _log.Error(_syreTra.Sequences.ErrorText);
+                    MessageBox.Show(_syreTra.Sequences.ErrorText, SyreTra.Properties.Resources.Error, MessageBoxButton.OK, MessageBoxImage.Error);
                 }
                 else
                 {
@@ -469,12 +469,12 @@ namespace SyreTra.ViewModel
             else if (args.PropertyName == "scene")
             {
                 // scene changed
-                ActualScene = _p.scene;
+                ActualScene = _syreTra.scene;
             }
 
-            // The balloon and tooltip are refreshed only when _p.showBalloon is set. The CIE chart
+            // The balloon and tooltip are refreshed only when _syreTra.showBalloon is set. The CIE chart
             // refresh below runs in both cases.
-            if (_p.showBalloon)
+            if (_syreTra.showBalloon)
             {
                 SetBallonAndToolTipText();
             }
@@ -482,7 +482,7 @@ namespace SyreTra.ViewModel
         }
 
         /// <summary>
-        /// The daytime cycle is switched off before _p is disposed, so the change still reaches a
+        /// The daytime cycle is switched off before _syreTra is disposed, so the change still reaches a
         /// live client. Application.Current.Shutdown comes last.
         /// </summary>
         public void Shutdown()
@@ -493,14 +493,14 @@ namespace SyreTra.ViewModel
             {
                 // On a NeoLink the daytime cycle also runs on the device, so scene 2 is called to
                 // stop it there before the local flag is cleared.
-                if (_p.AssignedColorControlDevice is NeoLink)
+                if (_syreTra.AssignedColorControlDevice is NeoLink)
                 {
                     // teraminate the DTCycle on NeoLink
-                    (_p.AssignedColorControlDevice as NeoLink).CallScene(2, false);
+                    (_syreTra.AssignedColorControlDevice as NeoLink).CallScene(2, false);
                 }
             }
             DTCycleEnabled = false;
-            this._p.Dispose();
+            this._syreTra.Dispose();
             Application.Current.Shutdown();
         }
 
@@ -511,23 +511,23 @@ namespace SyreTra.ViewModel
         /// </summary>
         public void ToggleBrightness()
         {
-            if (_p.brightness > 0)
+            if (_syreTra.brightness > 0)
             {
                 // off
-                _p.StopAllSequences();
-                _lastBrigthness = _p.brightness;
-                _p.brightness = 0;
+                _syreTra.StopAllSequences();
+                _lastBrigthness = _syreTra.brightness;
+                _syreTra.brightness = 0;
             }
             else
             {
                 // on
-                _p.brightness = _lastBrigthness;
+                _syreTra.brightness = _lastBrigthness;
             }
         }
 
         public void SetupContextMenu()
         {
-            // The menu can be rebuilt from _p's notifications on another thread. WPF controls may
+            // The menu can be rebuilt from _syreTra's notifications on another thread. WPF controls may
             // only be touched on the UI thread, so the call is marshalled over and waits there.
             if (Application.Current.CheckAccess() == false)
             {
@@ -547,7 +547,7 @@ namespace SyreTra.ViewModel
                     AddScenesMenuItems(_Menu);
                     AddSeqeuncesMenuItems(_Menu);
                     SetMenuItemsVisibility(_Menu);
-                    if (_p.isConnected)
+                    if (_syreTra.isConnected)
                     {
                         AddGroupsMenuItems(_Menu);
                     }
@@ -557,7 +557,7 @@ namespace SyreTra.ViewModel
                     }
                     GetVersionAndType();
                     // a new version reported before Init had finished
-                    if (_p.versionHelper.isNewVersionAvailable)
+                    if (_syreTra.versionHelper.isNewVersionAvailable)
                         AddNewVersionItem(true);
                     _Menu.UpdateLayout();
                 }
@@ -600,7 +600,7 @@ namespace SyreTra.ViewModel
                 }
 
             // Sphero Icon set?
-            if (_p.useSphero)
+            if (_syreTra.useSphero)
             {
                 setSpheroConnectText();
             }
@@ -631,7 +631,7 @@ namespace SyreTra.ViewModel
 
                 // Groups are listed by ID. The broadcast group is added only for administrators.
                 // This assumes the assigned device is a ColorControlDeviceGroups.
-                foreach (var p in ((_p.AssignedColorControlDevice as ColorControlDeviceGroups).Groups.Values).OrderBy(g => g.ID))
+                foreach (var p in ((_syreTra.AssignedColorControlDevice as ColorControlDeviceGroups).Groups.Values).OrderBy(g => g.ID))
                 {
                     MenuItem m = new MenuItem();
                     m.Header = p.Name;
@@ -639,7 +639,7 @@ namespace SyreTra.ViewModel
                     m.Click += GroupClick;
                     m.IsCheckable = true;
                     m.Tag = (int)p.ID;
-                    if (p.ID != (_p.AssignedColorControlDevice as ColorControlDeviceGroups).Broadcast_Address || IsUserAdministrator == true)
+                    if (p.ID != (_syreTra.AssignedColorControlDevice as ColorControlDeviceGroups).Broadcast_Address || IsUserAdministrator == true)
                     {
                         _miGroups.Items.Add(m);
                     }
@@ -697,7 +697,7 @@ namespace SyreTra.ViewModel
                 _miDTCycle.IsCheckable = true;
                 _miDTCycle.Tag = -1;
                 _miSequences.Items.Add(_miDTCycle);
-                foreach (var s in _p.Sequences)
+                foreach (var s in _syreTra.Sequences)
                 {
                     MenuItem m = new MenuItem();
                     m.Header = s.Name;
@@ -728,7 +728,7 @@ namespace SyreTra.ViewModel
                 b.SelectionChanged += b_SelectionChanged;
                 _miScenes.Items.Add(b);
 
-                foreach (var s in _p.Scenes)
+                foreach (var s in _syreTra.Scenes)
                 {
                     MenuItem m = new MenuItem();
                     m.Header = s.Name;
@@ -747,7 +747,7 @@ namespace SyreTra.ViewModel
         /// </summary>
         void b_SelectionChanged(object sender, SelectionChangedEventArgs e)
         {
-            _p.RecallScene((sender as ComboBox).SelectedIndex);
+            _syreTra.RecallScene((sender as ComboBox).SelectedIndex);
         }
         /// <summary>
         /// Gets the Version and the Device Type
@@ -761,15 +761,15 @@ namespace SyreTra.ViewModel
             string vString = version.Major.ToString() + "." + version.Minor.ToString() + "." + version.Build.ToString();
             string type = string.Empty;
             // Any device type other than STICK, BOX or MOUSE leaves the type label empty.
-            if (_p.deviceInfo.deviceType == DeviceType.PELRALIN_USB_STICK)
+            if (_syreTra.deviceInfo.deviceType == DeviceType.PELRALIN_USB_STICK)
             {
                 type = "Stick";
             }
-            else if (_p.deviceInfo.deviceType == DeviceType.NEOLINK_UDP)
+            else if (_syreTra.deviceInfo.deviceType == DeviceType.NEOLINK_UDP)
             {
                 type = "Box";
             }
-            else if (this._p.deviceInfo.deviceType == DeviceType.LUNATONE_DALI_MOUSE)
+            else if (this._syreTra.deviceInfo.deviceType == DeviceType.LUNATONE_DALI_MOUSE)
             {
                 type = "Mouse";
             }
@@ -799,13 +799,13 @@ namespace SyreTra.ViewModel
                     if (miSettings != null)
                     {
                         var miUpdateNewVersion = new MenuItem();
-                        miUpdateNewVersion.Header = ("Update to " + _p.versionHelper.NewVersion.ToString());
+                        miUpdateNewVersion.Header = ("Update to " + _syreTra.versionHelper.NewVersion.ToString());
                         miUpdateNewVersion.Name = "miUpdateNewVersion";
                         miUpdateNewVersion.Click += UpdatetoNewVersionClick;
                         miSettings.Items.Add(miUpdateNewVersion);
                         miSettings.UpdateLayout();
                     }
-                    (Application.Current as App).notifyIcon.ShowBalloonTip("SyreTra", string.Format("New Version ({0}) available!", _p.versionHelper.NewVersion), BalloonIcon.Info);
+                    (Application.Current as App).notifyIcon.ShowBalloonTip("SyreTra", string.Format("New Version ({0}) available!", _syreTra.versionHelper.NewVersion), BalloonIcon.Info);
                 }
                 else
                 {
@@ -864,7 +864,7 @@ namespace SyreTra.ViewModel
             var i = this.getMenuItemByName("miSphero", Menu.Items);
             if (i != null)
             {
-                if (_p.SpheroConnected)
+                if (_syreTra.SpheroConnected)
                 {
                     (i.Items[0] as MenuItem).Header = Properties.Resources.Disconnect;
                 }
@@ -942,7 +942,7 @@ namespace SyreTra.ViewModel
                 // the standard value, so any change made in the window lasts only while it is
                 // open.
                 Application.Current.MainWindow.ShowDialog();
-                _p.fadetime = _p.stdfadetime;
+                _syreTra.fadetime = _syreTra.stdfadetime;
             }
             catch (Exception e)
             {
@@ -1000,7 +1000,7 @@ namespace SyreTra.ViewModel
                     // show window
                     Application.Current.MainWindow = new SettingsWindow();
                     Application.Current.MainWindow.FontSize = this.FontSize;
-                    (Application.Current.MainWindow.DataContext as SettingsViewModel).syreTra = _p;
+                    (Application.Current.MainWindow.DataContext as SettingsViewModel).syreTra = _syreTra;
                     (Application.Current.MainWindow.DataContext as SettingsViewModel).getSerialNr();
                     Application.Current.MainWindow.ShowDialog();
                 }
@@ -1024,10 +1024,10 @@ namespace SyreTra.ViewModel
                 {
                     // show window
                     Application.Current.MainWindow = new NetworkSetupWindow();
-                    (Application.Current.MainWindow.DataContext as SyreTra.NetworkSetupViewModel).syreTra = _p;
-                    if (_p.SelectedGroups != null)
+                    (Application.Current.MainWindow.DataContext as SyreTra.NetworkSetupViewModel).syreTra = _syreTra;
+                    if (_syreTra.SelectedGroups != null)
                     {
-                        (Application.Current.MainWindow.DataContext as SyreTra.NetworkSetupViewModel).CurrentGroup = _p.SelectedGroups.FirstOrDefault();
+                        (Application.Current.MainWindow.DataContext as SyreTra.NetworkSetupViewModel).CurrentGroup = _syreTra.SelectedGroups.FirstOrDefault();
                     }
                     Application.Current.MainWindow.FontSize = this.FontSize;
                     Application.Current.MainWindow.ShowDialog();
@@ -1053,10 +1053,10 @@ namespace SyreTra.ViewModel
                 {
                     // show window
                     Application.Current.MainWindow = new LoadImageWindow();
-                    (Application.Current.MainWindow.DataContext as SyreTra.ViewModel.LoadImageViewModel).syreTra = _p;
-                    if (_p.SelectedGroups != null)
+                    (Application.Current.MainWindow.DataContext as SyreTra.ViewModel.LoadImageViewModel).syreTra = _syreTra;
+                    if (_syreTra.SelectedGroups != null)
                     {
-                        (Application.Current.MainWindow.DataContext as SyreTra.ViewModel.LoadImageViewModel).CurrentGroup = _p.SelectedGroups.FirstOrDefault();
+                        (Application.Current.MainWindow.DataContext as SyreTra.ViewModel.LoadImageViewModel).CurrentGroup = _syreTra.SelectedGroups.FirstOrDefault();
                     }
                     Application.Current.MainWindow.FontSize = this.FontSize;
                     Application.Current.MainWindow.ShowDialog();
@@ -1090,7 +1090,7 @@ namespace SyreTra.ViewModel
                 if (_sceneDefWindow == null)
                 {
                     // show window
-                    _sceneDefWindow = new SceneDefinitionWindow(_p.AssignedColorControlDevice as ColorControlDeviceGroups, Evvarix.Helpers.Settings.GetInstance().Read<string>("SyreTra", "SequenceFile", ""));
+                    _sceneDefWindow = new SceneDefinitionWindow(_syreTra.AssignedColorControlDevice as ColorControlDeviceGroups, Evvarix.Helpers.Settings.GetInstance().Read<string>("SyreTra", "SequenceFile", ""));
 
                     // closed event handler
                     _sceneDefWindow.Closed += CloseAWindow;
@@ -1112,7 +1112,7 @@ namespace SyreTra.ViewModel
             {
                 if (_sceneSetupWindow == null)
                 {
-                    _sceneSetupWindow = new SceneSetupWindow(_p);
+                    _sceneSetupWindow = new SceneSetupWindow(_syreTra);
                     // closed event handler
                     _sceneSetupWindow.Closed += CloseAWindow;
                     _sceneSetupWindow.FontSize = this.FontSize;
@@ -1149,7 +1149,7 @@ namespace SyreTra.ViewModel
         public ICommand ShowWindowCommand { get { return new RelayCommand(() => ShowControlWindow(), () => this.isConnected == true); } }
         public ICommand ShowSettingsCommand { get { return new RelayCommand(() => ShowSettingsWindow(), () => true); } }
         public ICommand ShowNetworkSetupCommand { get { return new RelayCommand(() => ShowNetworkSetupWindow(), () => this.isConnected == true); } }
-        public ICommand SpheroConnectCommand { get { return new RelayCommand(() => ConnectSphero(), () => this._p.useSphero == true); } }
+        public ICommand SpheroConnectCommand { get { return new RelayCommand(() => ConnectSphero(), () => this._syreTra.useSphero == true); } }
         public ICommand ExitApplicationCommand { get { return new RelayCommand(() => this.Shutdown()); } }
         public ICommand TurnOnOffCommand { get { return new RelayCommand(() => ToggleBrightness()); } }
         public ICommand HideWindowCommand { get { return new RelayCommand(() => Application.Current.MainWindow.Close(), () => Application.Current.MainWindow != null); } }
@@ -1158,8 +1158,8 @@ namespace SyreTra.ViewModel
 
         public ICommand ShowSceneSetupCommand { get { return new RelayCommand(() => ShowSceneSetupWindow()); } }
 
-        public ICommand SaveAsSceneCommand { get { return new RelayCommand<int>(sceneid => this._p.StoreCurrentSettingAsScene(sceneid)); } }
-        public ICommand RecallSceneCommand { get { return new RelayCommand<int>(sceneid => this._p.RecallScene(sceneid)); } }
+        public ICommand SaveAsSceneCommand { get { return new RelayCommand<int>(sceneid => this._syreTra.StoreCurrentSettingAsScene(sceneid)); } }
+        public ICommand RecallSceneCommand { get { return new RelayCommand<int>(sceneid => this._syreTra.RecallScene(sceneid)); } }
 
         #endregion  Commands
 
@@ -1184,19 +1184,19 @@ namespace SyreTra.ViewModel
             switch (p)
             {
                 case RALTETRAMode.CCT_BRIGHTNESS:
-                    ToolTipText = string.Format("{0:0} % / {1:0} K ", BrightnessPercent, _p.cct);
+                    ToolTipText = string.Format("{0:0} % / {1:0} K ", BrightnessPercent, _syreTra.cct);
                     break;
                 case RALTETRAMode.BRIGHTNESS:
                     ToolTipText = string.Format("{0:0} %", BrightnessPercent);
                     break;
                 case RALTETRAMode.CCT:
-                    ToolTipText = string.Format("{0:0} % / {1:0} K ", BrightnessPercent, _p.cct);
+                    ToolTipText = string.Format("{0:0} % / {1:0} K ", BrightnessPercent, _syreTra.cct);
                     break;
                 case RALTETRAMode.RGB:
-                    ToolTipText = string.Format("{0} / {1}  / {2} ", _p.r, _p.g, _p.b);
+                    ToolTipText = string.Format("{0} / {1}  / {2} ", _syreTra.r, _syreTra.g, _syreTra.b);
                     break;
                 case RALTETRAMode.XY:
-                    ToolTipText = string.Format("XY {0:0.000} / {1:0.000}  ", _p.x, _p.y);
+                    ToolTipText = string.Format("XY {0:0.000} / {1:0.000}  ", _syreTra.x, _syreTra.y);
                     break;
             }
             BalloonTipTitle = ToolTipText;
@@ -1245,9 +1245,9 @@ namespace SyreTra.ViewModel
             }
             // While a sequence runs, the text describes the current scene and not the live colour
             // values. That path needs ActualScene to be set, or it throws.
-            if (_p.Sequences.isSequenceRunning == false)
+            if (_syreTra.Sequences.isSequenceRunning == false)
             {
-                getBalloonText(_p.mode);
+                getBalloonText(_syreTra.mode);
             }
             else
             {
@@ -1299,7 +1299,7 @@ namespace SyreTra.ViewModel
             int s = (int)(sender as MenuItem).Tag;
             _log.Debug(string.Format("Call Scene:{0}", s));
 
-            _p.CallScene(s);
+            _syreTra.CallScene(s);
         }   
         /// <summary>
         /// Sequence call event handler according to the sender RALTETRAScene ID
@@ -1314,7 +1314,7 @@ namespace SyreTra.ViewModel
             bool bIsChecked = (sender as MenuItem).IsChecked;
             _log.Debug(string.Format("Call Sequence:{0}", s));
             this.DTCycleEnabled = false;
-            _p.StopAllSequences();
+            _syreTra.StopAllSequences();
             this._miSequences.IsChecked = false;
             if (bIsChecked)
             {
@@ -1322,7 +1322,7 @@ namespace SyreTra.ViewModel
                 {
                     this.DTCycleEnabled = true;
                 }
-                else _p.StartSequence(s);
+                else _syreTra.StartSequence(s);
             }
         }
 
@@ -1340,15 +1340,15 @@ namespace SyreTra.ViewModel
             // notification arrives.
             foreach (var i in _miSequences.Items)
             {
-                if (_p.RunningSequence != null && _p.RunningSequence.ID == (int)(i as MenuItem).Tag)
+                if (_syreTra.RunningSequence != null && _syreTra.RunningSequence.ID == (int)(i as MenuItem).Tag)
                 {
                     (i as MenuItem).IsChecked = true;
-                    s += " (" + _p.RunningSequence.Name + ")";
+                    s += " (" + _syreTra.RunningSequence.Name + ")";
                 }
                 else
                     (i as MenuItem).IsChecked = false;
             }
-            if (_p.IsDTCycleEnabled == true)
+            if (_syreTra.IsDTCycleEnabled == true)
             {
                 s += " (" + SyreTra.Properties.Resources.DaytimeCycle + ")";
 
@@ -1358,13 +1358,13 @@ namespace SyreTra.ViewModel
                 }
             }
 
-            if (_p.Sequences.Current != null)
+            if (_syreTra.Sequences.Current != null)
             {
-                if (_p.Sequences.Current.isRunning)
+                if (_syreTra.Sequences.Current.isRunning)
                 {
                     _miSequences.Icon = new Image() { Source = new BitmapImage(new Uri("pack://application:,,,/Images1/Play.png")) };
                 }
-                else if (_p.Sequences.Current.isPaused)
+                else if (_syreTra.Sequences.Current.isPaused)
                 {
                     _miSequences.Icon = new Image() { Source = new BitmapImage(new Uri("pack://application:,,,/Images1/Pause.png")) };
                 }
@@ -1389,12 +1389,12 @@ namespace SyreTra.ViewModel
 
                 if ((sender as MenuItem).IsChecked == true)
                 {
-                    _p.groupids.Clear();
-                    _p.groupids.Add(s);
+                    _syreTra.groupids.Clear();
+                    _syreTra.groupids.Add(s);
                 }
                 else
                 {
-                    _p.groupids.Remove(s);
+                    _syreTra.groupids.Remove(s);
                 }
             }
         }
@@ -1406,7 +1406,7 @@ namespace SyreTra.ViewModel
         {
             if (sender is MenuItem && (sender as MenuItem).Tag != null)
             {
-                ExtendedGroupWindow f = new ExtendedGroupWindow(_p);
+                ExtendedGroupWindow f = new ExtendedGroupWindow(_syreTra);
                 f.FontSize = this.FontSize;
                 f.ShowDialog();
                 // The Extended entry stays checked only if the dialog reports success, and then
@@ -1415,10 +1415,10 @@ namespace SyreTra.ViewModel
                 _miGroupsExtended.IsChecked = (f.DataContext as ExtendedGroupViewModel).Result;
                 if (_miGroupsExtended.IsChecked == true)
                 {
-                    _p.groupids.Clear();
+                    _syreTra.groupids.Clear();
                     foreach (int s in (f.DataContext as ExtendedGroupViewModel).SelectedDevices)
                     {
-                        _p.groupids.Add(s);
+                        _syreTra.groupids.Add(s);
                     }
                     _miGroupsExtended.IsChecked = true;
                 }
@@ -1438,7 +1438,7 @@ namespace SyreTra.ViewModel
             // needs an int Tag, which the sentinel tags provide.
             foreach (var i in _miGroups.Items)
             {
-                if (_p.groupids.Contains((int)(i as MenuItem).Tag))
+                if (_syreTra.groupids.Contains((int)(i as MenuItem).Tag))
                 {
                     // current group
                     (i as MenuItem).IsChecked = true;
@@ -1450,8 +1450,8 @@ namespace SyreTra.ViewModel
             // The header shows the first selected group's name, adds ",..." when there are more,
             // and shows "(...)" when the IDs match no known group. This assumes SelectedGroups is
             // not null.
-            int count = _p.groupids.Count();
-            int groups = _p.SelectedGroups.Count();
+            int count = _syreTra.groupids.Count();
+            int groups = _syreTra.SelectedGroups.Count();
 
             if (count == 0)
             {
@@ -1464,7 +1464,7 @@ namespace SyreTra.ViewModel
             {
                 if (groups > 0)
                 {
-                    s += " (" + _p.SelectedGroups.First().Name + ")";
+                    s += " (" + _syreTra.SelectedGroups.First().Name + ")";
                 }
                 else
                 {
@@ -1475,7 +1475,7 @@ namespace SyreTra.ViewModel
             {
                 if (groups > 0)
                 {
-                    s += " (" + _p.SelectedGroups.First().Name + ",..." + ")";
+                    s += " (" + _syreTra.SelectedGroups.First().Name + ",..." + ")";
                 }
                 else
                 {
@@ -1490,10 +1490,10 @@ namespace SyreTra.ViewModel
         {
             // Toggles the link and updates the menu label at once. The balloon after it is chosen
             // from the new state.
-            _p.SpheroConnected = !_p.SpheroConnected;
+            _syreTra.SpheroConnected = !_syreTra.SpheroConnected;
             setSpheroConnectText();
 
-            if (_p.SpheroConnected)
+            if (_syreTra.SpheroConnected)
             {
                 (Application.Current as App).notifyIcon.ShowBalloonTip(SyreTra.Properties.Resources.Sphero, Properties.Resources.Connected + "!", BalloonIcon.Info);
             }
@@ -1509,7 +1509,7 @@ namespace SyreTra.ViewModel
                 _log.Info("Update to New Version...");
                 // Failures while downloading show an error box here instead of ending the app from
                 // inside the menu click.
-                _p.versionHelper.DownloadNewVersion();
+                _syreTra.versionHelper.DownloadNewVersion();
             }
             catch (Exception ex)
             {
