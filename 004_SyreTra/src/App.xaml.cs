@@ -169,30 +169,30 @@ namespace SyreTra
         {
             if (Company == CompanyType.Rendavex)
             {
-                Uri iconUri = new Uri("pack://application:,,,/Images1/rendavexK.ico", UriKind.RelativeOrAbsolute);
+                Uri iconUri = new Uri("pack://application:,,,/Images/rendavexK.ico", UriKind.RelativeOrAbsolute);
                 notifyIcon.IconSource = BitmapFrame.Create(iconUri);
                 Current.Resources["CompanyBackground"] = Current.Resources["RendavexBrush"];
                 Current.Resources["CompanyTextColor"] = Current.Resources["RendavexTextColor"];
-                Current.Resources["CompanyIconPath"] = @"/Images1/RendavexK.ico";
-                Current.Resources["CompanyLogoPath"] = @"pack://application:,,,/Images1/Rendavex.jpg";
+                Current.Resources["CompanyIconPath"] = @"/Images/RendavexK.ico";
+                Current.Resources["CompanyLogoPath"] = @"pack://application:,,,/Images/Rendavex.jpg";
             }
             else if (Company == CompanyType.Evvarix)
             {
-                Uri iconUri = new Uri("pack://application:,,,/Images1/Evvarix.ico", UriKind.RelativeOrAbsolute);
+                Uri iconUri = new Uri("pack://application:,,,/Images/Evvarix.ico", UriKind.RelativeOrAbsolute);
                 notifyIcon.IconSource = BitmapFrame.Create(iconUri);
                 Current.Resources["CompanyBackground"] = Current.Resources["EvvarixBrush"];
                 Current.Resources["CompanyTextColor"] = Current.Resources["EvvarixTextColor"];
-                Current.Resources["CompanyIconPath"] = @"/Images1/Evvarix.ico";
-                Current.Resources["CompanyLogoPath"] = @"pack://application:,,,/Images1/Evvarix.jpg";
+                Current.Resources["CompanyIconPath"] = @"/Images/Evvarix.ico";
+                Current.Resources["CompanyLogoPath"] = @"pack://application:,,,/Images/Evvarix.jpg";
             }
             else
             {
-                Uri iconUri = new Uri("pack://application:,,,/Images1/Evvarix.ico", UriKind.RelativeOrAbsolute);
+                Uri iconUri = new Uri("pack://application:,,,/Images/Evvarix.ico", UriKind.RelativeOrAbsolute);
                 notifyIcon.IconSource = BitmapFrame.Create(iconUri);
                 Current.Resources["CompanyBackground"] = Current.Resources["EvvarixBrush"];
                 Current.Resources["CompanyTextColor"] = Current.Resources["EvvarixTextColor"];
-                Current.Resources["CompanyIconPath"] = @"/Images1/Evvarix.ico";
-                Current.Resources["CompanyLogoPath"] = @"pack://application:,,,/Images1/Evvarix.jpg";
+                Current.Resources["CompanyIconPath"] = @"/Images/Evvarix.ico";
+                Current.Resources["CompanyLogoPath"] = @"pack://application:,,,/Images/Evvarix.jpg";
             }
         }
 

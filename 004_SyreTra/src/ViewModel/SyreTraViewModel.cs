@@ -693,7 +693,7 @@ namespace SyreTra.ViewModel
                 _miDTCycle.Header = SyreTra.Properties.Resources.DaytimeCycle;
                 _miDTCycle.Name = "miDaytimeCycle";
                 _miDTCycle.Click += SequenceClick;
-                _miDTCycle.Icon = new Image() { Source = new BitmapImage(new Uri("pack://application:,,,/Images1/DTCycle.png")) };
+                _miDTCycle.Icon = new Image() { Source = new BitmapImage(new Uri("pack://application:,,,/Images/DTCycle.png")) };
                 _miDTCycle.IsCheckable = true;
                 _miDTCycle.Tag = -1;
                 _miSequences.Items.Add(_miDTCycle);
@@ -1362,16 +1362,16 @@ namespace SyreTra.ViewModel
             {
                 if (_syreTra.Sequences.Current.isRunning)
                 {
-                    _miSequences.Icon = new Image() { Source = new BitmapImage(new Uri("pack://application:,,,/Images1/Play.png")) };
+                    _miSequences.Icon = new Image() { Source = new BitmapImage(new Uri("pack://application:,,,/Images/Play.png")) };
                 }
                 else if (_syreTra.Sequences.Current.isPaused)
                 {
-                    _miSequences.Icon = new Image() { Source = new BitmapImage(new Uri("pack://application:,,,/Images1/Pause.png")) };
+                    _miSequences.Icon = new Image() { Source = new BitmapImage(new Uri("pack://application:,,,/Images/Pause.png")) };
                 }
             }
             else
             {
-                _miSequences.Icon = new Image() { Source = new BitmapImage(new Uri("pack://application:,,,/Images1/Sequence.png")) };
+                _miSequences.Icon = new Image() { Source = new BitmapImage(new Uri("pack://application:,,,/Images/Sequence.png")) };
                 ActualScene = null;
             }
             _miSequences.Header = s;
