@@ -692,7 +692,7 @@ namespace BelvaBex
             CZigBeeNetworkDescriptor d;
             d = new CZigBeeNetworkDescriptor();
             d.m_qwExtendedPANID = _ExtendedPANID;
-            d.m_nLogicalChannel = (byte)_Channel;
+            d.m_nLogicalChannel = _Channel;
             d.m_bPermitJoining = _AssociationPermit ? (byte)1 : (byte)0;
             d.m_nZigBeeVersion = _StackVersion;
             NetworkList.Add(_ExtendedPANID, d);
@@ -785,7 +785,7 @@ namespace BelvaBex
                 {
                     _log.Info(string.Format("1.Release Address:{0:X04} ({1})", entry.Key, _devices[entry.Key].Nr));
                     LeaveRequest(entry.Key);
-                    System.Threading.Thread.Sleep(GROUPID_DOWN_OFFSET);
+                    System.Threading.Thread.Sleep(200);
                     _cntNOTReleased = _devices.Count();
                 }
             }
@@ -808,7 +808,7 @@ namespace BelvaBex
         {
             if (_devices[ShortAddress].cntReleased == 0)
             {
-                System.Threading.Thread.Sleep(GROUPID_DOWN_OFFSET);
+                System.Threading.Thread.Sleep(200);
                 _log.Info(string.Format("Release Address:{0:X04} ({1})", ShortAddress, _devices[ShortAddress].Nr));
                 LeaveRequest(ShortAddress);
                 _cntNOTReleased = _devices.Count();
@@ -968,12 +968,12 @@ namespace BelvaBex
         /// <param name="m"></param>
         public void OnOff(uint groupid, bool on, DestinationMode m = DestinationMode.BROADCAST)
         {
-            byte[] payLoad = new byte[3] { 0x01, 0, 0x00 };
+            byte[] payLoad = new byte[3] { 0x01, 0, (byte)ONOFF_COMMANDID.OFF };
             if (on)
-                payLoad[2] = 0x01;
+                payLoad[2] = (byte)ONOFF_COMMANDID.ON;
             if (m == DestinationMode.BROADCAST)
                 groupid = _broadcast_address;
-            RequestDataStruct rds = new RequestDataStruct((ushort)groupid, 0x0006, payLoad, m, ZIGBEE_BROADCAST_ENDPOINT);
+            RequestDataStruct rds = new RequestDataStruct((ushort)groupid, (ushort)CLUSTER_ID.ON_OFF, payLoad, m, ZIGBEE_BROADCAST_ENDPOINT);
             if (!_bc.IsAddingCompleted)
                 _bc.Add(rds);
         }
@@ -985,10 +985,10 @@ namespace BelvaBex
         /// <param name="m">The m.</param>
         public void Toggle(uint groupid, DestinationMode m = DestinationMode.BROADCAST)
         {
-            byte[] payLoad = new byte[3] { 0x01, 0, 0x02 };
+            byte[] payLoad = new byte[3] { 0x01, 0, (byte)ONOFF_COMMANDID.TOGGLE };
             if (m == DestinationMode.BROADCAST)
                 groupid = _broadcast_address;
-            RequestDataStruct rds = new RequestDataStruct((ushort)groupid, 0x0006, payLoad, m, ZIGBEE_BROADCAST_ENDPOINT);
+            RequestDataStruct rds = new RequestDataStruct((ushort)groupid, (ushort)CLUSTER_ID.ON_OFF, payLoad, m, ZIGBEE_BROADCAST_ENDPOINT);
             if (!_bc.IsAddingCompleted)
                 _bc.Add(rds);
         }
@@ -1002,7 +1002,7 @@ namespace BelvaBex
         {
             byte[] payLoad = new byte[3] { 0x01, 0, (byte)BASIC_COMMANDID.RESET_TO_FACTORY_DEFAULTS };
 
-            RequestDataStruct rds = new RequestDataStruct((ushort)shortaddress, (ushort)CLUSTER_ID.BASIC, payLoad, DestinationMode.ADDRESS, ZIGBEE_BROADCAST_ENDPOINT);
+            RequestDataStruct rds = new RequestDataStruct(shortaddress, (ushort)CLUSTER_ID.BASIC, payLoad, DestinationMode.ADDRESS, ZIGBEE_BROADCAST_ENDPOINT);
             if (!_bc.IsAddingCompleted)
                 _bc.Add(rds);
         }
@@ -1056,7 +1056,7 @@ namespace BelvaBex
             // Range from 0x00 to 0xfe
             if (brightness == 0xff)
                 brightness = 0xfe;
-            byte[] payLoad = new byte[6] { 0x01, 0, 0x04, 0x00, 0x00, 0x00 }; // Move to Level with On/Off, time in 1/10 sec
+            byte[] payLoad = new byte[6] { 0x01, 0, (byte)LEVEL_COMMANDID.MOVE_TO_LEVEL_WITH_ONOFF, 0x00, 0x00, 0x00 }; // Move to Level with On/Off, time in 1/10 sec
 
             payLoad[3] = brightness;
 
@@ -1083,7 +1083,7 @@ namespace BelvaBex
         /// <param name="EndPoint">The end point.</param>
         public void setCCT(uint groupid, float CCT, ushort fadetimeMS, DestinationMode m = DestinationMode.BROADCAST, byte EndPoint = ZIGBEE_BROADCAST_ENDPOINT)
         {
-            setMired(groupid, (float)CCT2Mired(CCT), fadetimeMS, m, EndPoint);
+            setMired(groupid, CCT2Mired(CCT), fadetimeMS, m, EndPoint);
         }
 
         /// <summary>
@@ -1097,7 +1097,7 @@ namespace BelvaBex
         public void setMired(uint groupid, float Mirek, ushort fadetimeMS, DestinationMode m = DestinationMode.BROADCAST, byte EndPoint = ZIGBEE_BROADCAST_ENDPOINT)
         {
 
-            byte[] payLoad = new byte[7] { 0x01, 0, 0x0A, 0x00, 0x00, 0x00, 0x00 };
+            byte[] payLoad = new byte[7] { 0x01, 0, (byte)COLOR_CONTROL_COMMANDID.MOVE_TO_CCT, 0x00, 0x00, 0x00, 0x00 };
 
             byte[] mirek = System.BitConverter.GetBytes((ushort)Mirek);
             payLoad[3] = mirek[0];
@@ -1123,7 +1123,7 @@ namespace BelvaBex
         /// <param name="EndPoint">The end point.</param>
         public void setXy(uint groupid, CIECoords cie, ushort fadetimeMS, DestinationMode m = DestinationMode.BROADCAST, byte EndPoint = ZIGBEE_BROADCAST_ENDPOINT)
         {
-            byte[] payLoad = new byte[9] { 0x01, 0, 0x07, 0x00, 0x00, 0x00, 0x00, 0x00, 0x00 };
+            byte[] payLoad = new byte[9] { 0x01, 0, (byte)COLOR_CONTROL_COMMANDID.MOVE_TO_COLOR, 0x00, 0x00, 0x00, 0x00, 0x00, 0x00 };
 
             byte[] x = System.BitConverter.GetBytes((ushort)(cie.x * 65535));
             payLoad[3] = x[0];
@@ -1153,7 +1153,7 @@ namespace BelvaBex
         /// <param name="EndPoint">The end point.</param>
         public void setXyMaskedFadeTime(uint groupid, CIECoords cie, ushort fadetimeMS, bool? isFirstScene, DestinationMode m = DestinationMode.BROADCAST, byte EndPoint = ZIGBEE_BROADCAST_ENDPOINT)
         {
-            byte[] payLoad = new byte[9] { 0x01, 0, 0x07, 0x00, 0x00, 0x00, 0x00, 0x00, 0x00 };
+            byte[] payLoad = new byte[9] { 0x01, 0, (byte)COLOR_CONTROL_COMMANDID.MOVE_TO_COLOR, 0x00, 0x00, 0x00, 0x00, 0x00, 0x00 };
 
             byte[] x = System.BitConverter.GetBytes((ushort)(cie.x * 65535));
             payLoad[3] = x[0];
@@ -1184,7 +1184,7 @@ namespace BelvaBex
         /// <param name="EndPoint">The end point.</param>
         public void setMiredMaskedFadeTime(uint groupid, float Mirek, ushort fadetimeMS, bool? isFirstScene, DestinationMode m = DestinationMode.BROADCAST, byte EndPoint = ZIGBEE_BROADCAST_ENDPOINT)
         {
-            byte[] payLoad = new byte[7] { 0x01, 0, 0x0A, 0x00, 0x00, 0x00, 0x00 };
+            byte[] payLoad = new byte[7] { 0x01, 0, (byte)COLOR_CONTROL_COMMANDID.MOVE_TO_CCT, 0x00, 0x00, 0x00, 0x00 };
 
             byte[] mirek = System.BitConverter.GetBytes((ushort)Mirek);
             payLoad[3] = mirek[0];
@@ -1213,7 +1213,7 @@ namespace BelvaBex
         public void setRGBMaskedFadeTime(uint groupid, byte[] rgb, ushort fadetimeMS, bool? isFirstScene, DestinationMode m = DestinationMode.BROADCAST, byte EndPoint = ZIGBEE_BROADCAST_ENDPOINT)
         {
             int[] hsv = RGB2HSV(new RGB(rgb[0], rgb[1], rgb[2]));
-            byte[] payLoad = new byte[8] { 0x01, 0, 0x43, 0x00, 0x00, 0x00, 0x00, 0x00 };
+            byte[] payLoad = new byte[8] { 0x01, 0, (byte)COLOR_CONTROL_COMMANDID.ENHANCED_MOVE_TO_HUE_AND_SATURATION, 0x00, 0x00, 0x00, 0x00, 0x00 };
 
             byte[] h = System.BitConverter.GetBytes((ushort)hsv[0]);
             payLoad[3] = h[0];
@@ -1241,7 +1241,7 @@ namespace BelvaBex
         public void setRGB(uint groupid, byte[] rgb, ushort fadetimeMS, DestinationMode m = DestinationMode.BROADCAST, byte EndPoint = ZIGBEE_BROADCAST_ENDPOINT)
         {
             int[] hsv = RGB2HSV(new RGB(rgb[0], rgb[1], rgb[2]));
-            byte[] payLoad = new byte[8] { 0x01, 0, 0x43, 0x00, 0x00, 0x00, 0x00, 0x00 };
+            byte[] payLoad = new byte[8] { 0x01, 0, (byte)COLOR_CONTROL_COMMANDID.ENHANCED_MOVE_TO_HUE_AND_SATURATION, 0x00, 0x00, 0x00, 0x00, 0x00 };
 
             byte[] h = System.BitConverter.GetBytes((ushort)hsv[0]);
             payLoad[3] = h[0];
@@ -1274,7 +1274,7 @@ namespace BelvaBex
         /// <param name="EndPoint">The end point.</param>
         public void SetColorLoop(uint groupid, COLOR_LOOP_ACTION Action, COLOR_LOOP_DIRECTION Direction, ushort timeInSecs, ushort startHue, DestinationMode m = DestinationMode.BROADCAST, byte EndPoint = ZIGBEE_BROADCAST_ENDPOINT)
         {
-            byte[] payLoad = new byte[10] { 0x01, 0, 0x44, 0x00, 0x00, 0x00, 0x00, 0x00, 0x00, 0x00 };
+            byte[] payLoad = new byte[10] { 0x01, 0, (byte)COLOR_CONTROL_COMMANDID.COLOR_LOOP_SET, 0x00, 0x00, 0x00, 0x00, 0x00, 0x00, 0x00 };
             if (Action == COLOR_LOOP_ACTION.DEACTIVATE)
             {
                 payLoad[3] = 0x01;
@@ -1313,10 +1313,10 @@ namespace BelvaBex
         /// <param name="EndPoint">The end point.</param>
         public void StepCCT(uint groupid, COLOR_STEPMODE stepmode, ushort stepsize, ushort fadetimeMS, ushort miredMin, ushort miredMax, DestinationMode m = DestinationMode.BROADCAST, byte EndPoint = ZIGBEE_BROADCAST_ENDPOINT)
         {
-            byte[] payLoad = new byte[12] { 0x01, 0, 0x4C, 0x00, 0x00, 0x00, 0x00, 0x00, 0x00, 0x00, 0x00, 0x00 };
+            byte[] payLoad = new byte[12] { 0x01, 0, (byte)COLOR_CONTROL_COMMANDID.STEP_CCT, 0x00, 0x00, 0x00, 0x00, 0x00, 0x00, 0x00, 0x00, 0x00 };
             payLoad[3] = (byte)stepmode;
 
-            byte[] size = BitConverter.GetBytes((ushort)stepsize);
+            byte[] size = BitConverter.GetBytes(stepsize);
             payLoad[4] = size[0];
             payLoad[5] = size[1];
 
@@ -1324,11 +1324,11 @@ namespace BelvaBex
             payLoad[6] = fade[0];
             payLoad[7] = fade[1];
 
-            byte[] min = BitConverter.GetBytes((ushort)miredMin);
+            byte[] min = BitConverter.GetBytes(miredMin);
             payLoad[8] = min[0];
             payLoad[9] = min[1];
 
-            byte[] max = BitConverter.GetBytes((ushort)miredMax);
+            byte[] max = BitConverter.GetBytes(miredMax);
             payLoad[10] = max[0];
             payLoad[11] = max[1];
 
@@ -1361,7 +1361,7 @@ namespace BelvaBex
             ret = PelralinDLL.RequestDeviceTransaction(
             hDevice,		//handle to the device 
             _RequestID,							//request ID
-            2,//send mode
+            (byte)DST_ADDRESS_MODE.SHORT,//send mode
             ZBShortAddress,  //short Address  ,
             0,   //xtenAddress ,
             ClusterID,//ClusterID
@@ -1447,7 +1447,7 @@ namespace BelvaBex
             else
                 DstMode = DST_ADDRESS_MODE.SHORT;
 
-            int ret = PelralinDLL.RequestData(hDevice, _RequestID, (byte)DstMode, ZBShortAddress, 0, Endpoint, 0x0104, ClusterID, 1, payLoad,
+            int ret = PelralinDLL.RequestData(hDevice, _RequestID, (byte)DstMode, ZBShortAddress, 0, Endpoint, (ushort)ZIGBEE_PROFILE_ID.HOME_AUTOMATION, ClusterID, 1, payLoad,
             (ushort)payLoad.Length, 4, 30, 0);
 
             _RequestList[_RequestID] = 0x00; // ADD to List
@@ -1688,19 +1688,19 @@ namespace BelvaBex
             }
             switch (ClusterID)
             {
-                case 0x8036:  // Permit Join Response
+                case (ushort)ZDO_RESPONSES.Mgmt_Permit_joining:  // Permit Join Response
                     _log.Info(string.Format("RequestID={0} Permit Join Address:{1:x} Response:{2}({3:x})", RequestID, wSourceAddress, name.ToString(), Result));
                     break;
-                case 0x8031:  // LQI Response
+                case (ushort)ZDO_RESPONSES.Mgmt_Lqi:  // LQI Response
                     _log.Info(string.Format("RequestID={0} LQI Response Address:{1:x} LQI:{2} Result:{3}({4:x})", RequestID, wSourceAddress, LinkQuality, name.ToString(), Result));
                     if (Result == (int)STATUS_CODES.LL_SUCCESS)
                         ParseNeighbourTable(wSourceAddress, Response, cbResponse);
                     break;
-                case 0x8001:  // Address Response
+                case (ushort)ZDO_RESPONSES.IEEE_Addr:  // Address Response
                     if (Result == (int)STATUS_CODES.LL_SUCCESS)
                         ParseAddressResponse(wSourceAddress, Response, cbResponse);
                     break;
-                case 0x8034:  // MGMT_Leave Response
+                case (ushort)ZDO_RESPONSES.Mgmt_Leave:  // MGMT_Leave Response
                     {
                         _log.Info(string.Format("RequestID={0} Leave Response Address:{1:x} Result:{2}({3:x})", RequestID, wSourceAddress, name.ToString(), Result));
                         try
@@ -1720,12 +1720,12 @@ namespace BelvaBex
                         }
                         break;
                     }
-                case 0x8033:  // MGMT_Bind Response
+                case (ushort)ZDO_RESPONSES.Mgmt_Bind_rsp:  // MGMT_Bind Response
                     ParseBindingTable(wSourceAddress, Response, cbResponse);
                     break;
-                case 0x8021:
+                case (ushort)ZDO_RESPONSES.Bind_rsp:
                     break;
-                case 0x8022:
+                case (ushort)ZDO_RESPONSES.Unbind_rsp:
                     break;
                 default:
                     _log.Error(string.Format("RequestID:{0} ClusterID:{4:x} Unexpected Response Address:{1:x} Result:{2}({3:x})",
@@ -1757,7 +1757,6 @@ namespace BelvaBex
                 for (uint i = 0; i < NetworkCount; i++)
                 {
                     CZigBeeNetworkDescriptor d;
-                    d = new CZigBeeNetworkDescriptor();
                     d = (CZigBeeNetworkDescriptor)Marshal.PtrToStructure(pDescriptors + sizeof(CZigBeeNetworkDescriptor) * (int)i, typeof(CZigBeeNetworkDescriptor));
                     if (!NetworkList.ContainsKey(d.m_qwExtendedPANID))
                     {
@@ -1844,7 +1843,7 @@ namespace BelvaBex
                         case (ushort)CLUSTER_ID.COLOR_CONTROL: // Color Control
                             HandleResponse_ColorControl(ClusterID, SourceAddress, resp);
                             break;
-                        case 0xFC01: // manufacturer specific
+                        case (ushort)CLUSTER_ID.EVVARIX_SPECIFIC: // manufacturer specific
                             HandleResponse_EvvarixSpecific(ClusterID, SourceAddress, resp);
                             break;
                         default:
@@ -1904,7 +1903,7 @@ namespace BelvaBex
         private int PermitJoin(ushort shortaddress, byte openTime)
         {
             byte[] payLoad = new byte[2] { openTime, 1 }; // Open Network Time in Secs, Allow all Routers to join the network for the time ‘Open Network Time’ in Secs otherwise 0
-            return RequestDeviceTransaction(_hDevice, shortaddress, 0x0036, payLoad, AndWait: false);
+            return RequestDeviceTransaction(_hDevice, shortaddress, (ushort)ZDO_REQUESTS.Mgmt_Permit_joining, payLoad, AndWait: false);
         }
 
 
@@ -2015,8 +2014,7 @@ namespace BelvaBex
                     for (uint i = 0; i < cntListRecords; i++)
                     {
                         CNeighbourTableListRecord output;
-                        output = new CNeighbourTableListRecord();
-                        output = (CNeighbourTableListRecord)Marshal.PtrToStructure(Response + (int)Sizeof_CNeighbourTableListRecord * (int)i, typeof(CNeighbourTableListRecord));
+                        output = (CNeighbourTableListRecord)Marshal.PtrToStructure(Response + Sizeof_CNeighbourTableListRecord * (int)i, typeof(CNeighbourTableListRecord));
                         _log.Debug(string.Format(" -------> Neighbours({0},{1}) Parent:{2:X04} Address:{3:X04} Type:{4:X}", resp[1], cntListRecords, SourceAddress, output.m_wdShortAddress, output.m_nDeviceType));
 
                         if (output.m_qwExtendedPANID == _ExtendedPANID && output.m_wdShortAddress != _USBStickShortAddress)
@@ -2169,7 +2167,7 @@ namespace BelvaBex
         /// <param name="resp">The resp.</param>
         private void HandleResponse_Groups(ushort ClusterID, ushort SourceAddress, byte[] resp)
         {
-            byte cmdid = resp[2];
+            byte cmdid = resp[CMD_POS];
 
             LogCmd(SourceAddress, ClusterID, cmdid);
             DeviceData d;
@@ -2352,7 +2350,7 @@ namespace BelvaBex
         /// <returns></returns>
         private bool AddScene(uint address, uint grpid, byte sceneid, uint transitiontime, string scenename, byte[] Extensions, DestinationMode m = DestinationMode.ADDRESS)
         {
-            List<byte> payLoadList = new List<byte>() { 0x01, 0, 0x40 };
+            List<byte> payLoadList = new List<byte>() { 0x01, 0, (byte)SCENES_COMMANDID.ENHANCED_ADD };
             byte[] bgroupId = BitConverter.GetBytes((ushort)grpid);
             payLoadList.Add(bgroupId[0]);
             payLoadList.Add(bgroupId[1]);
@@ -2472,11 +2470,11 @@ namespace BelvaBex
             }
             catch (Exception) { }
             _lampState = new DT8LampState(srcAddress);
-            GetSceneCommand(0x41, srcAddress, grpid, sceneid, m);
+            GetSceneCommand((byte)SCENES_COMMANDID.ENHANCED_VIEW, srcAddress, grpid, sceneid, m);
             int cnt = 0;
             while (_waitForRespnse && cnt++ < 10)
             {
-                System.Threading.Thread.Sleep(GROUPID_UP_OFFSET);
+                System.Threading.Thread.Sleep(300);
             }
             // parsing result in CallBackHandler HandleResponse_Scenes()
             return _lampState;
@@ -2553,7 +2551,7 @@ namespace BelvaBex
         /// <param name="resp">The resp.</param>
         private void HandleResponse_Scenes(ushort ClusterID, ushort SourceAddress, byte[] resp)
         {
-            byte cmdid = resp[2];
+            byte cmdid = resp[CMD_POS];
             byte Status = resp[3];
 
             StringBuilder builder = new StringBuilder(250);
@@ -2570,10 +2568,10 @@ namespace BelvaBex
                     LogCmd(SourceAddress, ClusterID, cmdid);
                     break;
 
-                case 0x40: // add scene response
+                case (byte)SCENES_COMMANDID.ENHANCED_ADD: // add scene response
                     break;
 
-                case 0x41: // view scene response, read state
+                case (byte)SCENES_COMMANDID.ENHANCED_VIEW: // view scene response, read state
                     if (Status == (int)STATUS_CODES.LL_SUCCESS)
                     {
                         try
@@ -2895,7 +2893,7 @@ namespace BelvaBex
                 byte[] grp = BitConverter.GetBytes((ushort)(CLUSTER_ID.ON_OFF));
                 arrayNr.Add(grp[0]);
                 arrayNr.Add(grp[1]);
-                arrayNr.Add(0x02); // toggle
+                arrayNr.Add((byte)ONOFF_COMMANDID.TOGGLE); // toggle
                 val.Add(arrayNr);
             }
             WriteAttribute((ushort)address, attr, val, 0xE8);
@@ -3055,7 +3053,7 @@ namespace BelvaBex
         /// <param name="attr">The attribute identifiers.</param>
         public void ReadAttributes(ushort shortaddress, CLUSTER_ID clusterID, List<int> attr)
         {
-            List<byte> payLoadList = new List<byte>(new byte[3] { 0x00, 0, 0x00 });
+            List<byte> payLoadList = new List<byte>(new byte[3] { 0x00, 0, (byte)GENERAL_COMMANDID.READ_ATTRIBUTE });
             for (int i = 0; i < attr.Count; i++)
             {
                 byte[] battr = BitConverter.GetBytes((ushort)attr[i]);
@@ -3079,14 +3077,14 @@ namespace BelvaBex
         /// <param name="EndPoint">The end point.</param>
         public void WriteAttribute(ushort shortaddress, ZB_Attribute attr, string Value, byte EndPoint = ZIGBEE_BROADCAST_ENDPOINT)
         {
-            List<byte> payLoadList = new List<byte>(new byte[3] { 0x00, 0, 0x02 });
+            List<byte> payLoadList = new List<byte>(new byte[3] { 0x00, 0, (byte)GENERAL_COMMANDID.WRITE_ATTRIBUTE });
             byte[] battr = BitConverter.GetBytes((ushort)attr.Identifier);
             payLoadList.Add(battr[0]);
             payLoadList.Add(battr[1]);
             payLoadList.Add((byte)attr.Type);
             AddAttributeDataToFrame(payLoadList, attr, Value);
             _waitHandle.Reset();
-            RequestDataStruct rds = new RequestDataStruct((ushort)shortaddress, (ushort)attr.ClusterId, payLoadList.ToArray(), DestinationMode.ADDRESS, EndPoint);
+            RequestDataStruct rds = new RequestDataStruct(shortaddress, (ushort)attr.ClusterId, payLoadList.ToArray(), DestinationMode.ADDRESS, EndPoint);
             if (!_bc.IsAddingCompleted)
                 _bc.Add(rds);
         }
@@ -3101,14 +3099,14 @@ namespace BelvaBex
         /// <param name="EndPoint">The end point.</param>
         public void WriteAttribute<T>(ushort shortaddress, ZB_Attribute attr, List<T> Value, byte EndPoint = ZIGBEE_BROADCAST_ENDPOINT)
         {
-            List<byte> payLoadList = new List<byte>(new byte[3] { 0x00, 0, 0x02 });
+            List<byte> payLoadList = new List<byte>(new byte[3] { 0x00, 0, (byte)GENERAL_COMMANDID.WRITE_ATTRIBUTE });
             byte[] battr = BitConverter.GetBytes((ushort)attr.Identifier);
             payLoadList.Add(battr[0]);
             payLoadList.Add(battr[1]);
             payLoadList.Add((byte)attr.Type);
             AddAttributeDataToFrame(payLoadList, attr, Value);
             _waitHandle.Reset();
-            RequestDataStruct rds = new RequestDataStruct((ushort)shortaddress, (ushort)attr.ClusterId, payLoadList.ToArray(), DestinationMode.ADDRESS, EndPoint);
+            RequestDataStruct rds = new RequestDataStruct(shortaddress, (ushort)attr.ClusterId, payLoadList.ToArray(), DestinationMode.ADDRESS, EndPoint);
             if (!_bc.IsAddingCompleted)
                 _bc.Add(rds);
         }
@@ -3124,7 +3122,7 @@ namespace BelvaBex
         /// <param name="EndPoint">The end point.</param>
         public void WriteAttributeManufacturerSpecific<T>(ushort shortaddress, ushort ManufacturerCode, ZB_Attribute attr, List<T> Value, byte EndPoint = ZIGBEE_BROADCAST_ENDPOINT)
         {
-            List<byte> payLoadList = new List<byte>(new byte[5] { 0x04, 0, 0, 0, 0x02 });
+            List<byte> payLoadList = new List<byte>(new byte[5] { 0x04, 0, 0, 0, (byte)GENERAL_COMMANDID.WRITE_ATTRIBUTE });
             byte[] bmc = BitConverter.GetBytes(ManufacturerCode);
             payLoadList[1] = bmc[0];
             payLoadList[2] = bmc[1]; // Manufacturer code
@@ -3134,7 +3132,7 @@ namespace BelvaBex
             payLoadList.Add((byte)attr.Type);
             AddAttributeDataToFrame(payLoadList, attr, Value);
             _waitHandle.Reset();
-            RequestDataStruct rds = new RequestDataStruct((ushort)shortaddress, (ushort)attr.ClusterId, payLoadList.ToArray(), DestinationMode.ADDRESS, EndPoint);
+            RequestDataStruct rds = new RequestDataStruct(shortaddress, (ushort)attr.ClusterId, payLoadList.ToArray(), DestinationMode.ADDRESS, EndPoint);
             if (!_bc.IsAddingCompleted)
                 _bc.Add(rds);
         }
@@ -3162,7 +3160,7 @@ namespace BelvaBex
         /// <param name="resp">The resp.</param>
         private int HandleResponse_Standard(ushort ClusterID, ushort SourceAddress, byte[] resp)
         {
-            byte cmdid = resp[2];
+            byte cmdid = resp[CMD_POS];
             ushort attrid = 0x9999;
             byte Status = resp[3];
             int errorcode = 0;
@@ -3191,7 +3189,7 @@ namespace BelvaBex
                     break;
 
                 case (byte)GENERAL_COMMANDID.READ_ATTRIBUTE:
-                case 0x02: // Write Attributes
+                case (byte)GENERAL_COMMANDID.WRITE_ATTRIBUTE: // Write Attributes
                 case (byte)GENERAL_COMMANDID.DEFAULT_RESPONSE:
                     break;
                 default:
@@ -3218,7 +3216,7 @@ namespace BelvaBex
         private void LogZCLAttributeError(string Message, ushort SourceAddress, ushort ClusterID, ushort AttributeId, byte cmd, byte status, bool IsError)
         {
             StringBuilder builder = new StringBuilder(250);
-            PelralinDLL.GetClusterLibraryStatusString(builder, builder.Capacity, (byte)status);
+            PelralinDLL.GetClusterLibraryStatusString(builder, builder.Capacity, status);
             string log = Message + string.Format(" Src:0x{0:x4} ({1:X4}:{2:X4}), Cmd={3} (0x{4:x2}), Status={5} (0x{6:x2})",
                             SourceAddress, ClusterID, AttributeId, Enum.GetName(typeof(GENERAL_COMMANDID), cmd), cmd, builder.ToString(), status);
             if (IsError)
@@ -3235,9 +3233,9 @@ namespace BelvaBex
         /// <param name="resp">The resp.</param>
         private void HandleResponse_Basic(ushort ClusterID, ushort SourceAddress, byte[] resp)
         {
-            byte cmdid = resp[2];
+            byte cmdid = resp[CMD_POS];
 
-            if (cmdid == (byte)STATUS_CODES.LL_SUCCESS)
+            if (cmdid == (byte)BASIC_COMMANDID.RESET_TO_FACTORY_DEFAULTS)
             {
                 LogCmd(SourceAddress, ClusterID, cmdid, 1);
             }
@@ -3252,7 +3250,7 @@ namespace BelvaBex
         /// <param name="resp">The resp.</param>
         private void HandleResponse_Identify(ushort ClusterID, ushort SourceAddress, byte[] resp)
         {
-            byte cmdid = resp[2];
+            byte cmdid = resp[CMD_POS];
             LogCmd(SourceAddress, ClusterID, cmdid, 1);
             if (cmdid != (byte)IDENTIFY_COMMANDID.IDENTIFY_QUERY && cmdid != (byte)IDENTIFY_COMMANDID.IDENTIFY)
                 _log.Error(string.Format("Src:0x{0:x4}, Cluster:0x{1:X4}, Cmd=(0x{2:x2})", SourceAddress, ClusterID, cmdid));
@@ -3266,7 +3264,7 @@ namespace BelvaBex
         /// <param name="resp">The resp.</param>
         private void HandleResponse_OnOff(ushort ClusterID, ushort SourceAddress, byte[] resp)
         {
-            byte cmdid = resp[2];
+            byte cmdid = resp[CMD_POS];
 
             switch ((ONOFF_COMMANDID)cmdid)
             {
@@ -3289,7 +3287,7 @@ namespace BelvaBex
         /// <param name="resp">The resp.</param>
         private void HandleResponse_LevelControl(ushort ClusterID, ushort SourceAddress, byte[] resp)
         {
-            byte cmdid = resp[2];
+            byte cmdid = resp[CMD_POS];
             byte responseId = resp[3];
             switch ((LEVEL_COMMANDID)cmdid)
             {
@@ -3317,8 +3315,8 @@ namespace BelvaBex
         /// <param name="resp">The resp.</param>
         private void HandleResponse_ColorControl(ushort ClusterID, ushort SourceAddress, byte[] resp)
         {
-            byte cmdid = resp[2];
-            if (cmdid <= 0x0A || cmdid == 0x43)
+            byte cmdid = resp[CMD_POS];
+            if (cmdid <= (byte)COLOR_CONTROL_COMMANDID.MOVE_TO_CCT || cmdid == (byte)COLOR_CONTROL_COMMANDID.ENHANCED_MOVE_TO_HUE_AND_SATURATION)
                 LogCmd(SourceAddress, ClusterID, cmdid, 1);
             else
                 _log.Error(string.Format("Src:0x{0:x4}, Cluster:0x{1:X4}, Cmd=(0x{2:x2})", SourceAddress, ClusterID, cmdid));
@@ -3332,7 +3330,7 @@ namespace BelvaBex
         /// <param name="resp">The resp.</param>
         private void HandleResponse_EvvarixSpecific(ushort ClusterID, ushort SourceAddress, byte[] resp)
         {
-            byte cmdid = resp[2];
+            byte cmdid = resp[CMD_POS];
             byte responseId = resp[3];
             _log.Error(string.Format("Src:0x{0:x4}, Cluster:{1:X4}, Cmd=(0x{2:x2})", SourceAddress, ClusterID, cmdid));
         }
@@ -3375,7 +3373,7 @@ namespace BelvaBex
                 case (ushort)CLUSTER_ID.COLOR_CONTROL:
                     command = Enum.GetName(typeof(COLOR_CONTROL_COMMANDID), cmd);
                     break;
-                case 0xFC01: // manufacturer specific
+                case (ushort)CLUSTER_ID.EVVARIX_SPECIFIC: // manufacturer specific
                     command = Enum.GetName(typeof(EVVARIX_COMMANDID), cmd);
                     break;
                 default:
@@ -3406,13 +3404,13 @@ namespace BelvaBex
                 //			09 01 -> Attr=0x0109	
                 //			00 -> AttrStatus=0=success
 
-                int pos = 3;
+                int pos = DATA_START_POS;
 
                 while (pos + 2 < buf.Length)
                 {
                     attId = BitConverter.ToUInt16(buf, pos);
                     byte Status = buf[pos + 2];
-                    PelralinDLL.GetClusterLibraryStatusString(builder, builder.Capacity, (byte)Status);
+                    PelralinDLL.GetClusterLibraryStatusString(builder, builder.Capacity, Status);
 
 
                     len = 0;
@@ -3420,7 +3418,7 @@ namespace BelvaBex
                     if (Status == (int)STATUS_CODES.LL_SUCCESS && d.Attributes[(CLUSTER_ID)ClusterID].ContainsKey(attId))
                     {
                         attributeType = buf[pos + 3];
-                        d.Attributes[(CLUSTER_ID)ClusterID][attId].Status = (byte)Status;
+                        d.Attributes[(CLUSTER_ID)ClusterID][attId].Status = Status;
                         pos = pos + 4; // point to data
                         switch (attributeType)
                         {
@@ -3459,7 +3457,7 @@ namespace BelvaBex
                                 // +Int8	Length	
                                 // +Int8	Character Data[] array of Char	
                                 len = buf[pos];
-                                d.Attributes[(CLUSTER_ID)ClusterID][attId].StringVal = Encoding.ASCII.GetString(buf, pos + 1, (int)len);
+                                d.Attributes[(CLUSTER_ID)ClusterID][attId].StringVal = Encoding.ASCII.GetString(buf, pos + 1, len);
                                 len++;
                                 break;
                             case (int)ZB_DATA_TYPE.ENUM_8: // 8-Bit Enumeration 0x30
@@ -3638,7 +3636,7 @@ namespace BelvaBex
                                 List<byte> entry = (List<byte>)Convert.ChangeType(Value[i], typeof(List<byte>));
                                 frame.Add((byte)entry.Count);
                                 for (int j = 0; j < entry.Count; j++)
-                                    frame.Add((byte)Convert.ChangeType(entry[j], typeof(byte)));
+                                    frame.Add(entry[j]);
                             }
                         }
                         break;

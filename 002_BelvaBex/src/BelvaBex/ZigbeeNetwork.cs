@@ -45,7 +45,7 @@ namespace BelvaBex
             ExtendedPANID = m_qwExtendedPANID;
             LogicalChannel = m_nLogicalChannel;
             // Any nonzero byte means joining is permitted.
-            PermitJoining = (m_bPermitJoining > 0) ? true : false;
+            PermitJoining = m_bPermitJoining > 0;
         }
 
     }
