@@ -261,7 +261,7 @@ namespace BelvaBex
         /// <summary>
         /// Set while waiting for a scene response
         /// </summary>
-        private bool _waitForRespnse;
+        private bool _waitForResponse;
 
         /// <summary>
         /// The lamp state read from a scene
@@ -645,7 +645,7 @@ namespace BelvaBex
 
             PelralinDLL.mPermitJoinHandler = new PelralinDLL.ONNOTIFYPERMITJOININGHANDLER(PermitJoinHandler);
             int status = PelralinDLL.SetOnNotifyPermitJoining(_hDevice, PelralinDLL.mPermitJoinHandler);
-            PelralinDLL.mConfirmNetwokrDiscoveryHandler = new PelralinDLL.ONCONFIRMNETWORKDISCOVERYHANDLER(ConfirmNetworkDiscoveryHandler);
+            PelralinDLL.mConfirmNetworkDiscoveryHandler = new PelralinDLL.ONCONFIRMNETWORKDISCOVERYHANDLER(ConfirmNetworkDiscoveryHandler);
             return status;
         }
 
@@ -1481,7 +1481,7 @@ namespace BelvaBex
 
             _log.Info("Scanning Network...");
 
-            int ret = PelralinDLL.RequestNetworkDiscovery(_hDevice, ScanChannels, 4, PelralinDLL.mConfirmNetwokrDiscoveryHandler);
+            int ret = PelralinDLL.RequestNetworkDiscovery(_hDevice, ScanChannels, 4, PelralinDLL.mConfirmNetworkDiscoveryHandler);
 
             if (ret >= 0)
             {
@@ -2075,7 +2075,7 @@ namespace BelvaBex
         /// <param name="grpid">The grp identifier.</param>
         /// <param name="m">The m.</param>
         /// <returns></returns>
-        private bool GetGroupCommand(byte Cmd, uint address, uint? grpid, DestinationMode m = DestinationMode.ADDRESS)
+        private bool SendGroupCommand(byte Cmd, uint address, uint? grpid, DestinationMode m = DestinationMode.ADDRESS)
         {
             byte[] payLoad = new byte[5] { 0x01, 0, Cmd, 0, 0 };
             if (grpid != null)
@@ -2123,7 +2123,7 @@ namespace BelvaBex
         /// <returns></returns>
         public override bool GetGroups(uint shortaddress)
         {
-            return GetGroupCommand((byte)GROUPS_COMMANDID.GET, shortaddress, null);
+            return SendGroupCommand((byte)GROUPS_COMMANDID.GET, shortaddress, null);
         }
         /// <summary>
         /// Views a group.
@@ -2134,7 +2134,7 @@ namespace BelvaBex
         public override bool ViewGroup(uint shortaddress, ushort groupid)
         {
 
-            return GetGroupCommand((byte)GROUPS_COMMANDID.VIEW, shortaddress, groupid);
+            return SendGroupCommand((byte)GROUPS_COMMANDID.VIEW, shortaddress, groupid);
         }
         /// <summary>
         /// Removes from group.
@@ -2144,7 +2144,7 @@ namespace BelvaBex
         /// <returns></returns>
         public override bool RemoveFromGroup(uint shortaddress, ushort groupid)
         {
-            return GetGroupCommand((byte)(GROUPS_COMMANDID.REMOVE), shortaddress, groupid);
+            return SendGroupCommand((byte)(GROUPS_COMMANDID.REMOVE), shortaddress, groupid);
         }
         /// <summary>
         /// Removes from all groups.
@@ -2153,7 +2153,7 @@ namespace BelvaBex
         /// <returns></returns>
         public override bool RemoveFromAllGroups(uint shortaddress)
         {
-            bool ret = GetGroupCommand((byte)(GROUPS_COMMANDID.REMOVE_ALL), shortaddress, null);
+            bool ret = SendGroupCommand((byte)(GROUPS_COMMANDID.REMOVE_ALL), shortaddress, null);
             if (ret)
                 _devices[(ushort)shortaddress].Groups.Clear();
             return ret;
@@ -2321,7 +2321,7 @@ namespace BelvaBex
         /// <param name="sceneid">The sceneid.</param>
         /// <param name="m">The m.</param>
         /// <returns></returns>
-        private bool GetSceneCommand(byte Cmd, uint address, uint grpid, byte? sceneid, DestinationMode m)
+        private bool SendSceneCommand(byte Cmd, uint address, uint grpid, byte? sceneid, DestinationMode m)
         {
             byte[] payLoad = new byte[6] { 0x01, 0, Cmd, 0, 0, 0 };
             byte[] bgroupId = BitConverter.GetBytes((ushort)grpid);
@@ -2332,7 +2332,7 @@ namespace BelvaBex
             if (m == DestinationMode.BROADCAST)
                 address = _broadcast_address;
             RequestDataStruct rds = new RequestDataStruct((ushort)address, (ushort)CLUSTER_ID.SCENES, payLoad, m, ZIGBEE_BROADCAST_ENDPOINT);
-            _waitForRespnse = true;
+            _waitForResponse = true;
             if (!_bc.IsAddingCompleted)
                 _bc.Add(rds);
             return (_Status == (int)STATUS_CODES.LL_SUCCESS);
@@ -2387,9 +2387,9 @@ namespace BelvaBex
         public bool AddScene(uint address, uint grpid, byte sceneid, DT8LampState state, DestinationMode m = DestinationMode.GROUP)
         {
             List<byte> extensions = new List<byte>(15);
-            byte[] bonoff = BitConverter.GetBytes((ushort)(CLUSTER_ID.LEVEL_CONTROL));
-            extensions.Add(bonoff[0]);
-            extensions.Add(bonoff[1]);
+            byte[] bclstLevel = BitConverter.GetBytes((ushort)(CLUSTER_ID.LEVEL_CONTROL));
+            extensions.Add(bclstLevel[0]);
+            extensions.Add(bclstLevel[1]);
             extensions.Add(0x01); // length
             extensions.Add((byte)state.Level);  // Brightness
 
@@ -2470,9 +2470,9 @@ namespace BelvaBex
             }
             catch (Exception) { }
             _lampState = new DT8LampState(srcAddress);
-            GetSceneCommand((byte)SCENES_COMMANDID.ENHANCED_VIEW, srcAddress, grpid, sceneid, m);
+            SendSceneCommand((byte)SCENES_COMMANDID.ENHANCED_VIEW, srcAddress, grpid, sceneid, m);
             int cnt = 0;
-            while (_waitForRespnse && cnt++ < 10)
+            while (_waitForResponse && cnt++ < 10)
             {
                 System.Threading.Thread.Sleep(300);
             }
@@ -2490,7 +2490,7 @@ namespace BelvaBex
         /// <returns></returns>
         public bool RemoveScene(uint address, uint grpid, byte sceneid, DestinationMode m = DestinationMode.GROUP)
         {
-            return GetSceneCommand((byte)SCENES_COMMANDID.REMOVE, address, grpid, sceneid, m);
+            return SendSceneCommand((byte)SCENES_COMMANDID.REMOVE, address, grpid, sceneid, m);
         }
         /// <summary>
         /// Removes all scenes.
@@ -2501,7 +2501,7 @@ namespace BelvaBex
         /// <returns></returns>
         public bool RemoveAllScenes(uint address, uint grpid, DestinationMode m = DestinationMode.GROUP)
         {
-            return GetSceneCommand((byte)SCENES_COMMANDID.REMOVE_ALL, address, grpid, null, m);
+            return SendSceneCommand((byte)SCENES_COMMANDID.REMOVE_ALL, address, grpid, null, m);
         }
         /// <summary>
         /// Stores the scene.
@@ -2514,7 +2514,7 @@ namespace BelvaBex
         public bool StoreScene(uint address, uint grpid, byte sceneid, DestinationMode m = DestinationMode.GROUP)
         {
             // Store current state as SceneState on the Device
-            return GetSceneCommand((byte)SCENES_COMMANDID.STORE, address, grpid, sceneid, m);
+            return SendSceneCommand((byte)SCENES_COMMANDID.STORE, address, grpid, sceneid, m);
         }
         /// <summary>
         /// Recalls the scene.
@@ -2527,7 +2527,7 @@ namespace BelvaBex
         public bool RecallScene(uint address, uint grpid, byte sceneid, DestinationMode m = DestinationMode.GROUP)
         {
             // Call create Scene with Scene State from Device
-            return GetSceneCommand((byte)SCENES_COMMANDID.RECALL, address, grpid, sceneid, m);
+            return SendSceneCommand((byte)SCENES_COMMANDID.RECALL, address, grpid, sceneid, m);
         }
 
         /// <summary>
@@ -2539,7 +2539,7 @@ namespace BelvaBex
         /// <returns></returns>
         public bool GetSceneMembership(uint address, uint grpid, byte sceneid, DestinationMode m = DestinationMode.GROUP)
         {
-            return GetSceneCommand((byte)SCENES_COMMANDID.GET, address, grpid, null, m);
+            return SendSceneCommand((byte)SCENES_COMMANDID.GET, address, grpid, null, m);
         }
 
 
@@ -2557,7 +2557,7 @@ namespace BelvaBex
             StringBuilder builder = new StringBuilder(250);
             PelralinDLL.GetClusterLibraryStatusString(builder, builder.Capacity, Status);
             _log.Debug(string.Format("View Scenes-Status={0}({1:X})", builder.ToString(), Status));
-            _waitForRespnse = false;
+            _waitForResponse = false;
             switch (cmdid)
             {
                 case (byte)SCENES_COMMANDID.REMOVE:
@@ -2722,8 +2722,8 @@ namespace BelvaBex
             byte[] bcluster = BitConverter.GetBytes((ushort)cluster);
             payLoadList.AddRange(bcluster);
             payLoadList.Add((byte)(DST_ADDRESS_MODE.LONG));
-            byte[] bgroupId = BitConverter.GetBytes(DstAddress);
-            payLoadList.AddRange(bgroupId);
+            byte[] bdstAddress = BitConverter.GetBytes(DstAddress);
+            payLoadList.AddRange(bdstAddress);
             payLoadList.Add(DstEp);
             return RequestDeviceTransaction(_hDevice, shortaddress, (ushort)req, payLoadList.ToArray(), true);
         }
@@ -3525,7 +3525,7 @@ namespace BelvaBex
         {
             try
             {
-                byte[] len;
+                byte[] bytes;
                 byte[] name;
                 switch (attr.Type)
                 {
@@ -3543,32 +3543,32 @@ namespace BelvaBex
                     case ZB_DATA_TYPE.GENERAL_DATA_16:
                     case ZB_DATA_TYPE.INT_16: // Int16 0x29
                         attr.IntVal = Int16.Parse(Value);
-                        len = BitConverter.GetBytes(attr.IntVal);
-                        frame.Add(len[0]);
-                        frame.Add(len[1]);
+                        bytes = BitConverter.GetBytes(attr.IntVal);
+                        frame.Add(bytes[0]);
+                        frame.Add(bytes[1]);
                         break;
                     case ZB_DATA_TYPE.GENERAL_DATA_32:
                     case ZB_DATA_TYPE.INT_32: // Int32 0x2B  
                         attr.IntVal = Int32.Parse(Value);
-                        len = BitConverter.GetBytes(attr.IntVal);
-                        frame.Add(len[0]);
-                        frame.Add(len[1]);
-                        frame.Add(len[2]);
-                        frame.Add(len[3]);
+                        bytes = BitConverter.GetBytes(attr.IntVal);
+                        frame.Add(bytes[0]);
+                        frame.Add(bytes[1]);
+                        frame.Add(bytes[2]);
+                        frame.Add(bytes[3]);
                         break;
                     case ZB_DATA_TYPE.UINT_16: // UInt16 0x21 Uint16
                         attr.UIntVal = UInt16.Parse(Value);
-                        len = BitConverter.GetBytes(attr.UIntVal);
-                        frame.Add(len[0]);
-                        frame.Add(len[1]);
+                        bytes = BitConverter.GetBytes(attr.UIntVal);
+                        frame.Add(bytes[0]);
+                        frame.Add(bytes[1]);
                         break;
                     case ZB_DATA_TYPE.UINT_32: // UInt32 0x23  
                         attr.UIntVal = UInt32.Parse(Value);
-                        len = BitConverter.GetBytes(attr.UIntVal);
-                        frame.Add(len[0]);
-                        frame.Add(len[1]);
-                        frame.Add(len[2]);
-                        frame.Add(len[3]);
+                        bytes = BitConverter.GetBytes(attr.UIntVal);
+                        frame.Add(bytes[0]);
+                        frame.Add(bytes[1]);
+                        frame.Add(bytes[2]);
+                        frame.Add(bytes[3]);
                         break;
                     case ZB_DATA_TYPE.INT_8: // Int8 0x28
                         attr.IntVal = byte.Parse(Value);
@@ -3589,9 +3589,9 @@ namespace BelvaBex
                         break;
                     case ZB_DATA_TYPE.ENUM_16: // 0x31 Enum 16
                         attr.EnumVal = UInt16.Parse(Value);
-                        len = BitConverter.GetBytes(attr.EnumVal);
-                        frame.Add(len[0]);
-                        frame.Add(len[1]);
+                        bytes = BitConverter.GetBytes(attr.EnumVal);
+                        frame.Add(bytes[0]);
+                        frame.Add(bytes[1]);
                         break;
 
                     case ZB_DATA_TYPE.LOGICAL: // Bool  1/0

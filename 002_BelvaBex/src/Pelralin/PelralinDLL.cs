@@ -143,7 +143,7 @@ namespace Pelralin
         /// instance must stay referenced here until the confirmation arrives, not just for the
         /// length of the request call.
         /// </summary>
-        public static ONCONFIRMNETWORKDISCOVERYHANDLER mConfirmNetwokrDiscoveryHandler;
+        public static ONCONFIRMNETWORKDISCOVERYHANDLER mConfirmNetworkDiscoveryHandler;
        // Confirms the transmission of an energy detection scan request	
        //hDevice	Handle to the device returned from OpenDevice()	
        //Status	Result of the request	
@@ -328,7 +328,7 @@ namespace Pelralin
 
         /// <summary>
         /// The handler is passed straight into the request; keep it referenced in
-        /// mConfirmNetwokrDiscoveryHandler until the confirm fires.
+        /// mConfirmNetworkDiscoveryHandler until the confirm fires.
         /// </summary>
         [DllImport(ModuleName, EntryPoint = "#37")]
         public static extern Int32 RequestNetworkDiscovery(Int32 hDevice, UInt32 ScanChannels, byte ScanDuration, ONCONFIRMNETWORKDISCOVERYHANDLER pfnOnConfirmNetworkDiscovery);
